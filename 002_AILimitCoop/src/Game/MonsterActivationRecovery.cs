@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using AILimitCoop.Game.Attack;
+using AILimitCoop.Util;
+using UnityEngine;
+
+namespace AILimitCoop.Game;
+
+/// <summary>
+/// Watches monsters whose replicated activation should start their
+/// animation, and describes a monster's activation state for the log.
+/// </summary>
+public sealed class MonsterActivationRecovery
+{
+    internal const float SettleSeconds = 5f;
+
+    private sealed class Watch
+    {
+        public Monster Monster;
+        public IntPtr State;
+        /// <summary>
+        /// -1 means no time has been recorded yet.
+        /// </summary>
+        public float Since = -1f;
+    }
+
+    private readonly Dictionary<int, Watch> _watches = new();
+    private readonly List<int> _remove = new();
+    private float _nextCheck;
+
+    public bool IsWatching(int id) => _watches.ContainsKey(id);
+
+    public void Track(int id, Monster monster)
+    {
+        // Tracking an id again replaces its watch, resetting State and Since.
+        _watches[id] = new Watch { Monster = monster };
+    }
+
+    public void Forget(int id) => _watches.Remove(id);
+
+    public void Clear()
+    {
+        _watches.Clear();
+        _remove.Clear();
+        // 0 makes the next check due at once.
+        _nextCheck = 0f;
+    }
+
+    public static string Describe(Monster monster)
+    {
+        try
+        {
+            var machine = monster.Machine;
+            var text = $"machineRunning={machine?._Running} canControl={monster.IsCanControl()}";
+            // Active-state details are added only when the current state is a MonsterActiveState.
+            if (machine?.CurrentState?.TryCast<MonsterActiveState>() is { } state)
+            {
+                text += $" activeType={state._Type} inited={state._Inited} timer={state._Timer:F2} gameTime={Time.time:F2}";
+            }
+            var animator = monster.GetAnimator();
+            // Layer 0 is read only when the animator is live and has at least one layer.
+            if (Il2CppUtil.Alive(animator) && animator.layerCount > 0)
+            {
+                var info = animator.GetCurrentAnimatorStateInfo(0);
+                text += $" anim={info.fullPathHash}/t:{info.normalizedTime:F2}/len:{info.length:F2}/loop:{info.loop} " +
+                    $"animOn={animator.enabled} speed={animator.speed:F2} transition={animator.IsInTransition(0)}";
+            }
+            return text;
+        }
+        catch (Exception e)
+        {
+            // Any exception gives just its type name, and the partly built text is dropped.
+            return "activationProbe=" + e.GetType().Name;
+        }
+    }
+}
