@@ -275,7 +275,7 @@ internal sealed class PhotoEffects
         Apply();
     }
 
-    public void NextAperture(int step, bool wrap)
+    public void NextAperture(int step, bool wrap = false)
     {
         var n = Apertures.Length;
         var i = ApertureIndex + step;

@@ -114,6 +114,34 @@ namespace AILimitPhotoMode
             }
         }
 
+        /// <summary>
+        /// Holds the animator's clip named <paramref name="clip"/> at <paramref name="moment"/> (0..1).
+        /// False, and nothing changed, when the animator has no such clip.
+        /// </summary>
+        public bool Set(Animator anim, string clip, float moment)
+        {
+            AnimationClip found = PhotoMode.FindClip(anim, clip);
+            if (!PhotoModeHelpers.Alive(found))
+            {
+                return false;
+            }
+
+            // Another animator saves its own settings; a new clip on the same one keeps the first saved.
+            if (_anim != anim)
+            {
+                Release();
+                _enabled = anim.enabled;
+                _keep = anim.keepAnimatorStateOnDisable;
+            }
+
+            _anim = anim;
+            _clip = found;
+            _base = PhotoMode.FindClip(anim, PhotoMode.BaseClip);
+            _moment = PhotoModeHelpers.Clamp(moment, 0f, 1f);
+            anim.keepAnimatorStateOnDisable = true;
+            return true;
+        }
+
         public void Release()
         {
             // Show any weapons the pose hid.

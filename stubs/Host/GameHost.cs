@@ -1,0 +1,208 @@
+// The host example: does the game process's part and no more. It starts the chainloader on the plugins,
+// runs the player loop one frame at a time, and carries out the input lines (the device's input and the
+// game's own doings) listed in the README.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using MagicaCloth2;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.StandIn;
+
+namespace Host;
+
+public sealed class GameHost
+{
+    public static readonly string[] AllPlugins = { "AILimitCoop", "AILimitPhotoMode" };
+
+    GameObject _level, _player, _camera, _ui, _managers;
+    public bool Quit { get; private set; }
+
+    /// <summary>Starts the chainloader on the named plugin assemblies, found beside the host.</summary>
+    public void Start(IEnumerable<string> plugins)
+    {
+        var assemblies = new List<Assembly>();
+        foreach (var name in plugins)
+        {
+            try { assemblies.Add(Assembly.Load(name)); }
+            catch (FileNotFoundException) { Console.Error.WriteLine($"[Host] no plugin assembly {name}"); }
+        }
+        _managers = new GameObject("GameManagers");
+        LocalizationManager.Instance = new LocalizationManager();
+        LevelLoadManager.Instance = _managers.AddComponent<LevelLoadManager>();
+        LocalPlayerController._Instance_k__BackingField = _managers.AddComponent<LocalPlayerController>();
+        InputManager.Instance = _managers.AddComponent<InputManager>();
+        var asset = ScriptableObject.CreateInstance<InputActionAsset>();
+        var map = asset.AddActionMap("Player");
+        foreach (var a in new[] { "Move", "Look", "Attack", "Dodge", "Map" }) map.AddAction(a);
+        asset.Enable();
+        InputManager.Instance._inputCodeGen = new GameInputActions { asset = asset };
+        IL2CPPChainloader.Instance.Execute(assemblies);
+    }
+
+    /// <summary>Carries out one input line; returns what it prints.</summary>
+    public string Do(string line)
+    {
+        var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0) return "";
+        var arg = parts.Length > 1 ? parts[1].Trim() : "";
+        var args = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        float F(int i) => float.Parse(args[i], CultureInfo.InvariantCulture);
+        var kb = Keyboard.current;
+        switch (parts[0])
+        {
+            case "frames": Frames(args.Length > 0 ? int.Parse(args[0]) : 1); return "";
+            case "key": kb[ParseKey(arg)].Press(); return "";
+            case "down": kb[ParseKey(arg)].Set(1); return "";
+            case "up": kb[ParseKey(arg)].Set(0); return "";
+            case "pad": Button(arg).Press(); return "";
+            case "paddown": Button(arg).Set(1); return "";
+            case "padup": Button(arg).Set(0); return "";
+            case "stick":
+                var stick = args[0] == "left" ? Pad().leftStick : Pad().rightStick;
+                stick.x.Set(F(1));
+                stick.y.Set(F(2));
+                return "";
+            case "mouse":
+                Mouse.current.delta.x.Then(F(0), 0);
+                Mouse.current.delta.y.Then(F(1), 0);
+                return "";
+            case "click":
+                Mouse.current.position.x.Set(F(0));
+                Mouse.current.position.y.Set(F(1));
+                Mouse.current.leftButton.Press();
+                return "";
+            case "scroll":
+                Mouse.current.scroll.y.Then(F(0), 0);
+                return "";
+            case "screen": return Screen();
+            case "level": Level(int.Parse(arg)); return "";
+            case "title": Title(); return "";
+            case "move":
+                if (_player) _player.transform.position = new Vector3(F(0), F(1), F(2));
+                return "";
+            case "hit":
+                if (_player) _player.GetComponent<Player>().Hp -= F(0);
+                return "";
+            case "quit": Quit = true; return "";
+            default: return $"unknown line: {line}";
+        }
+    }
+
+    public void Frames(int n)
+    {
+        for (var i = 0; i < n; i++) EngineLoop.Frame();
+    }
+
+    static Key ParseKey(string name) => name.ToLowerInvariant() switch
+    {
+        "esc" => Key.Escape,
+        "return" => Key.Enter,
+        "shift" => Key.LeftShift,
+        "ctrl" => Key.LeftCtrl,
+        _ => Enum.Parse<Key>(name, true),
+    };
+
+    static Gamepad Pad() => Gamepad.current ??= new Gamepad { layout = "XInputControllerWindows" };
+
+    static ButtonControl Button(string name)
+    {
+        var p = Pad();
+        return name.ToLowerInvariant() switch
+        {
+            "a" => p.buttonSouth, "b" => p.buttonEast, "x" => p.buttonWest, "y" => p.buttonNorth,
+            "lb" => p.leftShoulder, "rb" => p.rightShoulder, "lt" => p.leftTrigger, "rt" => p.rightTrigger,
+            "l3" => p.leftStickButton, "r3" => p.rightStickButton, "view" => p.selectButton, "menu" => p.startButton,
+            "up" => p.dpad.up, "down" => p.dpad.down, "left" => p.dpad.left, "right" => p.dpad.right,
+            _ => throw new ArgumentException("unknown pad button " + name),
+        };
+    }
+
+    string Screen()
+    {
+        var sb = new StringBuilder();
+        foreach (var d in GUI.Drawn.Where(d => d.Kind != "texture"))
+            sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0},{2:0} {3:0}x{4:0}) {5}", d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, d.Text));
+        return sb.ToString();
+    }
+
+    /// <summary>The clips the game's character animator has, by name.</summary>
+    static readonly string[] Clips =
+    {
+        "Idle", "UnarmedIdle", "SpecialIdle2", "SpecialIdle3", "StoryAlert", "Survey", "CallStone", "GiveItem", "Trade",
+        "ShowItem", "Hug", "PressButton", "Enchantment", "MagicBuff", "RestOn", "Blessed_Idle", "Blessed", "Branch_Breed",
+        "Branch_Link", "Branch_Rest", "BeTied", "Weak", "Death", "Reborn", "SwordHeavyHoldAttack1Ready",
+        "TachiSkillAttack3_Idle", "SwordSkillAttack1", "SwordLightAttack3", "SwordFallAttack", "DodgeForward", "MagicLightning",
+    };
+
+    /// <summary>The game loads a level: its root and id, the local player at the origin, the main camera and the HUD.</summary>
+    void Level(int id)
+    {
+        Title();
+        _level = new GameObject("LevelRoot_" + id);
+        var root = _level.AddComponent<LevelRoot>();
+        root.LevelModel = new LevelModel { ID = id };
+        root.SceneName = "Level_" + id;
+        LevelLoadManager.Instance.CurLevelRoot = root;
+        LevelLoadManager.Instance.LoadingLevel = false;
+
+        _player = new GameObject("Player");
+        var player = _player.AddComponent<Player>();
+        Part(_player, "Body").AddComponent<SkinnedMeshRenderer>();
+        Part(Part(_player, "Bip001"), "Bip001 Head");
+        Part(_player, "Hair").AddComponent<MagicaCloth>();
+        var controller = new RuntimeAnimatorController { name = "PlayerController" };
+        foreach (var c in Clips) controller.Clips.Add(new AnimationClip { name = c, length = 1.5f });
+        var anim = _player.AddComponent<Animator>();
+        anim.runtimeAnimatorController = controller;
+        player._Animator = anim;
+        player.CurrentWeapon = MakeWeapon("Sword");
+        player.ReserveWeapon = MakeWeapon("Tachi");
+        player.WeaponHeld = true;
+        LocalPlayerController._Instance_k__BackingField.MainActor = player;
+
+        _camera = new GameObject("Main Camera") { tag = "MainCamera" };
+        _camera.AddComponent<Camera>();
+        _camera.transform.SetPositionAndRotation(new Vector3(0, 2, -4), Quaternion.Euler(15, 0, 0));
+        ProcedureMonoSingleton<CameraManager>._Instance_k__BackingField = _camera.AddComponent<CameraManager>();
+        ProcedureMonoSingleton<CameraManager>._Instance_k__BackingField._RealCameraScript = _camera.GetComponent<Camera>();
+
+        _ui = new GameObject("HUD");
+        _ui.AddComponent<Canvas>();
+    }
+
+    static GameObject Part(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    Weapon MakeWeapon(string name)
+    {
+        var root = Part(_player, name);
+        var attachments = root.AddComponent<WeaponAttachments>();
+        var blade = Part(root, name + "_Blade");
+        attachments.HandWeaponMeshes.Add(blade.AddComponent<MeshRenderer>());
+        attachments.Sheath = Part(root, name + "_Sheath").transform;
+        attachments.Sheath.gameObject.AddComponent<MeshRenderer>();
+        return new Weapon { Root = root, WeaponAttachments = attachments };
+    }
+
+    /// <summary>The game goes back to its title screen: no level, no local player, no game camera.</summary>
+    void Title()
+    {
+        foreach (var go in new[] { _level, _player, _camera, _ui })
+            if (go) UnityEngine.Object.Destroy(go);
+        LevelLoadManager.Instance.CurLevelRoot = null;
+        LocalPlayerController._Instance_k__BackingField.MainActor = null;
+        ProcedureMonoSingleton<CameraManager>._Instance_k__BackingField = null;
+    }
+}
