@@ -14,7 +14,7 @@ public class Plugin : BasePlugin
     public const string Guid = "com.ailimit.coop";
     public const string Name = "AI LIMIT Co-op";
     public const string Version = "0.4.6";
-    public static readonly string DisplayVersion = Version + " (protocol " + PacketType.ProtocolVersion + ")";
+    public static readonly string DisplayVersion = Version + " (protocol " + AILimitCoop.Net.PacketType.ProtocolVersion + ")";
 
     /// <summary>
     /// Kept in statics so the converted delegates stay referenced for as long as Unity holds them.
@@ -41,7 +41,7 @@ public class Plugin : BasePlugin
         AILimitCoop.Util.Log.Verbose = CoopConfig.Verbose.Value;
         CoopConfig.Verbose.SettingChanged += (_, __) => AILimitCoop.Util.Log.Verbose = CoopConfig.Verbose.Value;
         AILimitCoop.Util.Log.Msg($"{Name} {DisplayVersion} loading (transport {CoopConfig.Transport.Value}, port {CoopConfig.EffectivePort})");
-        AILimitCoop.Util.Log.Info($"[Net] Protocol {PacketType.ProtocolVersion}, monster message budget 1100 bytes; send acceptance is local only.");
+        AILimitCoop.Util.Log.Info($"[Net] Protocol {AILimitCoop.Net.PacketType.ProtocolVersion}, monster message budget 1100 bytes; send acceptance is local only.");
         AILimitCoop.Util.Log.Info("[Party life] Death spectating enabled; rest or boss rewards revive, party wipe resumes native respawn.");
         AILimitCoop.Util.Log.Info("[MonsterSync] Proximity simulation ownership with combat locks and independent multiplayer threat.");
         string profile = InstanceProfile.Describe();

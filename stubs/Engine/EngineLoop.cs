@@ -1,4 +1,6 @@
-// Stand-in for Unity's player loop, driven by the host example: one call runs one frame.
+// Stand-in for Unity's player loop, driven by the host example: one call runs one frame. The IMGUI
+// passes are Unity's: for each mouse button, key and typed character of the frame a layout pass and an
+// event pass, then a layout pass and the repaint.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +20,10 @@ namespace UnityEngine.StandIn
         public static readonly List<System.Action> GameGui = new();
 
         static readonly Dictionary<(System.Type, string), MethodInfo> Methods = new();
+        static readonly Queue<char> Typed = new();
+
+        /// <summary>Characters typed on the keyboard: each reaches IMGUI as a key-down event carrying it, next frame.</summary>
+        public static void Type(string text) { foreach (var c in text ?? "") Typed.Enqueue(c); }
 
         static MethodInfo Find(System.Type t, string name)
         {
@@ -39,6 +45,34 @@ namespace UnityEngine.StandIn
             }
         }
 
+        static void Gui(Event e)
+        {
+            Event.current = e;
+            GUI.BeginPass();
+            foreach (var g in GameGui.ToList()) g();
+            Call(Object.FindObjectsOfType<MonoBehaviour>(), "OnGUI");
+        }
+
+        /// <summary>This frame's mouse buttons, keys (key-only events) and typed characters (character-only events).</summary>
+        static IEnumerable<Event> InputEvents()
+        {
+            var m = Mouse.current;
+            var buttons = new[] { m.leftButton, m.rightButton, m.middleButton, m.backButton, m.forwardButton };
+            for (var i = 0; i < buttons.Length; i++)
+            {
+                if (buttons[i].wasPressedThisFrame) yield return new Event { type = EventType.MouseDown, button = i };
+                if (buttons[i].wasReleasedThisFrame) yield return new Event { type = EventType.MouseUp, button = i };
+            }
+            var scroll = m.scroll.ReadValue();
+            if (scroll != Vector2.zero) yield return new Event { type = EventType.ScrollWheel, delta = new Vector2(scroll.x, -scroll.y) };
+            foreach (var k in Keyboard.current.Keys.ToList())
+            {
+                if (k.wasPressedThisFrame) yield return new Event { type = EventType.KeyDown, keyCode = (KeyCode)LegacyKeys.CodeOf(k.keyCode) };
+                if (k.wasReleasedThisFrame) yield return new Event { type = EventType.KeyUp, keyCode = (KeyCode)LegacyKeys.CodeOf(k.keyCode) };
+            }
+            while (Typed.Count > 0) yield return new Event { type = EventType.KeyDown, character = Typed.Dequeue() };
+        }
+
         public static void Frame()
         {
             Time.frameCount++;
@@ -51,13 +85,16 @@ namespace UnityEngine.StandIn
             Call(live, "Update");
             Call(live, "LateUpdate");
             Canvas.RaiseWillRenderCanvases();
-            GUI.Drawn.Clear();
-            foreach (var type in new[] { EventType.Layout, EventType.Repaint })
+            var mouse = Mouse.current.position.ReadValue();
+            foreach (var e in InputEvents().ToList())
             {
-                Event.current = new Event { type = type, mousePosition = Mouse.current.position.ReadValue() };
-                foreach (var g in GameGui.ToList()) g();
-                Call(Object.FindObjectsOfType<MonoBehaviour>(), "OnGUI");
+                e.ScreenMouse = mouse;
+                Gui(new Event { type = EventType.Layout, ScreenMouse = mouse });
+                Gui(e);
             }
+            Gui(new Event { type = EventType.Layout, ScreenMouse = mouse });
+            GUI.Drawn.Clear();
+            Gui(new Event { type = EventType.Repaint, ScreenMouse = mouse });
             Event.current = null;
             ScreenCapture.WritePending();
             FrameEnded?.Invoke();

@@ -12,10 +12,13 @@ namespace Il2CppInterop.Runtime.InteropTypes
     {
         static long _next = 0x10000;
         /// <summary>A unique, never-reused stand-in for the native object's address.</summary>
-        public IntPtr Pointer { get; }
+        public IntPtr Pointer { get; private set; }
         public bool WasCollected => false;
-        public Il2CppObjectBase() => Pointer = new IntPtr(Interlocked.Add(ref _next, 16));
+        public Il2CppObjectBase() => Pointer = NextPointer();
         public Il2CppObjectBase(IntPtr pointer) : this() { }
+        static IntPtr NextPointer() => new(Interlocked.Add(ref _next, 16));
+        /// <summary>A copied object (Instantiate) is a new native object with its own address.</summary>
+        internal void Renew() => Pointer = NextPointer();
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
         public T Cast<T>() where T : Il2CppObjectBase =>
             this as T ?? throw new InvalidCastException($"{GetType().Name} is not {typeof(T).Name}");
@@ -48,6 +51,8 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         public Il2CppStructArray(T[] items) : base(items) { }
         public Il2CppStructArray(long size) : base(size) { }
+        /// <summary>The elements in place, as the native array's memory.</summary>
+        public Span<T> AsSpan() => Items;
         public static implicit operator Il2CppStructArray<T>(T[] a) => a == null ? null : new Il2CppStructArray<T>(a);
     }
 
@@ -113,6 +118,12 @@ namespace Il2CppSystem
     {
         public System.Delegate Managed { get; protected set; }
         public Delegate(System.Delegate managed) => Managed = managed;
+        /// <summary>Native method pointers: none here.</summary>
+        public IntPtr method_ptr => IntPtr.Zero;
+        public IntPtr method => IntPtr.Zero;
+        /// <summary>The object the delegate was made on, when it is an Il2Cpp object.</summary>
+        public Object m_target => Managed?.Target as Object;
+        public Object Target => m_target;
         public object DynamicInvoke(params object[] args) => Managed?.DynamicInvoke(args);
         protected static TD Combine<TD>(TD a, TD b) where TD : Delegate =>
             a == null ? b : b == null ? a : (TD)Activator.CreateInstance(typeof(TD), System.Delegate.Combine(a.Managed, b.Managed));
@@ -142,6 +153,39 @@ namespace Il2CppSystem
         public static Action<T> operator +(Action<T> a, Action<T> b) => Combine(a, b);
         public static Action<T> operator -(Action<T> a, Action<T> b) => Remove(a, b);
         public static implicit operator Action<T>(System.Action<T> a) => a == null ? null : new Action<T>(a);
+    }
+
+    public class Action<T1, T2> : Delegate
+    {
+        public Action(System.Delegate managed) : base(managed) { }
+        public Action(System.Action<T1, T2> managed) : base(managed) { }
+        public void Invoke(T1 a, T2 b) => Managed?.DynamicInvoke(a, b);
+        public static Action<T1, T2> operator +(Action<T1, T2> a, Action<T1, T2> b) => Combine(a, b);
+        public static Action<T1, T2> operator -(Action<T1, T2> a, Action<T1, T2> b) => Remove(a, b);
+        public static implicit operator Action<T1, T2>(System.Action<T1, T2> a) => a == null ? null : new Action<T1, T2>(a);
+    }
+
+    /// <summary>A boxed value that may be absent, with the field names of the interop wrapper.</summary>
+    public class Nullable<T> : Object
+    {
+        public T value;
+        public bool hasValue;
+        public Nullable() { }
+        public Nullable(T value) { this.value = value; hasValue = true; }
+        public bool HasValue => hasValue;
+        public T Value => hasValue ? value : throw new InvalidOperationException("Nullable object must have a value.");
+    }
+
+    /// <summary>An Il2Cpp string: equal by its text, so it works as a dictionary key.</summary>
+    public sealed class String : Object
+    {
+        readonly string _text;
+        public String(string text) => _text = text ?? "";
+        public static implicit operator String(string s) => s == null ? null : new String(s);
+        public static implicit operator string(String s) => s?._text;
+        public override bool Equals(object o) => o is String s && s._text == _text;
+        public override int GetHashCode() => _text.GetHashCode();
+        public override string ToString() => _text;
     }
 }
 

@@ -64,7 +64,22 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
+        public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
+        public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { var m = n.sqrMagnitude; return m < 1e-10f ? v : v - n * (Dot(v, n) / m); }
+        /// <summary>Turns the direction of a towards b by at most maxRadians; the length moves by at most maxMagnitude.</summary>
+        public static Vector3 RotateTowards(Vector3 a, Vector3 b, float maxRadians, float maxMagnitude)
+        {
+            float la = a.magnitude, lb = b.magnitude;
+            if (la < 1e-6f || lb < 1e-6f) return MoveTowards(a, b, maxMagnitude);
+            var angle = Angle(a, b) * Mathf.Deg2Rad;
+            var len = Mathf.MoveTowards(la, lb, maxMagnitude);
+            if (angle <= maxRadians || angle < 1e-6f) return b / lb * len;
+            var axis = Cross(a, b);
+            if (axis.sqrMagnitude < 1e-12f) axis = Cross(a, MathF.Abs(a.x) < 0.9f * la ? right : up);
+            return Quaternion.AngleAxis(maxRadians * Mathf.Rad2Deg, axis) * (a / la) * len;
+        }
+        public static Vector3 MoveTowards(Vector3 a, Vector3 b, float max) { var d = b - a; var m = d.magnitude; return m <= max || m < 1e-9f ? b : a + d / m * max; }
         public static float Angle(Vector3 a, Vector3 b)
         {
             var d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
@@ -235,6 +250,9 @@ namespace UnityEngine
         public static int FloorToInt(float v) => (int)MathF.Floor(v);
         public static int RoundToInt(float v) => (int)MathF.Round(v);
         public static int CeilToInt(float v) => (int)MathF.Ceiling(v);
+        public static float Ceil(float v) => MathF.Ceiling(v);
+        /// <summary>An IEEE half (16 bits) to a float.</summary>
+        public static float HalfToFloat(ushort v) => (float)BitConverter.UInt16BitsToHalf(v);
     }
 
     public struct Color
@@ -261,8 +279,13 @@ namespace UnityEngine
 
     public struct Rect
     {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        /// <summary>The fields under their native names, as the interop wrapper exposes them.</summary>
+        public float m_XMin, m_YMin, m_Width, m_Height;
+        public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
+        public float x { get => m_XMin; set => m_XMin = value; }
+        public float y { get => m_YMin; set => m_YMin = value; }
+        public float width { get => m_Width; set => m_Width = value; }
+        public float height { get => m_Height; set => m_Height = value; }
         public float xMin => x;
         public float yMin => y;
         public float xMax => x + width;
@@ -278,9 +301,111 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size / 2f; }
-        public Vector3 size => extents * 2f;
+        public Vector3 size { get => extents * 2f; set => extents = value / 2f; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
+        public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
+        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
+        public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
+    }
+
+    /// <summary>A 4x4 matrix, row r column c in mRC; points are columns (p' = M p).</summary>
+    public struct Matrix4x4
+    {
+        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+
+        public float this[int r, int c]
+        {
+            get => (r * 4 + c) switch
+            {
+                0 => m00, 1 => m01, 2 => m02, 3 => m03, 4 => m10, 5 => m11, 6 => m12, 7 => m13,
+                8 => m20, 9 => m21, 10 => m22, 11 => m23, 12 => m30, 13 => m31, 14 => m32, 15 => m33,
+                _ => throw new IndexOutOfRangeException(),
+            };
+            set
+            {
+                switch (r * 4 + c)
+                {
+                    case 0: m00 = value; break; case 1: m01 = value; break; case 2: m02 = value; break; case 3: m03 = value; break;
+                    case 4: m10 = value; break; case 5: m11 = value; break; case 6: m12 = value; break; case 7: m13 = value; break;
+                    case 8: m20 = value; break; case 9: m21 = value; break; case 10: m22 = value; break; case 11: m23 = value; break;
+                    case 12: m30 = value; break; case 13: m31 = value; break; case 14: m32 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException();
+                }
+            }
+        }
+
+        public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+
+        /// <summary>The rotation part (scale taken out of the columns).</summary>
+        public Quaternion rotation => Quaternion.LookRotation(new Vector3(m02, m12, m22), new Vector3(m01, m11, m21));
+
+        public static Matrix4x4 TRS(Vector3 p, Quaternion q, Vector3 s)
+        {
+            var x = q * new Vector3(s.x, 0, 0);
+            var y = q * new Vector3(0, s.y, 0);
+            var z = q * new Vector3(0, 0, s.z);
+            return new Matrix4x4
+            {
+                m00 = x.x, m10 = x.y, m20 = x.z, m01 = y.x, m11 = y.y, m21 = y.z,
+                m02 = z.x, m12 = z.y, m22 = z.z, m03 = p.x, m13 = p.y, m23 = p.z, m33 = 1,
+            };
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var m = new Matrix4x4();
+            for (var r = 0; r < 4; r++)
+                for (var c = 0; c < 4; c++)
+                    m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
+            return m;
+        }
+
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            var w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
+            var v = MultiplyPoint3x4(p);
+            return w == 0f || w == 1f ? v : v / w;
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new(
+            m00 * p.x + m01 * p.y + m02 * p.z + m03,
+            m10 * p.x + m11 * p.y + m12 * p.z + m13,
+            m20 * p.x + m21 * p.y + m22 * p.z + m23);
+
+        /// <summary>The inverse by Gauss-Jordan elimination; zero when the matrix is singular, as Unity gives.</summary>
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                var a = new float[4, 8];
+                for (var r = 0; r < 4; r++)
+                {
+                    for (var c = 0; c < 4; c++) a[r, c] = this[r, c];
+                    a[r, 4 + r] = 1f;
+                }
+                for (var c = 0; c < 4; c++)
+                {
+                    var pivot = c;
+                    for (var r = c + 1; r < 4; r++) if (MathF.Abs(a[r, c]) > MathF.Abs(a[pivot, c])) pivot = r;
+                    if (MathF.Abs(a[pivot, c]) < 1e-12f) return new Matrix4x4();
+                    for (var k = 0; k < 8; k++) (a[c, k], a[pivot, k]) = (a[pivot, k], a[c, k]);
+                    var d = a[c, c];
+                    for (var k = 0; k < 8; k++) a[c, k] /= d;
+                    for (var r = 0; r < 4; r++)
+                    {
+                        if (r == c || a[r, c] == 0f) continue;
+                        var f = a[r, c];
+                        for (var k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
+                    }
+                }
+                var m = new Matrix4x4();
+                for (var r = 0; r < 4; r++)
+                    for (var c = 0; c < 4; c++) m[r, c] = a[r, 4 + c];
+                return m;
+            }
+        }
     }
 }

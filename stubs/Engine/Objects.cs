@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         internal static readonly List<Object> Live = new();
         static int _nextId;
-        readonly int _id = ++_nextId;
+        int _id = ++_nextId;
         internal bool Destroyed;
 
         public Object() => Live.Add(this);
@@ -46,16 +46,69 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        public static void DontDestroyOnLoad(Object o) { }
+        /// <summary>The object (a game object: its root) moves to the scene that survives level loads.</summary>
+        public static void DontDestroyOnLoad(Object o)
+        {
+            var go = o as GameObject ?? (o as Component)?.gameObject;
+            if (go) go.transform.root.gameObject.SceneHandle = SceneManagement.Scene.DontDestroyHandle;
+        }
 
-        static IEnumerable<Object> Found(System.Type t) =>
-            Live.Where(o => t.IsInstanceOfType(o) && (o is not Component c || c.gameObject.activeInHierarchy)).ToList();
+        static IEnumerable<Object> Found(System.Type t, bool includeInactive = false) =>
+            Live.Where(o => t.IsInstanceOfType(o) && (includeInactive || o is not Component c || c.gameObject.activeInHierarchy)).ToList();
 
         public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) => Found(type.Managed).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => Found(typeof(T)).Cast<T>().ToArray();
+        public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type, bool includeInactive) => Found(type.Managed, includeInactive).ToArray();
+        public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object => new(Found(typeof(T)).Cast<T>().ToArray());
+        public static Il2CppArrayBase<T> FindObjectsOfType<T>(bool includeInactive) where T : Object => new(Found(typeof(T), includeInactive).Cast<T>().ToArray());
         public static T FindObjectOfType<T>() where T : Object => Found(typeof(T)).Cast<T>().FirstOrDefault();
         public static Object FindObjectOfType(Il2CppSystem.Type type) => Found(type.Managed).FirstOrDefault();
-        public static T Instantiate<T>(T original) where T : Object => (T)original.MemberwiseClone();
+
+        /// <summary>A copy: a game object (or a component's game object) with its whole tree, any other object field by field.</summary>
+        public static T Instantiate<T>(T original) where T : Object => Copy(original, null, false, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Copy(original, parent, false, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Copy(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Copy(original, null, false, (position, rotation));
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Copy(original, parent, false, (position, rotation));
+
+        static T Copy<T>(T original, Transform parent, bool worldPositionStays, (Vector3 pos, Quaternion rot)? place) where T : Object
+        {
+            if (Gone(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            var go = original as GameObject ?? (original as Component)?.gameObject;
+            if (go is null)
+            {
+                var o = original.CloneObject();
+                o.name = original.name + "(Clone)";
+                return (T)o;
+            }
+            var copy = go.CloneTree();
+            copy.name = go.name + "(Clone)";
+            if (parent != null) copy.transform.SetParent(parent, worldPositionStays);
+            if (place is { } p) copy.transform.SetPositionAndRotation(p.pos, p.rot);
+            else if (parent == null) copy.transform.SetPositionAndRotation(go.transform.position, go.transform.rotation);
+            return original is GameObject ? (T)(Object)copy : (T)(Object)copy.Components[go.Components.IndexOf((Component)(Object)original)];
+        }
+
+        /// <summary>A field-by-field copy that is a new live object with its own id and address.</summary>
+        internal Object CloneObject()
+        {
+            var o = (Object)MemberwiseClone();
+            o.Renew();
+            o._id = ++_nextId;
+            o.Destroyed = false;
+            Live.Add(o);
+            o.OnCloned();
+            return o;
+        }
+
+        /// <summary>Lets a copy stop sharing what it must own.</summary>
+        protected internal virtual void OnCloned() { }
+    }
+
+    public static class Resources
+    {
+        /// <summary>Every live object of the type, active or not.</summary>
+        public static Il2CppArrayBase<T> FindObjectsOfTypeAll<T>() where T : Object => new(Object.Live.OfType<T>().Where(o => o).ToArray());
+        public static Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type) => Object.Live.Where(o => o && type.Managed.IsInstanceOfType(o)).ToArray();
     }
 
     public class ScriptableObject : Object
@@ -73,6 +126,9 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public GameObject gameObject => this;
+        internal int SceneHandle = SceneManagement.Scene.LevelHandle;
+        /// <summary>The scene of its root object.</summary>
+        public SceneManagement.Scene scene => new(transform.root.gameObject.SceneHandle);
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -101,6 +157,47 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => Components.OfType<T>().FirstOrDefault(c => (c as Object) == true);
+        public T GetComponentInParent<T>() where T : class
+        {
+            for (var p = transform; p != null; p = p.parent)
+            {
+                var c = p.gameObject.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return null;
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
+            else if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else if (type == PrimitiveType.Capsule) go.AddComponent<CapsuleCollider>();
+            else go.AddComponent<MeshCollider>();
+            return go;
+        }
+
+        /// <summary>A copy of this object and its children, each component copied field by field; not parented.</summary>
+        internal GameObject CloneTree()
+        {
+            var copy = new GameObject(name) { layer = layer, tag = tag, hideFlags = hideFlags };
+            copy._active = _active;
+            copy.transform.localPosition = transform.localPosition;
+            copy.transform.localRotation = transform.localRotation;
+            copy.transform.localScale = transform.localScale;
+            foreach (var c in Components)
+            {
+                if (c is Transform) continue;
+                var cc = (Component)c.CloneObject();
+                cc.Attach(copy);
+                copy.Components.Add(cc);
+            }
+            foreach (var child in transform.Children.ToList())
+                child.gameObject.CloneTree().transform.SetParent(copy.transform, false);
+            return copy;
+        }
         public Component GetComponent(Il2CppSystem.Type type) => Components.FirstOrDefault(c => type.Managed.IsInstanceOfType(c) && c);
 
         internal IEnumerable<GameObject> Tree(bool includeInactive)
@@ -141,6 +238,7 @@ namespace UnityEngine
         public override string name { get => _gameObject?.name ?? ""; set { if (_gameObject != null) _gameObject.name = value; } }
         public string tag => _gameObject?.tag;
         public T GetComponent<T>() where T : class => _gameObject.GetComponent<T>();
+        public T GetComponentInParent<T>() where T : class => _gameObject.GetComponentInParent<T>();
         public Component GetComponent(Il2CppSystem.Type type) => _gameObject.GetComponent(type);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);
@@ -214,6 +312,9 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
+        public Matrix4x4 localToWorldMatrix => _parent == null ? Matrix4x4.TRS(localPosition, localRotation, localScale) : _parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
+        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
         public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
         public Vector3 TransformPoint(Vector3 p) => position + rotation * p;
         public Vector3 InverseTransformPoint(Vector3 p) => Quaternion.Inverse(rotation) * (p - position);

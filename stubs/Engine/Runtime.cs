@@ -56,6 +56,12 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) => this.format = format;
+        public TextureFormat format { get; } = TextureFormat.RGBA32;
+        Color32[] _pixels;
+        public void SetPixels32(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color32> colors) => _pixels = colors;
+        /// <summary>Uploads to the GPU: nothing to do here.</summary>
+        public void Apply() { }
         static Texture2D _white;
         public static Texture2D whiteTexture => _white ? _white : _white = new Texture2D(4, 4) { name = "white" };
     }

@@ -82,6 +82,7 @@ public sealed class GameHost
             case "scroll":
                 Mouse.current.scroll.y.Then(F(0), 0);
                 return "";
+            case "type": EngineLoop.Type(arg); return "";
             case "screen": return Screen();
             case "level": Level(int.Parse(arg)); return "";
             case "title": Title(); return "";
@@ -133,6 +134,8 @@ public sealed class GameHost
         return sb.ToString();
     }
 
+    const string PlayerPrefab = "ArrisaActor2";
+
     /// <summary>The clips the game's character animator has, by name.</summary>
     static readonly string[] Clips =
     {
@@ -166,7 +169,16 @@ public sealed class GameHost
         player.CurrentWeapon = MakeWeapon("Sword");
         player.ReserveWeapon = MakeWeapon("Tachi");
         player.WeaponHeld = true;
+        player._Define = new GameDef.PlayerDefine { Resource = PlayerPrefab };
         LocalPlayerController._Instance_k__BackingField.MainActor = player;
+        // The game's addressable copy of the character body, which other players' bodies are made from.
+        if (!UnityEngine.StandIn.Assets.Prefabs.TryGetValue(PlayerPrefab, out var prefab) || !prefab)
+        {
+            prefab = UnityEngine.Object.Instantiate(_player);
+            prefab.name = PlayerPrefab;
+            prefab.SetActive(false);
+            UnityEngine.StandIn.Assets.Prefabs[PlayerPrefab] = prefab;
+        }
 
         _camera = new GameObject("Main Camera") { tag = "MainCamera" };
         _camera.AddComponent<Camera>();

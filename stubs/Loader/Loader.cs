@@ -348,13 +348,13 @@ namespace BepInEx.Unity.IL2CPP
         public abstract void Load();
         public virtual bool Unload() => false;
 
-        static UnityEngine.GameObject _manager;
+        static global::UnityEngine.GameObject _manager;
 
         /// <summary>Registers the behaviour with Il2Cpp and adds it to the loader's own persistent object.</summary>
         public T AddComponent<T>() where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
         {
             if (!ClassInjector.IsTypeRegisteredInIl2Cpp<T>()) ClassInjector.RegisterTypeInIl2Cpp<T>();
-            if (!_manager) _manager = new UnityEngine.GameObject("BepInEx_Manager") { hideFlags = UnityEngine.HideFlags.HideAndDontSave };
+            if (!_manager) _manager = new global::UnityEngine.GameObject("BepInEx_Manager") { hideFlags = global::UnityEngine.HideFlags.HideAndDontSave };
             return (T)(object)_manager.AddComponent(Il2CppInterop.Runtime.Il2CppType.Of<T>());
         }
     }

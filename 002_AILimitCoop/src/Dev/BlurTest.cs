@@ -1,4 +1,5 @@
 using AILimitCoop.Game;
+using AILimitCoop.Util;
 using UnityEngine;
 
 namespace AILimitCoop.Dev;

@@ -1,6 +1,7 @@
 using System.Reflection;
 using AILimitCoop.Game;
 using AILimitCoop.Util;
+using GameDef;
 using HarmonyLib;
 using UnityEngine;
 using Log = AILimitCoop.Util.Log;

@@ -1,14 +1,10 @@
 using System;
 using AILimitCoop.Net;
-using AILimitCoop.Patches;
-using AILimitCoop.Ui;
 using AILimitCoop.Util;
 using BepInEx;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using ArchiveDef = Il2CppRLArchive;
-using GameDef = Il2CppGameDef;
 
 namespace AILimitCoop.Game
 {

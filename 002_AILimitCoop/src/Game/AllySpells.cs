@@ -4,15 +4,11 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using AILimitCoop.Net;
-using AILimitCoop.Patches;
-using AILimitCoop.Ui;
 using AILimitCoop.Util;
 using BepInEx;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using ArchiveDef = Il2CppRLArchive;
-using GameDef = Il2CppGameDef;
 
 namespace AILimitCoop.Game
 {
@@ -479,7 +475,7 @@ namespace AILimitCoop.Game
                 {
                     var shops = ShopManager.Instance.ShopSystemData._ShopList;
                     if (shops != null)
-                        foreach (Il2CppRLArchive.Shop shop in shops)
+                        foreach (ArchiveDef.Shop shop in shops)
                         {
                             var items = shop?._ItemList;
                             if (items == null) continue;

@@ -81,7 +81,7 @@ public sealed class AnimatorSampler
     /// progress, and clip generation into the supplied DTO arrays. Layer
     /// weight is sampled only when the caller asks; otherwise it is 1.
     /// </summary>
-    public int Sample(AnimLayerState[] layers, AnimParam[] ps, out int paramCount, bool withWeight)
+    public int Sample(AnimLayerState[] layers, AnimParam[] ps, out int paramCount, bool withWeight = true)
     {
         // The layers array needs room for the sampled layer count, and ps needs room for up to
         // twelve entries.

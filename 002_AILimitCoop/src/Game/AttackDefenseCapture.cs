@@ -214,6 +214,29 @@ public static class AttackDefenseCapture
         _capture = default;
     }
 
+    /// <summary>
+    /// The capture armed for this hurtbox on this frame. Anything else (another hurtbox, an
+    /// older frame, nothing armed) counts as missing.
+    /// </summary>
+    public static bool For(BaseGetHit hb, out Capture c)
+    {
+        c = default;
+        if (hb != null && _frame == Time.frameCount && ((Il2CppObjectBase)hb).Pointer == _hurtbox)
+        {
+            c = _capture;
+            return true;
+        }
+        Missing++;
+        return false;
+    }
+
+    /// <summary>The open hit box hurt scope, if any.</summary>
+    public static bool CurrentReach(out ReachScope s)
+    {
+        s = _reach;
+        return s.HitBox != 0;
+    }
+
     public static string Diagnostics =>
         $"captured={Captured} missing={Missing} bulletScopes={BulletScopes} flyingScopes={FlyingScopes} hitBoxHurts={HitBoxHurtScopes}";
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AILimitCoop.Core;
 using AILimitCoop.Net;
 using AILimitCoop.Util;
 
@@ -170,7 +169,7 @@ namespace AILimitCoop.Game
             };
         }
 
-        public (ulong, uint) Stamp(int id)
+        public (ulong Epoch, uint Attempt) Stamp(int id)
         {
             if (!SharedLevel)
                 return (0, 0);
@@ -542,6 +541,48 @@ namespace AILimitCoop.Game
             }
 
             return true;
+        }
+
+        // StopTimeline: the profile intro this class started is marked ended; any other timeline
+        // goes to the general cutscene groups.
+        public void TimelineEnded(TimelineDirector director)
+        {
+            if (director == null)
+                return;
+            var p = BossEncounterProfile.ForTimeline(GameState.CurrentLevelId, director.ID);
+            if (p == null)
+            {
+                GeneralTimelineEnded(director);
+                return;
+            }
+            if (_local.TryGetValue((p.Level, p.Boss), out var local) && local.Started && !local.Ended
+                && ReferenceEquals(local.Director, director))
+            {
+                local.Ended = true;
+                local.EndedAt = UnityEngine.Time.realtimeSinceStartup;
+            }
+        }
+
+        // The game's own final death of a profile boss ran here; Tick then completes the ledger.
+        public void NativeFinal(Monster m)
+        {
+            var p = BossEncounterProfile.For(m);
+            if (p != null)
+                GetLocal(p).NativeFinal = true;
+        }
+
+        // A boss cutscene (profile intro, listed cutscene or phase cutscene) is playing, or began
+        // or ended within the last `seconds`.
+        public bool BossCutsceneRecent(float seconds)
+        {
+            float now = UnityEngine.Time.realtimeSinceStartup;
+            foreach (var l in _local.Values)
+                if (l.Started && (!l.Ended || now - l.BeganAt <= seconds || now - l.EndedAt <= seconds))
+                    return true;
+            foreach (var g in _cutscenes.Values)
+                if (g.Started && (!g.Ended || now - g.BeganAt <= seconds || now - g.EndedAt <= seconds))
+                    return true;
+            return _phase != null;
         }
 
         public bool BeforeIntroTrigger(bool active, int uniqueId)
@@ -1662,7 +1703,7 @@ namespace AILimitCoop.Game
 
         private bool InGroup(CutsceneGroup g, Monster m)
             => m.Alive() && (g.Actors.ContainsKey(GameState.MonsterInstanceId(m))
-                || (IsBoss(m) && GameState.SafePosition(m).SqrDistance(g.Center) <= 90f * 90f));
+                || (IsBoss(m) && Il2CppUtil.SqrDistance(GameState.SafePosition(m), g.Center) <= 90f * 90f));
 
         private Dictionary<byte, uint> CutsceneParticipants(CutsceneGroup g)
             => PeersInside(g.Actors.Select(GroupActor).Where(m => m != null).ToList(), g.Center, g.Level);

@@ -1,7 +1,5 @@
 using UnityEngine;
 using HarmonyLib;
-using AILimitCoop.Core;
-using AILimitCoop.Game.Monsters;
 using AILimitCoop.Util;
 
 namespace AILimitCoop.Game;

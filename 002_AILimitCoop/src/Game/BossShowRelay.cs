@@ -285,6 +285,44 @@ namespace AILimitCoop.Game
         }
 
         /// <summary>
+        /// A teammate's stand-in was put into a show here, which her body never plays. An enemy's
+        /// grab is sent on as that grab; the boss's square or fatal attack on her while she is
+        /// borrowed is sent as a Grab or Capture with the show it announced. The stand-in's show
+        /// is put back to rest afterwards.
+        /// </summary>
+        public void GhostShow(PlayerShowState state, Player owner)
+        {
+            if (state == null || owner == null) return;
+            try
+            {
+                _staleShow.Add(owner.Pointer);
+                if (!_rt.Session.IsConnected) return;
+                if (_grabMonster != null)
+                {
+                    RelayGrab(state, owner);
+                    return;
+                }
+                if (!_scopeOn || _scopeGhost == null || _scopeGhost.Pointer != owner.Pointer) return;
+                var type = _haveInfo ? (PlayerShowState.ShowType)_infoType : state.ShowTypeInst;
+                bool capture = type == CaptureShow;
+                var msg = NewMsg(capture ? BossShowKind.Capture : BossShowKind.Grab, _scopePeer, _scopeBoss);
+                msg.ShowType = (byte)type;
+                if (_haveInfo)
+                {
+                    msg.F1 = _infoF1; msg.F2 = _infoF2; msg.S1 = Clip(_infoS1); msg.S2 = Clip(_infoS2);
+                }
+                _haveInfo = false;
+                _rt.Session.SendBossShow(msg);
+                if (capture) SentCapture++; else SentGrab++;
+                Log.Info($"[BossShow] boss {msg.InstanceId}: her {(capture ? "capture" : "grab")} for a teammate (show {type})");
+            }
+            catch (Exception ex)
+            {
+                Log.Warn("[BossShow] relaying a teammate's show: " + ex.Message);
+            }
+        }
+
+        /// <summary>
         /// Sends the show an enemy's grab put her in to her own machine, with what the enemy
         /// announced for it when that is known.
         /// </summary>

@@ -58,5 +58,49 @@ namespace AILimitCoop.Game
             Log.Info($"[Interaction] chest enter: {state.ShowTypeInst}, end={state.EndTimer:F2}, " +
                      $"time={Time.time:F2}, locks={InputManager.Instance?._NowInputControlDefines?.Count}");
         }
+
+        /// A chest view still open this long after it began, with its own end time passed, is
+        /// stuck.
+        public const float StuckSeconds = 20f;
+
+        public static void Exit(PlayerShowState state)
+        {
+            // Only the watched view ends the watch.
+            if (_watched == null || state == null || state.Pointer != _watched.Pointer) return;
+            Log.Debug($"[Interaction] chest exit after {Time.realtimeSinceStartup - _enteredAt:F1}s");
+            _watched = null;
+        }
+
+        /// Watches the local chest view: reports one that stays open past its end, then ends it
+        /// once through its own exit. Inactive (not connected, loading, no game) drops the watch.
+        public static void Tick(bool active)
+        {
+            if (_watched == null) return;
+            if (!active) { _watched = null; return; }
+            try
+            {
+                // The player left the view without an exit call reaching us: nothing is stuck.
+                var current = _watched._Owner?.Machine?.CurrentState;
+                if (current == null || current.Pointer != _watched.Pointer) { _watched = null; return; }
+                float open = Time.realtimeSinceStartup - _enteredAt;
+                if (open < StuckSeconds || Time.time < _watched.EndTimer) return;
+                if (!_reported)
+                {
+                    _reported = true;
+                    Log.Warn($"[Interaction] chest view stuck for {open:F0}s: {_watched.ShowTypeInst}, end={_watched.EndTimer:F2}, " +
+                             $"time={Time.time:F2}, locks={InputManager.Instance?._NowInputControlDefines?.Count}");
+                }
+                if (_recoveryTried) return;
+                // Tried once; the exit patch ends the watch when the view really closes.
+                _recoveryTried = true;
+                _watched.OnExit();
+                Log.Info("[Interaction] ended the stuck chest view");
+            }
+            catch (System.Exception e)
+            {
+                Log.Debug("[Interaction] chest watchdog: " + e.Message);
+                _watched = null;
+            }
+        }
     }
 }

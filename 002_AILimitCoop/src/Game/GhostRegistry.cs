@@ -32,7 +32,73 @@ public static class GhostRegistry
         if (_zombiePlayers.ContainsKey(ownerPtr))
         {
             _zombieMachines[machinePtr] = int.MaxValue;
+            // Listed with its owner's zombie, so it is kept exactly as long as that zombie lives.
+            foreach (var z in _zombies)
+            {
+                if (z.Players.Contains(ownerPtr)) z.Machines.Add(machinePtr);
+            }
         }
+    }
+
+    /// Index a ghost's Player, together with its root objects for the lookup by GameObject.
+    public static void RegisterPlayer(nint player, RemotePlayer g)
+    {
+        if (player == nint.Zero || g == null) return;
+        _byPlayer[player] = g;
+        // A pointer registered again belongs to a live ghost, no longer to a zombie.
+        _zombiePlayers.Remove(player);
+        try
+        {
+            if (g.Root != null) _byObject[g.Root.Pointer] = g;
+            if (g.PlayerComp != null) _byObject[g.PlayerComp.gameObject.Pointer] = g;
+        }
+        catch { }
+    }
+
+    public static void RegisterMachine(nint machine, RemotePlayer g)
+    {
+        if (machine == nint.Zero || g == null) return;
+        _byMachine[machine] = g;
+        _zombieMachines.Remove(machine);
+    }
+
+    /// Index a ghost's hurtbox, and the GameObject it sits on for the lookup by GameObject.
+    public static void RegisterHurtbox(nint hurtbox, RemotePlayer g)
+    {
+        if (hurtbox == nint.Zero || g == null) return;
+        _byHurtbox[hurtbox] = g;
+        try
+        {
+            var hb = g.HurtboxAt(g.HurtboxIndexOf(hurtbox));
+            if (hb != null) _byObject[hb.gameObject.Pointer] = g;
+        }
+        catch { }
+    }
+
+    /// A registered ghost's Player, or the pointer of one that is still a zombie.
+    public static bool IsGhostPlayer(nint player) =>
+        player != nint.Zero && (_byPlayer.ContainsKey(player) || StillZombie(_zombiePlayers, player));
+
+    public static bool IsGhostMachine(nint machine) =>
+        machine != nint.Zero && (_byMachine.ContainsKey(machine) || StillZombie(_zombieMachines, machine));
+
+    /// A zombie pointer counts until its due frame, or, at int.MaxValue, while a zombie listing it
+    /// lives. An expired entry is dropped.
+    static bool StillZombie(Dictionary<nint, int> zombies, nint p)
+    {
+        if (!zombies.TryGetValue(p, out int due)) return false;
+        if (due == int.MaxValue ? ListedByZombie(p) : _frame < due) return true;
+        zombies.Remove(p);
+        return false;
+    }
+
+    static bool ListedByZombie(nint p)
+    {
+        foreach (var z in _zombies)
+        {
+            if (z.Players.Contains(p) || z.Machines.Contains(p)) return true;
+        }
+        return false;
     }
 
     /// Remove a destroyed remote player's entries, keeping its pointers as zombies while it is still alive.

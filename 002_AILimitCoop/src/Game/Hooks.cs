@@ -75,7 +75,7 @@ public static class Hooks
         // Any error while merging the attributes yields null instead of stopping Apply.
         try
         {
-            var patch = HarmonyMethod.Merge(patchClass.GetFromType());
+            var patch = HarmonyMethod.Merge(HarmonyMethodExtensions.GetFromType(patchClass));
             // A patch class without both a declaring type and a method name gets null, which skips
             // the native inspection.
             if (patch?.declaringType == null || string.IsNullOrEmpty(patch.methodName)) return null;

@@ -82,7 +82,7 @@ public static class LiftCars
     {
         try
         {
-            foreach (var lift in Il2CppUtil.Each(Object.FindObjectsOfType<Elevator>()))
+            foreach (var lift in Il2CppUtil.Each(UnityEngine.Object.FindObjectsOfType<Elevator>()))
             {
                 if (lift == null || lift.Elevator_Car == null) continue;
                 var known = false;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AILimitCoop.Game.Attack;
 using AILimitCoop.Util;
 using UnityEngine;
 
@@ -44,6 +43,50 @@ public sealed class MonsterActivationRecovery
         _remove.Clear();
         // 0 makes the next check due at once.
         _nextCheck = 0f;
+    }
+
+    /// <summary>
+    /// Twice a second: a watched monster that has stayed SettleSeconds in its activation state is
+    /// started by hand (its animator on at normal speed, and a living player as target when it has
+    /// none); one that settles in any other state, dies, or is no longer ours stops being watched.
+    /// </summary>
+    public void Update(float gameTime, Func<int, bool> isMine, Func<Monster, Player> target)
+    {
+        if (_watches.Count == 0 || gameTime < _nextCheck) return;
+        _nextCheck = gameTime + 0.5f;
+        _remove.Clear();
+        foreach (var (id, w) in _watches)
+        {
+            try
+            {
+                var m = w.Monster;
+                if (!Il2CppUtil.Alive(m) || !isMine(id) || GameState.SafeHp(m) <= 0f) { _remove.Add(id); continue; }
+                var state = m.Machine?.CurrentState;
+                var at = state?.Pointer ?? IntPtr.Zero;
+                // A new state restarts the clock: the monster is still moving through its states.
+                if (w.Since < 0f || at != w.State) { w.State = at; w.Since = gameTime; continue; }
+                if (gameTime - w.Since < SettleSeconds) continue;
+                _remove.Add(id);
+                if (state?.TryCast<MonsterActiveState>() == null) continue;
+                var before = Describe(m);
+                var animator = m.GetAnimator();
+                if (Il2CppUtil.Alive(animator))
+                {
+                    animator.enabled = true;
+                    if (animator.speed <= 0f) animator.speed = 1f;
+                }
+                var player = m._Target == null ? target?.Invoke(m) : null;
+                if (player != null) m.SetTarget(player.Cast<IActor>(), 0);
+                Log.Info($"[MonsterSync] monster {id} stayed {SettleSeconds:0} s in its activation after coming back to local AI; " +
+                         $"restarted its animation{(player != null ? " and aimed it at a player" : "")} ({before})");
+            }
+            catch (Exception e)
+            {
+                _remove.Add(id);
+                Log.Debug($"[MonsterSync] activation recovery {id}: {e.Message}");
+            }
+        }
+        foreach (var id in _remove) _watches.Remove(id);
     }
 
     public static string Describe(Monster monster)

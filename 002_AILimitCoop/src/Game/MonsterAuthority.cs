@@ -76,9 +76,11 @@ public sealed class MonsterAuthority
 
     public bool IsCombatLocked(int id) => _combatLocked.Contains(id);
 
-    public void ObserveCombat(int id, bool engaged, bool dead)
+    public void ObserveCombat(int id, bool engaged, bool dead, bool awakePeer = false)
     {
         if (engaged || dead) _combatLocked.Add(id);
+        // Back asleep with no target: the fight is over, so a player in its awake circle may take it.
+        else if (awakePeer) _combatLocked.Remove(id);
     }
 
     // Gates incoming monster state by level, epoch, revision and owner. On the

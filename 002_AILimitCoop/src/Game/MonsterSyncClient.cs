@@ -536,4 +536,15 @@ public sealed class MonsterSyncClient
         // The registry is cleared along with _controlled, because drivers live in both.
         RemoteMonsterRegistry.Clear();
     }
+
+    /// <summary>Hand one replicated monster back to its local AI; an id not replicated here is left alone.</summary>
+    public void ReleaseOne(int instanceId)
+    {
+        _pendingWake.Remove(instanceId);
+        if (!_controlled.TryGetValue(instanceId, out var remote)) return;
+        // Removed before Release, so a throwing Release still leaves it out of replication.
+        _controlled.Remove(instanceId);
+        try { remote.Release(false); }
+        catch (System.Exception e) { Log.Debug($"[MonsterSync] releasing {instanceId}: {e.Message}"); }
+    }
 }

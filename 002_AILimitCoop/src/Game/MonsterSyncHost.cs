@@ -246,7 +246,7 @@ public sealed partial class MonsterSyncHost
             if (root != null) captured.Yaw = root.eulerAngles.y;
             captured.Hp = GameState.SafeHp(e.M);
             // Sampling writes into the captured buffers and leaves the streamed State untouched.
-            captured.LayerCount = e.Sampler.Sample(captured.Layers, captured.Params, out captured.ParamCount);
+            captured.LayerCount = e.Sampler.Sample(captured.Layers, captured.Params, out captured.ParamCount, true);
             captured.AnimSpeed = e.Sampler.Animator.speed;
             return captured;
         }

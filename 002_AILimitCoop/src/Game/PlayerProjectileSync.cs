@@ -7,7 +7,7 @@ using UnityEngine;
 namespace AILimitCoop.Game
 {
     // Shared player shots, addressed by their effect pool address. The shooting peer announces each of its projectiles with that address, sends its pose about fifteen times a second and tells when it ends; the other peers spawn a copy from the same pool with colliders and projectile logic switched off, and move it along the received track a little behind real time.
-    public sealed class PlayerProjectileSync
+    public sealed partial class PlayerProjectileSync
     {
         /// <summary>
         /// The pose is sent about fifteen times a second; 1/15 s is roughly 0.067 s between Move

@@ -121,8 +121,7 @@ public static class PvpAim
         try
         {
             var p = GameState.SafePosition(owner);
-            return PvpArenaRules.Inside(p.x, p.y, p.z)
-                && GameState.CurrentLevelId == 10101;
+            return PvpArenaRules.Inside(GameState.CurrentLevelId, p.x, p.y, p.z);
         }
         catch { return false; }
     }

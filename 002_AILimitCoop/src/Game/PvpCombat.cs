@@ -149,6 +149,11 @@ namespace AILimitCoop.Game
 
         // Poison buffs that came from PvP hits.
         private static readonly HashSet<nint> _pvpPoison = new HashSet<nint>();
+        public static void PoisonStarted(nint buff)
+        {
+            if (!StatusFromPvp()) return;
+            if (_pvpPoison.Add(buff)) StatusEffects++;
+        }
         public static void PoisonEnded(nint buff) => _pvpPoison.Remove(buff);
         public static bool IsPvpPoison(nint buff) => _pvpPoison.Contains(buff);
 

@@ -1,5 +1,6 @@
 using AILimitCoop.Net;
 using AILimitCoop.Util;
+using UnityEngine;
 
 namespace AILimitCoop.Game;
 

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using AILimitCoop.Net;
 using AILimitCoop.Util;
+using UnityEngine;
 
 namespace AILimitCoop.Game;
 
@@ -14,7 +15,7 @@ namespace AILimitCoop.Game;
 /// the victim's client through PvpCombat. This is the deciding: which opening
 /// is open, that it was offered, and that the button starts one while it is shown.
 /// </summary>
-public static class PvpFinishers
+public static partial class PvpFinishers
 {
     public static int Offered, Started, Sent, Received, Refused, Struck, Missed, Failures;
     public static int Breaks; // sync-break openings seen from the other player
@@ -489,14 +490,14 @@ public static class PvpFinishers
             var at = GameState.SafePosition(local);
             var spot = PvpFinisherRules.SpacingSpot(m.PX, m.PZ, at.x, at.z);
             if (spot == null) return; // already standing where the strike is aimed
-            var dest = new Vector3(spot.Value.X, at.y, spot.Value.Z);
+            var dest = new Vector3(spot.Value.Item1, at.y, spot.Value.Item2);
             // Under 0.1 m away (0.01 squared), the move is skipped.
             if ((dest - at).sqrMagnitude < 0.01f) return;
 
             // Never move through a wall to a good spot.
             if (PathBlocked(local, at + Vector3.up * 0.9f, dest + Vector3.up * 0.9f)) return;
 
-            var fwd = Il2CppUtil.Yaw(spot.Value.Heading) * Vector3.forward;
+            var fwd = Il2CppUtil.Yaw(spot.Value.Item3) * Vector3.forward;
             local.SetPosition(dest, true, new Il2CppSystem.Nullable<Vector3> { value = fwd, hasValue = true }, true);
             Spaced++;
         }
@@ -683,7 +684,7 @@ public static class PvpFinishers
         // At the strike every kind uses the riposte reach with the miss allowance. The attacker's
         // position is the one sent at the start.
         if (!PvpFinisherRules.InReach(strikeTime ? PvpFinisherKind.Riposte : m.Kind,
-                m.PX, m.PY, m.PZ, m.Yaw, at.x, at.y, at.z, YawOf(GameState.SafeRoot(local)), allowMiss: true))
+                m.PX, m.PY, m.PZ, m.Yaw, at.x, at.y, at.z, YawOf(GameState.SafeRoot(local)), true))
             return strikeTime ? "out of reach at the strike" : "out of reach";
         return null;
     }

@@ -1,5 +1,4 @@
 using System;
-using AILimitCoop.Network;
 using AILimitCoop.Util;
 using BepInEx;
 using HarmonyLib;

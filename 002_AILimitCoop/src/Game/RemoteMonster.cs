@@ -306,7 +306,7 @@ public sealed partial class RemoteMonster
     /// navigation agent and restart the behaviour tree. Returns false only when an
     /// inherited sleep could not be cleared.
     /// </summary>
-    public bool Release(bool reconcileLocalWake = false)
+    public bool Release(bool refresh = false)
     {
         // Idempotent: a second Release or one without TakeControl does nothing and reports
         // success.
@@ -370,7 +370,7 @@ public sealed partial class RemoteMonster
         RestoreRestPose(Monster, InstanceId);
 
         // The caller says whether a sleep flag inherited from the host has to be cleared.
-        var cleared = !reconcileLocalWake || MonsterSyncClient.ClearInheritedSleep(Monster, InstanceId);
+        var cleared = !refresh || MonsterSyncClient.ClearInheritedSleep(Monster, InstanceId);
 
         try
         {
@@ -390,7 +390,7 @@ public sealed partial class RemoteMonster
                 _bt.DisableBehavior(disableExternallyControlledBranches: false);
 
                 // An engaged monster woken in place is first sent to a neutral state.
-                if (reconcileLocalWake && _hasLatest
+                if (refresh && _hasLatest
                     && (_latest.Flags & MonsterFlags.Engaged) != 0
                     && (_latest.Flags & (MonsterFlags.Dead | MonsterFlags.Hidden)) == 0
                     && GameState.SafeHp(Monster) > 0f

@@ -9,6 +9,16 @@ public static class RemoteMonsterRegistry
     static readonly Dictionary<nint, RemoteMonster> _byMachine = new();
     public static int Count => _byMonster.Count;
 
+    public static void Register(nint monster, nint machine, RemoteMonster rm)
+    {
+        if (monster != nint.Zero) _byMonster[monster] = rm;
+        // A machine that could not be read is registered as zero; it is never looked up.
+        if (machine != nint.Zero) _byMachine[machine] = rm;
+    }
+
+    public static bool IsRemote(nint monster) => monster != nint.Zero && _byMonster.ContainsKey(monster);
+    public static bool IsRemoteMachine(nint machine) => machine != nint.Zero && _byMachine.ContainsKey(machine);
+
     public static void Unregister(RemoteMonster rm)
     {
         // Keys are collected first because a Dictionary cannot be modified while it is being

@@ -849,7 +849,7 @@ namespace AILimitCoop.Game
             try
             {
                 _applier.Apply(_latest.Layers, _latest.LayerCount, _latest.Params, _latest.ParamCount,
-                    approachPlayhead: true, now: now, snap: false);
+                    withWeight: true, now: now, terminal: false);
                 if (AnimTraceUntil > now && _latest.LayerCount > 1 && Anim != null)
                 {
                     var l1 = Anim.GetCurrentAnimatorStateInfo(1);

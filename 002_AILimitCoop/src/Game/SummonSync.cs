@@ -290,7 +290,7 @@ public sealed partial class SummonSync
     {
         _rt.MonsterIndex.Invalidate();
         _rt.MonsterHost.RebuildSoon();
-        HelperRules.Refresh(Time.realtimeSinceStartup, forceMonsters: true);
+        HelperRules.Refresh(Time.realtimeSinceStartup, true);
     }
 
     /// <summary>

@@ -1,8 +1,5 @@
-using AILimitCoop.Coop;
-using AILimitCoop.Diagnostics;
 using BehaviorDesigner.Runtime;
 using HarmonyLib;
-using Sense.Logic;
 using SenseGame;
 using UnityEngine;
 
@@ -12,7 +9,7 @@ namespace AILimitCoop.Game;
 /// Wasteland Wanderer back swat must never cross a teammate (they knock each other
 /// over from behind).
 /// </summary>
-public static class WandererBackFall {
+public static partial class WandererBackFall {
     // Offset of backFallCoolDown in Monster1213NormalActionGroup.
     private const int CooldownOffset = 648;
     // Extra slack around the box for foot-sample rounding vs. stage-rotated volumes.

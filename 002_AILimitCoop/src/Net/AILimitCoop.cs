@@ -41,6 +41,10 @@ namespace AILimitCoop.Net
             return new string(c);
         }
     }
+    // This file's copies of classes that are built from their own files (HitTimeline, IncrementalRefresh,
+    // InvincibilityRule, LiftRequestPolicy, FinalAttackInfoData, AnimWire) or from Messages.cs (HelloMsg,
+    // PeerInfo, WelcomeMsg) stay out of the build: GRAB_BAG_COPIES is never defined.
+#if GRAB_BAG_COPIES
 
     public sealed class HitTimeline<T>
     {
@@ -346,6 +350,7 @@ namespace AILimitCoop.Net
         public static bool Refuses(bool realInvincible, bool invincible, bool skipInvincible)
             => realInvincible || (invincible && !skipInvincible);
     }
+#endif
     // A bounded sequence per carrier hands the local base one kinematic height, not two different
     // horizontal centers forced through one platform height.
     public sealed class CarTrack
@@ -521,6 +526,7 @@ namespace AILimitCoop.Net
             return y + car.Newest - car.HeightAt(now - Behind);
         }
     }
+#if GRAB_BAG_COPIES
     // The local pose already stood where the controlled cabin was drawn. On release, its first
     // touch may therefore select and give velocity only; only a later “enter” starts a ride.
     static class LiftRequestPolicy
@@ -542,6 +548,7 @@ namespace AILimitCoop.Net
         }
     }
 
+#endif
 
     // Shared world markers.
     public sealed class MarkerMsg
@@ -578,6 +585,7 @@ namespace AILimitCoop.Net
             return m;
         }
     }
+#if GRAB_BAG_COPIES
 
     // The attack data a hit needs so another machine can reproduce its effect.
     public struct FinalAttackInfoData
@@ -913,4 +921,5 @@ namespace AILimitCoop.Net
         public bool SyncWeakPoints;
     }
 
+#endif
 }

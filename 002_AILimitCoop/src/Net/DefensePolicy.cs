@@ -1,5 +1,4 @@
 using System; using System.Collections.Generic;
-using Game.AI;
 namespace AILimitCoop.Net;
 // Core attack result types are reused for host-relayed player bullets, so receiver-only
 // defensive aliases must never be interpreted as ordinary enemy text. Private 4-6 are
@@ -64,6 +63,10 @@ public sealed class DefenseTimeline {
  /// numbers from First to First+Count.
  /// </summary>
  public const int FrameCapacity=512,CandidateCapacity=4096,MaxCandidatesPerFrame=8;
+ /// <summary>
+ /// The ParryHurtbox of a candidate no hurtbox of which parried.
+ /// </summary>
+ public const byte NoParryHurtbox=255;
  readonly FrameRecord[] _frames=new FrameRecord[FrameCapacity];readonly Candidate[] _candidates=new Candidate[CandidateCapacity];
  int _frameNext,_frameCount,_current=-1;long _candidateSeq;
  public int FramesRecorded=>_frameCount; public int GuardedFrames{get;private set;} public int CandidateEvaluations{get;private set;}

@@ -23,5 +23,6 @@ namespace AILimitCoop.Net
         BulletFactory = 2,
         FlyingObject = 3,
         OtherProjectile = 4,
+        SpearThrust = 5,
     }
 }

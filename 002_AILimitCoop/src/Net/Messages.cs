@@ -169,6 +169,8 @@ public struct PlayerEquipMsg
     public byte PeerId;
     public string Name;
     public int WeaponDefineId, ReserveWeaponDefineId, HeadId, BodyId, AccessoriesId, PlayerDefineId;
+    // The player's own party colour and emblem choices (indexes; 0 = Auto / none).
+    public byte Color, Emblem;
 
     public void Write(NetWriter w)
     {
@@ -176,12 +178,14 @@ public struct PlayerEquipMsg
         w.Byte(PeerId); w.String(Name);
         w.Int(WeaponDefineId); w.Int(ReserveWeaponDefineId);
         w.Int(HeadId); w.Int(BodyId); w.Int(AccessoriesId); w.Int(PlayerDefineId);
+        w.Byte(Color); w.Byte(Emblem);
     }
     public static PlayerEquipMsg Read(NetReader r) => new()
     {
         PeerId = r.Byte(), Name = r.String(),
         WeaponDefineId = r.Int(), ReserveWeaponDefineId = r.Int(),
         HeadId = r.Int(), BodyId = r.Int(), AccessoriesId = r.Int(), PlayerDefineId = r.Int(),
+        Color = r.Byte(), Emblem = r.Byte(),
     };
     /// <summary>
     /// PeerId is not compared, so this looks only at the visible loadout and name.
@@ -189,5 +193,6 @@ public struct PlayerEquipMsg
     public bool SameAs(in PlayerEquipMsg o) =>
         Name == o.Name && WeaponDefineId == o.WeaponDefineId &&
         ReserveWeaponDefineId == o.ReserveWeaponDefineId && HeadId == o.HeadId &&
-        BodyId == o.BodyId && AccessoriesId == o.AccessoriesId && PlayerDefineId == o.PlayerDefineId;
+        BodyId == o.BodyId && AccessoriesId == o.AccessoriesId && PlayerDefineId == o.PlayerDefineId &&
+        Color == o.Color && Emblem == o.Emblem;
 }

@@ -186,9 +186,9 @@ public sealed class MonsterFxMsg
     public float WorldDelay;
 
     // Attack sounds: (audio index, seconds after this message's origin, volume).
-    public readonly System.Collections.Generic.List<(int, float, byte)> Sounds = new();
+    public readonly System.Collections.Generic.List<(int AudioType, float Delay, byte Source)> Sounds = new();
     // Trail windows: (part id, start, duration, extra byte).
-    public readonly System.Collections.Generic.List<(byte, float, float, byte)> Trails = new();
+    public readonly System.Collections.Generic.List<(byte Index, float Start, float Duration, byte Speed)> Trails = new();
 
     // Native Projectile Lifecycle
     public int ProjectileId;
@@ -235,6 +235,11 @@ public sealed class MonsterFxMsg
                 for (int i = 0; i < 6; i++) w.Float(Placement[i]);
             }
         }
+        else if (Kind == MonsterFxKind.Animator || Kind == MonsterFxKind.Active)
+        {
+            // The animator state (or "1"/"0" for visibility) and the path below the monster.
+            w.String(Clip(Effect)); w.String(Clip(Parent));
+        }
 
     }
 
@@ -255,9 +260,9 @@ public sealed class MonsterFxMsg
         {
             // The counts are capped again on read. If a sender ever wrote more than MaxEntries,
             // the leftover bytes would stay unread.
-            int sn = Math.Min(r.Byte(), MaxEntries);
+            int sn = Math.Min((int)r.Byte(), MaxEntries);
             for (int i = 0; i < sn; i++) m.Sounds.Add((r.Int(), r.Float(), r.Byte()));
-            int tn = Math.Min(r.Byte(), MaxEntries);
+            int tn = Math.Min((int)r.Byte(), MaxEntries);
             for (int i = 0; i < tn; i++) m.Trails.Add((r.Byte(), r.Float(), r.Float(), r.Byte()));
         }
         else if (m.Kind == MonsterFxKind.Projectile)
@@ -274,6 +279,10 @@ public sealed class MonsterFxMsg
             {
                 for (int i = 0; i < 6; i++) m.Placement[i] = r.Float();
             }
+        }
+        else if (m.Kind == MonsterFxKind.Animator || m.Kind == MonsterFxKind.Active)
+        {
+            m.Effect = r.String(); m.Parent = r.String();
         }
         else if (m.Kind != MonsterFxKind.Cancel) throw new FormatException("Unknown monster fx kind " + (byte)m.Kind);
         return m;
@@ -323,6 +332,10 @@ public struct MonsterHitMsg
     /// The trailing int counts toward TrailerSize (4).
     /// </summary>
     public int AttackerInstanceId; // boss's own monster index on its client's level (-1 = unknown)
+    /// <summary>
+    /// Set on arrival, not sent: the hit came as an unreliable spare copy.
+    /// </summary>
+    public bool Spare;
 
     /// <summary>
     /// Header: type 1, epoch 8, attempt 4, hit id 4, level 4, instance 4, three bytes, and three
@@ -439,6 +452,12 @@ public struct GhostHitMsg
     public int AttackAnimHash;
     // Attacker's playback position into AttackAnimHash's state when the hit was sent.
     public float AttackAnimTime;
+    // The swing's reach shape (capsule radius and the segment it swept), for the victim's reach
+    // check; a radius of 0 means the hit was sent without a shape.
+    public float ReachR;
+    public float ReachAX, ReachAY, ReachAZ;
+    public float ReachBX, ReachBY, ReachBZ;
+    public bool HasReach => ReachR > 0f;
 
     public void Write(NetWriter w)
     {
@@ -464,6 +483,8 @@ public struct GhostHitMsg
         ImpactState?.Write(w);
         w.Int(AttackAnimHash);
         w.Float(AttackAnimTime);
+        w.Float(ReachR);
+        if (HasReach) { w.Vec3(ReachAX, ReachAY, ReachAZ); w.Vec3(ReachBX, ReachBY, ReachBZ); }
     }
 
     public static GhostHitMsg Read(NetReader r)
@@ -491,6 +512,8 @@ public struct GhostHitMsg
         }
         m.AttackAnimHash = r.Int();
         m.AttackAnimTime = r.Float();
+        m.ReachR = r.Float();
+        if (m.HasReach) { r.Vec3(out m.ReachAX, out m.ReachAY, out m.ReachAZ); r.Vec3(out m.ReachBX, out m.ReachBY, out m.ReachBZ); }
         // The message must be consumed exactly, carry a non-zero hit id and valid peers, and hold
         // only finite vectors. An ImpactState is allowed only on a melee hit that has an impact
         // time and the same instance.
@@ -569,14 +592,16 @@ public struct ChatMsg
 public struct PingMsg
 {
     public float SendTime;
+    // The sender's own measured round trip to the host, in ms (0 = none yet).
+    public ushort RttMs;
 
     /// <summary>
     /// A reply reuses the request layout, so SendTime is sent back unchanged for round-trip timing.
     /// </summary>
-    public void Write(NetWriter w, bool reply)
+    public void Write(NetWriter w, bool isPong = false)
     {
-        w.Byte(reply ? (byte)NetMsg.PingReply : (byte)NetMsg.Ping); w.Float(SendTime);
+        w.Byte(isPong ? (byte)NetMsg.PingReply : (byte)NetMsg.Ping); w.Float(SendTime); w.UShort(RttMs);
     }
 
-    public static PingMsg Read(NetReader r) => new() { SendTime = r.Float() };
+    public static PingMsg Read(NetReader r) => new() { SendTime = r.Float(), RttMs = r.UShort() };
 }

@@ -114,7 +114,7 @@ public sealed class NetworkDiagnostics
     /// </summary>
     public void RemovePeer(byte peer)
     {
-        _snapshots.Remove((peer, MsgId.PosRotSnapshot)); _snapshots.Remove((peer, MsgId.AIvelocitySnapshot));
+        _snapshots.Remove((peer, MsgId.PlayerState)); _snapshots.Remove((peer, MsgId.MonsterBatch));
     }
 
     private TrafficCounter Counter(int connection, byte message, TrafficReliability reliability, double now)

@@ -16,7 +16,7 @@ public sealed class RogueLayoutMsg
     
     public int LevelId;
     public int Seed;
-    public readonly List<(string Name, int Scene)> Picks = new List<(string, int)>();
+    public readonly List<(string AreaKey, int Index)> Picks = new List<(string, int)>();
     
     /// <summary>
     /// LevelId does not affect emptiness.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using AILimitCoop.State;
 
 namespace AILimitCoop.Net
 {
@@ -1146,7 +1145,9 @@ namespace AILimitCoop.Net
             _writer.Reset();
             new RejectMsg { Reason = reason }.Write(_writer);
             SendPacket(connId, _writer.Buffer, _writer.Length, reliable: true);
-            _transport.Disconnect(connId);
+            // Closed half a second later, as RejectSoon and Kick do: closing at once drops the
+            // reason still queued, and the newcomer never learns why.
+            _closingConnections[connId] = Now + 0.5f;
         }
 
         /// Whether the host may remove this peer.

@@ -35,6 +35,9 @@ public static class SteamLobby
     private const string NetworkKey = "net";
     private const string NetworkMessages = "2";
 
+    /// <summary>The protocol this build publishes, the same as Hello's version.</summary>
+    public const int Protocol = 48;
+
     /// <summary>
     /// These are Steam's callback ids and struct sizes for the results read by Read. Each id must
     /// go with its own size, because the bytes are read at fixed offsets.

@@ -80,6 +80,65 @@ namespace AILimitCoop.Net
             }
         }
 
+        /// <summary>Whether the Steam id is on this player's friend list.</summary>
+        public static bool IsFriend(ulong steamId)
+        {
+            if (!IsAvailable || steamId == 0)
+            {
+                return false;
+            }
+            try
+            {
+                var n = SteamFriends.GetFriendCount(EFriendFlags.k_EFriendFlagImmediate);
+                for (var i = 0; i < n; i++)
+                {
+                    if (SteamFriends.GetFriendByIndex(i, EFriendFlags.k_EFriendFlagImmediate).m_SteamID == steamId)
+                    {
+                        return true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Debug("[Steam] reading friends: " + ex.Message);
+            }
+            return false;
+        }
+
+        /// <summary>The game runs on a Steam Deck (the menu then turns large).</summary>
+        public static bool OnSteamDeck
+        {
+            get
+            {
+                try
+                {
+                    return IsAvailable && SteamUtils.IsSteamRunningOnSteamDeck();
+                }
+                catch
+                {
+                    return false;
+                }
+            }
+        }
+
+        /// <summary>A Steam user's name, or null when Steam can't say.</summary>
+        public static string PersonaName(ulong steamId)
+        {
+            if (!IsAvailable || steamId == 0)
+            {
+                return null;
+            }
+            try
+            {
+                var name = SteamFriends.GetFriendPersonaName(new CSteamID { m_SteamID = steamId });
+                return string.IsNullOrEmpty(name) ? null : name;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
         /// <summary>
         /// The same string is used for rich presence and invites, and ParseConnect reads it back.
         /// </summary>

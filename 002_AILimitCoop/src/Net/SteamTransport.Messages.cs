@@ -35,6 +35,16 @@ namespace AILimitCoop.Net
         const int ResultLimitExceeded = 25;
         const int ResultConnectFailed = 35;
 
+        /// <summary>
+        /// Offsets into a received SteamNetworkingMessage_t: the data pointer, its size, the
+        /// sender's identity and the send flags, of which Reliable is the 8 bit.
+        /// </summary>
+        const int MessageData = 0;
+        const int MessageSize = 8;
+        const int MessagePeer = 16;
+        const int MessageFlags = 196;
+        const int FlagReliable = 8;
+
         const int ConfigSendBuffer = 9;
         const int ConfigTimeoutInitial = 24;
         const int ConfigTimeoutConnected = 25;
@@ -122,6 +132,36 @@ namespace AILimitCoop.Net
                 ResultNoConnection or ResultConnectFailed => SteamMessageResult.Broken,
                 _ => SteamMessageResult.Error,
             };
+        }
+
+        /// <summary>
+        /// Takes one waiting message off the channel, copies it into buffer (grown when too small)
+        /// and hands it back to Steam. A sender that is not a Steam id reads as 0.
+        /// </summary>
+        public bool Receive(int channel, ref byte[] buffer, out int length, out ulong steamId, out bool reliable)
+        {
+            length = 0;
+            steamId = 0;
+            reliable = false;
+            if (_self == nint.Zero) return false;
+
+            nint message;
+            if (ReceiveOn(_self, channel, &message, 1) < 1 || message == nint.Zero) return false;
+            try
+            {
+                var m = (byte*)message;
+                length = Math.Max(0, *(int*)(m + MessageSize));
+                steamId = *(int*)(m + MessagePeer) == SteamIdentity ? *(ulong*)(m + MessagePeer + 8) : 0;
+                reliable = (*(int*)(m + MessageFlags) & FlagReliable) != 0;
+                if (buffer == null || buffer.Length < length) buffer = new byte[Math.Max(length, 4096)];
+                if (length > 0) new Span<byte>(*(byte**)(m + MessageData), length).CopyTo(buffer);
+            }
+            finally
+            {
+                // Steam frees the message only when it is released.
+                Release(message);
+            }
+            return true;
         }
 
         public bool Accept(ulong steamId)

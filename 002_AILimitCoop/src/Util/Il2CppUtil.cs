@@ -30,6 +30,25 @@ public static class Il2CppUtil
         return new Quaternion { y = (float)Math.Sin(half), w = (float)Math.Cos(half) };
     }
 
+    /// <summary>
+    /// True for an object that can still be used: not null, its native object not collected, and
+    /// for an engine object not destroyed (Unity's own null check). Never throws.
+    /// </summary>
+    public static bool Alive(this Il2CppObjectBase? obj)
+    {
+        if (obj is null) return false;
+        try
+        {
+            if (obj.WasCollected || obj.Pointer == IntPtr.Zero) return false;
+            // Unity's == compares the native side, so a destroyed object equals null.
+            return obj is not UnityEngine.Object u || u != null;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     public static float SqrDistance(Vector3 a, Vector3 b)
     {
         float dx = a.x - b.x;
@@ -58,7 +77,7 @@ public static class Il2CppUtil
     }
 
     /// <summary>Snapshot iterator — the list may change mid-loop (e.g. ghost sweep).</summary>
-    public static IEnumerable<T> Each<T>(Il2CppSystem.Collections.Generic.List<T>? list)
+    public static IEnumerable<T> Each<T>(this Il2CppSystem.Collections.Generic.List<T>? list)
     {
         if (list is null) yield break;
         int count;
@@ -75,7 +94,7 @@ public static class Il2CppUtil
     }
 
     /// <summary>Snapshot iterator over a native array (options, key-value pairs, …).</summary>
-    public static IEnumerable<T> Each<T>(Il2CppArrayBase<T>? array)
+    public static IEnumerable<T> Each<T>(this Il2CppArrayBase<T>? array)
     {
         if (array is null) yield break;
         int count = array.Length;

@@ -1,0 +1,4 @@
+// UnityPartyCanvas imports this namespace; nothing in it is used yet.
+namespace AILimitCoop.Gameplay
+{
+}

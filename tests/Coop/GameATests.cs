@@ -1,0 +1,428 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AILimitCoop;
+using AILimitCoop.Game;
+using AILimitCoop.Net;
+using AILimitCoop.Util;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Logic;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Coop.Tests;
+
+/// <summary>Game/ part A: enemy health and break scaling, the defence capture and timeline, the boss
+/// encounter ledger, the boss music's safety nets and the chest watchdog.</summary>
+public class GameATests
+{
+    [Fact]
+    public void EnemyHealthAndBreakScaleWithThePlayersInTheLevelAndComeBackAtSessionEnd()
+    {
+        var rt = Runtime();
+        Level(6101);
+        var monster = Foe(6101, 41, 9001, 1000f);
+        rt.Session.ConfiguredEnemyHpPerExtraPlayer = 0.5f;
+        rt.Session.ConfiguredBreakResistPerExtraPlayer = 1f;
+        using (var link = new Link(rt.Session, new Session()))
+        {
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 6101, Hp = 100f, HpMax = 100f });
+            link.Pump();
+            Assert.Equal(2, EnemyHealthScaling.PlayersHere(rt.Session));
+
+            // Two players: half again as much health, full health kept full; the break limit halves.
+            rt.HealthScaling.UpdateSimulator(monster, true);
+            Assert.Equal((1500f, 1500f), (monster.HpMax, monster.Hp));
+            Assert.Equal(0.5f, BreakScaling.Scale(monster), 3);
+
+            // The teammate leaves for another level: the break limit follows, the locked health doesn't.
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 6102, Hp = 100f, HpMax = 100f });
+            link.Pump();
+            Assert.Equal(1, EnemyHealthScaling.PlayersHere(rt.Session));
+            Assert.Equal(1f, BreakScaling.Scale(monster));
+            rt.HealthScaling.UpdateSimulator(monster, true);
+            Assert.Equal(1500f, monster.HpMax);
+            monster.Hp = 750f;
+        }
+        // The session ends: the authored maximum comes back with the same share of health.
+        Assert.Equal((1000f, 500f), (monster.HpMax, monster.Hp));
+    }
+
+    [Fact]
+    public void DefenceCaptureBelongsToOneHurtboxOnOneFrameAndItsScopesNest()
+    {
+        var victim = new GameObject("GameATests_Hurtbox").AddComponent<BaseGetHit>();
+        var other = new GameObject("GameATests_Other").AddComponent<BaseGetHit>();
+        var attacker = new GameObject("GameATests_Attacker").AddComponent<Monster>();
+        var param = new GameDef.DamageParamDefine { SkipShield = true, CanParry = true, ParryCheckLevel = 2, AttackLevel = 3, ID = 77 };
+        AttackDefenseCapture.Begin(attacker, victim, new AttackInfo { PhysicsDamage = 12f }, param,
+            ActorDefine.FightType.Normal, Vector3.one, Vector3.forward, Vector3.back, 0.1f);
+
+        Assert.True(AttackDefenseCapture.For(victim, out var c));
+        Assert.Same(attacker, c.Attacker);
+        Assert.Equal((byte)7, c.Defense.Flags);
+        Assert.Equal((2, 3, true, 77, 12f), (c.Defense.ParryCheckLevel, c.Defense.AttackLevel, c.HasInfo, c.Native.ParamId, c.Native.PhysicsDamage));
+        int missing = AttackDefenseCapture.Missing;
+        Assert.False(AttackDefenseCapture.For(other, out c));
+        Assert.Null(c.Attacker);
+        EngineLoop.Frame();
+        Assert.False(AttackDefenseCapture.For(victim, out _));
+        Assert.Equal(missing + 2, AttackDefenseCapture.Missing);
+
+        // Without a param nothing is known about the defence; End forgets the capture.
+        AttackDefenseCapture.Begin(attacker, victim, new AttackInfo(), null, ActorDefine.FightType.Normal,
+            Vector3.zero, Vector3.zero, Vector3.zero, 0f);
+        Assert.True(AttackDefenseCapture.For(victim, out c));
+        Assert.Equal(((byte)0, false), (c.Defense.Flags, c.HasInfo));
+        AttackDefenseCapture.End();
+        Assert.False(AttackDefenseCapture.For(victim, out _));
+
+        // A projectile scope wins over melee, nested ones unwind innermost first, melee never goes below zero.
+        AttackDefenseCapture.ResetScopes();
+        AttackDefenseCapture.BeginMelee();
+        Assert.Equal(AttackPath.Melee, AttackDefenseCapture.CurrentPath(out _));
+        var outer = AttackDefenseCapture.BeginProjectile(AttackPath.BulletFactory, Vector3.right);
+        var inner = AttackDefenseCapture.BeginProjectile(AttackPath.FlyingObject, Vector3.up);
+        Assert.Equal(AttackPath.FlyingObject, AttackDefenseCapture.CurrentPath(out _));
+        AttackDefenseCapture.EndProjectile(inner);
+        Assert.Equal(AttackPath.BulletFactory, AttackDefenseCapture.CurrentPath(out var dir));
+        Assert.Equal(Vector3.right, dir);
+        AttackDefenseCapture.EndProjectile(outer);
+        AttackDefenseCapture.EndMelee();
+        AttackDefenseCapture.EndMelee();
+        Assert.Equal(AttackPath.Unknown, AttackDefenseCapture.CurrentPath(out _));
+
+        // The reach scope is only there while a hit box hurts.
+        Assert.False(AttackDefenseCapture.CurrentReach(out _));
+        var before = AttackDefenseCapture.BeginReach(0x40, Vector3.up);
+        Assert.True(AttackDefenseCapture.CurrentReach(out var reach));
+        Assert.Equal(((nint)0x40, Vector3.up), (reach.HitBox, reach.CenterArg));
+        AttackDefenseCapture.EndReach(before);
+        Assert.False(AttackDefenseCapture.CurrentReach(out _));
+    }
+
+    [Fact]
+    public void DefenceTimelineJudgesAHitByTheGuardOfTheFrameItLanded()
+    {
+        var watch = new DefenseWatch();
+        var plain = new AttackDefense { Flags = AttackDefense.HasParams };
+        var parryable = new AttackDefense { Flags = AttackDefense.HasParams | AttackDefense.CanParry };
+        var unblockable = new AttackDefense { Flags = AttackDefense.HasParams | AttackDefense.SkipShield };
+        watch.Timeline.BeginFrame(100, 1f, DefensePolicy.StageParry);
+        watch.Timeline.AddCandidate(41, false, 2);
+        watch.Timeline.BeginFrame(101, 1.02f, DefensePolicy.StageShield);
+        watch.Timeline.AddCandidate(41, true, DefenseTimeline.NoParryHurtbox);
+        watch.Timeline.BeginFrame(102, 1.03f, DefensePolicy.StageNone);
+
+        // The parry of that frame holds for a parryable attack only.
+        var c = watch.EvaluateAt(100, 41, null, null, in parryable, AttackPath.Melee, default, out var lookup);
+        Assert.Equal((DefenseTimeline.Lookup.Recorded, true, (byte)2), (lookup, c.Parry, c.ParryHurtbox));
+        c = watch.EvaluateAt(100, 41, null, null, in plain, AttackPath.Melee, default, out _);
+        Assert.Equal((false, DefenseTimeline.NoParryHurtbox), (c.Parry, c.ParryHurtbox));
+
+        // The shield of that frame holds unless the attack skips shields.
+        c = watch.EvaluateAt(101, 41, null, null, in plain, AttackPath.Melee, default, out _);
+        Assert.Equal((true, false), (c.Shield, c.Bounce));
+        c = watch.EvaluateAt(101, 41, null, null, in unblockable, AttackPath.Melee, default, out _);
+        Assert.False(c.Shield);
+
+        // No guard, a frame never recorded and an attacker the frame didn't know grant nothing.
+        c = watch.EvaluateAt(102, 41, null, null, in parryable, AttackPath.Melee, default, out lookup);
+        Assert.Equal((DefenseTimeline.Lookup.NoGuard, false, false), (lookup, c.Parry, c.Shield));
+        c = watch.EvaluateAt(50, 41, null, null, in parryable, AttackPath.Melee, default, out lookup);
+        Assert.Equal((DefenseTimeline.Lookup.FrameMissing, false), (lookup, c.Parry));
+        c = watch.EvaluateAt(100, 42, null, null, in parryable, AttackPath.Melee, default, out lookup);
+        Assert.Equal((DefenseTimeline.Lookup.AttackerMissing, false), (lookup, c.Parry));
+        Assert.Equal((4, 1, 1, 1), (watch.RecordedDecisions, watch.NoGuardDecisions, watch.HistoryMissing, watch.StageOnlyDecisions));
+    }
+
+    [Fact]
+    public void EncounterLedgerRunsIntroVotesReadinessAndDefeat()
+    {
+        var book = new EncounterBook(0x1234);
+        var s = book.Ensure(10101, 1202, 1202);
+        Assert.True(book.Begin(s, 1202, 91202, new Dictionary<byte, uint> { [0] = 5, [1] = 9 }));
+        Assert.Equal((EncounterStage.Intro, (ushort)0b11), (s.Stage, s.Participants));
+        Assert.False(book.Begin(s, 1202, 91202, new Dictionary<byte, uint> { [0] = 5 }));
+
+        EncounterReport From(byte peer, EncounterReportKind kind) => new EncounterReport
+        {
+            Kind = kind, Level = s.Level, Boss = s.Boss, Timeline = s.Timeline, Epoch = s.Epoch,
+            Attempt = s.Attempt, Cycle = s.Cycle, Generation = peer == 0 ? 5u : 9u,
+        };
+        // Only a watcher votes; the skip passes once every watcher voted and nobody else is left.
+        Assert.False(book.Report(s, 1, From(1, EncounterReportKind.Vote)));
+        Assert.True(book.Report(s, 1, From(1, EncounterReportKind.Watching)));
+        Assert.True(book.Report(s, 1, From(1, EncounterReportKind.Vote)));
+        Assert.False(s.Skip);
+        Assert.True(book.Report(s, 0, From(0, EncounterReportKind.Ready)));
+        Assert.True(s.Skip);
+        // A stale cycle is refused; everyone ready starts the fight.
+        var stale = From(1, EncounterReportKind.Ready);
+        stale.Cycle--;
+        Assert.False(book.Report(s, 1, stale));
+        Assert.True(book.Report(s, 1, From(1, EncounterReportKind.Ready)));
+        Assert.Equal((EncounterStage.Combat, false), (s.Stage, s.Skip));
+
+        // A new phase asks for readiness again; the win is final and a new start is refused.
+        Assert.True(book.Phase(s, 120202));
+        Assert.Equal((EncounterStage.Transition, (ushort)0), (s.Stage, s.Ready));
+        Assert.True(book.Complete(s));
+        Assert.False(book.Abort(s));
+        Assert.False(book.Begin(s, 1202, 91202, new Dictionary<byte, uint> { [0] = 5 }));
+        Assert.Equal(EncounterStage.Defeated, s.Stage);
+
+        // Everyone leaving an intro aborts it; the next start is a new attempt.
+        var t = book.Ensure(10201, 1203, 1203);
+        book.Begin(t, 1203, 91203, new Dictionary<byte, uint> { [1] = 9 });
+        Assert.True(book.Report(t, 1, new EncounterReport { Kind = EncounterReportKind.Failed, Level = 10201, Boss = 1203,
+            Timeline = 91203, Epoch = t.Epoch, Attempt = t.Attempt, Cycle = t.Cycle, Generation = 9 }));
+        Assert.Equal(EncounterStage.Aborted, t.Stage);
+        Assert.True(book.Begin(t, 1203, 0, new Dictionary<byte, uint> { [0] = 5 }));
+        Assert.Equal((EncounterStage.Preparing, 2u), (t.Stage, t.Attempt));
+    }
+
+    [Fact]
+    public void HostStartsTheSharedIntroForTheTeammateAndKnowsTheCutsceneIsRecent()
+    {
+        var rt = Runtime();
+        Level(10101);
+        using var link = new Link(rt.Session, new Session());
+        var got = new List<EncounterState>();
+        link.Client.OnEncounterState += got.Add;
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 3f });
+        link.Pump();
+        link.Client.SendEncounterReport(new EncounterReport { Kind = EncounterReportKind.Subscribe, Level = 10101, Subscription = 1 });
+        link.Pump();
+        Assert.False(rt.Encounters.BossCutsceneRecent(8f));
+
+        var director = new GameObject("GameATests_Intro").AddComponent<TimelineDirector>();
+        director.ID = 91202;
+        Assert.True(rt.Encounters.BeforeTimeline(director));
+        link.Pump();
+        var state = Assert.Single(got);
+        Assert.Equal((EncounterStage.Intro, 91202, (ushort)0b11), (state.Stage, state.Timeline, state.Participants));
+        var stamp = rt.Encounters.Stamp(1);
+        Assert.Equal((state.Epoch, state.Attempt), (stamp.Epoch, stamp.Attempt));
+        Assert.True(rt.Encounters.BossCutsceneRecent(8f));
+
+        // The teammate's watching and vote reach the host's ledger.
+        foreach (var kind in new[] { EncounterReportKind.Watching, EncounterReportKind.Vote })
+            link.Client.SendEncounterReport(new EncounterReport { Kind = kind, Level = 10101, Boss = state.Boss,
+                Timeline = 91202, Epoch = state.Epoch, Attempt = state.Attempt, Cycle = state.Cycle,
+                Subscription = 1 });
+        link.Pump();
+        Assert.Equal(((ushort)0b10, (ushort)0b10), (got[^1].Watching, got[^1].Votes));
+
+        // The intro ends; the cutscene stays recent for the spacing window only.
+        rt.Encounters.TimelineEnded(director);
+        Assert.True(rt.Encounters.BossCutsceneRecent(8f));
+        Frames(8.5f);
+        Assert.False(rt.Encounters.BossCutsceneRecent(8f));
+    }
+
+    [Fact]
+    public void BossMusicLeftPlayingGoesBackToTheAreaAfterTheQuietRunOrTheBossDeath()
+    {
+        var rt = Runtime();
+        Level(6301);
+        var boss = Foe(6301, 61, 1299, 1000f);
+        boss._Define.MyActorType = GameDef.ActorType.Boss;
+        boss._Define.CombatBGM = (GameDef.AudioType)7;
+        var audio = new GameObject("GameATests_Audio").AddComponent<AudioManager>();
+        ProcedureMonoSingleton<AudioManager>._Instance_k__BackingField = audio;
+        var host = new Session();
+        using var link = new Link(host, rt.Session);
+        host.SendPlayerState(new PlayerStateMsg { LevelId = 6301, Hp = 100f, HpMax = 100f });
+        link.Pump();
+
+        // A client hears the boss track with no fight anywhere: kept under 10 s, put back after.
+        audio.PlayMusic((GameDef.AudioType)7);
+        float t = Time.realtimeSinceStartup;
+        int watchdog = rt.Music.WatchdogCleared, fallback = rt.Music.FallbackCleared;
+        rt.Music.Tick(t);
+        rt.Music.Tick(t + 5f);
+        Assert.False(audio.IsPlayingAreaBgm());
+        rt.Music.Tick(t + 10.5f);
+        Assert.True(audio.IsPlayingAreaBgm());
+        Assert.Equal(watchdog + 1, rt.Music.WatchdogCleared);
+
+        // The host's boss died and the game left its track on: 6 s later the area's music is back.
+        Frames(11f);
+        audio.PlayMusic((GameDef.AudioType)7);
+        rt.Music.NoteDeath(61);
+        t = Time.realtimeSinceStartup;
+        rt.Music.Tick(t + 3f);
+        Assert.False(audio.IsPlayingAreaBgm());
+        rt.Music.Tick(t + 6.5f);
+        Assert.True(audio.IsPlayingAreaBgm());
+        Assert.Equal((watchdog + 1, fallback + 1), (rt.Music.WatchdogCleared, rt.Music.FallbackCleared));
+    }
+
+    [Fact]
+    public void StuckChestViewIsReportedAndEndedOnceWhileAClosedOneIsForgotten()
+    {
+        var rt = Runtime();
+        var player = Level(6401);
+        using var link = new Link(rt.Session, new Session());
+        var logged = new List<string>();
+        Log.Init(new ManualLogSource("GameATests"));
+        Action<LogLevel, string, string> listen = (_, _, line) => { lock (logged) logged.Add(line); };
+        ManualLogSource.Logged += listen;
+        try
+        {
+            player.Machine ??= new GameObject("GameATests_Machine").AddComponent<PlayerMachine>();
+            PlayerShowState Show(PlayerShowState.ShowType type)
+            {
+                var s = new PlayerShowState { ShowTypeInst = type, _Owner = player, EndTimer = Time.time + 1f };
+                player.Machine.CurrentState = s;
+                ChestInteractionSafety.Enter(s);
+                return s;
+            }
+
+            Show(PlayerShowState.ShowType.ChestView);
+            ChestInteractionSafety.Tick(true);
+            Frames(ChestInteractionSafety.StuckSeconds + 0.5f);
+            ChestInteractionSafety.Tick(true);
+            ChestInteractionSafety.Tick(true);
+            Assert.Single(logged, l => l.Contains("chest view stuck"));
+            Assert.Single(logged, l => l.Contains("ended the stuck chest view"));
+
+            // A view that closed, or another kind of show, is not watched.
+            ChestInteractionSafety.Exit(Show(PlayerShowState.ShowType.DarkChestView));
+            Show(PlayerShowState.ShowType.Normal);
+            Frames(ChestInteractionSafety.StuckSeconds + 0.5f);
+            ChestInteractionSafety.Tick(true);
+            Assert.Single(logged, l => l.Contains("chest view stuck"));
+        }
+        finally { ManualLogSource.Logged -= listen; }
+    }
+
+    /// <summary>The co-op runtime, made once for the run.</summary>
+    private static CoopRuntime Runtime()
+    {
+        if (CoopRuntime.Instance == null)
+        {
+            if (CoopConfig.PatchGroups == null)
+                CoopConfig.Bind(new ConfigFile(Path.Combine(Path.GetTempPath(), $"gamea-{Environment.ProcessId}.cfg"), false));
+            CoopRuntime.Create();
+        }
+        return CoopRuntime.Instance;
+    }
+
+    /// <summary>The game loads a level: its root and id, and the local player at the origin.</summary>
+    private static Player Level(int id)
+    {
+        LevelLoadManager.Instance ??= new GameObject("GameATests_Levels").AddComponent<LevelLoadManager>();
+        LocalPlayerController._Instance_k__BackingField ??= new GameObject("GameATests_Control").AddComponent<LocalPlayerController>();
+        var root = new GameObject("GameATests_Level" + id).AddComponent<LevelRoot>();
+        root.LevelModel = new LevelModel { ID = id };
+        LevelLoadManager.Instance.CurLevelRoot = root;
+        LevelLoadManager.Instance.LoadingLevel = false;
+        var player = new GameObject("GameATests_Player").AddComponent<Player>();
+        LocalPlayerController._Instance_k__BackingField.MainActor = player;
+        EngineLoop.Frame();
+        return player;
+    }
+
+    /// <summary>A monster of the current level with full health.</summary>
+    private static Monster Foe(int level, int instance, int define, float hp)
+    {
+        var m = new GameObject("GameATests_Monster" + instance).AddComponent<Monster>();
+        m.InstanceId = instance;
+        m._Define = new MonsterDefine { ID = define };
+        m.HpMax = m.Hp = hp;
+        LevelLoadManager.Instance.CurLevelRoot.ActorList.Add(m);
+        return m;
+    }
+
+    private static void Frames(float seconds)
+    {
+        for (float end = Time.realtimeSinceStartup + seconds; Time.realtimeSinceStartup < end;) EngineLoop.Frame();
+    }
+
+    /// <summary>Two sessions, one hosting and one joined to it, through an in-memory link.</summary>
+    private sealed class Link : IDisposable
+    {
+        public readonly Session Host, Client;
+
+        public Link(Session host, Session client)
+        {
+            (Host, Client) = (host, client);
+            var (a, b) = Pipe.Pair();
+            Assert.True(host.Host(a, 0));
+            Assert.True(client.Join(b, "pipe", 0));
+            Pump();
+            Assert.True(client.IsConnected);
+        }
+
+        public void Pump()
+        {
+            for (int i = 0; i < 8; i++) { Host.Poll(); Client.Poll(); }
+        }
+
+        public void Dispose()
+        {
+            Client.Leave();
+            Host.Leave();
+        }
+    }
+
+    /// <summary>One end of an in-memory link: what one side sends, the other receives on its next poll.</summary>
+    private sealed class Pipe : INetTransport
+    {
+        private Pipe _other;
+        private bool _connecting;
+        private readonly Queue<(byte[] Data, bool Reliable)> _inbox = new();
+
+        public static (Pipe, Pipe) Pair()
+        {
+            var a = new Pipe();
+            var b = new Pipe { _other = a };
+            a._other = b;
+            return (a, b);
+        }
+
+        public string Name => "pipe";
+        public string LocalEndpointDescription => "memory";
+        public bool IsRunning { get; private set; }
+        public bool StartHost(int port, int maxConnections) => IsRunning = true;
+
+        public bool Connect(string address, int defaultPort)
+        {
+            IsRunning = true;
+            _connecting = _other._connecting = true;
+            return true;
+        }
+
+        public void Stop() => IsRunning = false;
+
+        public void Poll()
+        {
+            if (_connecting) { _connecting = false; Connected?.Invoke(1); }
+            while (_inbox.Count > 0)
+            {
+                var (data, reliable) = _inbox.Dequeue();
+                Received?.Invoke(1, data, data.Length, reliable);
+            }
+        }
+
+        public SendResult Send(int connectionId, byte[] data, int length, bool reliable)
+        {
+            if (!_other.IsRunning) return new SendResult(SendStatus.NotConnected, reliable);
+            _other._inbox.Enqueue((data.AsSpan(0, length).ToArray(), reliable));
+            return new SendResult(SendStatus.Sent, reliable);
+        }
+
+        public void Disconnect(int connectionId) { }
+        public int GetRttMs(int connectionId) => 1;
+        public string DescribeConnection(int connectionId) => "memory";
+        public void Dispose() => Stop();
+        public event Action<int> Connected;
+        public event Action<int, string> Disconnected;
+        public event Action<int, byte[], int, bool?> Received;
+    }
+}

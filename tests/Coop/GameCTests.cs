@@ -1,0 +1,281 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using AILimitCoop;
+using AILimitCoop.Game;
+using AILimitCoop.Net;
+using BepInEx.Configuration;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Coop.Tests;
+
+/// <summary>Game/ part C: the threat table, party life, the menu's input capture and the monster host.</summary>
+public class GameCTests
+{
+    [Fact]
+    public void ThreatTableChoosesTheLeaderButHoldsItsTargetAndLetsThreatFade()
+    {
+        var t = new ThreatTable();
+        var both = new List<byte> { 0, 1 };
+        Assert.Equal(ThreatTable.None, t.Choose(new List<byte>(), 0f));
+        t.Add(0, 2f);
+        t.Add(1, 5f);
+        Assert.Equal(1, t.Choose(both, 0f));
+        t.Commit(1, 0f);
+
+        // The committed target is kept inside its hold, and after it until a challenger leads by the margin.
+        t.Add(0, 4f);
+        Assert.Equal(1, t.Choose(both, 1f));
+        Assert.Equal(1, t.Choose(both, 3f));
+        t.Add(0, 0.5f);
+        Assert.Equal(0, t.Choose(both, 3f));
+        // A target the monster may no longer pursue is given up at once.
+        Assert.Equal(0, t.Choose(new List<byte> { 0 }, 1f));
+
+        // Threat fades by a tenth a second and is forgotten once it is small.
+        t.Decay(10f);
+        Assert.Equal(6.5f * MathF.Exp(-1f), t.Score(0), 3);
+        t.Decay(60f);
+        Assert.Equal(0f, t.Score(0));
+        Assert.Equal(ThreatTable.None, t.Choose(new List<byte>(), 0f));
+        t.Clear();
+        Assert.Equal(ThreatTable.None, t.Current);
+    }
+
+    [Fact]
+    public void PartyLifeRevivesADownedTeammateOnceWhenTheHostRestsAndGivesUpAWipedLevel()
+    {
+        var rt = Runtime();
+        var player = Level(5151);
+        player.transform.position = new Vector3(4f, 0f, 2f);
+        using var link = new Link(rt.Session);
+        var answers = new List<PartyLifeMsg>();
+        link.Client.OnPartyLife += answers.Add;
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 5151, Hp = 100f, HpMax = 100f });
+        link.Pump();
+
+        // The teammate goes down and reports it twice; resting revives it once, next to the host.
+        link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 1, LevelId = 5151 });
+        link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 1, LevelId = 5151 });
+        link.Pump();
+        rt.Life.Rested();
+        link.Pump();
+        var revive = Assert.Single(answers);
+        Assert.Equal((PartyLifeKind.ReviveAtRest, 1u, 5151), (revive.Kind, revive.DeathId, revive.LevelId));
+        Assert.Equal((4f, 2f), (revive.X, revive.Z));
+
+        // A late copy of that death does not down the teammate again.
+        link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 1, LevelId = 5151 });
+        link.Pump();
+        Assert.Single(answers);
+
+        // The next death with nobody else in the level: after 3 s all down, the death goes to the game.
+        link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 2, LevelId = 5151 });
+        link.Pump();
+        Level(5152);
+        float t = Time.realtimeSinceStartup + 1000f;
+        rt.Life.Tick(t);
+        rt.Life.Tick(t + 1f);
+        link.Pump();
+        Assert.Single(answers);
+        rt.Life.Tick(t + 3.5f);
+        link.Pump();
+        Assert.Equal((PartyLifeKind.Vanish, 2u), (answers[^1].Kind, answers[^1].DeathId));
+    }
+
+    [Fact]
+    public void MenuCaptureRefusesTheGamesInputRequestsAndRestoresThemAfterClosing()
+    {
+        var rt = Runtime();
+        var focus = rt.MenuFocus;
+        var asset = ScriptableObject.CreateInstance<InputActionAsset>();
+        var map = asset.AddActionMap("Player");
+        var attack = map.AddAction("Attack");
+        var dodge = map.AddAction("Dodge");
+        attack.Enable();
+        InputManager.Instance ??= new GameObject("GameCTests_Input").AddComponent<InputManager>();
+        var before = InputManager.Instance._inputCodeGen;
+        InputManager.Instance._inputCodeGen = new GameInputActions { asset = asset };
+        try
+        {
+            // Nothing captured: the game's own requests run.
+            focus.Release();
+            Assert.True(focus.ActionRequest(dodge, true) && focus.MapRequest(map, false) && focus.AssetRequest(asset, true));
+
+            rt.MenuVisible = true;
+            focus.Tick();
+            Assert.True(focus.Blocked);
+            Assert.False(attack.enabled);
+            // While captured the game's requests are refused and remembered: the last one per action wins.
+            Assert.False(focus.MapRequest(map, true));
+            Assert.False(focus.ActionRequest(attack, false));
+            Assert.False(attack.enabled || dodge.enabled);
+
+            // Closing lingers 0.12 s, then hands everything back as the game last asked.
+            rt.MenuVisible = false;
+            focus.Tick();
+            Assert.True(focus.Blocked);
+            for (int i = 0; i < 10; i++) EngineLoop.Frame();
+            focus.Tick();
+            Assert.False(focus.Blocked);
+            Assert.False(attack.enabled);
+            Assert.True(dodge.enabled);
+        }
+        finally
+        {
+            rt.MenuVisible = false;
+            focus.Release();
+            InputManager.Instance._inputCodeGen = before;
+        }
+    }
+
+    [Fact]
+    public void MonsterHostSampleReachesTheTeammateAsAMonsterBatch()
+    {
+        var rt = Runtime();
+        Level(5252);
+        var level = LevelLoadManager.Instance.CurLevelRoot;
+        var monster = new GameObject("GameCTests_Monster").AddComponent<Monster>();
+        monster.transform.SetParent(level.transform, false);
+        monster.transform.position = new Vector3(3f, 0f, 4f);
+        monster.InstanceId = 31;
+        level.ActorList.Add(monster);
+        using var link = new Link(rt.Session);
+        var got = new List<MonsterState>();
+        link.Client.OnMonsterBatch += (_, _, count, reader) =>
+        {
+            for (int i = 0; i < count; i++) { var s = new MonsterState(); s.ReadInto(reader); got.Add(s); }
+        };
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 5252, Hp = 100f, HpMax = 100f });
+        link.Pump();
+
+        float t = Time.realtimeSinceStartup + 1000f;
+        rt.MonsterHost.Tick(t, 5252, false);
+        link.Pump();
+        var alive = Assert.Single(got, s => s.InstanceId == 31);
+        Assert.Equal((3f, 4f, 0), (alive.X, alive.Z, (int)(alive.Flags & MonsterFlags.Dead)));
+
+        // A monster that dies streams its death: the first dying sample plain, the next ones marked.
+        monster.Hp = 0f;
+        got.Clear();
+        rt.MonsterHost.Tick(t + 1f, 5252, false);
+        rt.MonsterHost.Tick(t + 1.2f, 5252, false);
+        link.Pump();
+        Assert.Equal(2, got.Count);
+        Assert.Equal(MonsterFlags.Dead, got[0].Flags & (MonsterFlags.Dead | MonsterFlags.DeathStream));
+        Assert.Equal(MonsterFlags.Dead | MonsterFlags.DeathStream, got[1].Flags & (MonsterFlags.Dead | MonsterFlags.DeathStream));
+    }
+
+    /// <summary>The co-op runtime, made once for the run.</summary>
+    private static CoopRuntime Runtime()
+    {
+        if (CoopRuntime.Instance == null)
+        {
+            if (CoopConfig.PatchGroups == null)
+                CoopConfig.Bind(new ConfigFile(Path.Combine(Path.GetTempPath(), $"gamec-{Environment.ProcessId}.cfg"), false));
+            CoopRuntime.Create();
+        }
+        return CoopRuntime.Instance;
+    }
+
+    /// <summary>The game loads a level: its root and id, and the local player at the origin.</summary>
+    private static Player Level(int id)
+    {
+        LevelLoadManager.Instance ??= new GameObject("GameCTests_Levels").AddComponent<LevelLoadManager>();
+        LocalPlayerController._Instance_k__BackingField ??= new GameObject("GameCTests_Control").AddComponent<LocalPlayerController>();
+        var root = new GameObject("GameCTests_Level" + id).AddComponent<LevelRoot>();
+        root.LevelModel = new LevelModel { ID = id };
+        LevelLoadManager.Instance.CurLevelRoot = root;
+        LevelLoadManager.Instance.LoadingLevel = false;
+        var player = new GameObject("GameCTests_Player").AddComponent<Player>();
+        LocalPlayerController._Instance_k__BackingField.MainActor = player;
+        EngineLoop.Frame();
+        return player;
+    }
+
+    /// <summary>The runtime's session hosting, with a second session joined to it through an in-memory link.</summary>
+    private sealed class Link : IDisposable
+    {
+        public readonly Session Client = new();
+        private readonly Session _host;
+
+        public Link(Session host)
+        {
+            _host = host;
+            var (a, b) = Pipe.Pair();
+            Assert.True(host.Host(a, 0));
+            Assert.True(Client.Join(b, "pipe", 0));
+            Pump();
+            Assert.True(Client.IsConnected);
+        }
+
+        public void Pump()
+        {
+            for (int i = 0; i < 8; i++) { _host.Poll(); Client.Poll(); }
+        }
+
+        public void Dispose()
+        {
+            Client.Leave();
+            _host.Leave();
+        }
+    }
+
+    /// <summary>One end of an in-memory link: what one side sends, the other receives on its next poll.</summary>
+    private sealed class Pipe : INetTransport
+    {
+        private Pipe _other;
+        private bool _connecting;
+        private readonly Queue<(byte[] Data, bool Reliable)> _inbox = new();
+
+        public static (Pipe, Pipe) Pair()
+        {
+            var a = new Pipe();
+            var b = new Pipe { _other = a };
+            a._other = b;
+            return (a, b);
+        }
+
+        public string Name => "pipe";
+        public string LocalEndpointDescription => "memory";
+        public bool IsRunning { get; private set; }
+        public bool StartHost(int port, int maxConnections) => IsRunning = true;
+
+        public bool Connect(string address, int defaultPort)
+        {
+            IsRunning = true;
+            _connecting = _other._connecting = true;
+            return true;
+        }
+
+        public void Stop() => IsRunning = false;
+
+        public void Poll()
+        {
+            if (_connecting) { _connecting = false; Connected?.Invoke(1); }
+            while (_inbox.Count > 0)
+            {
+                var (data, reliable) = _inbox.Dequeue();
+                Received?.Invoke(1, data, data.Length, reliable);
+            }
+        }
+
+        public SendResult Send(int connectionId, byte[] data, int length, bool reliable)
+        {
+            if (!_other.IsRunning) return new SendResult(SendStatus.NotConnected, reliable);
+            _other._inbox.Enqueue((data.AsSpan(0, length).ToArray(), reliable));
+            return new SendResult(SendStatus.Sent, reliable);
+        }
+
+        public void Disconnect(int connectionId) { }
+        public int GetRttMs(int connectionId) => 1;
+        public string DescribeConnection(int connectionId) => "memory";
+        public void Dispose() => Stop();
+        public event Action<int> Connected;
+        public event Action<int, string> Disconnected;
+        public event Action<int, byte[], int, bool?> Received;
+    }
+}

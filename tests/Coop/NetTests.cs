@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using AILimitCoop.Net;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AILimitCoop.Tests
+{
+    /// <summary>The co-op's sessions over loopback UDP, as CoopRuntime runs them, and the wire they speak.</summary>
+    public class NetTests
+    {
+        // ---- the wire ----
+
+        static NetReader Reread(NetWriter w, MsgId expected)
+        {
+            var r = new NetReader(w.Buffer, 0, w.Length);
+            Assert.Equal(expected, (MsgId)r.Byte());
+            return r;
+        }
+
+        static NetReader Written(Action<NetWriter> write, MsgId expected)
+        {
+            var w = new NetWriter();
+            write(w);
+            return Reread(w, expected);
+        }
+
+        [Fact]
+        public void SessionMessagesRoundTrip()
+        {
+            var hello = HelloMsg.Read(Written(new HelloMsg { Version = 48, Name = "Ann", SteamId = 7, GameBuild = "b1" }.Write, MsgId.Hello));
+            Assert.Equal(((ushort)48, "Ann", 7UL, "b1"), (hello.Version, hello.Name, hello.SteamId, hello.GameBuild));
+
+            var welcome = new WelcomeMsg { YourPeerId = 2, YourGeneration = 5, HostName = "Host", PvpAllowed = true, SyncWeakPoints = true,
+                Peers = new List<PeerInfo> { new PeerInfo { PeerId = 0, Name = "Host", Generation = 3 } } };
+            var back = WelcomeMsg.Read(Written(welcome.Write, MsgId.Welcome));
+            Assert.Equal(((byte)2, 5u, "Host", true, true), (back.YourPeerId, back.YourGeneration, back.HostName, back.PvpAllowed, back.SyncWeakPoints));
+            Assert.Equal("Host", Assert.Single(back.Peers).Name);
+
+            Assert.Equal("full", RejectMsg.Read(Written(new RejectMsg { Reason = "full" }.Write, MsgId.Reject)).Reason);
+            Assert.Equal((byte)4, PeerJoinedMsg.Read(Written(new PeerJoinedMsg { Peer = new PeerInfo { PeerId = 4, Name = "Bo" } }.Write, MsgId.PeerJoined)).Peer.PeerId);
+            Assert.Equal(9u, PeerLeftMsg.Read(Written(new PeerLeftMsg { PeerId = 4, Generation = 9 }.Write, MsgId.PeerLeft)).Generation);
+            Assert.Equal("hi", ChatMsg.Read(Written(new ChatMsg { PeerId = 1, Text = "hi" }.Write, MsgId.Chat)).Text);
+
+            // A ping carries the sender's own round trip; the pong comes back under its own id.
+            var ping = PingMsg.Read(Written(w => new PingMsg { SendTime = 1.5f, RttMs = 42 }.Write(w), MsgId.Ping));
+            Assert.Equal((1.5f, (ushort)42), (ping.SendTime, ping.RttMs));
+            Assert.Equal((ushort)42, PingMsg.Read(Written(w => ping.Write(w, isPong: true), MsgId.Pong)).RttMs);
+
+            // The party colour and emblem travel with the equipment and count as a change.
+            var equip = new PlayerEquipMsg { Name = "Ann", WeaponDefineId = 3, Color = 2, Emblem = 5 };
+            var equipBack = PlayerEquipMsg.Read(Written(equip.Write, MsgId.PlayerEquip));
+            Assert.Equal(((byte)2, (byte)5), (equipBack.Color, equipBack.Emblem));
+            Assert.True(equip.SameAs(equipBack));
+            Assert.False(equip.SameAs(new PlayerEquipMsg { Name = "Ann", WeaponDefineId = 3, Color = 3, Emblem = 5 }));
+        }
+
+        [Fact]
+        public void GameMessagesRoundTripAndKeepTheirRanges()
+        {
+            // A summon with its companions, and the notice that it is gone.
+            var summon = new SummonSpawnMsg { Simulator = 2, LevelId = 10101, InstanceId = SummonIds.Make(2, 7), SummonDefine = 11,
+                MonsterDefine = 12, X = 1, Y = 2, Z = 3, RotY = 90, Flags = SummonFlags.Helper };
+            summon.Companions.AddRange(new[] { 5, 6 });
+            var w = new NetWriter();
+            summon.Write(w);
+            var summonBack = SummonSpawnMsg.Read(Reread(w, MsgId.SummonSpawn));
+            Assert.Equal(((byte)2, summon.InstanceId, 12, 90f, true, false), (summonBack.Simulator, summonBack.InstanceId, summonBack.MonsterDefine, summonBack.RotY, summonBack.Helper, summonBack.Gone));
+            Assert.Equal(new[] { 5, 6 }, summonBack.Companions);
+            var gone = SummonSpawnMsg.GoneOf(10101, summon.InstanceId, 2);
+            w.Reset(); gone.Write(w);
+            Assert.True(SummonSpawnMsg.Read(Reread(w, MsgId.SummonSpawn)).Gone);
+            Assert.Throws<FormatException>(() => new SummonSpawnMsg { LevelId = 10101, InstanceId = 42 }.Write(new NetWriter()));
+
+            // A ghost hit carries its reach shape only when it has one, and is read to the last byte.
+            var hit = new GhostHitMsg { HitId = 3, SimulatorPeerId = 1, VictimPeerId = 2, LevelId = 10101, InstanceId = 4,
+                Path = AttackPath.SpearThrust, ImpactTime = GhostHitMsg.NoImpactTime, ReachR = 1.5f, ReachAX = 1, ReachBZ = 2 };
+            var hitBack = GhostHitMsg.Read(Written(hit.Write, MsgId.GhostHit));
+            Assert.Equal((true, 1.5f, 1f, 2f, AttackPath.SpearThrust), (hitBack.HasReach, hitBack.ReachR, hitBack.ReachAX, hitBack.ReachBZ, hitBack.Path));
+            hit.ReachR = 0;
+            Assert.False(GhostHitMsg.Read(Written(hit.Write, MsgId.GhostHit)).HasReach);
+
+            // Animator plays and visibility changes keep their state and path.
+            var fx = MonsterFxMsg.Read(Written(new MonsterFxMsg { Kind = MonsterFxKind.Animator, LevelId = 1, Effect = "Attack01", Parent = "Body/Arm" }.Write, MsgId.MonsterFx));
+            Assert.Equal(("Attack01", "Body/Arm"), (fx.Effect, fx.Parent));
+            Assert.Equal("Body", MonsterFxMsg.Read(Written(new MonsterFxMsg { Kind = MonsterFxKind.Active, Effect = "1", Parent = "Body" }.Write, MsgId.MonsterFx)).Parent);
+
+            // The kinds the callers send lie inside the ranges the messages accept.
+            var presentation = new BossPresentationMsg { Level = 1, Epoch = 1, Revision = 1 };
+            presentation.Entries.Add((7, BossPresentationFlags.Bar | BossPresentationFlags.Door));
+            Assert.True(presentation.Valid);
+            foreach (var kind in new[] { GuardianFightKind.Start, GuardianFightKind.Count, GuardianFightKind.Reset, GuardianFightKind.End, GuardianFightKind.Grant, GuardianFightKind.Request })
+                Assert.True(new GuardianFightMsg { LevelId = 1, Kind = kind }.IsValid, kind.ToString());
+            foreach (var kind in new[] { PartyLifeKind.Down, PartyLifeKind.Alive, PartyLifeKind.Rest })
+            {
+                var life = PartyLifeMsg.Read(Written(new PartyLifeMsg { Kind = kind, DeathId = 1, LevelId = 1 }.Write, MsgId.PartyLife));
+                Assert.True(life.IsReport, kind.ToString());
+            }
+            Assert.False(new PartyLifeMsg { Kind = PartyLifeKind.ReviveAfterBoss }.IsReport);
+            Assert.True(new BossShowMsg { LevelId = 1, Kind = BossShowKind.Grab }.IsValid);
+        }
+
+        // ---- sessions over loopback UDP ----
+
+        static int FreePort()
+        {
+            using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)s.LocalEndPoint!).Port;
+        }
+
+        /// <summary>Polls the sessions (as CoopRuntime.Update does each frame) until done, for at most 5 s (or the time given).</summary>
+        static bool Pump(Func<bool> done, params Action[] polls) => PumpFor(5000, done, polls);
+
+        static bool PumpFor(int milliseconds, Func<bool> done, params Action[] polls)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < milliseconds)
+            {
+                foreach (var poll in polls) poll();
+                if (done()) return true;
+                Thread.Sleep(5);
+            }
+            return false;
+        }
+
+        static Session Hosting(out int port, INetTransport transport = null, int maxPlayers = 4)
+        {
+            var host = new Session { LocalName = "Hostess", MaxPlayers = maxPlayers };
+            port = FreePort();
+            Assert.True(host.Host(transport ?? new UdpTransport(), port), host.StatusText);
+            return host;
+        }
+
+        static Session Joining(Session host, int port, string name)
+        {
+            var guest = new Session { LocalName = name };
+            Assert.True(guest.Join(new UdpTransport(), "127.0.0.1:" + port, 7777));
+            Pump(() => guest.State != SessionState.Connecting, host.Poll, guest.Poll);
+            return guest;
+        }
+
+        [Fact]
+        public void HandshakeChatPingsAndLeave()
+        {
+            var host = Hosting(out int port);
+            var ann = Joining(host, port, "Ann");
+            var bo = Joining(host, port, "Bo");
+            try
+            {
+                Assert.True(ann.IsConnected, ann.StatusText);
+                Assert.Equal(((byte)1, (byte)2), (ann.LocalPeerId, bo.LocalPeerId));
+                Assert.Equal(new[] { "Ann", "Bo" }, host.Peers.Select(p => p.Name));
+                Assert.True(Pump(() => ann.Peers.Count == 2, host.Poll, ann.Poll, bo.Poll));
+                Assert.Equal("Hostess", ann.GetPeer(0).Name);
+                Assert.Equal("Bo", ann.GetPeer(2).Name);
+
+                // A guest's line reaches the host and, relayed, the other guest; the host's reaches both.
+                var heard = new List<string>();
+                host.OnChat += (p, text) => heard.Add($"host<{p.Id}:{text}");
+                bo.OnChat += (p, text) => heard.Add($"bo<{p.Id}:{text}");
+                ann.OnChat += (p, text) => heard.Add($"ann<{p.Id}:{text}");
+                ann.SendChat("hello");
+                host.SendChat("welcome");
+                Assert.True(Pump(() => heard.Count == 4, host.Poll, ann.Poll, bo.Poll), string.Join(", ", heard));
+                Assert.Equal(new[] { "ann<0:welcome", "bo<0:welcome", "bo<1:hello", "host<1:hello" }, heard.OrderBy(h => h));
+
+                // The guest pings the host and learns its round trip.
+                Assert.True(Pump(() => ann.HostRttSeconds > 0, host.Poll, ann.Poll, bo.Poll));
+
+                bo.Leave();
+                Assert.True(Pump(() => host.Peers.Count == 1 && ann.Peers.Count == 1, host.Poll, ann.Poll));
+                Assert.Null(ann.GetPeer(2));
+            }
+            finally { bo.Leave(); ann.Leave(); host.Leave(); }
+        }
+
+        [Fact]
+        public void RefusalsFullLockedDeclinedAndOtherVersion()
+        {
+            var full = Hosting(out int fullPort, maxPlayers: 2);
+            var host = Hosting(out int port);
+            var guests = new List<Session>();
+            try
+            {
+                // A full party takes no more connections: the newcomer never gets in.
+                var ann = Joining(full, fullPort, "Ann");
+                var late = new Session { LocalName = "Late" };
+                guests.AddRange(new[] { ann, late });
+                Assert.True(ann.IsConnected, ann.StatusText);
+                Assert.True(late.Join(new UdpTransport(), "127.0.0.1:" + fullPort, 7777));
+                Assert.False(PumpFor(1000, () => late.State != SessionState.Connecting, full.Poll, late.Poll));
+                Assert.Single(full.Peers);
+
+                host.Locked = true;
+                var locked = Joining(host, port, "Locked");
+                guests.Add(locked);
+                Assert.Equal(SessionState.Failed, locked.State);
+                Assert.Equal(SessionText.Refusal(SessionText.Locked), locked.StatusText);
+                Assert.False(locked.AllowAutoJoinRetry);
+
+                // Asked first: the newcomer waits, and the host's no refuses it.
+                host.Locked = false;
+                host.NeedsApproval = _ => true;
+                var asking = new Session { LocalName = "Asking" };
+                guests.Add(asking);
+                Assert.True(asking.Join(new UdpTransport(), "127.0.0.1:" + port, 7777));
+                Assert.True(Pump(() => host.JoinRequests.Count == 1 && asking.StatusText == SessionText.WaitingForHost, host.Poll, asking.Poll));
+                Assert.True(host.AnswerJoin(host.JoinRequests[0], accept: false));
+                Assert.True(Pump(() => asking.State == SessionState.Failed, host.Poll, asking.Poll));
+                Assert.Equal(SessionText.Refusal(SessionText.Declined), asking.StatusText);
+                host.NeedsApproval = null;
+
+                // A build of another protocol is told so.
+                string reason = null;
+                var old = new UdpTransport();
+                old.Connected += id =>
+                {
+                    var w = new NetWriter();
+                    new HelloMsg { Version = 47, Name = "Old" }.Write(w);
+                    old.Send(id, w.Buffer, w.Length, true);
+                };
+                old.Received += (id, data, length, reliable) =>
+                {
+                    var r = new NetReader(data, 0, length);
+                    if ((MsgId)r.Byte() == MsgId.Reject) reason = RejectMsg.Read(r).Reason;
+                };
+                Assert.True(old.Connect("127.0.0.1:" + port, 7777));
+                Assert.True(Pump(() => reason != null, host.Poll, old.Poll));
+                old.Dispose();
+                Assert.Equal("Couldn't join: you and the host have different mod versions. Both need the same one.", SessionText.Refusal(reason));
+                Assert.Empty(host.Peers);
+            }
+            finally
+            {
+                foreach (var guest in guests) guest.Leave();
+                host.Leave();
+                full.Leave();
+            }
+        }
+
+        /// <summary>UDP with every connection carrying one Steam id, as the Steam transport would verify it.</summary>
+        sealed class SteamIdentified : INetTransport, ISteamIdentityTransport
+        {
+            public const ulong Id = 76561190000000042;
+            readonly UdpTransport _udp = new();
+            public Func<ulong, bool> IsSteamIdBlocked { get; set; }
+            public ulong GetSteamId(int connectionId) => Id;
+            public string Name => _udp.Name;
+            public string LocalEndpointDescription => _udp.LocalEndpointDescription;
+            public bool IsRunning => _udp.IsRunning;
+            public bool StartHost(int port, int maxConnections) => _udp.StartHost(port, maxConnections);
+            public bool Connect(string address, int defaultPort) => _udp.Connect(address, defaultPort);
+            public void Stop() => _udp.Stop();
+            public void Poll() => _udp.Poll();
+            public SendResult Send(int connectionId, byte[] data, int length, bool reliable) => _udp.Send(connectionId, data, length, reliable);
+            public void Disconnect(int connectionId) => _udp.Disconnect(connectionId);
+            public int GetRttMs(int connectionId) => _udp.GetRttMs(connectionId);
+            public string DescribeConnection(int connectionId) => _udp.DescribeConnection(connectionId);
+            public event Action<int> Connected { add => _udp.Connected += value; remove => _udp.Connected -= value; }
+            public event Action<int, string> Disconnected { add => _udp.Disconnected += value; remove => _udp.Disconnected -= value; }
+            public event Action<int, byte[], int, bool?> Received { add => _udp.Received += value; remove => _udp.Received -= value; }
+            public void Dispose() => _udp.Dispose();
+        }
+
+        [Fact]
+        public void BanKicksAndRefusesTheSteamIdAgain()
+        {
+            var host = Hosting(out int port, new SteamIdentified());
+            var ann = Joining(host, port, "Ann");
+            Session again = null;
+            try
+            {
+                Assert.True(ann.IsConnected, ann.StatusText);
+                Assert.True(host.CanBan(host.Peers[0]));
+                Assert.True(host.Kick(host.Peers[0], ban: true));
+                Assert.True(Pump(() => ann.State == SessionState.Failed, host.Poll, ann.Poll));
+                Assert.Equal(SessionText.Refusal(SessionText.Banned), ann.StatusText);
+                Assert.True(host.SteamBans.Contains(SteamIdentified.Id));
+                Assert.Empty(host.Peers);
+
+                again = Joining(host, port, "Ann again");
+                Assert.Equal(SessionText.Refusal(SessionText.Banned), again.StatusText);
+                Assert.Empty(host.Peers);
+            }
+            finally { again?.Leave(); ann.Leave(); host.Leave(); }
+        }
+    }
+}

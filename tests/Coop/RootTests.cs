@@ -1,0 +1,177 @@
+using System;
+using System.IO;
+using AILimitCoop;
+using AILimitCoop.Dev;
+using AILimitCoop.Game;
+using AILimitCoop.UI;
+using BepInEx;
+using BepInEx.Configuration;
+using Logic;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using Xunit;
+using KeyCode = BepInEx.Unity.IL2CPP.UnityEngine.KeyCode;
+
+namespace Coop.Tests;
+
+/// <summary>The co-op's root pieces: the key reader, the monster index, the dev console, the Chinese table.</summary>
+public class RootTests
+{
+    [Fact]
+    public void KeyPressIsTakenOnceByTheFirstPollThatSeesIt()
+    {
+        var keys = new KeyEdge();
+        var f5 = Keyboard.current[Key.F5];
+        f5.Set(1);
+        EngineLoop.Frame();
+        // BeforeInputUpdate and Update both poll the menu key in one frame: only the first gets it.
+        Assert.True(keys.Pressed(KeyCode.F5));
+        Assert.False(keys.Pressed(KeyCode.F5));
+        EngineLoop.Frame();
+        Assert.False(keys.Pressed(KeyCode.F5));
+        Assert.True(keys.Held(KeyCode.F5));
+        f5.Set(0);
+        EngineLoop.Frame();
+        Assert.False(keys.Pressed(KeyCode.F5));
+        Assert.False(keys.Held(KeyCode.F5));
+        f5.Set(1);
+        EngineLoop.Frame();
+        Assert.True(keys.Pressed(KeyCode.F5));
+        f5.Set(0);
+        EngineLoop.Frame();
+        // A cleared binding (None) and keys without a virtual key are never read.
+        Assert.False(keys.Pressed(KeyCode.None));
+        Assert.Equal(0, KeyEdge.ToVirtualKey(KeyCode.None));
+        Assert.Equal(0, KeyEdge.ToVirtualKey(KeyCode.Mouse0));
+        Assert.Equal(0x74, KeyEdge.ToVirtualKey(KeyCode.F5));
+        Assert.Equal(0x05, KeyEdge.ToVirtualKey(KeyCode.Mouse3));
+    }
+
+    [Fact]
+    public void MonsterIndexFindsRebuildsAndCountsMisses()
+    {
+        var level = new GameObject("RootTests_Level").AddComponent<LevelRoot>();
+        level.LevelModel = new LevelModel { ID = 4242 };
+        var before = LevelLoadManager.Instance?.CurLevelRoot;
+        LevelLoadManager.Instance ??= new GameObject("RootTests_Managers").AddComponent<LevelLoadManager>();
+        LevelLoadManager.Instance.CurLevelRoot = level;
+        try
+        {
+            var first = Spawn(level, 7);
+            var index = new MonsterIndex();
+            Assert.Same(first, index.Find(7));
+            Assert.Equal(1, index.RebuildCount);
+
+            // A monster spawned after the build is found by the early rebuild once the retry time has passed.
+            var second = Spawn(level, 8);
+            Assert.Null(index.Find(8));
+            Assert.Equal(1, index.MissCount);
+            Frames(0.6f);
+            Assert.Same(second, index.Find(8));
+            Assert.Equal(2, index.RebuildCount);
+
+            // Misses within the retry time don't walk the level again.
+            Assert.Null(index.Find(99));
+            Assert.Null(index.Find(99));
+            Assert.Equal(2, index.RebuildCount);
+            Assert.Equal(3, index.MissCount);
+
+            // The index is read again every RefreshSeconds, and at once for another level.
+            Frames(2.1f);
+            Assert.Same(first, index.Find(7));
+            Assert.Equal(3, index.RebuildCount);
+            level.LevelModel = new LevelModel { ID = 4243 };
+            EngineLoop.Frame();
+            Assert.Same(first, index.Find(7));
+            Assert.Equal(4, index.RebuildCount);
+        }
+        finally
+        {
+            LevelLoadManager.Instance.CurLevelRoot = before;
+            UnityEngine.Object.Destroy(level.gameObject);
+        }
+    }
+
+    [Fact]
+    public void CommandFileIsRunLineByLineIntoTheAnswerFile()
+    {
+        if (CoopConfig.DevCommands == null) CoopConfig.Bind(new ConfigFile(Path.Combine(Path.GetTempPath(), $"root-{Environment.ProcessId}.cfg"), false));
+        var was = CoopConfig.DevCommands.Value;
+        CoopConfig.DevCommands.Value = true;
+        var cmd = Path.Combine(Paths.BepInExRootPath, "coop_cmd" + InstanceProfile.FileSuffix + ".txt");
+        var answers = Path.Combine(Paths.BepInExRootPath, "coop_out" + InstanceProfile.FileSuffix + ".txt");
+        Directory.CreateDirectory(Paths.BepInExRootPath);
+        File.Delete(answers);
+        File.WriteAllLines(cmd, new[] { "# a comment", "", "nosuchword", "monsters x", "ITEMCLONE 5", "after 2" });
+        try
+        {
+            new DevCommands(CoopRuntime.Instance).Poll(1e6f);
+            var text = File.ReadAllText(answers);
+            Assert.False(File.Exists(cmd));
+            Assert.Contains("unknown command 'nosuchword'", text);
+            // A throwing command is answered with its error and the lines after it still run; the
+            // word is matched in any case and the rest of the line goes to its handler.
+            Assert.Contains("!! 'monsters x' failed: FormatException", text);
+            Assert.Contains("usage: itemclone src newId", text);
+            Assert.Contains("usage: after seconds command", text);
+            Assert.DoesNotContain("comment", text);
+        }
+        finally
+        {
+            CoopConfig.DevCommands.Value = was;
+        }
+    }
+
+    [Fact]
+    public void ShippedChineseTableTranslatesTheMenu()
+    {
+        using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("AILimitCoop.Lang.zh-CN.tsv"))
+        using (var reader = new StreamReader(stream!))
+            Assert.Empty(Loc.Load(reader.ReadToEnd()));
+        LocalizationManager.Instance ??= new LocalizationManager();
+        var language = LocalizationManager.Instance.CurLanguage;
+        // The game's language is read at most once a second.
+        LocalizationManager.Instance.CurLanguage = SystemLanguage.ChineseSimplified;
+        Frames(1.1f);
+        GameLanguage.Tick(Time.realtimeSinceStartup);
+        try
+        {
+            Assert.True(Loc.Chinese);
+            Assert.Equal("设置", Loc.T("SETTINGS"));
+            // Slots carry numbers and names through, translated themselves where the table has them.
+            Assert.Equal("距离 12 米", Loc.T("12 m away"));
+            Assert.Equal("主持联机的按键：F6", Loc.T("Key for HOST SESSION: F6"));
+            // A joined line is translated part by part.
+            Assert.Equal("主持中  /  STEAM", Loc.T("HOSTING  /  STEAM"));
+            // A button's label comes from the button lines first.
+            Assert.Equal("主持", Loc.Button("HOST"));
+            Assert.Equal("房主", Loc.T("HOST"));
+            Assert.Equal("Nothing like this", Loc.T("Nothing like this"));
+            Loc.Verbatim++;
+            Assert.Equal("SETTINGS", Loc.T("SETTINGS"));
+            Loc.Verbatim--;
+        }
+        finally
+        {
+            LocalizationManager.Instance.CurLanguage = language;
+            Frames(1.1f);
+            GameLanguage.Tick(Time.realtimeSinceStartup);
+        }
+        Assert.Equal("SETTINGS", Loc.T("SETTINGS"));
+    }
+
+    static Monster Spawn(LevelRoot level, int instanceId)
+    {
+        var monster = new GameObject("RootTests_Monster" + instanceId).AddComponent<Monster>();
+        monster.transform.SetParent(level.transform, false);
+        monster.InstanceId = instanceId;
+        level.ActorList.Add(monster);
+        return monster;
+    }
+
+    static void Frames(float seconds)
+    {
+        for (var t = 0f; t < seconds; t += EngineLoop.FrameSeconds) EngineLoop.Frame();
+    }
+}
