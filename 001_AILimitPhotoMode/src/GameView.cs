@@ -3,7 +3,7 @@ using UnityEngine;
 namespace AILimitPhotoMode;
 
 /// <summary>
-/// Null-safe reads of the game's state, the same way AI LIMIT Together reads it: a missing scene or
+/// Null-safe reads of the game's state, the same way the co-op plugin reads it: a missing scene or
 /// manager reads as "not there" rather than throwing.
 /// </summary>
 internal static class GameView

@@ -1,7 +1,7 @@
 namespace AILimitPhotoMode;
 
 /// <summary>
-/// What another mod that runs photo mode (AI LIMIT Together's photo bridge) tells it. Attach it through
+/// What another mod that runs photo mode (the co-op plugin's photo bridge) tells it. Attach it through
 /// PhotoModeApi.Attach.
 /// </summary>
 public interface IPhotoHost

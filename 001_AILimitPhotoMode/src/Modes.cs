@@ -1,6 +1,6 @@
 namespace AILimitPhotoMode;
 
-/// <summary>How the plugin runs: on its own, driven by AI LIMIT Together, or off beside a Together without the bridge.</summary>
+/// <summary>How the plugin runs: on its own, driven by the co-op plugin, or off beside a co-op build without the bridge.</summary>
 internal enum PluginMode
 {
     Standalone,

@@ -6,7 +6,7 @@ using UnityEngine.InputSystem;
 namespace AILimitPhotoMode;
 
 /// <summary>
-/// Runs photo mode without AI LIMIT Together: a behaviour of its own drives PhotoMode's Tick each frame and
+/// Runs photo mode without the co-op plugin: a behaviour of its own drives PhotoMode's Tick each frame and
 /// the overlay's OnGUI, takes the game's input actions while photo mode is open, and with [Dev] Commands on
 /// reads BepInEx/photomode_cmd.txt.
 /// </summary>

@@ -12,9 +12,9 @@ public class IActor : CustomMonoBehaviour
     public string GetCurrentStateName() { return default; }
     public float GetHPMax() { return default; }
     public float GetHp() { return default; }
-    public Vector3 GetPosition() { return default; }
-    public Transform GetRootTransform() { return default; }
-    public string GetName() { return default; }
+    public Vector3 GetPosition() => transform.position;
+    public Transform GetRootTransform() => transform;
+    public string GetName() => name;
 }
 
 namespace Logic
@@ -22,6 +22,11 @@ namespace Logic
     public class Monster : IActor
     {
         public float BattleRange;
+        /// <summary>The scene's instance id, plain state the host or a test sets.</summary>
+        public int InstanceId;
+        /// <summary>Health lives in the actor model, where the co-op writes it too.</summary>
+        public float Hp { get => _ActorModel.HP.Value; set => _ActorModel.HP.Value = value; }
+        public float HpMax { get => _ActorModel.HPMax.Value; set => _ActorModel.HPMax.Value = value; }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ChangeConfidence(float p0, ActorDefine.ConfidenceChangeType p1) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -39,7 +44,7 @@ namespace Logic
         public float GetAIActiveDistance() { return default; }
         public float GetAIActiveDownHeight() { return default; }
         public float GetAIActiveUpHeight() { return default; }
-        public ActorInitInfo GetActorInitInfo() { return default; }
+        public ActorInitInfo GetActorInitInfo() => new ActorInitInfo { ActorInstanceID = InstanceId };
         public Animator GetAnimator() { return default; }
         public Il2CppReferenceArray<Behaviour> GetAudioSources() { return default; }
         public float GetAuditoryDistance() { return default; }
@@ -52,16 +57,16 @@ namespace Logic
         public string GetCurrentStateName() { return default; }
         public int GetDefineId() { return default; }
         public GameDef.FactionType GetFaction() { return default; }
-        public float GetHPMax() { return default; }
-        public float GetHp() { return default; }
+        public float GetHPMax() => HpMax;
+        public float GetHp() => Hp;
         public LockPoint GetLockPointByIndex(int index) { return default; }
-        public string GetName() { return default; }
+        public string GetName() => name;
         public UnityEngine.AI.NavMeshAgent? GetNavMeshAgent() { return default; }
-        public Vector3 GetPosition() { return default; }
+        public Vector3 GetPosition() => transform.position;
         public float GetSightDistance() { return default; }
         public Transform GetSkeleton(ActorDefine.SkeletonType p0) { return default; }
         public IActor GetTargetActor() { return default; }
-        public int GetUniqueId() { return default; }
+        public int GetUniqueId() => InstanceId;
         public void Hide(bool p0) { }
         public void IncreaseHp(float delta) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -98,7 +103,7 @@ namespace Logic
         public void Sleep(bool want) { }
         public bool TargetInSight(Transform target, float viewAngle) { return default; }
         public float ViewAngle;
-        public SenseGame.Logic.CommonModel _ActorModel;
+        public SenseGame.Logic.CommonModel _ActorModel = SenseGame.Logic.CommonModel.Full(100f);
         public bool _CanSeeAndHear;
         public MonsterDefine _Define;
         public bool _ForceDisableBT;

@@ -345,6 +345,13 @@ namespace SenseGame.Logic
         public SyncValue<bool> RealInvincible;
         public SyncValue<bool> BuffInvincible;
         public SyncValue<Vector2> CameraOriginInputDir;
+
+        /// <summary>A model at full health, every value present.</summary>
+        public static CommonModel Full(float hp) => new()
+        {
+            HP = new() { Value = hp }, HPMax = new() { Value = hp }, Confidence = new(), IsInvincible = new(),
+            RealInvincible = new(), BuffInvincible = new(), CameraOriginInputDir = new(),
+        };
     }
 }
 

@@ -199,10 +199,13 @@ public class AudioManager : ProcedureMonoSingleton<AudioManager>
     public bool CGPause;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMainAudioPlayer(Transform p0) { }
-    public GameDef.AudioType GetNowMusicType() { return default; }
-    public bool IsPlayingAreaBgm() { return default; }
-    public void PlayMusic(GameDef.AudioType p0) { }
-    public void SwitchToAreaBgm() { }
+    /// <summary>What plays: a track of its own, or the area's music.</summary>
+    public GameDef.AudioType Music;
+    public bool AreaBgm = true;
+    public GameDef.AudioType GetNowMusicType() => Music;
+    public bool IsPlayingAreaBgm() => AreaBgm;
+    public void PlayMusic(GameDef.AudioType p0) { Music = p0; AreaBgm = false; }
+    public void SwitchToAreaBgm() { Music = default; AreaBgm = true; }
 }
 
 public class UiHPPool : ProcedureMonoSingleton<UiHPPool>

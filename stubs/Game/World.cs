@@ -133,7 +133,7 @@ public class Player : IActor
     public void Sleep() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnRegisterInputEvent() { }
-    public SenseGame.Logic.CommonModel _ActorModel;
+    public SenseGame.Logic.CommonModel _ActorModel = SenseGame.Logic.CommonModel.Full(100f);
     public CharacterController _CharacterController;
     public GameDef.PlayerDefine _Define;
     public string _Id;
@@ -187,7 +187,7 @@ public class LevelRoot : CustomMonoBehaviour
 {
     public LevelModel LevelModel { get; set; }
     public string SceneName { get; set; }
-    public Il2CppSystem.Collections.Generic.List<Monster> ActorList;
+    public Il2CppSystem.Collections.Generic.List<Monster> ActorList = new();
     public Il2CppSystem.Collections.Generic.List<SceneSettingDef.ActorSetting> AllActorSettings;
     public void PreloadMonsterBehaviorTree(SceneSettingDef.ActorSetting setting) { }
     [MethodImpl(MethodImplOptions.NoInlining)]

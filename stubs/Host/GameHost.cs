@@ -23,6 +23,7 @@ public sealed class GameHost
     public static readonly string[] AllPlugins = { "AILimitCoop", "AILimitPhotoMode" };
 
     GameObject _level, _player, _camera, _ui, _managers;
+    ProcedureManager _procedure;
     public bool Quit { get; private set; }
 
     /// <summary>Starts the chainloader on the named plugin assemblies, found beside the host.</summary>
@@ -39,6 +40,7 @@ public sealed class GameHost
         LevelLoadManager.Instance = _managers.AddComponent<LevelLoadManager>();
         LocalPlayerController._Instance_k__BackingField = _managers.AddComponent<LocalPlayerController>();
         InputManager.Instance = _managers.AddComponent<InputManager>();
+        _procedure = _managers.AddComponent<ProcedureManager>();
         var asset = ScriptableObject.CreateInstance<InputActionAsset>();
         var map = asset.AddActionMap("Player");
         foreach (var a in new[] { "Move", "Look", "Attack", "Dodge", "Map" }) map.AddAction(a);
@@ -91,6 +93,9 @@ public sealed class GameHost
                 return "";
             case "hit":
                 if (_player) _player.GetComponent<Player>().Hp -= F(0);
+                return "";
+            case "save":
+                (ArchiveManager.Instance ??= _managers.AddComponent<ArchiveManager>()).SaveAllArchiveData();
                 return "";
             case "quit": Quit = true; return "";
             default: return $"unknown line: {line}";
@@ -148,7 +153,8 @@ public sealed class GameHost
     /// <summary>The game loads a level: its root and id, the local player at the origin, the main camera and the HUD.</summary>
     void Level(int id)
     {
-        Title();
+        var playing = _level;
+        Title(false);
         _level = new GameObject("LevelRoot_" + id);
         var root = _level.AddComponent<LevelRoot>();
         root.LevelModel = new LevelModel { ID = id };
@@ -188,6 +194,9 @@ public sealed class GameHost
 
         _ui = new GameObject("HUD");
         _ui.AddComponent<Canvas>();
+        // The game starts its logic when a save is loaded, and loads a new scene when going from level to level.
+        if (playing) _procedure.OnLoadNewScene();
+        else _procedure.StartGameInitAllLogic();
     }
 
     static GameObject Part(GameObject parent, string name)
@@ -209,8 +218,9 @@ public sealed class GameHost
     }
 
     /// <summary>The game goes back to its title screen: no level, no local player, no game camera.</summary>
-    void Title()
+    void Title(bool close = true)
     {
+        if (close && _level) _procedure.CloseAllLogic();
         foreach (var go in new[] { _level, _player, _camera, _ui })
             if (go) UnityEngine.Object.Destroy(go);
         LevelLoadManager.Instance.CurLevelRoot = null;

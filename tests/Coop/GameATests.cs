@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using AILimitCoop;
 using AILimitCoop.Game;
 using AILimitCoop.Net;
-using AILimitCoop.Util;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using Logic;
 using UnityEngine;
@@ -24,7 +20,8 @@ public class GameATests
     {
         var rt = Runtime();
         Level(6101);
-        var monster = Foe(6101, 41, 9001, 1000f);
+        var monster = Foe(41, 9001, 1000f);
+        float resist = rt.Session.ConfiguredBreakResistPerExtraPlayer;
         rt.Session.ConfiguredEnemyHpPerExtraPlayer = 0.5f;
         rt.Session.ConfiguredBreakResistPerExtraPlayer = 1f;
         using (var link = new Link(rt.Session, new Session()))
@@ -35,7 +32,7 @@ public class GameATests
 
             // Two players: half again as much health, full health kept full; the break limit halves.
             rt.HealthScaling.UpdateSimulator(monster, true);
-            Assert.Equal((1500f, 1500f), (monster.HpMax, monster.Hp));
+            Assert.Equal((1500f, 1500f), Health(monster));
             Assert.Equal(0.5f, BreakScaling.Scale(monster), 3);
 
             // The teammate leaves for another level: the break limit follows, the locked health doesn't.
@@ -44,11 +41,12 @@ public class GameATests
             Assert.Equal(1, EnemyHealthScaling.PlayersHere(rt.Session));
             Assert.Equal(1f, BreakScaling.Scale(monster));
             rt.HealthScaling.UpdateSimulator(monster, true);
-            Assert.Equal(1500f, monster.HpMax);
-            monster.Hp = 750f;
+            Assert.Equal(1500f, Health(monster).Max);
+            monster._ActorModel.HP.Value = 750f;
         }
         // The session ends: the authored maximum comes back with the same share of health.
-        Assert.Equal((1000f, 500f), (monster.HpMax, monster.Hp));
+        Assert.Equal((1000f, 500f), Health(monster));
+        rt.Session.ConfiguredBreakResistPerExtraPlayer = resist;
     }
 
     [Fact]
@@ -218,7 +216,9 @@ public class GameATests
         Assert.Equal(((ushort)0b10, (ushort)0b10), (got[^1].Watching, got[^1].Votes));
 
         // The intro ends; the cutscene stays recent for the spacing window only.
+        Assert.Contains("local(started=True ended=False", rt.Encounters.Describe());
         rt.Encounters.TimelineEnded(director);
+        Assert.Contains("local(started=True ended=True", rt.Encounters.Describe());
         Assert.True(rt.Encounters.BossCutsceneRecent(8f));
         Frames(8.5f);
         Assert.False(rt.Encounters.BossCutsceneRecent(8f));
@@ -229,19 +229,21 @@ public class GameATests
     {
         var rt = Runtime();
         Level(6301);
-        var boss = Foe(6301, 61, 1299, 1000f);
+        if (!rt.GameActive) rt.OnGameStart();
+        var boss = Foe(61, 1299, 1000f);
         boss._Define.MyActorType = GameDef.ActorType.Boss;
-        boss._Define.CombatBGM = (GameDef.AudioType)7;
+        boss._Define.CombatBGM = 7;
         var audio = new GameObject("GameATests_Audio").AddComponent<AudioManager>();
         ProcedureMonoSingleton<AudioManager>._Instance_k__BackingField = audio;
         var host = new Session();
         using var link = new Link(host, rt.Session);
         host.SendPlayerState(new PlayerStateMsg { LevelId = 6301, Hp = 100f, HpMax = 100f });
         link.Pump();
+        Frames(15f); // past the loaded level's reset rechecks
 
         // A client hears the boss track with no fight anywhere: kept under 10 s, put back after.
         audio.PlayMusic((GameDef.AudioType)7);
-        float t = Time.realtimeSinceStartup;
+        float t = Time.realtimeSinceStartup + 1f;
         int watchdog = rt.Music.WatchdogCleared, fallback = rt.Music.FallbackCleared;
         rt.Music.Tick(t);
         rt.Music.Tick(t + 5f);
@@ -269,7 +271,6 @@ public class GameATests
         var player = Level(6401);
         using var link = new Link(rt.Session, new Session());
         var logged = new List<string>();
-        Log.Init(new ManualLogSource("GameATests"));
         Action<LogLevel, string, string> listen = (_, _, line) => { lock (logged) logged.Add(line); };
         ManualLogSource.Logged += listen;
         try
@@ -301,48 +302,30 @@ public class GameATests
         finally { ManualLogSource.Logged -= listen; }
     }
 
-    /// <summary>The co-op runtime, made once for the run.</summary>
-    private static CoopRuntime Runtime()
-    {
-        if (CoopRuntime.Instance == null)
-        {
-            if (CoopConfig.PatchGroups == null)
-                CoopConfig.Bind(new ConfigFile(Path.Combine(Path.GetTempPath(), $"gamea-{Environment.ProcessId}.cfg"), false));
-            CoopRuntime.Create();
-        }
-        return CoopRuntime.Instance;
-    }
+    private static CoopRuntime Runtime() => World.Runtime;
 
-    /// <summary>The game loads a level: its root and id, and the local player at the origin.</summary>
     private static Player Level(int id)
     {
-        LevelLoadManager.Instance ??= new GameObject("GameATests_Levels").AddComponent<LevelLoadManager>();
-        LocalPlayerController._Instance_k__BackingField ??= new GameObject("GameATests_Control").AddComponent<LocalPlayerController>();
-        var root = new GameObject("GameATests_Level" + id).AddComponent<LevelRoot>();
-        root.LevelModel = new LevelModel { ID = id };
-        LevelLoadManager.Instance.CurLevelRoot = root;
-        LevelLoadManager.Instance.LoadingLevel = false;
-        var player = new GameObject("GameATests_Player").AddComponent<Player>();
-        LocalPlayerController._Instance_k__BackingField.MainActor = player;
-        EngineLoop.Frame();
+        var player = World.Level(id);
+        LevelLoadManager.Instance.CurLevelRoot.ActorList ??= new Il2CppSystem.Collections.Generic.List<Monster>();
         return player;
     }
 
     /// <summary>A monster of the current level with full health.</summary>
-    private static Monster Foe(int level, int instance, int define, float hp)
+    private static Monster Foe(int instance, int define, float hp)
     {
         var m = new GameObject("GameATests_Monster" + instance).AddComponent<Monster>();
         m.InstanceId = instance;
         m._Define = new MonsterDefine { ID = define };
         m.HpMax = m.Hp = hp;
+        m._ActorModel = new SenseGame.Logic.CommonModel { HP = new SyncValue<float> { Value = hp }, HPMax = new SyncValue<float> { Value = hp } };
         LevelLoadManager.Instance.CurLevelRoot.ActorList.Add(m);
         return m;
     }
 
-    private static void Frames(float seconds)
-    {
-        for (float end = Time.realtimeSinceStartup + seconds; Time.realtimeSinceStartup < end;) EngineLoop.Frame();
-    }
+    private static (float Max, float Hp) Health(Monster m) => (m._ActorModel.HPMax.Value, m._ActorModel.HP.Value);
+
+    private static void Frames(float seconds) => World.Host.Frames((int)(seconds * 60f) + 1);
 
     /// <summary>Two sessions, one hosting and one joined to it, through an in-memory link.</summary>
     private sealed class Link : IDisposable

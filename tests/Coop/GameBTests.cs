@@ -18,8 +18,7 @@ public class GameBTests
     [Fact]
     public void HooksApplyInstallsEveryPatchAndSkipsADisabledGroup()
     {
-        if (CoopConfig.PatchGroups == null)
-            CoopConfig.Bind(new ConfigFile(Path.Combine(Path.GetTempPath(), $"gameb-{Environment.ProcessId}.cfg"), false));
+        _ = World.Runtime;
         var classes = typeof(Hooks).GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
             .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0).ToList();
         int monster = classes.Count(t => Hooks.GroupOf(t) == "Monster");
@@ -29,7 +28,7 @@ public class GameBTests
         {
             Reapply("Lifecycle, Ghost;Hit,overlay");
             Assert.Equal((classes.Count - monster, 0, monster), (Hooks.Applied, Hooks.Failed, Hooks.Skipped));
-            Assert.DoesNotContain("com.ailimit.coop", Harmony.GetPatchInfo(decreaseHp)?.Owners ?? new string[0]);
+            Assert.DoesNotContain("com.ailimit.coop", (System.Collections.Generic.IEnumerable<string>)Harmony.GetPatchInfo(decreaseHp)?.Owners ?? Array.Empty<string>());
 
             Reapply(defaults);
             Assert.Equal((classes.Count, 0, 0), (Hooks.Applied, Hooks.Failed, Hooks.Skipped));
@@ -40,7 +39,10 @@ public class GameBTests
 
     private static void Reapply(string groups)
     {
-        new Harmony("com.ailimit.coop").UnpatchAll("com.ailimit.coop");
+        // Each method loses all of the co-op's patches at once, so no half-unpatched method is rebuilt.
+        var harmony = new Harmony("com.ailimit.coop");
+        foreach (var method in Harmony.GetAllPatchedMethods().ToList())
+            harmony.Unpatch(method, HarmonyPatchType.All, "com.ailimit.coop");
         Hooks.Applied = Hooks.Failed = Hooks.Skipped = 0;
         CoopConfig.PatchGroups.Value = groups;
         Hooks.Apply();

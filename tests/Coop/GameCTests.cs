@@ -169,17 +169,8 @@ public class GameCTests
         Assert.Equal(MonsterFlags.Dead | MonsterFlags.DeathStream, got[1].Flags & (MonsterFlags.Dead | MonsterFlags.DeathStream));
     }
 
-    /// <summary>The co-op runtime, made once for the run.</summary>
-    private static CoopRuntime Runtime()
-    {
-        if (CoopRuntime.Instance == null)
-        {
-            if (CoopConfig.PatchGroups == null)
-                CoopConfig.Bind(new ConfigFile(Path.Combine(Path.GetTempPath(), $"gamec-{Environment.ProcessId}.cfg"), false));
-            CoopRuntime.Create();
-        }
-        return CoopRuntime.Instance;
-    }
+    /// <summary>The co-op runtime, as Plugin.Load made it.</summary>
+    private static CoopRuntime Runtime() => World.Runtime;
 
     /// <summary>The game loads a level: its root and id, and the local player at the origin.</summary>
     private static Player Level(int id)

@@ -189,13 +189,14 @@ namespace AILimitCoop.Tests
             var guests = new List<Session>();
             try
             {
-                // A full party takes no more connections: the newcomer never gets in.
+                // A full party tells the newcomer so, and it never gets in.
                 var ann = Joining(full, fullPort, "Ann");
-                var late = new Session { LocalName = "Late" };
-                guests.AddRange(new[] { ann, late });
+                guests.Add(ann);
                 Assert.True(ann.IsConnected, ann.StatusText);
-                Assert.True(late.Join(new UdpTransport(), "127.0.0.1:" + fullPort, 7777));
-                Assert.False(PumpFor(1000, () => late.State != SessionState.Connecting, full.Poll, late.Poll));
+                var late = Joining(full, fullPort, "Late");
+                guests.Add(late);
+                Assert.True(Pump(() => late.State == SessionState.Failed, full.Poll, late.Poll));
+                Assert.Equal("Couldn't join: the session is full.", late.StatusText);
                 Assert.Single(full.Peers);
 
                 host.Locked = true;

@@ -5,7 +5,6 @@ using AILimitCoop.Dev;
 using AILimitCoop.Game;
 using AILimitCoop.UI;
 using BepInEx;
-using BepInEx.Configuration;
 using Logic;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -22,29 +21,29 @@ public class RootTests
     public void KeyPressIsTakenOnceByTheFirstPollThatSeesIt()
     {
         var keys = new KeyEdge();
-        var f5 = Keyboard.current[Key.F5];
-        f5.Set(1);
+        var f3 = Keyboard.current[Key.F3];
+        f3.Set(1);
         EngineLoop.Frame();
         // BeforeInputUpdate and Update both poll the menu key in one frame: only the first gets it.
-        Assert.True(keys.Pressed(KeyCode.F5));
-        Assert.False(keys.Pressed(KeyCode.F5));
+        Assert.True(keys.Pressed(KeyCode.F3));
+        Assert.False(keys.Pressed(KeyCode.F3));
         EngineLoop.Frame();
-        Assert.False(keys.Pressed(KeyCode.F5));
-        Assert.True(keys.Held(KeyCode.F5));
-        f5.Set(0);
+        Assert.False(keys.Pressed(KeyCode.F3));
+        Assert.True(keys.Held(KeyCode.F3));
+        f3.Set(0);
         EngineLoop.Frame();
-        Assert.False(keys.Pressed(KeyCode.F5));
-        Assert.False(keys.Held(KeyCode.F5));
-        f5.Set(1);
+        Assert.False(keys.Pressed(KeyCode.F3));
+        Assert.False(keys.Held(KeyCode.F3));
+        f3.Set(1);
         EngineLoop.Frame();
-        Assert.True(keys.Pressed(KeyCode.F5));
-        f5.Set(0);
+        Assert.True(keys.Pressed(KeyCode.F3));
+        f3.Set(0);
         EngineLoop.Frame();
         // A cleared binding (None) and keys without a virtual key are never read.
         Assert.False(keys.Pressed(KeyCode.None));
         Assert.Equal(0, KeyEdge.ToVirtualKey(KeyCode.None));
         Assert.Equal(0, KeyEdge.ToVirtualKey(KeyCode.Mouse0));
-        Assert.Equal(0x74, KeyEdge.ToVirtualKey(KeyCode.F5));
+        Assert.Equal(0x72, KeyEdge.ToVirtualKey(KeyCode.F3));
         Assert.Equal(0x05, KeyEdge.ToVirtualKey(KeyCode.Mouse3));
     }
 
@@ -96,25 +95,26 @@ public class RootTests
     [Fact]
     public void CommandFileIsRunLineByLineIntoTheAnswerFile()
     {
-        if (CoopConfig.DevCommands == null) CoopConfig.Bind(new ConfigFile(Path.Combine(Path.GetTempPath(), $"root-{Environment.ProcessId}.cfg"), false));
+        _ = World.Runtime;
         var was = CoopConfig.DevCommands.Value;
         CoopConfig.DevCommands.Value = true;
         var cmd = Path.Combine(Paths.BepInExRootPath, "coop_cmd" + InstanceProfile.FileSuffix + ".txt");
         var answers = Path.Combine(Paths.BepInExRootPath, "coop_out" + InstanceProfile.FileSuffix + ".txt");
-        Directory.CreateDirectory(Paths.BepInExRootPath);
         File.Delete(answers);
-        File.WriteAllLines(cmd, new[] { "# a comment", "", "nosuchword", "monsters x", "ITEMCLONE 5", "after 2" });
+        File.WriteAllLines(cmd, new[] { "# a comment", "", "nosuchword", "monsters x", "ITEMCLONE 5", "show build", "fakeghost", "fakeghost" });
         try
         {
-            new DevCommands(CoopRuntime.Instance).Poll(1e6f);
+            // The runtime's Update polls the file twice a second, deletes it and answers each line.
+            Assert.True(World.Until(() => !File.Exists(cmd) && File.Exists(answers)));
             var text = File.ReadAllText(answers);
-            Assert.False(File.Exists(cmd));
             Assert.Contains("unknown command 'nosuchword'", text);
             // A throwing command is answered with its error and the lines after it still run; the
             // word is matched in any case and the rest of the line goes to its handler.
             Assert.Contains("!! 'monsters x' failed: FormatException", text);
             Assert.Contains("usage: itemclone src newId", text);
-            Assert.Contains("usage: after seconds command", text);
+            Assert.Contains(Plugin.Name + " " + Plugin.DisplayVersion, text);
+            Assert.Contains("fake ghost on", text);
+            Assert.Contains("fake ghost off", text);
             Assert.DoesNotContain("comment", text);
         }
         finally

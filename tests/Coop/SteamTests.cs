@@ -55,6 +55,8 @@ namespace AILimitCoop.Tests
 
             protected override Assembly Load(AssemblyName name)
             {
+                // One Harmony in the process: its patch state is shared by every copy of it.
+                if (name.Name == "0Harmony") return null;
                 var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
                 return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
             }
@@ -163,8 +165,10 @@ namespace AILimitCoop.Tests
                 Assert.Equal("an older version", (string)games[2].VersionText);
                 Assert.Equal(1, (int)ann.Get("SteamLobby", "Joinable"));
 
-                // Bo's rich presence shows him to his friends as hosting; Cy advertises nothing.
-                var friend = Assert.Single((IEnumerable<object>)ann.Call("SteamPresence", "JoinableFriends", Now));
+                // Bo's rich presence shows him to his friends as hosting (the scan takes a few frames); Cy advertises nothing.
+                IEnumerable<object> Friends() => ann.Call("SteamPresence", "JoinableFriends", Now);
+                Assert.True(Pump(2000, () => Friends().Any(), ann));
+                var friend = Assert.Single(Friends());
                 Assert.Equal("Bo [" + BoId + "]", friend.ToString());
             }
             finally { bo.Session.Leave(); }

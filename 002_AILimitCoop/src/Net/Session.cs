@@ -297,7 +297,8 @@ namespace AILimitCoop.Net
             }
             _transport = transport;
             Subscribe();
-            if (!_transport.StartHost(port, MaxPlayers - 1))
+            // One connection beyond the party, so the session itself can tell a newcomer it is full.
+            if (!_transport.StartHost(port, MaxPlayers))
             {
                 Unsubscribe();
                 _transport = null;
