@@ -676,8 +676,14 @@ public class BaseGetHit : CustomMonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CommomGethit(Transform p0, ActorDefine.FightType p1, Vector3 p2, Vector3 p3, Vector3 p4, FinalAttackInfo p5) { }
     public void GeneralHitReact(Transform attacker, Vector3 direction) { }
-    public void GetHit(IActor attacker, ActorDefine.FightType p1, Vector3 acd, Vector3 bd, Vector3 pos, Il2CppSystem.Nullable<FinalAttackInfo> fin) { }
-    public Monster GetOwner() { return default; }
+    /// <summary>A hit with its final attack info takes its total hurt off the owning monster's health.</summary>
+    public void GetHit(IActor attacker, ActorDefine.FightType p1, Vector3 acd, Vector3 bd, Vector3 pos, Il2CppSystem.Nullable<FinalAttackInfo> fin)
+    {
+        var owner = GetOwner();
+        if (owner != null && fin != null && fin.hasValue) owner.Hp = Math.Max(0f, owner.Hp - fin.value.TotalHurt);
+    }
+    /// <summary>The monster the hurtbox sits on.</summary>
+    public Monster GetOwner() => GetComponentInParent<Monster>();
     public void SetOwner(IActor actor) { }
 }
 

@@ -19,7 +19,7 @@ public class GameATests
     public void EnemyHealthAndBreakScaleWithThePlayersInTheLevelAndComeBackAtSessionEnd()
     {
         var rt = Runtime();
-        Level(6101);
+        World.Level(6101);
         var monster = Foe(41, 9001, 1000f);
         float resist = rt.Session.ConfiguredBreakResistPerExtraPlayer;
         rt.Session.ConfiguredEnemyHpPerExtraPlayer = 0.5f;
@@ -187,7 +187,7 @@ public class GameATests
     public void HostStartsTheSharedIntroForTheTeammateAndKnowsTheCutsceneIsRecent()
     {
         var rt = Runtime();
-        Level(10101);
+        World.Level(10101);
         using var link = new Link(rt.Session, new Session());
         var got = new List<EncounterState>();
         link.Client.OnEncounterState += got.Add;
@@ -228,7 +228,7 @@ public class GameATests
     public void BossMusicLeftPlayingGoesBackToTheAreaAfterTheQuietRunOrTheBossDeath()
     {
         var rt = Runtime();
-        Level(6301);
+        World.Level(6301);
         if (!rt.GameActive) rt.OnGameStart();
         var boss = Foe(61, 1299, 1000f);
         boss._Define.MyActorType = GameDef.ActorType.Boss;
@@ -268,7 +268,7 @@ public class GameATests
     public void StuckChestViewIsReportedAndEndedOnceWhileAClosedOneIsForgotten()
     {
         var rt = Runtime();
-        var player = Level(6401);
+        var player = World.Level(6401);
         using var link = new Link(rt.Session, new Session());
         var logged = new List<string>();
         Action<LogLevel, string, string> listen = (_, _, line) => { lock (logged) logged.Add(line); };
@@ -304,13 +304,6 @@ public class GameATests
 
     private static CoopRuntime Runtime() => World.Runtime;
 
-    private static Player Level(int id)
-    {
-        var player = World.Level(id);
-        LevelLoadManager.Instance.CurLevelRoot.ActorList ??= new Il2CppSystem.Collections.Generic.List<Monster>();
-        return player;
-    }
-
     /// <summary>A monster of the current level with full health.</summary>
     private static Monster Foe(int instance, int define, float hp)
     {
@@ -318,7 +311,6 @@ public class GameATests
         m.InstanceId = instance;
         m._Define = new MonsterDefine { ID = define };
         m.HpMax = m.Hp = hp;
-        m._ActorModel = new SenseGame.Logic.CommonModel { HP = new SyncValue<float> { Value = hp }, HPMax = new SyncValue<float> { Value = hp } };
         LevelLoadManager.Instance.CurLevelRoot.ActorList.Add(m);
         return m;
     }
@@ -326,86 +318,4 @@ public class GameATests
     private static (float Max, float Hp) Health(Monster m) => (m._ActorModel.HPMax.Value, m._ActorModel.HP.Value);
 
     private static void Frames(float seconds) => World.Host.Frames((int)(seconds * 60f) + 1);
-
-    /// <summary>Two sessions, one hosting and one joined to it, through an in-memory link.</summary>
-    private sealed class Link : IDisposable
-    {
-        public readonly Session Host, Client;
-
-        public Link(Session host, Session client)
-        {
-            (Host, Client) = (host, client);
-            var (a, b) = Pipe.Pair();
-            Assert.True(host.Host(a, 0));
-            Assert.True(client.Join(b, "pipe", 0));
-            Pump();
-            Assert.True(client.IsConnected);
-        }
-
-        public void Pump()
-        {
-            for (int i = 0; i < 8; i++) { Host.Poll(); Client.Poll(); }
-        }
-
-        public void Dispose()
-        {
-            Client.Leave();
-            Host.Leave();
-        }
-    }
-
-    /// <summary>One end of an in-memory link: what one side sends, the other receives on its next poll.</summary>
-    private sealed class Pipe : INetTransport
-    {
-        private Pipe _other;
-        private bool _connecting;
-        private readonly Queue<(byte[] Data, bool Reliable)> _inbox = new();
-
-        public static (Pipe, Pipe) Pair()
-        {
-            var a = new Pipe();
-            var b = new Pipe { _other = a };
-            a._other = b;
-            return (a, b);
-        }
-
-        public string Name => "pipe";
-        public string LocalEndpointDescription => "memory";
-        public bool IsRunning { get; private set; }
-        public bool StartHost(int port, int maxConnections) => IsRunning = true;
-
-        public bool Connect(string address, int defaultPort)
-        {
-            IsRunning = true;
-            _connecting = _other._connecting = true;
-            return true;
-        }
-
-        public void Stop() => IsRunning = false;
-
-        public void Poll()
-        {
-            if (_connecting) { _connecting = false; Connected?.Invoke(1); }
-            while (_inbox.Count > 0)
-            {
-                var (data, reliable) = _inbox.Dequeue();
-                Received?.Invoke(1, data, data.Length, reliable);
-            }
-        }
-
-        public SendResult Send(int connectionId, byte[] data, int length, bool reliable)
-        {
-            if (!_other.IsRunning) return new SendResult(SendStatus.NotConnected, reliable);
-            _other._inbox.Enqueue((data.AsSpan(0, length).ToArray(), reliable));
-            return new SendResult(SendStatus.Sent, reliable);
-        }
-
-        public void Disconnect(int connectionId) { }
-        public int GetRttMs(int connectionId) => 1;
-        public string DescribeConnection(int connectionId) => "memory";
-        public void Dispose() => Stop();
-        public event Action<int> Connected;
-        public event Action<int, string> Disconnected;
-        public event Action<int, byte[], int, bool?> Received;
-    }
 }

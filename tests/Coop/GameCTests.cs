@@ -49,7 +49,7 @@ public class GameCTests
     public void PartyLifeRevivesADownedTeammateOnceWhenTheHostRestsAndGivesUpAWipedLevel()
     {
         var rt = Runtime();
-        var player = Level(5151);
+        var player = World.Level(5151);
         player.transform.position = new Vector3(4f, 0f, 2f);
         using var link = new Link(rt.Session);
         var answers = new List<PartyLifeMsg>();
@@ -75,7 +75,7 @@ public class GameCTests
         // The next death with nobody else in the level: after 3 s all down, the death goes to the game.
         link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 2, LevelId = 5151 });
         link.Pump();
-        Level(5152);
+        World.Level(5152);
         float t = Time.realtimeSinceStartup + 1000f;
         rt.Life.Tick(t);
         rt.Life.Tick(t + 1f);
@@ -136,7 +136,7 @@ public class GameCTests
     public void MonsterHostSampleReachesTheTeammateAsAMonsterBatch()
     {
         var rt = Runtime();
-        Level(5252);
+        World.Level(5252);
         var level = LevelLoadManager.Instance.CurLevelRoot;
         var monster = new GameObject("GameCTests_Monster").AddComponent<Monster>();
         monster.transform.SetParent(level.transform, false);
@@ -172,101 +172,4 @@ public class GameCTests
     /// <summary>The co-op runtime, as Plugin.Load made it.</summary>
     private static CoopRuntime Runtime() => World.Runtime;
 
-    /// <summary>The game loads a level: its root and id, and the local player at the origin.</summary>
-    private static Player Level(int id)
-    {
-        LevelLoadManager.Instance ??= new GameObject("GameCTests_Levels").AddComponent<LevelLoadManager>();
-        LocalPlayerController._Instance_k__BackingField ??= new GameObject("GameCTests_Control").AddComponent<LocalPlayerController>();
-        var root = new GameObject("GameCTests_Level" + id).AddComponent<LevelRoot>();
-        root.LevelModel = new LevelModel { ID = id };
-        LevelLoadManager.Instance.CurLevelRoot = root;
-        LevelLoadManager.Instance.LoadingLevel = false;
-        var player = new GameObject("GameCTests_Player").AddComponent<Player>();
-        LocalPlayerController._Instance_k__BackingField.MainActor = player;
-        EngineLoop.Frame();
-        return player;
-    }
-
-    /// <summary>The runtime's session hosting, with a second session joined to it through an in-memory link.</summary>
-    private sealed class Link : IDisposable
-    {
-        public readonly Session Client = new();
-        private readonly Session _host;
-
-        public Link(Session host)
-        {
-            _host = host;
-            var (a, b) = Pipe.Pair();
-            Assert.True(host.Host(a, 0));
-            Assert.True(Client.Join(b, "pipe", 0));
-            Pump();
-            Assert.True(Client.IsConnected);
-        }
-
-        public void Pump()
-        {
-            for (int i = 0; i < 8; i++) { _host.Poll(); Client.Poll(); }
-        }
-
-        public void Dispose()
-        {
-            Client.Leave();
-            _host.Leave();
-        }
-    }
-
-    /// <summary>One end of an in-memory link: what one side sends, the other receives on its next poll.</summary>
-    private sealed class Pipe : INetTransport
-    {
-        private Pipe _other;
-        private bool _connecting;
-        private readonly Queue<(byte[] Data, bool Reliable)> _inbox = new();
-
-        public static (Pipe, Pipe) Pair()
-        {
-            var a = new Pipe();
-            var b = new Pipe { _other = a };
-            a._other = b;
-            return (a, b);
-        }
-
-        public string Name => "pipe";
-        public string LocalEndpointDescription => "memory";
-        public bool IsRunning { get; private set; }
-        public bool StartHost(int port, int maxConnections) => IsRunning = true;
-
-        public bool Connect(string address, int defaultPort)
-        {
-            IsRunning = true;
-            _connecting = _other._connecting = true;
-            return true;
-        }
-
-        public void Stop() => IsRunning = false;
-
-        public void Poll()
-        {
-            if (_connecting) { _connecting = false; Connected?.Invoke(1); }
-            while (_inbox.Count > 0)
-            {
-                var (data, reliable) = _inbox.Dequeue();
-                Received?.Invoke(1, data, data.Length, reliable);
-            }
-        }
-
-        public SendResult Send(int connectionId, byte[] data, int length, bool reliable)
-        {
-            if (!_other.IsRunning) return new SendResult(SendStatus.NotConnected, reliable);
-            _other._inbox.Enqueue((data.AsSpan(0, length).ToArray(), reliable));
-            return new SendResult(SendStatus.Sent, reliable);
-        }
-
-        public void Disconnect(int connectionId) { }
-        public int GetRttMs(int connectionId) => 1;
-        public string DescribeConnection(int connectionId) => "memory";
-        public void Dispose() => Stop();
-        public event Action<int> Connected;
-        public event Action<int, string> Disconnected;
-        public event Action<int, byte[], int, bool?> Received;
-    }
 }
