@@ -161,7 +161,6 @@ public class PlayerMachine : StateMachine<Player, PlayerMachine>
     public void ModifiCameraParamByMonsterEventCallBack(Monster p0, bool p1) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAnimatorMove() { }
-    public Player Owner;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PreStateLateUpdate() { }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -104,7 +104,12 @@ public sealed class GameHost
 
     public void Frames(int n)
     {
-        for (var i = 0; i < n; i++) EngineLoop.Frame();
+        for (var i = 0; i < n; i++)
+        {
+            EngineLoop.Frame();
+            // R3 is the game's lock-on button: the local player's machine takes the press.
+            if (Gamepad.current?.rightStickButton.wasPressedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.TargetCallBack();
+        }
     }
 
     static Key ParseKey(string name) => name.ToLowerInvariant() switch
@@ -158,9 +163,16 @@ public sealed class GameHost
         _level = new GameObject("LevelRoot_" + id);
         var root = _level.AddComponent<LevelRoot>();
         root.LevelModel = new LevelModel { ID = id };
+        // The level's ground under the origin, which the view ray meets.
+        var ground = new GameObject("Ground").AddComponent<BoxCollider>();
+        ground.transform.SetParent(_level.transform, false);
+        ground.center = new Vector3(0, -0.5f, 0);
+        ground.size = new Vector3(500, 1, 500);
         root.SceneName = "Level_" + id;
         LevelLoadManager.Instance.CurLevelRoot = root;
         LevelLoadManager.Instance.LoadingLevel = false;
+        // The loaded save: the player's archive (level, new-game count).
+        (PlayerSys.Instance ??= _managers.AddComponent<PlayerSys>()).Archive ??= new ArchiveDef.ArchiveData { _Level = 1 };
 
         _player = new GameObject("Player");
         var player = _player.AddComponent<Player>();
@@ -185,6 +197,9 @@ public sealed class GameHost
             prefab.SetActive(false);
             UnityEngine.StandIn.Assets.Prefabs[PlayerPrefab] = prefab;
         }
+        // The local player's state machine, which takes its button callbacks.
+        player.Machine = _player.AddComponent<PlayerMachine>();
+        player.Machine.Owner = player;
 
         _camera = new GameObject("Main Camera") { tag = "MainCamera" };
         _camera.AddComponent<Camera>();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -7,6 +8,7 @@ using AILimitCoop.Game;
 using AILimitCoop.Net;
 using BepInEx.Configuration;
 using HarmonyLib;
+using UnityEngine;
 using Xunit;
 
 namespace Coop.Tests;
@@ -99,5 +101,125 @@ public class GameBTests
             Assert.False(HolidayItemCatalog.InShop(hat, new DateTime(2025, 11, 30)));
         }
         Assert.False(HolidayItemCatalog.InShop((HolidayItemCatalog.Item)null, new DateTime(2025, 10, 31)));
+    }
+
+    [Fact]
+    public void HitOnAMonsterSimulatedElsewhereIsForwardedAndItsSimulatorAppliesItOnce()
+    {
+        var rt = World.Runtime;
+        var player = Level(7301);
+        var theirs = Foe(731, 500f, 2);
+        var ours = Foe(732, 500f, 1);
+        using var link = new Link(rt.Session);
+        var got = new List<MonsterHitMsg>();
+        link.Client.OnMonsterHit += (_, m) => got.Add(m);
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        Assert.True(World.Until(() =>
+        {
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 7301, Hp = 100f, HpMax = 100f, X = 3f });
+            link.Pump();
+            return rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp != null;
+        }));
+        rt.Authority.Assign(731, link.Client.LocalPeerId);
+
+        // The local player's hit on the teammate's monster goes to the teammate; the copy here still shows it.
+        var hurtbox = theirs.GetComponentsInChildren<BaseGetHit>()[1];
+        float theirHp = theirs.Hp, ourHp = ours.Hp;
+        Assert.True(HitRelay.OnCommonGetHit(hurtbox, player.transform, (ActorDefine.FightType)1, Vector3.forward,
+            Vector3.back, new Vector3(1f, 1f, 0f), new FinalAttackInfo { TotalHurt = 40 }));
+        link.Pump();
+        var sent = Assert.Single(got);
+        Assert.Equal((7301, 731, (byte)0, (byte)1, 40, 1f), (sent.LevelId, sent.InstanceId, sent.AttackerPeerId, sent.HurtboxIndex, sent.Final.TotalHurt, sent.PX));
+        Assert.Equal(theirHp, theirs.Hp);
+
+        // The teammate's hit on this side's monster, sent twice, lands once.
+        var (epoch, attempt) = rt.Encounters.Stamp(732);
+        var hit = new MonsterHitMsg { HitId = 9, LevelId = 7301, InstanceId = 732, FightType = 1, AttackerInstanceId = -1,
+            EncounterEpoch = epoch, EncounterAttempt = attempt, Final = new FinalAttackInfoData { TotalHurt = 40 } };
+        link.Client.SendMonsterHit(hit);
+        link.Client.SendMonsterHit(hit);
+        link.Pump();
+        Assert.Equal(ourHp - 40f, ours.Hp);
+    }
+
+    [Fact]
+    public void ForwardedHitsAreJudgedTimedAndCancelledByTheirRules()
+    {
+        // The victim's reaction against the forwarded hit: accepted once, each stale field refused.
+        var ledger = new ForwardedHitLedger();
+        var sent = new ForwardedHit { VictimPeer = 1, HitId = 5, LevelId = 7302, InstanceId = 40, OwnerEpoch = 3,
+            EncounterEpoch = 2, EncounterAttempt = 1, Actor = 77, Path = AttackPath.Melee, ForwardedAt = 10f };
+        ledger.Record(sent);
+        var facts = new AttackerFacts { LevelId = 7302, Mine = true, OwnerEpoch = 3, EncounterEpoch = 2,
+            EncounterAttempt = 1, Actor = 77, Alive = true };
+        var reply = new GhostHitResultMsg { VictimPeerId = 1, HitId = 5, LevelId = 7302, InstanceId = 40,
+            EncounterEpoch = 2, EncounterAttempt = 1, Path = AttackPath.Melee, FightType = 4 };
+        ReactionVerdict Judge(GhostHitResultMsg r, AttackerFacts f, float now = 10.5f) => ledger.Validate(r, _ => f, now, out _);
+        Assert.Equal(ReactionVerdict.ActorDead, Judge(reply, facts with { Alive = false }));
+        Assert.Equal(ReactionVerdict.ActorReplaced, Judge(reply, facts with { Actor = 78 }));
+        Assert.Equal(ReactionVerdict.OwnershipChanged, Judge(reply, facts with { Mine = false }));
+        Assert.Equal(ReactionVerdict.Expired, Judge(reply, facts, 11.6f));
+        Assert.Equal(ReactionVerdict.WrongPath, Judge(reply with { FightType = 2 }, facts));
+        Assert.Equal(ReactionVerdict.EncounterChanged, Judge(reply with { EncounterAttempt = 2 }, facts));
+        Assert.Equal(ReactionVerdict.WrongInstance, Judge(reply with { InstanceId = 41 }, facts));
+        Assert.Equal(ReactionVerdict.UnknownHit, Judge(reply with { HitId = 6 }, facts));
+        Assert.Equal(ReactionVerdict.Accepted, Judge(reply, facts));
+        Assert.Equal(ReactionVerdict.Duplicate, Judge(reply, facts));
+        Assert.Equal(1, ledger.Verdicts[(int)ReactionVerdict.Accept]);
+
+        // The timeline: a hit is held until one full frame shows its impact, on time if it came before.
+        var timeline = new HitTimeline<int>();
+        var outcomes = new List<HitOutcome>();
+        var found = new PresentationView { HasReplica = true, TimelineMatches = true, Clock = 11f,
+            Crossing = PresentationHistory.Crossing.Found, PresentedFrame = 100 };
+        timeline.Enqueue(new GhostHitMsg { SimulatorPeerId = 1, HitId = 1, ImpactTime = 10f }, 0, 10f, 99, 10f, out _);
+        timeline.Enqueue(new GhostHitMsg { SimulatorPeerId = 1, HitId = 2, ImpactTime = 10f }, 0, 10f, 103, 10f, out _);
+        timeline.Tick(100, 10f, _ => CancelReason.None, _ => found, (_, r) => outcomes.Add(r.Outcome), null);
+        Assert.Empty(outcomes);
+        timeline.Enqueue(new GhostHitMsg { SimulatorPeerId = 1, HitId = 3, ImpactTime = -1f }, 0, 10f, 103, 10f, out _);
+        timeline.Tick(103, 10.1f, _ => CancelReason.None, _ => found, (_, r) => outcomes.Add(r.Outcome), null);
+        Assert.Equal(new[] { HitOutcome.Immediate, HitOutcome.Late, HitOutcome.Fallback }, outcomes);
+        Assert.Equal((1, 1), (timeline.OnTime, timeline.Late));
+        Assert.Contains("fallback=1 NoImpactTime=1", timeline.Diagnostics);
+
+        // The relay's own check cancels a waiting hit once the level goes or the victim dies.
+        var rt = World.Runtime;
+        var player = Level(7302);
+        Foe(733, 300f, 1);
+        using var link = new Link(rt.Session);
+        var ghostHit = new GhostHitMsg { SimulatorPeerId = 1, VictimPeerId = 0, HitId = 21, LevelId = 7302, InstanceId = 733,
+            ImpactTime = -1f, HasFinal = true };
+        int levelChanged = HitRelay.TimelineCancels(CancelReason.LevelChanged), died = HitRelay.TimelineCancels(CancelReason.VictimDied);
+        HitRelay.ReceiveGhostHit(ghostHit);
+        Assert.Equal(1, HitRelay.PendingHits);
+        LevelLoadManager.Instance.LoadingLevel = true;
+        HitRelay.TickTimeline(Time.frameCount, Time.realtimeSinceStartup);
+        LevelLoadManager.Instance.LoadingLevel = false;
+        HitRelay.ReceiveGhostHit(ghostHit with { HitId = 22 });
+        player.Hp = 0f;
+        HitRelay.TickTimeline(Time.frameCount, Time.realtimeSinceStartup);
+        player.Hp = 100f;
+        Assert.Equal((0, levelChanged + 1, died + 1), (HitRelay.PendingHits, HitRelay.TimelineCancels(CancelReason.LevelChanged), HitRelay.TimelineCancels(CancelReason.VictimDied)));
+    }
+
+    private static Player Level(int id)
+    {
+        var player = World.Level(id);
+        LevelLoadManager.Instance.CurLevelRoot.ActorList ??= new Il2CppSystem.Collections.Generic.List<Monster>();
+        if (!World.Runtime.GameActive) World.Runtime.OnGameStart();
+        return player;
+    }
+
+    /// <summary>A monster of the current level with its hurtboxes.</summary>
+    private static Monster Foe(int instance, float hp, int hurtboxes)
+    {
+        var m = new GameObject("GameBTests_Monster" + instance).AddComponent<Monster>();
+        m.InstanceId = instance;
+        m._Define = new MonsterDefine { ID = 9001 };
+        m._ActorModel = new SenseGame.Logic.CommonModel { HP = new SyncValue<float> { Value = hp }, HPMax = new SyncValue<float> { Value = hp } };
+        for (int i = 0; i < hurtboxes; i++)
+            new GameObject("GameBTests_Hurtbox" + i).AddComponent<BaseGetHit>().transform.SetParent(m.transform, false);
+        LevelLoadManager.Instance.CurLevelRoot.ActorList.Add(m);
+        return m;
     }
 }

@@ -75,13 +75,12 @@ public class GameCTests
         // The next death with nobody else in the level: after 3 s all down, the death goes to the game.
         link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 2, LevelId = 5151 });
         link.Pump();
+        // The runtime's own frames tick party life.
         World.Level(5152);
-        float t = Time.realtimeSinceStartup + 1000f;
-        rt.Life.Tick(t);
-        rt.Life.Tick(t + 1f);
+        World.Host.Frames(60);
         link.Pump();
         Assert.Single(answers);
-        rt.Life.Tick(t + 3.5f);
+        World.Host.Frames(160);
         link.Pump();
         Assert.Equal((PartyLifeKind.Vanish, 2u), (answers[^1].Kind, answers[^1].DeathId));
     }

@@ -44,10 +44,13 @@ public class RuntimeTests
         Assert.Contains(shows, Screen());
     }
 
-    static void Pump(Func<bool> done, params Session[] others)
+    static void Pump(Func<bool> done, params Session[] others) => Pump(done, 4, others);
+
+    /// <summary>Up to <paramref name="rounds"/> times 600 frames; loss is measured over pings in real time.</summary>
+    static void Pump(Func<bool> done, int rounds, params Session[] others)
     {
         var ok = false;
-        for (var i = 0; i < 4 && !ok; i++) ok = World.Until(done, others.Select(o => (Action)o.Poll).ToArray());
+        for (var i = 0; i < rounds && !ok; i++) ok = World.Until(done, others.Select(o => (Action)o.Poll).ToArray());
         Assert.True(ok, "timed out\n" + Screen());
     }
 
@@ -148,6 +151,8 @@ public class RuntimeTests
             Pump(() => S.IsConnected && host.Peers.Count == 1, host);
             Assert.True(S.IsClient);
             Assert.Equal(CoopConfig.EffectivePlayerName, host.Peers[0].Name);
+            // The guest's HUD shows its ping to the host.
+            Pump(() => Regex.IsMatch(Screen(), @"\) DIRECT  /  \d+ ms$", RegexOptions.Multiline), host);
             host.Leave();
             Pump(() => !S.IsActive);
             Pump(() => Screen().Contains("The host ended the session."));
@@ -356,6 +361,16 @@ public class RuntimeTests
         World.Run("pad down", "frames 2", "pad down", "frames 2");
         Assert.NotEqual(before, Screen());
         Rt.MenuVisible = false;
+        // A on the address box (just under the menu's first button) opens the on-screen keyboard; A types the focused
+        // key into [General] JoinAddress and B deletes it.
+        var address = CoopConfig.JoinAddress.Value;
+        World.Run("frames 2", "key F5", "frames 2", "pad down", "frames 2", "pad a", "frames 2");
+        Assert.Matches(@"(?m)\) q$[\s\S]*\) DONE$", Screen());
+        World.Run("pad a", "frames 2");
+        Assert.Equal(address.Length + 1, CoopConfig.JoinAddress.Value.Length);
+        World.Run("pad b", "frames 2");
+        Assert.Equal(address, CoopConfig.JoinAddress.Value);
+        Rt.MenuVisible = false;
     }
 
     [Fact]
@@ -365,16 +380,44 @@ public class RuntimeTests
         var ann = Guest("Ann");
         try
         {
-            // The guest's state moves its ghost here.
+            // The guest's state moves its ghost here; with [Gameplay] GhostEquipment on, the ghost is built once the
+            // guest's equipment has arrived.
+            ann.SendPlayerEquip(new PlayerEquipMsg { Name = "Ann", PlayerDefineId = PlayerEquipMsg.Unknown });
             var state = new PlayerStateMsg { LevelId = 10101, X = 4, Y = 0, Z = 6, Hp = 60, HpMax = 100 };
-            Pump(() => { ann.SendPlayerState(state); var g = Rt.Ghosts.Get(ann.LocalPeerId); return g != null && Screen().Contains("7 m away") && Screen().Contains("60 / 100"); }, ann);
+            Pump(() => { ann.SendPlayerState(state); return Rt.Ghosts.Get(ann.LocalPeerId)?.Tf != null && Screen().Contains("7 m away") && Screen().Contains("60 / 100"); }, ann);
+            Assert.True(World.Saw("[Ghost] Ghost ready for"));
+            Assert.Equal(6f, Rt.Ghosts.Get(ann.LocalPeerId).Position.z, 1);
+            // Over the ghost: its name and, under it, its health bar filled to 60%.
+            var name = UnityEngine.GUI.Drawn.Last(d => d.Text == "Ann" && d.Rect.width == 180).Rect;
+            var bar = UnityEngine.GUI.Drawn.First(d => d.Kind == "texture" && d.Rect.height == 4 && Math.Abs(d.Rect.center.x - name.center.x) < 1
+                && d.Rect.y > name.yMax && d.Rect.y < name.yMax + 10).Rect;
+            Assert.Contains(UnityEngine.GUI.Drawn, d => d.Kind == "texture" && d.Rect.x == bar.x && d.Rect.y == bar.y && Math.Abs(d.Rect.width - bar.width * 0.6f) < 0.5f);
+            // The guest's card in the party list: the loss mark (two dots and a cross) once most of its pings are
+            // lost on the way (the session's own conditioner), and its ping on the menu's list (the HUD's shows 81 ms up).
+            S.Conditioner.Configure(0, 0, 35);
+            Pump(() => { ann.SendPlayerState(state); System.Threading.Thread.Sleep(4); Screen();
+                return UnityEngine.GUI.Drawn.Count(d => d.Kind == "texture" && d.Rect.width == 3 && d.Rect.height == 3) == 2; }, 16, ann);
+            S.Conditioner.Configure(0, 0, 0);
+            Key("F5");
+            Assert.Matches(@"\) 7 m away\n.*\) \d+ ms\n", Screen());
+            Key("F5");
+            // Pings: T marks the ground the view meets and the guest sees it; so does LT held with R3 on a pad. The
+            // guest's mark shows here with its distance.
+            var marks = new List<MarkerMsg>();
+            ann.OnMarker += marks.Add;
+            Key("T");
+            World.Run("frames 30", "paddown lt", "frames 1", "pad r3", "frames 2", "padup lt");
+            Pump(() => marks.Count == 2, ann);
+            Assert.All(marks, m => Assert.True(m.Kind == MarkerKind.Spot && m.Y == 0 && m.Z > 0, m.Z + ""));
+            ann.SendMarker(new MarkerMsg { LevelId = 10101, Kind = MarkerKind.Spot, Z = 6 });
+            Pump(() => Screen().Contains(") 10 m\n"), ann);
             // The local player's moves reach the guest.
             PlayerStateMsg heard = null;
             ann.OnPlayerState += (p, m) => heard = m;
             World.Run("move 2 0 7");
             Pump(() => heard != null && Math.Abs(heard.X - 2) < 0.01f && Math.Abs(heard.Z - 7) < 0.01f, ann);
         }
-        finally { End(ann); }
+        finally { S.Conditioner.Configure(0, 0, 0); End(ann); }
     }
 
     [Fact]
