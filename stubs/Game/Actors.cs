@@ -512,21 +512,18 @@ public class Monster10101NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnLateUpdate() { }
-    public Monster _Owner;
 }
 
 public class Monster10551NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnBehaviorTreeLoaded() { }
-    public Monster _Owner;
 }
 
 public class Monster120202NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnRealDead() { }
-    public Monster _Owner;
 }
 
 public class Monster1202NormalActionGroup : MonsterActionGroupParent
@@ -534,14 +531,12 @@ public class Monster1202NormalActionGroup : MonsterActionGroupParent
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeToStateSecond() { }
     public int NextStageDefineId;
-    public Monster _Owner;
 }
 
 public class Monster1203NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnRealDead() { }
-    public Monster _Owner;
     public bool _ModleChange2;
 }
 
@@ -552,7 +547,6 @@ public class Monster1205NormalActionGroup : MonsterActionGroupParent
     public int NextStageDefineId;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _Dead_b__67_1() { }
-    public Monster _Owner;
 }
 
 public class Monster120601NormalActionGroup : MonsterActionGroupParent
@@ -561,7 +555,6 @@ public class Monster120601NormalActionGroup : MonsterActionGroupParent
     public void ChangeToStateSecond() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _ChangeToStateSecond_b__67_1() { }
-    public Monster _Owner;
 }
 
 public class Monster120701NormalActionGroup : MonsterActionGroupParent
@@ -570,7 +563,6 @@ public class Monster120701NormalActionGroup : MonsterActionGroupParent
     public void ChangeToStateSecond() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _ChangeToStateSecond_b__75_1() { }
-    public Monster _Owner;
 }
 
 public class Monster1209NormalActionGroup : MonsterActionGroupParent
@@ -590,7 +582,6 @@ public class Monster1209NormalActionGroup : MonsterActionGroupParent
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _Attack_Ready_b__51_1() { }
     public Il2CppSystem.Collections.Generic.List<GameObject> _ControlSqures;
-    public Monster _Owner;
     public bool _SetExcute;
     public bool m_CanExcute;
     public Monster1209NormalActionGroup.WeakFlag _WeakFlag;
@@ -609,7 +600,6 @@ public class Monster121204NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnRealDead() { }
-    public Monster _Owner;
 }
 
 public class Monster1213NormalActionGroup : MonsterActionGroupParent
@@ -619,7 +609,6 @@ public class Monster1213NormalActionGroup : MonsterActionGroupParent
     public void PlayerOnBackFall() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RotateRay() { }
-    public Monster _Owner;
     public Transform _RayCenter;
     public bool m_CanExcute;
 }

@@ -54,7 +54,9 @@ public class GameBTests
     public void GhostRegistryFindsRegisteredBodiesAndLetsZombiesExpire()
     {
         var ghost = new RemotePlayer(new Peer { Id = 7, Name = "gameb" });
-        nint player = 0x7A0010, machine = 0x7A0020, late = 0x7A0030, hurtbox = 0x7A0040;
+        // Addresses of objects of their own, so no live object of the run shares one.
+        nint player = new Il2CppSystem.Object().Pointer, machine = new Il2CppSystem.Object().Pointer,
+            late = new Il2CppSystem.Object().Pointer, hurtbox = new Il2CppSystem.Object().Pointer;
         GhostRegistry.RegisterPlayer(player, ghost);
         GhostRegistry.RegisterMachine(machine, ghost);
         GhostRegistry.RegisterHurtbox(hurtbox, ghost);

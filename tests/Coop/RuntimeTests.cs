@@ -160,29 +160,6 @@ public class RuntimeTests
         finally { CoopConfig.JoinAddress.Value = was; End(host); }
     }
 
-    /// <summary>UDP whose every connection carries one Steam id, as the Steam transport would verify it.</summary>
-    sealed class SteamIdentified : INetTransport, ISteamIdentityTransport
-    {
-        readonly UdpTransport _udp = new();
-        public Func<ulong, bool> IsSteamIdBlocked { get; set; }
-        public ulong GetSteamId(int connectionId) => 76561190000000042;
-        public string Name => _udp.Name;
-        public string LocalEndpointDescription => _udp.LocalEndpointDescription;
-        public bool IsRunning => _udp.IsRunning;
-        public bool StartHost(int port, int maxConnections) => _udp.StartHost(port, maxConnections);
-        public bool Connect(string address, int defaultPort) => _udp.Connect(address, defaultPort);
-        public void Stop() => _udp.Stop();
-        public void Poll() => _udp.Poll();
-        public SendResult Send(int connectionId, byte[] data, int length, bool reliable) => _udp.Send(connectionId, data, length, reliable);
-        public void Disconnect(int connectionId) => _udp.Disconnect(connectionId);
-        public int GetRttMs(int connectionId) => _udp.GetRttMs(connectionId);
-        public string DescribeConnection(int connectionId) => _udp.DescribeConnection(connectionId);
-        public event Action<int> Connected { add => _udp.Connected += value; remove => _udp.Connected -= value; }
-        public event Action<int, string> Disconnected { add => _udp.Disconnected += value; remove => _udp.Disconnected -= value; }
-        public event Action<int, byte[], int, bool?> Received { add => _udp.Received += value; remove => _udp.Received -= value; }
-        public void Dispose() => _udp.Dispose();
-    }
-
     [Fact]
     public void RefusalsForAFullLockedBannedOrOtherProtocolParty()
     {
@@ -236,7 +213,7 @@ public class RuntimeTests
         var was = CoopConfig.JoinAddress.Value;
         try
         {
-            host.SteamBans.Ban(76561190000000042, "Player");
+            host.SteamBans.Ban(SteamIdentified.Id, "Player");
             CoopConfig.JoinAddress.Value = "127.0.0.1:" + port;
             Key("F7");
             Pump(() => !S.IsActive, host);
