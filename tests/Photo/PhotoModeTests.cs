@@ -204,11 +204,14 @@ public class PhotoModeTests
     public void PhotosGoToTheFolderAndNeverOverwrite()
     {
         World.Open();
-        var before = Directory.Exists(World.Photos) ? Directory.GetFiles(World.Photos).Length : 0;
+        var before = Directory.Exists(World.Photos) ? Directory.GetFiles(World.Photos) : new string[0];
         World.Run("key P", "frames 2", "pad a", "frames 2");
         var files = Directory.GetFiles(World.Photos).OrderBy(f => f).ToArray();
-        Assert.Equal(before + 2, files.Length);
-        Assert.Contains(files, f => f.EndsWith(" (2).png"));
+        Assert.Equal(before.Length + 2, files.Length);
+        // Two photos within one second: the second gets " (2)"; across a second boundary the stamps differ.
+        var added = files.Except(before).Select(Path.GetFileNameWithoutExtension).ToArray();
+        var stamps = added.Select(f => f.Replace(" (2)", "")).Distinct().Count();
+        Assert.True(stamps == 2 || added.Count(f => f.EndsWith(" (2)")) == 1, string.Join(" | ", added));
         var png = File.ReadAllBytes(files[^1]);
         Assert.Equal(new byte[] { 137, 80, 78, 71 }, png[..4]);
         Assert.Equal(1920, (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19]);
