@@ -375,9 +375,11 @@ internal sealed partial class PhotoMode
             {
                 Exit("closed");
             }
-            else
+            else if (Enter())
             {
-                Enter();
+                // As EnterByChord does: View is already down, so its release is not read as a tap.
+                _viewWasDown = true;
+                _viewPressedAt = -10f;
             }
         }
     }

@@ -236,7 +236,7 @@ namespace BepInEx.Configuration
     {
         readonly Dictionary<(string, string), ConfigEntryBase> _entries = new();
         /// <summary>Lines read from the file that no plugin has bound (kept on save, as the loader does).</summary>
-        readonly Dictionary<(string, string), string> _orphans = new();
+        Dictionary<(string, string), string> OrphanedEntries { get; } = new();
         readonly BepInPlugin _owner;
 
         public string ConfigFilePath { get; }
@@ -256,7 +256,7 @@ namespace BepInEx.Configuration
 
         public void Reload()
         {
-            _orphans.Clear();
+            OrphanedEntries.Clear();
             var section = "";
             foreach (var raw in File.ReadAllLines(ConfigFilePath))
             {
@@ -268,7 +268,7 @@ namespace BepInEx.Configuration
                 var key = (section, line[..eq].Trim());
                 var value = line[(eq + 1)..].Trim();
                 if (_entries.TryGetValue(key, out var entry)) entry.SetSerializedValue(value);
-                else _orphans[key] = value;
+                else OrphanedEntries[key] = value;
             }
         }
 
@@ -283,7 +283,7 @@ namespace BepInEx.Configuration
             if (_entries.TryGetValue(k, out var existing)) return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, def, defaultValue, configDescription);
             _entries[k] = entry;
-            if (_orphans.Remove(k, out var saved)) entry.SetSerializedValue(saved);
+            if (OrphanedEntries.Remove(k, out var saved)) entry.SetSerializedValue(saved);
             if (SaveOnConfigSet) Save();
             return entry;
         }
@@ -311,7 +311,7 @@ namespace BepInEx.Configuration
                 sb.AppendLine($"## Plugin GUID: {_owner.GUID}");
                 sb.AppendLine();
             }
-            var sections = _entries.Keys.Select(k => k.Item1).Concat(_orphans.Keys.Select(k => k.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
+            var sections = _entries.Keys.Select(k => k.Item1).Concat(OrphanedEntries.Keys.Select(k => k.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
             foreach (var section in sections)
             {
                 sb.AppendLine($"[{section}]");
@@ -327,7 +327,7 @@ namespace BepInEx.Configuration
                     sb.AppendLine($"{e.Definition.Key} = {e.GetSerializedValue()}");
                     sb.AppendLine();
                 }
-                foreach (var o in _orphans.Where(o => o.Key.Item1 == section))
+                foreach (var o in OrphanedEntries.Where(o => o.Key.Item1 == section))
                 {
                     sb.AppendLine($"{o.Key.Item2} = {o.Value}");
                     sb.AppendLine();

@@ -35,6 +35,11 @@ public class PhotoModeTests
         // Holding View half a second opens it; pad B closes it.
         World.Run("paddown view", "frames 40", "padup view", "frames 2");
         Assert.True(PhotoModeApi.Active);
+        // The release that ends the opening hold is no tap: depth of field stays off, the aperture unchanged.
+        Assert.Contains("dof=Off", PhotoModeApi.Describe());
+        Assert.Contains("aperture=f/2.8", PhotoModeApi.Describe());
+        World.Run("pad view", "frames 2");
+        Assert.DoesNotContain("aperture=f/2.8", PhotoModeApi.Describe());
         World.Run("pad b", "frames 2");
         Assert.False(PhotoModeApi.Active);
 

@@ -16,6 +16,10 @@ namespace AILimitCoop.Game
         static float _enteredAt;
         static bool _reported, _recoveryTried;
 
+        // A chest view still open this long after it began, with its own end time passed, is
+        // stuck.
+        public const float StuckSeconds = 20f;
+
         public static bool AllowTrigger(Collider collider)
         {
             // With no ghosts registered, every collider passes without a component lookup.
@@ -59,10 +63,6 @@ namespace AILimitCoop.Game
                      $"time={Time.time:F2}, locks={InputManager.Instance?._NowInputControlDefines?.Count}");
         }
 
-        /// A chest view still open this long after it began, with its own end time passed, is
-        /// stuck.
-        public const float StuckSeconds = 20f;
-
         public static void Exit(PlayerShowState state)
         {
             // Only the watched view ends the watch.
@@ -71,8 +71,8 @@ namespace AILimitCoop.Game
             _watched = null;
         }
 
-        /// Watches the local chest view: reports one that stays open past its end, then ends it
-        /// once through its own exit. Inactive (not connected, loading, no game) drops the watch.
+        // Watches the local chest view: reports one that stays open past its end, then ends it
+        // once through its own exit. Inactive (not connected, loading, no game) drops the watch.
         public static void Tick(bool active)
         {
             if (_watched == null) return;

@@ -291,8 +291,8 @@ public sealed class HitTimeline<T>
             var sb = new System.Text.StringBuilder();
             sb.Append("pending=").Append(_pending.Count).Append(" onTime=").Append(OnTime)
               .Append(" late=").Append(Late).Append(" fallback=").Append(FallbackTotal);
-            // Every fallback reason is listed; the cancel loop starts at 1, skipping its None value.
-            for (var i = 0; i < Fallbacks.Length; i++)
+            // These loops start at 1, taking index 0 to be the None value, which is not listed.
+            for (var i = 1; i < Fallbacks.Length; i++)
                 if (Fallbacks[i] > 0)
                     sb.Append(' ').Append((FallbackReason)i).Append('=').Append(Fallbacks[i]);
             sb.Append(" cancelled=").Append(CancelTotal);

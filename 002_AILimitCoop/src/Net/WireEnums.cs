@@ -87,6 +87,7 @@ namespace AILimitCoop.Net
     /// <summary>Why a hit was applied without a presentation frame. Counters are sized by the number of values.</summary>
     public enum FallbackReason : byte
     {
+        None,
         NoImpactTime,
         NoReplica,
         TimelineChanged,
