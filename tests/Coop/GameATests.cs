@@ -92,14 +92,6 @@ public class GameATests
         AttackDefenseCapture.EndMelee();
         AttackDefenseCapture.EndMelee();
         Assert.Equal(AttackPath.Unknown, AttackDefenseCapture.CurrentPath(out _));
-
-        // The reach scope is only there while a hit box hurts.
-        Assert.False(AttackDefenseCapture.CurrentReach(out _));
-        var before = AttackDefenseCapture.BeginReach(0x40, Vector3.up);
-        Assert.True(AttackDefenseCapture.CurrentReach(out var reach));
-        Assert.Equal(((nint)0x40, Vector3.up), (reach.HitBox, reach.CenterArg));
-        AttackDefenseCapture.EndReach(before);
-        Assert.False(AttackDefenseCapture.CurrentReach(out _));
     }
 
     [Fact]

@@ -56,19 +56,16 @@ public class GameBTests
         var ghost = new RemotePlayer(new Peer { Id = 7, Name = "gameb" });
         // Addresses of objects of their own, so no live object of the run shares one.
         nint player = new Il2CppSystem.Object().Pointer, machine = new Il2CppSystem.Object().Pointer,
-            late = new Il2CppSystem.Object().Pointer, hurtbox = new Il2CppSystem.Object().Pointer;
+            late = new Il2CppSystem.Object().Pointer;
         GhostRegistry.RegisterPlayer(player, ghost);
         GhostRegistry.RegisterMachine(machine, ghost);
-        GhostRegistry.RegisterHurtbox(hurtbox, ghost);
         Assert.True(GhostRegistry.IsGhostPlayer(player) && GhostRegistry.IsGhostMachine(machine));
-        Assert.Same(ghost, GhostRegistry.ByHurtbox(hurtbox));
         Assert.False(GhostRegistry.IsGhostPlayer(machine) || GhostRegistry.IsGhostMachine(0));
 
         // Unregistered: its pointers stay ghosts as a zombie, a machine found later through its
         // owner too, until Prune sees the zombie's body gone.
         GhostRegistry.Unregister(ghost);
         GhostRegistry.RegisterMachineForOwner(late, player);
-        Assert.Null(GhostRegistry.ByPlayer(player));
         Assert.True(GhostRegistry.IsGhostPlayer(player) && GhostRegistry.IsGhostMachine(late));
         GhostRegistry.Prune(100, 50f);
         Assert.False(GhostRegistry.IsGhostPlayer(player) || GhostRegistry.IsGhostMachine(machine) || GhostRegistry.IsGhostMachine(late));

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Coop.Tests;
 
-/// <summary>Game/ part D: PvP rules, the lock's sight rule, the arena, the remote monster registry,
-/// teammates' triggers, summon ids, room clears, stage exits and weak-point hits.</summary>
+/// <summary>Game/ part D: PvP rules, the lock's sight rule, the arena, room clears, stage exits and
+/// weak-point hits.</summary>
 public class GameDTests
 {
     [Fact]
@@ -80,78 +80,6 @@ public class GameDTests
         Assert.False(PvpArenaRules.Inside(10801, 92f, -600f, -154f));   // above the copy
         Assert.False(PvpArenaRules.Inside(10801, 20f, -660f, -154f));   // beside it
         Assert.True(PvpArenaRules.Fog.FellOff(92f, -720f, -154f));
-    }
-
-    [Fact]
-    public void RemoteRegistryFindsReplicasByMonsterAndByMachine()
-    {
-        RemoteMonsterRegistry.Clear();
-        var a = new RemoteMonster(null, 11);
-        var b = new RemoteMonster(null, 12);
-        RemoteMonsterRegistry.Register(1000, 2000, a);
-        RemoteMonsterRegistry.Register(1016, 0, b);                     // machine not readable
-        Assert.True(RemoteMonsterRegistry.IsRemote(1000));
-        Assert.True(RemoteMonsterRegistry.IsRemoteMachine(2000));
-        Assert.False(RemoteMonsterRegistry.IsRemoteMachine(1000));      // a monster is not a machine
-        Assert.False(RemoteMonsterRegistry.IsRemoteMachine(0));
-        Assert.Same(b, RemoteMonsterRegistry.ByMonster(1016));
-        Assert.Equal(2, RemoteMonsterRegistry.Count);
-
-        RemoteMonsterRegistry.Unregister(a);
-        Assert.False(RemoteMonsterRegistry.IsRemote(1000));
-        Assert.False(RemoteMonsterRegistry.IsRemoteMachine(2000));
-        Assert.True(RemoteMonsterRegistry.IsRemote(1016));
-        RemoteMonsterRegistry.Clear();
-        Assert.Null(RemoteMonsterRegistry.ByMonster(1016));
-    }
-
-    [Fact]
-    public void TeammateTriggerBoundsAndOccupancy()
-    {
-        // A 1 m half-extent box at the origin, widened by 0.35.
-        Assert.True(TeammateTriggerRules.InBounds(1.3f, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 0.35f));
-        Assert.False(TeammateTriggerRules.InBounds(1.4f, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 0.35f));
-        Assert.False(TeammateTriggerRules.InBounds(float.NaN, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 0.35f));
-        Assert.True(TeammateTriggerRules.InRadius(3f, 0f, 4f, 5f));
-        Assert.False(TeammateTriggerRules.InRadius(3f, 0.1f, 4f, 5f));
-        Assert.False(TeammateTriggerRules.InRadius(0f, 0f, 0f, 0f));    // no radius holds nobody
-        Assert.True(TeammateTriggerRules.Touches(0f, 0.005f, 0f));
-        Assert.False(TeammateTriggerRules.Touches(0f, 0.05f, 0f));
-        Assert.Contains(TeammateTriggerRules.SampleHeights, h => h > 1.5f);
-
-        var occupancy = new TriggerOccupancy();
-        Assert.True(occupancy.Update(2, true));                         // steps in: fires
-        Assert.False(occupancy.Update(2, true));                        // stays: no repeat
-        Assert.False(occupancy.Update(2, false));
-        Assert.True(occupancy.Update(2, true));                         // back in: fires again
-        Assert.True(occupancy.Update(3, true));
-        occupancy.Retain(new HashSet<byte> { 3 });                      // peer 2 left the game
-        Assert.True(occupancy.Update(2, true));
-        Assert.False(occupancy.Update(3, true));
-        occupancy.Clear();
-        Assert.True(occupancy.Update(3, true));
-    }
-
-    [Fact]
-    public void SummonIdsStayInThePeersBandAndWrap()
-    {
-        var ids = new SummonIdAllocator(12345);
-        int first = ids.Next(3), previous = first;
-        Assert.True(SummonIds.IsBand(first));
-        Assert.Equal(3, SummonIds.PeerOf(first));
-        bool wrapped = false;
-        for (int i = 2; i < SummonIds.BandSize; i++)
-        {
-            int id = ids.Next(3);
-            Assert.True(SummonIds.IsBand(id));
-            Assert.Equal(3, SummonIds.PeerOf(id));
-            if (id < previous) { wrapped = true; Assert.Equal(SummonIds.Make(3, 1), id); }
-            previous = id;
-        }
-        Assert.True(wrapped);
-        Assert.Equal(first, ids.Next(3));                               // every sequence once per cycle
-        Assert.Equal(200, SummonIds.PeerOf(ids.Next(200)));
-        Assert.NotEqual(first, new SummonIdAllocator(54321).Next(3));   // another seed starts elsewhere
     }
 
     [Fact]

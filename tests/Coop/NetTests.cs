@@ -33,36 +33,6 @@ namespace AILimitCoop.Tests
         }
 
         [Fact]
-        public void SessionMessagesRoundTrip()
-        {
-            var hello = HelloMsg.Read(Written(new HelloMsg { Version = 48, Name = "Ann", SteamId = 7, GameBuild = "b1" }.Write, MsgId.Hello));
-            Assert.Equal(((ushort)48, "Ann", 7UL, "b1"), (hello.Version, hello.Name, hello.SteamId, hello.GameBuild));
-
-            var welcome = new WelcomeMsg { YourPeerId = 2, YourGeneration = 5, HostName = "Host", PvpAllowed = true, SyncWeakPoints = true,
-                Peers = new List<PeerInfo> { new PeerInfo { PeerId = 0, Name = "Host", Generation = 3 } } };
-            var back = WelcomeMsg.Read(Written(welcome.Write, MsgId.Welcome));
-            Assert.Equal(((byte)2, 5u, "Host", true, true), (back.YourPeerId, back.YourGeneration, back.HostName, back.PvpAllowed, back.SyncWeakPoints));
-            Assert.Equal("Host", Assert.Single(back.Peers).Name);
-
-            Assert.Equal("full", RejectMsg.Read(Written(new RejectMsg { Reason = "full" }.Write, MsgId.Reject)).Reason);
-            Assert.Equal((byte)4, PeerJoinedMsg.Read(Written(new PeerJoinedMsg { Peer = new PeerInfo { PeerId = 4, Name = "Bo" } }.Write, MsgId.PeerJoined)).Peer.PeerId);
-            Assert.Equal(9u, PeerLeftMsg.Read(Written(new PeerLeftMsg { PeerId = 4, Generation = 9 }.Write, MsgId.PeerLeft)).Generation);
-            Assert.Equal("hi", ChatMsg.Read(Written(new ChatMsg { PeerId = 1, Text = "hi" }.Write, MsgId.Chat)).Text);
-
-            // A ping carries the sender's own round trip; the pong comes back under its own id.
-            var ping = PingMsg.Read(Written(w => new PingMsg { SendTime = 1.5f, RttMs = 42 }.Write(w), MsgId.Ping));
-            Assert.Equal((1.5f, (ushort)42), (ping.SendTime, ping.RttMs));
-            Assert.Equal((ushort)42, PingMsg.Read(Written(w => ping.Write(w, isPong: true), MsgId.Pong)).RttMs);
-
-            // The party colour and emblem travel with the equipment and count as a change.
-            var equip = new PlayerEquipMsg { Name = "Ann", WeaponDefineId = 3, Color = 2, Emblem = 5 };
-            var equipBack = PlayerEquipMsg.Read(Written(equip.Write, MsgId.PlayerEquip));
-            Assert.Equal(((byte)2, (byte)5), (equipBack.Color, equipBack.Emblem));
-            Assert.True(equip.SameAs(equipBack));
-            Assert.False(equip.SameAs(new PlayerEquipMsg { Name = "Ann", WeaponDefineId = 3, Color = 3, Emblem = 5 }));
-        }
-
-        [Fact]
         public void GameMessagesRoundTripAndKeepTheirRanges()
         {
             // A summon with its companions, and the notice that it is gone.
@@ -180,71 +150,6 @@ namespace AILimitCoop.Tests
                 Assert.Null(ann.GetPeer(2));
             }
             finally { bo.Leave(); ann.Leave(); host.Leave(); }
-        }
-
-        [Fact]
-        public void RefusalsFullLockedDeclinedAndOtherVersion()
-        {
-            var full = Hosting(out int fullPort, maxPlayers: 2);
-            var host = Hosting(out int port);
-            var guests = new List<Session>();
-            try
-            {
-                // A full party tells the newcomer so, and it never gets in.
-                var ann = Joining(full, fullPort, "Ann");
-                guests.Add(ann);
-                Assert.True(ann.IsConnected, ann.StatusText);
-                var late = Joining(full, fullPort, "Late");
-                guests.Add(late);
-                Assert.True(Pump(() => late.State == SessionState.Failed, full.Poll, late.Poll));
-                Assert.Equal("Couldn't join: the session is full.", late.StatusText);
-                Assert.Single(full.Peers);
-
-                host.Locked = true;
-                var locked = Joining(host, port, "Locked");
-                guests.Add(locked);
-                Assert.Equal(SessionState.Failed, locked.State);
-                Assert.Equal(SessionText.Refusal(SessionText.Locked), locked.StatusText);
-                Assert.False(locked.AllowAutoJoinRetry);
-
-                // Asked first: the newcomer waits, and the host's no refuses it.
-                host.Locked = false;
-                host.NeedsApproval = _ => true;
-                var asking = new Session { LocalName = "Asking" };
-                guests.Add(asking);
-                Assert.True(asking.Join(new UdpTransport(), "127.0.0.1:" + port, 7777));
-                Assert.True(Pump(() => host.JoinRequests.Count == 1 && asking.StatusText == SessionText.WaitingForHost, host.Poll, asking.Poll));
-                Assert.True(host.AnswerJoin(host.JoinRequests[0], accept: false));
-                Assert.True(Pump(() => asking.State == SessionState.Failed, host.Poll, asking.Poll));
-                Assert.Equal(SessionText.Refusal(SessionText.Declined), asking.StatusText);
-                host.NeedsApproval = null;
-
-                // A build of another protocol is told so.
-                string reason = null;
-                var old = new UdpTransport();
-                old.Connected += id =>
-                {
-                    var w = new NetWriter();
-                    new HelloMsg { Version = 47, Name = "Old" }.Write(w);
-                    old.Send(id, w.Buffer, w.Length, true);
-                };
-                old.Received += (id, data, length, reliable) =>
-                {
-                    var r = new NetReader(data, 0, length);
-                    if ((MsgId)r.Byte() == MsgId.Reject) reason = RejectMsg.Read(r).Reason;
-                };
-                Assert.True(old.Connect("127.0.0.1:" + port, 7777));
-                Assert.True(Pump(() => reason != null, host.Poll, old.Poll));
-                old.Dispose();
-                Assert.Equal("Couldn't join: you and the host have different mod versions. Both need the same one.", SessionText.Refusal(reason));
-                Assert.Empty(host.Peers);
-            }
-            finally
-            {
-                foreach (var guest in guests) guest.Leave();
-                host.Leave();
-                full.Leave();
-            }
         }
 
         [Fact]

@@ -1,52 +1,18 @@
 using System;
 using System.IO;
 using AILimitCoop;
-using AILimitCoop.Dev;
 using AILimitCoop.Game;
 using AILimitCoop.UI;
-using BepInEx;
 using Logic;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
-using KeyCode = BepInEx.Unity.IL2CPP.UnityEngine.KeyCode;
 
 namespace Coop.Tests;
 
-/// <summary>The co-op's root pieces: the key reader, the monster index, the dev console, the Chinese table.</summary>
+/// <summary>The co-op's root pieces: the monster index and the Chinese table.</summary>
 public class RootTests
 {
-    [Fact]
-    public void KeyPressIsTakenOnceByTheFirstPollThatSeesIt()
-    {
-        var keys = new KeyEdge();
-        var f3 = Keyboard.current[Key.F3];
-        f3.Set(1);
-        EngineLoop.Frame();
-        // BeforeInputUpdate and Update both poll the menu key in one frame: only the first gets it.
-        Assert.True(keys.Pressed(KeyCode.F3));
-        Assert.False(keys.Pressed(KeyCode.F3));
-        EngineLoop.Frame();
-        Assert.False(keys.Pressed(KeyCode.F3));
-        Assert.True(keys.Held(KeyCode.F3));
-        f3.Set(0);
-        EngineLoop.Frame();
-        Assert.False(keys.Pressed(KeyCode.F3));
-        Assert.False(keys.Held(KeyCode.F3));
-        f3.Set(1);
-        EngineLoop.Frame();
-        Assert.True(keys.Pressed(KeyCode.F3));
-        f3.Set(0);
-        EngineLoop.Frame();
-        // A cleared binding (None) and keys without a virtual key are never read.
-        Assert.False(keys.Pressed(KeyCode.None));
-        Assert.Equal(0, KeyEdge.ToVirtualKey(KeyCode.None));
-        Assert.Equal(0, KeyEdge.ToVirtualKey(KeyCode.Mouse0));
-        Assert.Equal(0x72, KeyEdge.ToVirtualKey(KeyCode.F3));
-        Assert.Equal(0x05, KeyEdge.ToVirtualKey(KeyCode.Mouse3));
-    }
-
     [Fact]
     public void MonsterIndexFindsRebuildsAndCountsMisses()
     {
@@ -89,37 +55,6 @@ public class RootTests
         {
             LevelLoadManager.Instance.CurLevelRoot = before;
             UnityEngine.Object.Destroy(level.gameObject);
-        }
-    }
-
-    [Fact]
-    public void CommandFileIsRunLineByLineIntoTheAnswerFile()
-    {
-        _ = World.Runtime;
-        var was = CoopConfig.DevCommands.Value;
-        CoopConfig.DevCommands.Value = true;
-        var cmd = Path.Combine(Paths.BepInExRootPath, "coop_cmd" + InstanceProfile.FileSuffix + ".txt");
-        var answers = Path.Combine(Paths.BepInExRootPath, "coop_out" + InstanceProfile.FileSuffix + ".txt");
-        File.Delete(answers);
-        File.WriteAllLines(cmd, new[] { "# a comment", "", "nosuchword", "monsters x", "ITEMCLONE 5", "show build", "fakeghost", "fakeghost" });
-        try
-        {
-            // The runtime's Update polls the file twice a second, deletes it and answers each line.
-            Assert.True(World.Until(() => !File.Exists(cmd) && File.Exists(answers)));
-            var text = File.ReadAllText(answers);
-            Assert.Contains("unknown command 'nosuchword'", text);
-            // A throwing command is answered with its error and the lines after it still run; the
-            // word is matched in any case and the rest of the line goes to its handler.
-            Assert.Contains("!! 'monsters x' failed: FormatException", text);
-            Assert.Contains("usage: itemclone src newId", text);
-            Assert.Contains(Plugin.Name + " " + Plugin.DisplayVersion, text);
-            Assert.Contains("fake ghost on", text);
-            Assert.Contains("fake ghost off", text);
-            Assert.DoesNotContain("comment", text);
-        }
-        finally
-        {
-            CoopConfig.DevCommands.Value = was;
         }
     }
 

@@ -440,12 +440,20 @@ public class RuntimeTests
                 Pump(() => !File.Exists(cmd) && File.Exists(answers), host);
                 return File.ReadAllText(answers);
             }
-            Assert.NotEmpty(Run("status"));
-            Run("host");
+            // Each line is answered in turn; an unknown word and a throwing command are answered too, and the
+            // lines after them still run. Comments are skipped.
+            var text = Run("# a comment", "status", "nosuchword", "monsters x", "show build");
+            Assert.Contains("role=None state=Idle", text);
+            Assert.Contains("unknown command 'nosuchword'", text);
+            Assert.Contains("!! 'monsters x' failed: FormatException", text);
+            Assert.Contains(Plugin.Name + " " + Plugin.DisplayVersion, text);
+            Assert.DoesNotContain("comment", text);
+            var hosted = Run("host");
+            Assert.Contains("host: " + S.StatusText, hosted);
             Assert.True(S.IsHost);
-            Run("leave");
+            Assert.Contains("leave: ", Run("leave"));
             Pump(() => !S.IsActive);
-            Run("join 127.0.0.1:" + port);
+            Assert.Contains("join: ", Run("join 127.0.0.1:" + port));
             Pump(() => S.IsConnected, host);
             Assert.Single(host.Peers);
             Run("leave");
