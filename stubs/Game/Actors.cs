@@ -246,8 +246,9 @@ public class PlayerDeadState : State<Player, PlayerMachine>
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnter() { }
+    /// <summary>The game's death screen, after which the player is back at the last rest point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowDeadView(Il2CppSystem.Object p0 = null) { }
+    public void ShowDeadView(Il2CppSystem.Object p0 = null) => LevelLoadManager.Instance?.ResetScene(true, false);
     public bool _FakeDead;
     public Player _Owner;
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's managers, utilities and views: singletons as plain statics the host can set, state as
-// plain fields, and the methods the co-op patches, which here do nothing.
+// plain fields, and the methods the co-op patches, which here do nothing but saving (Archive.cs).
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -26,7 +26,7 @@ public class ProcedureManager : MonoBehaviour
     public void StartGameInitAllLogic() { }
 }
 
-public class ArchiveManager : MonoBehaviour
+public partial class ArchiveManager : MonoBehaviour
 {
     public static int DefaultDataIndex;
     public ArchiveDef.ArchiveVessel ArchiveVessel;
@@ -37,12 +37,12 @@ public class ArchiveManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetProvisionalSerializeBytes() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GetSerializeBytes() { }
+    public byte[] GetSerializeBytes() => Serialize();
     public static ArchiveManager Instance;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SaveAllArchiveData() { }
+    public void SaveAllArchiveData() => WriteSave();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveBackUpArchiveData() { }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,6 @@
 // Stand-in for the game's own classes that the plugins read: the local player and its weapons, the level
-// manager, the camera and input managers, the language. Plain state that the host example sets; no game logic.
+// manager, the camera and input managers, the language. Plain state that the host example sets; what the
+// player does for the game's own doings (health, death, equipment, position) is in PlayerLife.cs.
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -7,10 +8,11 @@ using Logic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public class Player : IActor
+public partial class Player : IActor
 {
-    public float Hp = 100f;
-    public float HpMax = 100f;
+    /// <summary>Health lives in the actor model, where the co-op writes it too.</summary>
+    public float Hp { get => _ActorModel.HP.Value; set => _ActorModel.HP.Value = value; }
+    public float HpMax { get => _ActorModel.HPMax.Value; set => _ActorModel.HPMax.Value = value; }
     public bool InCombat;
     public bool WeaponHeld;
     public Weapon CurrentWeapon { get; set; }
@@ -27,16 +29,16 @@ public class Player : IActor
     public void HoldWeapon(bool hold, bool immediately) => WeaponHeld = hold;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddEvent() { }
-    public void BigHeal(bool p0) { }
+    public void BigHeal(bool p0) => Hp = HpMax;
     public float CalculateAttrByType(AttrType p0) { return default; }
     public void ChangeAccessories(int id) { }
-    public void ChangeBody(int id, Il2CppSystem.Action equipmentReady) { }
+    public void ChangeBody(int id, Il2CppSystem.Action equipmentReady) => Equip(EquipmentBodyInfo = new EquipmentAvatarInfo { EquipmentDefineId = id, Root = gameObject }, equipmentReady);
     public void ChangeHead(int id, Il2CppSystem.Action equipmentReady) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckCanAttackAbility(IActor p0) { return default; }
     public PlayerActionGroupParent CurrentActionGroup;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DecreaseHp(float p0, ActorDefine.DeadType p1 = default, bool p2 = default, bool p3 = default, bool p4 = default) { }
+    public void DecreaseHp(float p0, ActorDefine.DeadType p1 = default, bool p2 = default, bool p3 = default, bool p4 = default) => TakeDamage(p0);
     public bool DodgeTip;
     public EquipmentAvatarInfo EquipmentAccessoriesInfo;
     public EquipmentAvatarInfo EquipmentBodyInfo;
@@ -48,7 +50,7 @@ public class Player : IActor
     public float GetCharactorHeight() { return default; }
     public float GetConfidence() { return default; }
     public float GetConfidenceMax() { return default; }
-    public string GetCurrentStateName() { return default; }
+    public string GetCurrentStateName() => Machine ? Machine.CurrentStateName : null;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDefenseAttribute(AttrType p0, int p1, ArchiveDef.ArmorInfo p2, ArchiveDef.HeadwearInfo p3) { }
     public GameDef.FactionType GetFaction() { return default; }
@@ -56,8 +58,8 @@ public class Player : IActor
     public bool GetImmortal() { return default; }
     public LockPoint GetLockPointByIndex() { return default; }
     public string GetName() { return default; }
-    public void GetNewWeaponAndChangeCurrent(WeaponInfo p0, Il2CppSystem.Action equipmentReady, bool p2) { }
-    public void GetNewWeaponAndChangeReserve(WeaponInfo p0, bool p1, Il2CppSystem.Action equipmentReady, bool p3) { }
+    public void GetNewWeaponAndChangeCurrent(WeaponInfo p0, Il2CppSystem.Action equipmentReady, bool p2) => Equip(CurrentWeapon = OwnWeapon(CurrentWeapon, p0), equipmentReady);
+    public void GetNewWeaponAndChangeReserve(WeaponInfo p0, bool p1, Il2CppSystem.Action equipmentReady, bool p3) => Equip(ReserveWeapon = OwnWeapon(ReserveWeapon, p0), equipmentReady);
     public Vector3 GetNowMoveIncrement() { return default; }
     public RootMotion.Dynamics.PuppetMaster GetPuppetMaster() { return default; }
     public Il2CppReferenceArray<Renderer> GetRenderers() { return default; }
@@ -95,7 +97,7 @@ public class Player : IActor
     public void PlayEffectByTransform(Param p0) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RegisterInputEvent() { }
-    public void Relive() { }
+    public void Relive() => Revive();
     public void Return(Il2CppSystem.Action onDone) { }
     public void Rotate(Vector3 forward, float p1) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -119,16 +121,16 @@ public class Player : IActor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCannotMove() { }
     public void SetImmortal(bool p0) { }
-    public void SetInformation(int p0, GameDef.PlayerDefine define, WeaponInfo mainWeapon, WeaponInfo reserveWeapon, int head, int body, int acc, Il2CppSystem.Action equipmentReady) { }
+    public void SetInformation(int p0, GameDef.PlayerDefine define, WeaponInfo mainWeapon, WeaponInfo reserveWeapon, int head, int body, int acc, Il2CppSystem.Action equipmentReady) => Inform(p0, define, mainWeapon, reserveWeapon, head, body, acc, equipmentReady);
     public void SetIsInvincibleFalse(Il2CppSystem.Object source) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMoveByInputOrNav() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMoveByRootMotion(Il2CppSystem.Object p0 = null) { }
-    public void SetPosition(Vector3 at, bool p1, Il2CppSystem.Nullable<UnityEngine.Vector3> noDirection, bool p3) { }
+    public void SetPosition(Vector3 at, bool p1, Il2CppSystem.Nullable<UnityEngine.Vector3> noDirection, bool p3) => transform.position = at;
     public void SetRealInvincible(bool p0) { }
     public void SetTarget(Monster monster, int index) { }
-    public void ShowEnchantEffect(AttrType p0, float seconds) { }
+    public void ShowEnchantEffect(AttrType p0, float seconds) => CurrentWeapon?.Enchant(p0, seconds);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Sleep() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -145,12 +147,12 @@ public class Player : IActor
     public Vector3 _NowFrameMove;
 }
 
-public class Weapon : Il2CppSystem.Object
+public partial class Weapon : Il2CppSystem.Object
 {
     public GameObject Root { get; set; }
     public WeaponAttachments WeaponAttachments { get; set; }
-    public float GetEnchantsRemainTime() { return default; }
-    public AttrType GetEnchantsType() { return default; }
+    public float GetEnchantsRemainTime() => Math.Max(0f, _enchantUntil - Time.time);
+    public AttrType GetEnchantsType() => GetEnchantsRemainTime() > 0f ? _enchant : AttrType.Num;
     public float GetEnchantsValue(AttrType e) { return default; }
     public GameDef.WeaponDefine WeaponDefine;
     public WeaponInfo WeaponInfo;
@@ -200,7 +202,7 @@ public class LevelRoot : CustomMonoBehaviour
     public bool TryGetMonsterByDefineId(int defineId, out Monster monster) { monster = default; return default; }
 }
 
-public class LevelLoadManager : MonoBehaviour
+public partial class LevelLoadManager : MonoBehaviour
 {
     public static LevelLoadManager Instance { get; set; }
     public LevelRoot CurLevelRoot { get; set; }
@@ -208,9 +210,9 @@ public class LevelLoadManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(int p0) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ResetScene(bool p0, bool p1) { }
+    public void ResetScene(bool p0, bool p1) => Reset(p0);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Rest() { }
+    public void Rest() => RestHere();
     public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int> _HighID;
     public static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int> _NormalID;
 }

@@ -92,7 +92,16 @@ public sealed class GameHost
                 if (_player) _player.transform.position = new Vector3(F(0), F(1), F(2));
                 return "";
             case "hit":
-                if (_player) _player.GetComponent<Player>().Hp -= F(0);
+                if (_player) _player.GetComponent<Player>().DecreaseHp(F(0), ActorDefine.DeadType.Common);
+                return "";
+            case "rest":
+                LevelLoadManager.Instance.Rest();
+                return "";
+            case "anim":
+                if (_player) _player.GetComponent<Player>()._Animator.Play(arg);
+                return "";
+            case "language":
+                LocalizationManager.Instance.CurLanguage = Enum.Parse<SystemLanguage>(arg, true);
                 return "";
             case "save":
                 (ArchiveManager.Instance ??= _managers.AddComponent<ArchiveManager>()).SaveAllArchiveData();

@@ -1,0 +1,116 @@
+// Stand-in for what the game's player does on its own: taking damage and dying into its death state, being
+// brought back, the equipment it is given (the ready callbacks run once each part is set), and its weapons'
+// enchantment. The level manager's rest and death reset, which bring the player back, are here too.
+using System;
+using UnityEngine;
+
+public partial class Player
+{
+    /// <summary>The player's own damage path: health goes down, and at 0 the death state is entered.</summary>
+    void TakeDamage(float amount)
+    {
+        if (Hp <= 0f) return;
+        Hp = Math.Max(0f, Hp - amount);
+        if (Hp > 0f) return;
+        var machine = GetComponent<PlayerMachine>();
+        var dead = new PlayerDeadState { _Owner = this };
+        if (machine)
+        {
+            machine.CurrentState = dead;
+            machine.CurrentStateName = nameof(PlayerDeadState);
+        }
+        if (_Animator) _Animator.Play("Death");
+        dead.OnEnter();
+    }
+
+    /// <summary>Back from death: full health, out of the death state, standing.</summary>
+    void Revive()
+    {
+        Hp = HpMax;
+        var machine = GetComponent<PlayerMachine>();
+        if (machine && machine.CurrentState is PlayerDeadState)
+        {
+            machine.CurrentState = null;
+            machine.CurrentStateName = null;
+        }
+        if (_Animator) _Animator.Play("Reborn");
+    }
+
+    /// <summary>The player's define, id and equipment; the weapons are this body's own.</summary>
+    void Inform(int id, GameDef.PlayerDefine define, WeaponInfo main, WeaponInfo reserve, int head, int body, int acc, Il2CppSystem.Action ready)
+    {
+        _Id = id.ToString();
+        _Define = define;
+        CurrentWeapon = OwnWeapon(CurrentWeapon, main);
+        ReserveWeapon = OwnWeapon(ReserveWeapon, reserve);
+        EquipmentHeadInfo = new EquipmentAvatarInfo { EquipmentDefineId = head, Root = gameObject };
+        EquipmentBodyInfo = new EquipmentAvatarInfo { EquipmentDefineId = body, Root = gameObject };
+        EquipmentAccessoriesInfo = new EquipmentAvatarInfo { EquipmentDefineId = acc, Root = gameObject };
+        ready?.Invoke();
+    }
+
+    /// <summary>A weapon made from its info, on this body's own weapon part of the same name.</summary>
+    Weapon OwnWeapon(Weapon held, WeaponInfo info)
+    {
+        var part = held?.Root ? transform.Find(held.Root.name) : null;
+        return new Weapon
+        {
+            Root = part ? part.gameObject : null,
+            WeaponAttachments = part ? part.GetComponent<WeaponAttachments>() : null,
+            WeaponDefine = held?.WeaponDefine,
+            WeaponInfo = info,
+        };
+    }
+
+    /// <summary>The part is set; its ready callback runs.</summary>
+    static void Equip(object part, Il2CppSystem.Action ready) => ready?.Invoke();
+
+    /// <summary>A copied body has its own health, as an instantiated copy in the engine has.</summary>
+    protected override void OnCloned()
+    {
+        var hp = Hp;
+        _ActorModel = SenseGame.Logic.CommonModel.Full(HpMax);
+        Hp = hp;
+    }
+}
+
+public partial class Weapon
+{
+    AttrType _enchant = AttrType.Num;
+    float _enchantUntil;
+
+    /// <summary>The weapon holds an enchantment for a time; Num clears it.</summary>
+    public void Enchant(AttrType type, float seconds)
+    {
+        _enchant = type;
+        _enchantUntil = type == AttrType.Num ? 0f : Time.time + seconds;
+    }
+}
+
+public partial class LevelLoadManager
+{
+    int _restLevel;
+    Vector3 _restPoint;
+
+    /// <summary>The local player rests where it stands: full health, the level's monsters back, the rest point kept.</summary>
+    void RestHere()
+    {
+        var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
+        if (!player || !CurLevelRoot) return;
+        _restLevel = CurLevelRoot.LevelModel.ID;
+        _restPoint = player.transform.position;
+        if (player._Animator) player._Animator.Play("RestOn");
+        player.BigHeal(true);
+        CurLevelRoot.ResetMonster();
+    }
+
+    /// <summary>The level's monsters come back; after a death the local player stands up again at the last rest point.</summary>
+    void Reset(bool dead)
+    {
+        if (CurLevelRoot) CurLevelRoot.ResetMonster();
+        var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
+        if (!dead || !player) return;
+        player.Relive();
+        player.SetPosition(CurLevelRoot && CurLevelRoot.LevelModel.ID == _restLevel ? _restPoint : Vector3.zero, true, new Il2CppSystem.Nullable<Vector3>(), true);
+    }
+}
