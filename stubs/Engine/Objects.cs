@@ -281,7 +281,8 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
-        public Transform Find(string name) => Children.FirstOrDefault(c => c.name == name);
+        /// <summary>A child by name, or a descendant by a path of names separated by '/'.</summary>
+        public Transform Find(string name) => name.Split('/').Aggregate(this, (t, n) => t?.Children.FirstOrDefault(c => c.name == n));
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)

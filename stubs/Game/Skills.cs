@@ -1,5 +1,5 @@
 // Stand-in for the game's buffs, spells, bullets and the compiler-named closure classes of their lambdas that the
-// co-op patches. Members are plain state; the patched methods do nothing here.
+// co-op patches. Members are plain state; the patched methods do nothing here but a bullet's start (Effects.cs).
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -165,24 +165,24 @@ public class FlyingObject : MonoBehaviour
     public void HurtEnemy() { }
 }
 
-public class Bullet : MonoBehaviour
+public partial class Bullet : MonoBehaviour
 {
 }
 
 namespace Bullets
 {
-    public class BulletFactory : Il2CppSystem.Object
+    public partial class BulletFactory : Il2CppSystem.Object
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Hurt() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RegisterCustomFollowStartStage() { }
+        public void RegisterCustomFollowStartStage() => Follow();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RegisterFollowStartStage() { }
+        public void RegisterFollowStartStage() => Follow();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RegisterWorldStartStage() { }
+        public void RegisterWorldStartStage() => World();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StartToUpdate() { }
+        public void StartToUpdate() => Fly();
         public GameObject _BulletObject_k__BackingField;
         public IActor __Owner_k__BackingField;
         public Transform transform;

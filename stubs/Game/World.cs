@@ -92,9 +92,9 @@ public partial class Player : IActor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnUpdate() { }
     public void OpenShield(bool wanted) { }
-    public void PlayEffect(float p0, string p1, Transform anchor, Vector3 p3, Vector3 p4, Vector3 p5, bool p6, bool p7, float p8) { }
+    public void PlayEffect(float p0, string p1, Transform anchor, Vector3 p3, Vector3 p4, Vector3 p5, bool p6, bool p7, float p8) => Effect(p1, anchor, p3, p4, p5, p7);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayEffectByTransform(Param p0) { }
+    public void PlayEffectByTransform(Param p0) => Effect(p0.StringParam, p0.TransformInst, p0.Position, p0.Rotation, p0.Scale, p0.BoolParam2);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RegisterInputEvent() { }
     public void Relive() => Revive();

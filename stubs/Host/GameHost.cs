@@ -37,6 +37,7 @@ public sealed class GameHost
         }
         _managers = new GameObject("GameManagers");
         LocalizationManager.Instance = new LocalizationManager();
+        AddressGameObjectPool.Instance = _managers.AddComponent<AddressGameObjectPool>();
         LevelLoadManager.Instance = _managers.AddComponent<LevelLoadManager>();
         LocalPlayerController._Instance_k__BackingField = _managers.AddComponent<LocalPlayerController>();
         InputManager.Instance = _managers.AddComponent<InputManager>();
@@ -99,6 +100,9 @@ public sealed class GameHost
                 return "";
             case "anim":
                 if (_player) _player.GetComponent<Player>()._Animator.Play(arg);
+                return "";
+            case "attack":
+                Attack(arg == "skill");
                 return "";
             case "language":
                 LocalizationManager.Instance.CurLanguage = Enum.Parse<SystemLanguage>(arg, true);
@@ -239,6 +243,31 @@ public sealed class GameHost
         attachments.Sheath = Part(root, name + "_Sheath").transform;
         attachments.Sheath.gameObject.AddComponent<MeshRenderer>();
         return new Weapon { Root = root, WeaponAttachments = attachments };
+    }
+
+    /// <summary>
+    /// The local player attacks with its current weapon as the game shows it: the attack's state, its effect on the
+    /// blade and, for the weapon's skill attack, the projectile it launches.
+    /// </summary>
+    void Attack(bool skill)
+    {
+        if (!_player) return;
+        var player = _player.GetComponent<Player>();
+        var weapon = player.CurrentWeapon;
+        var blade = weapon?.WeaponAttachments?.HandWeaponMeshes.Count > 0 ? weapon.WeaponAttachments.HandWeaponMeshes[0].transform : _player.transform;
+        var state = (weapon?.Root ? weapon.Root.name : "Sword") + (skill ? "SkillAttack1" : "LightAttack3");
+        player._Animator.Play(state);
+        player.PlayEffectByTransform(new Param { StringParam = "Fx_" + state, TransformInst = blade, Scale = Vector3.one });
+        if (!skill) return;
+        var at = _player.transform;
+        AddressGameObjectPool.Instance.GetGameObject("Bullet_" + state, at.position + at.forward + Vector3.up,
+            new Il2CppSystem.Nullable<Quaternion> { value = at.rotation, hasValue = true }, new Il2CppSystem.Nullable<Vector3>(),
+            new Action<GameObject, Il2CppSystem.Object>((go, _) =>
+            {
+                var shot = new Bullets.BulletFactory { _BulletObject_k__BackingField = go, __Owner_k__BackingField = player };
+                shot.RegisterFollowStartStage();
+                shot.StartToUpdate();
+            }), null);
     }
 
     /// <summary>The game goes back to its title screen: no level, no local player, no game camera.</summary>
