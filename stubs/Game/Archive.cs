@@ -6,8 +6,9 @@ using System.Text;
 
 public partial class ArchiveManager
 {
-    /// <summary>The save file, in the game's folder.</summary>
-    public static string SavePath => Path.Combine(Directory.GetCurrentDirectory(), "Save", "archive.sav");
+    /// <summary>The game's folder, which the host sets; the save file is in it.</summary>
+    public static string Folder = Directory.GetCurrentDirectory();
+    public static string SavePath => Path.Combine(Folder, "Save", "archive.sav");
 
     /// <summary>The player's place goes into the live archive, the archive is serialised, the bytes are written.</summary>
     void WriteSave()

@@ -38,6 +38,7 @@ public sealed class GameHost
         _managers = new GameObject("GameManagers");
         LocalizationManager.Instance = new LocalizationManager();
         AddressGameObjectPool.Instance = _managers.AddComponent<AddressGameObjectPool>();
+        ArchiveManager.Folder = Paths.GameRootPath;
         LevelLoadManager.Instance = _managers.AddComponent<LevelLoadManager>();
         LocalPlayerController._Instance_k__BackingField = _managers.AddComponent<LocalPlayerController>();
         InputManager.Instance = _managers.AddComponent<InputManager>();

@@ -61,7 +61,7 @@ public class GameCTests
         link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 1, LevelId = 5151 });
         link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 1, LevelId = 5151 });
         link.Pump();
-        rt.Life.Rested();
+        World.Run("rest");
         link.Pump();
         var revive = Assert.Single(answers);
         Assert.Equal((PartyLifeKind.ReviveAtRest, 1u, 5151), (revive.Kind, revive.DeathId, revive.LevelId));
@@ -83,6 +83,28 @@ public class GameCTests
         World.Host.Frames(160);
         link.Pump();
         Assert.Equal((PartyLifeKind.Vanish, 2u), (answers[^1].Kind, answers[^1].DeathId));
+    }
+
+    [Fact]
+    public void LocalDeathIsHeldWhileSpectatingAndTheTeammatesRestBringsThePlayerBack()
+    {
+        var rt = Runtime();
+        var player = World.Level(5153);
+        using var link = new Link(rt.Session);
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 5153, Hp = 100f, HpMax = 100f, X = 6f });
+        link.Pump();
+
+        // A hit that leaves health is not a death; one that takes it to 0 enters the game's death state, held here.
+        World.Run("hit 40");
+        Assert.False(rt.Life.IsSpectating);
+        World.Run("hit 100");
+        Assert.True(rt.Life.IsSpectating);
+        Assert.Equal("PlayerDeadState", player.GetCurrentStateName());
+
+        // The teammate rests where the host sees it: the player is back there at full health.
+        link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Rest, LevelId = 5153, X = 6f });
+        Assert.True(World.Until(() => !rt.Life.IsSpectating, link.Pump));
+        Assert.Equal((100f, 6f), (player.Hp, player.transform.position.x));
     }
 
     [Fact]

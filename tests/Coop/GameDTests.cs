@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using AILimitCoop.Game;
 using AILimitCoop.Net;
 using Xunit;
@@ -80,6 +81,43 @@ public class GameDTests
         Assert.False(PvpArenaRules.Inside(10801, 92f, -600f, -154f));   // above the copy
         Assert.False(PvpArenaRules.Inside(10801, 20f, -660f, -154f));   // beside it
         Assert.True(PvpArenaRules.Fog.FellOff(92f, -720f, -154f));
+    }
+
+    [Fact]
+    public void SaveInsideTheArenaIsWrittenWithoutTheArenaPlace()
+    {
+        World.Level(10801);
+        string Saved(string move)
+        {
+            World.Run(move, "save");
+            return File.ReadAllText(ArchiveManager.SavePath);
+        }
+        Assert.Contains("savepos=False", Saved("move 92 -660 -154"));
+        Assert.Contains("savepos=True pos=5,0,5", Saved("move 5 0 5"));
+    }
+
+    [Fact]
+    public void LocalAttackSendsItsEffectItsShotAndItsWorldEffect()
+    {
+        var rt = World.Runtime;
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        using var link = new Link(rt.Session);
+        var effects = new List<string>();
+        var shots = new List<(ProjectilePhase, string)>();
+        var world = new List<string>();
+        link.Client.OnPlayerFx += m => effects.Add(m.Effect);
+        link.Client.OnPlayerProjectile += m => shots.Add((m.Phase, m.Address));
+        link.Client.OnPlayerWorldFx += m => world.Add(m.Address);
+        World.Host.Frames(5);
+        World.Run("attack skill");
+        Assert.True(World.Until(() => world.Count > 0 && shots.Count > 0, link.Pump));
+        Assert.Equal(new[] { "Fx_SwordSkillAttack1" }, effects);
+        Assert.Equal((ProjectilePhase.Start, "Bullet_SwordSkillAttack1"), shots[0]);
+        Assert.Equal(new[] { "Fx_SwordSkillAttack1" }, world);
+        // The shot flies and ends.
+        Assert.True(World.Until(() => shots[^1].Item1 == ProjectilePhase.End, link.Pump));
+        Assert.Contains(shots, s => s.Item1 == ProjectilePhase.Move);
     }
 
     [Fact]

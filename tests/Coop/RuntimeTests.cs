@@ -441,6 +441,8 @@ public class RuntimeTests
                 return File.ReadAllText(answers);
             }
             Assert.NotEmpty(Run("status"));
+            Assert.Contains("teleported", Run("tp 3 0 5"));
+            Assert.Equal(new UnityEngine.Vector3(3, 0, 5), GameState.LocalPlayer.transform.position);
             Run("host");
             Assert.True(S.IsHost);
             Run("leave");
