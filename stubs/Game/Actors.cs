@@ -123,7 +123,7 @@ public class StateMachine<TOwner, TMachine> : CustomMonoBehaviour
     public TOwner Owner;
 }
 
-public class PlayerMachine : StateMachine<Player, PlayerMachine>
+public partial class PlayerMachine : StateMachine<Player, PlayerMachine>
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActionFootL() { }
@@ -242,7 +242,7 @@ public class PlayerShowState : State<Player, PlayerMachine>
     public Player _Owner;
 }
 
-public class PlayerDeadState : State<Player, PlayerMachine>
+public partial class PlayerDeadState : State<Player, PlayerMachine>
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnter() { }

@@ -20,6 +20,7 @@ public partial class Player
             machine.CurrentStateName = nameof(PlayerDeadState);
         }
         if (_Animator) _Animator.Play("Death");
+        dead.ViewAt = Time.time + PlayerDeadState.ViewAfter;
         dead.OnEnter();
     }
 
@@ -71,6 +72,25 @@ public partial class Player
         var hp = Hp;
         _ActorModel = SenseGame.Logic.CommonModel.Full(HpMax);
         Hp = hp;
+    }
+}
+
+public partial class PlayerDeadState
+{
+    /// <summary>Seconds of the death state before the game shows its death screen.</summary>
+    internal const float ViewAfter = 3f;
+    internal float ViewAt;
+    internal bool Viewed;
+}
+
+public partial class PlayerMachine
+{
+    /// <summary>The death state runs its course: once its time is up, the game's death screen is shown.</summary>
+    void Update()
+    {
+        if (CurrentState is not PlayerDeadState dead || dead.Viewed || Time.time < dead.ViewAt) return;
+        dead.Viewed = true;
+        dead.ShowDeadView();
     }
 }
 
