@@ -1,5 +1,6 @@
 // Stand-in for the game's actors: the actor interface class, monsters, their state machines, action groups,
 // states and hit boxes. Members are plain state; the methods the co-op patches exist here so Harmony finds them.
+// The player's death state runs its course as the game's does (PlayerLife.cs).
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

@@ -44,9 +44,9 @@ public partial class Player
         _Define = define;
         CurrentWeapon = OwnWeapon(CurrentWeapon, main);
         ReserveWeapon = OwnWeapon(ReserveWeapon, reserve);
-        EquipmentHeadInfo = new EquipmentAvatarInfo { EquipmentDefineId = head, Root = gameObject };
-        EquipmentBodyInfo = new EquipmentAvatarInfo { EquipmentDefineId = body, Root = gameObject };
-        EquipmentAccessoriesInfo = new EquipmentAvatarInfo { EquipmentDefineId = acc, Root = gameObject };
+        EquipmentHeadInfo = new EquipmentAvatarInfo { EquipmentDefineId = head };
+        EquipmentBodyInfo = new EquipmentAvatarInfo { EquipmentDefineId = body };
+        EquipmentAccessoriesInfo = new EquipmentAvatarInfo { EquipmentDefineId = acc };
         ready?.Invoke();
     }
 
@@ -100,7 +100,7 @@ public partial class Weapon
     float _enchantUntil;
 
     /// <summary>The weapon holds an enchantment for a time; Num clears it.</summary>
-    public void Enchant(AttrType type, float seconds)
+    internal void Enchant(AttrType type, float seconds)
     {
         _enchant = type;
         _enchantUntil = type == AttrType.Num ? 0f : Time.time + seconds;

@@ -32,7 +32,7 @@ public partial class Player : IActor
     public void BigHeal(bool p0) => Hp = HpMax;
     public float CalculateAttrByType(AttrType p0) { return default; }
     public void ChangeAccessories(int id) { }
-    public void ChangeBody(int id, Il2CppSystem.Action equipmentReady) => Equip(EquipmentBodyInfo = new EquipmentAvatarInfo { EquipmentDefineId = id, Root = gameObject }, equipmentReady);
+    public void ChangeBody(int id, Il2CppSystem.Action equipmentReady) => Equip(EquipmentBodyInfo = new EquipmentAvatarInfo { EquipmentDefineId = id }, equipmentReady);
     public void ChangeHead(int id, Il2CppSystem.Action equipmentReady) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckCanAttackAbility(IActor p0) { return default; }
@@ -50,7 +50,7 @@ public partial class Player : IActor
     public float GetCharactorHeight() { return default; }
     public float GetConfidence() { return default; }
     public float GetConfidenceMax() { return default; }
-    public string GetCurrentStateName() => Machine ? Machine.CurrentStateName : null;
+    public string GetCurrentStateName() => GetComponent<PlayerMachine>()?.CurrentStateName;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDefenseAttribute(AttrType p0, int p1, ArchiveDef.ArmorInfo p2, ArchiveDef.HeadwearInfo p3) { }
     public GameDef.FactionType GetFaction() { return default; }
