@@ -121,6 +121,29 @@ public class GameDTests
     }
 
     [Fact]
+    public void GhostTakesTheSendersWeaponStateAndEnchantmentOnceItsEquipmentIsReady()
+    {
+        var rt = World.Runtime;
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        using var link = new Link(rt.Session);
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        var state = new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 3f, Enchant = (byte)AttrType.Magic, EnchantSeconds = 30f };
+        Player ghost = null;
+        Assert.True(World.Until(() =>
+        {
+            link.Client.SendPlayerState(state);
+            link.Pump();
+            ghost = rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp;
+            return ghost?.CurrentWeapon?.GetEnchantsType() == AttrType.Magic;
+        }));
+        // The sender's weapon is sheathed; the local player's own weapon is untouched.
+        Assert.False(ghost.IsHoldWeapon());
+        Assert.True(GameState.LocalPlayer.IsHoldWeapon());
+        Assert.Equal(AttrType.Num, GameState.LocalPlayer.CurrentWeapon.GetEnchantsType());
+    }
+
+    [Fact]
     public void RemoteRegistryFindsReplicasByMonsterAndByMachine()
     {
         RemoteMonsterRegistry.Clear();
