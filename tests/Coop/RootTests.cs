@@ -129,10 +129,9 @@ public class RootTests
         using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("AILimitCoop.Lang.zh-CN.tsv"))
         using (var reader = new StreamReader(stream!))
             Assert.Empty(Loc.Load(reader.ReadToEnd()));
-        LocalizationManager.Instance ??= new LocalizationManager();
         var language = LocalizationManager.Instance.CurLanguage;
         // The game's language is read at most once a second.
-        LocalizationManager.Instance.CurLanguage = SystemLanguage.ChineseSimplified;
+        World.Run("language ChineseSimplified");
         Frames(1.1f);
         GameLanguage.Tick(Time.realtimeSinceStartup);
         try
@@ -154,7 +153,7 @@ public class RootTests
         }
         finally
         {
-            LocalizationManager.Instance.CurLanguage = language;
+            World.Run("language " + language);
             Frames(1.1f);
             GameLanguage.Tick(Time.realtimeSinceStartup);
         }

@@ -191,6 +191,10 @@ public class PhotoModeTests
         Assert.Contains("PHOTO MODE", screen);
         Assert.Contains("Time stopped", screen);
         Assert.Contains("P  take photo", screen);
+        // The panel follows the game's language; one with no table stays English.
+        Assert.Contains("拍照模式", World.Run("language ChineseSimplified", "frames 2", "screen"));
+        Assert.Contains("PHOTO MODE", World.Run("language Japanese", "frames 2", "screen"));
+        World.Run("language English");
         World.Run("stick right 0.5 0", "frames 2", "stick right 0 0", "frames 2");
         Assert.Contains("A  take photo", World.Run("screen"));
         World.Run("key K", "frames 2");
