@@ -129,6 +129,7 @@ public class RootTests
         using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("AILimitCoop.Lang.zh-CN.tsv"))
         using (var reader = new StreamReader(stream!))
             Assert.Empty(Loc.Load(reader.ReadToEnd()));
+        _ = World.Host;
         var language = LocalizationManager.Instance.CurLanguage;
         // The game's language is read at most once a second.
         World.Run("language ChineseSimplified");
