@@ -112,11 +112,11 @@ public partial class LevelLoadManager
     int _restLevel;
     Vector3 _restPoint;
 
-    /// <summary>The local player rests where it stands: full health, the level's monsters back, the rest point kept.</summary>
+    /// <summary>The living local player rests where it stands: full health, the level's monsters back, the rest point kept.</summary>
     void RestHere()
     {
         var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
-        if (!player || !CurLevelRoot) return;
+        if (!player || player.Hp <= 0f || !CurLevelRoot) return;
         _restLevel = CurLevelRoot.LevelModel.ID;
         _restPoint = player.transform.position;
         if (player._Animator) player._Animator.Play("RestOn");

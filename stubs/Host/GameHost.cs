@@ -252,8 +252,8 @@ public sealed class GameHost
     /// </summary>
     void Attack(bool skill)
     {
-        if (!_player) return;
-        var player = _player.GetComponent<Player>();
+        var player = _player ? _player.GetComponent<Player>() : null;
+        if (!player || player.Hp <= 0f) return;
         var weapon = player.CurrentWeapon;
         var blade = weapon?.WeaponAttachments?.HandWeaponMeshes.Count > 0 ? weapon.WeaponAttachments.HandWeaponMeshes[0].transform : _player.transform;
         var state = (weapon?.Root ? weapon.Root.name : "Sword") + (skill ? "SkillAttack1" : "LightAttack3");
