@@ -1,5 +1,6 @@
 // Stand-in for the game's actors: the actor interface class, monsters, their state machines, action groups,
 // states and hit boxes. Members are plain state; the methods the co-op patches exist here so Harmony finds them.
+// The player's death state runs its course as the game's does (PlayerLife.cs).
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -123,7 +124,7 @@ public class StateMachine<TOwner, TMachine> : CustomMonoBehaviour
     public TOwner Owner;
 }
 
-public class PlayerMachine : StateMachine<Player, PlayerMachine>
+public partial class PlayerMachine : StateMachine<Player, PlayerMachine>
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActionFootL() { }
@@ -242,12 +243,13 @@ public class PlayerShowState : State<Player, PlayerMachine>
     public Player _Owner;
 }
 
-public class PlayerDeadState : State<Player, PlayerMachine>
+public partial class PlayerDeadState : State<Player, PlayerMachine>
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnter() { }
+    /// <summary>The game's death screen, after which the player is back at the last rest point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowDeadView(Il2CppSystem.Object p0 = null) { }
+    public void ShowDeadView(Il2CppSystem.Object p0 = null) => LevelLoadManager.Instance?.ResetScene(true, false);
     public bool _FakeDead;
     public Player _Owner;
 }

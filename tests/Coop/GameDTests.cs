@@ -1,12 +1,13 @@
 using System.Collections.Generic;
+using System.IO;
 using AILimitCoop.Game;
 using AILimitCoop.Net;
 using Xunit;
 
 namespace Coop.Tests;
 
-/// <summary>Game/ part D: PvP rules, the lock's sight rule, the arena, room clears, stage exits and
-/// weak-point hits.</summary>
+/// <summary>Game/ part D: PvP rules, the lock's sight rule, the arena and its save, the local attack's
+/// sends, the ghost's equipment, room clears, stage exits and weak-point hits.</summary>
 public class GameDTests
 {
     [Fact]
@@ -80,6 +81,66 @@ public class GameDTests
         Assert.False(PvpArenaRules.Inside(10801, 92f, -600f, -154f));   // above the copy
         Assert.False(PvpArenaRules.Inside(10801, 20f, -660f, -154f));   // beside it
         Assert.True(PvpArenaRules.Fog.FellOff(92f, -720f, -154f));
+    }
+
+    [Fact]
+    public void SaveInsideTheArenaIsWrittenWithoutTheArenaPlace()
+    {
+        World.Level(10801);
+        string Saved(string move)
+        {
+            World.Run(move, "save");
+            return File.ReadAllText(ArchiveManager.SavePath);
+        }
+        Assert.Contains("savepos=False", Saved("move 92 -660 -154"));
+        Assert.Contains("savepos=True pos=5,0,5", Saved("move 5 0 5"));
+    }
+
+    [Fact]
+    public void LocalAttackSendsItsEffectItsShotAndItsWorldEffect()
+    {
+        var rt = World.Runtime;
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        using var link = new Link(rt.Session);
+        var effects = new List<string>();
+        var shots = new List<(ProjectilePhase, string)>();
+        var world = new List<string>();
+        link.Client.OnPlayerFx += m => effects.Add(m.Effect);
+        link.Client.OnPlayerProjectile += m => shots.Add((m.Phase, m.Address));
+        link.Client.OnPlayerWorldFx += m => world.Add(m.Address);
+        World.Host.Frames(5);
+        World.Run("attack skill");
+        Assert.True(World.Until(() => world.Count > 0 && shots.Count > 0, link.Pump));
+        Assert.Equal(new[] { "Fx_SwordSkillAttack1" }, effects);
+        Assert.Equal((ProjectilePhase.Start, "Bullet_SwordSkillAttack1"), shots[0]);
+        Assert.Equal(new[] { "Fx_SwordSkillAttack1" }, world);
+        // The shot flies and ends.
+        Assert.True(World.Until(() => shots[^1].Item1 == ProjectilePhase.End, link.Pump));
+        Assert.Contains(shots, s => s.Item1 == ProjectilePhase.Move);
+    }
+
+    [Fact]
+    public void GhostTakesTheSendersWeaponStateAndEnchantmentOnceItsEquipmentIsReady()
+    {
+        var rt = World.Runtime;
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        using var link = new Link(rt.Session);
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        var state = new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 3f, Enchant = (byte)AttrType.Magic, EnchantSeconds = 30f };
+        Player ghost = null;
+        Assert.True(World.Until(() =>
+        {
+            link.Client.SendPlayerState(state);
+            link.Pump();
+            ghost = rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp;
+            return ghost?.CurrentWeapon?.GetEnchantsType() == AttrType.Magic;
+        }));
+        // The sender's weapon is sheathed; the local player's own weapon is untouched.
+        Assert.False(ghost.IsHoldWeapon());
+        Assert.True(GameState.LocalPlayer.IsHoldWeapon());
+        Assert.Equal(AttrType.Num, GameState.LocalPlayer.CurrentWeapon.GetEnchantsType());
     }
 
     [Fact]

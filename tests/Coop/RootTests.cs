@@ -64,10 +64,10 @@ public class RootTests
         using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream("AILimitCoop.Lang.zh-CN.tsv"))
         using (var reader = new StreamReader(stream!))
             Assert.Empty(Loc.Load(reader.ReadToEnd()));
-        LocalizationManager.Instance ??= new LocalizationManager();
+        _ = World.Host;
         var language = LocalizationManager.Instance.CurLanguage;
         // The game's language is read at most once a second.
-        LocalizationManager.Instance.CurLanguage = SystemLanguage.ChineseSimplified;
+        World.Run("language ChineseSimplified");
         Frames(1.1f);
         GameLanguage.Tick(Time.realtimeSinceStartup);
         try
@@ -89,7 +89,7 @@ public class RootTests
         }
         finally
         {
-            LocalizationManager.Instance.CurLanguage = language;
+            World.Run("language " + language);
             Frames(1.1f);
             GameLanguage.Tick(Time.realtimeSinceStartup);
         }

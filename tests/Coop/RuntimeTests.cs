@@ -448,6 +448,8 @@ public class RuntimeTests
             Assert.Contains("!! 'monsters x' failed: FormatException", text);
             Assert.Contains(Plugin.Name + " " + Plugin.DisplayVersion, text);
             Assert.DoesNotContain("comment", text);
+            Assert.Contains("teleported", Run("tp 3 0 5"));
+            Assert.Equal(new UnityEngine.Vector3(3, 0, 5), GameState.LocalPlayer.transform.position);
             var hosted = Run("host");
             Assert.Contains("host: " + S.StatusText, hosted);
             Assert.True(S.IsHost);
