@@ -156,5 +156,22 @@ namespace UnityEngine
         }
 
         public static void InitState(int seed) => state = Seeded(seed);
+
+        /// <summary>The next number of the generator's xorshift128 sequence, moving its state on.</summary>
+        static uint Next()
+        {
+            var s = state;
+            uint t = (uint)s.s0 ^ ((uint)s.s0 << 11);
+            uint w = (uint)s.s3;
+            w = w ^ (w >> 19) ^ t ^ (t >> 8);
+            state = new State { s0 = s.s1, s1 = s.s2, s2 = s.s3, s3 = (int)w };
+            return w;
+        }
+
+        /// <summary>An int from min (inclusive) to max (exclusive); min when the range is empty.</summary>
+        public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
+
+        /// <summary>A float from 0 to 1.</summary>
+        public static float value => (Next() & 0xFFFFFF) / (float)0xFFFFFF;
     }
 }

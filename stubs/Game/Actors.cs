@@ -55,7 +55,7 @@ namespace Logic
         public float GetConfidenceMax() { return default; }
         public Il2CppSystem.Collections.Generic.List<Monster> GetCurrentActionGroup() { return default; }
         public string GetCurrentStateName() { return default; }
-        public int GetDefineId() { return default; }
+        public int GetDefineId() => _Define?.ID ?? 0;
         public GameDef.FactionType GetFaction() { return default; }
         public float GetHPMax() => HpMax;
         public float GetHp() => Hp;

@@ -142,6 +142,8 @@ namespace GameDef
     public class SummonedDefine : Il2CppSystem.Object
     {
         public int ActorID;
+        /// <summary>How long the summon stays, in seconds (0: until it dies).</summary>
+        public float LifeTime;
     }
 
     public class PlayerDefine : Il2CppSystem.Object
@@ -161,6 +163,7 @@ namespace GameDef
 
     public class LevelDefine : Il2CppSystem.Object
     {
+        public int ID;
         public int NameID;
     }
 
@@ -202,7 +205,7 @@ namespace GameDef
     {
         public Il2CppSystem.Collections.Generic.List<BuffDefine?> Buff;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void GetLevelByID(int p0) { }
+        public GameDef.LevelDefine GetLevelByID(int p0) => _LevelByID != null && _LevelByID.TryGetValue(p0, out var l) ? l : new GameDef.LevelDefine { ID = p0 };
         public Il2CppSystem.Collections.Generic.List<ItemDefine> Item;
         public Il2CppSystem.Collections.Generic.List<MagicDefine?> Magic;
         public Il2CppSystem.Collections.Generic.Dictionary<int, GameDef.ItemDefine> _ItemByID;
@@ -210,8 +213,8 @@ namespace GameDef
         public GameDef.DamageParamDefine GetDamageParamByType(GameDef.DamageSourceType type, Il2CppSystem.Object fallback) { return default; }
         public GameDef.PlayerDefine GetPlayerByID(int id) { return default; }
         public GameDef.ShopItemInfoDefine GetShopItemInfoByID(int id, GameDef.ShopItemInfoDefine fallback) { return default; }
-        public GameDef.SummonedDefine GetSummonedByID(int id, GameDef.SummonedDefine fallback) { return default; }
-        public GameDef.TransferDefine GetTransferByID(int id, GameDef.TransferDefine fallback) { return default; }
+        public GameDef.SummonedDefine GetSummonedByID(int id, GameDef.SummonedDefine fallback) => _SummonedByID != null && _SummonedByID.TryGetValue(id, out var d) ? d : fallback;
+        public GameDef.TransferDefine GetTransferByID(int id, GameDef.TransferDefine fallback) => _TransferByID != null && _TransferByID.TryGetValue(id, out var t) ? t : fallback;
         public GameDef.WeaponDefine GetWeaponByID(int id) { return default; }
         public Il2CppSystem.Collections.Generic.List<GameDef.HeadwearDefine> Headwear;
         public Il2CppSystem.Collections.Generic.List<GameDef.TransferDefine> Transfer;
@@ -221,6 +224,7 @@ namespace GameDef
         public Il2CppSystem.Collections.Generic.Dictionary<int, GameDef.MagicDefine> _MagicByID;
         public Il2CppSystem.Collections.Generic.Dictionary<int, MonsterDefine> _MonsterByID;
         public Il2CppSystem.Collections.Generic.Dictionary<int, GameDef.TransferDefine> _TransferByID;
+        public Il2CppSystem.Collections.Generic.Dictionary<int, GameDef.SummonedDefine> _SummonedByID;
     }
 
     public static class GameDefConfigExtension
@@ -343,7 +347,7 @@ public enum AttrType { Physics, Magic, Num = 21 }
 
 public enum GameEvent { SHOW_BOSS_BAR, SHUT_OFF_ROOM_DOOR, CAMERA_HIDE_ENEMIES, BossCameraEvent, Bosshp, MonsterHpObjAction }
 
-public enum TriggerEventType { StateChange, PlayAnimationByName, DisableObject, EnableObject, RoguelikeTransfer }
+public enum TriggerEventType { StateChange, PlayAnimationByName, DisableObject, EnableObject, RoguelikeTransfer = 32 }
 
 public static class AnimatorDefine
 {

@@ -6,12 +6,8 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Logic;
 using UnityEngine;
 
-public class LevelRoot_Rogue : LevelRoot
+public partial class LevelRoot_Rogue : LevelRoot
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetLevelRoot() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetSubScenesTransform() { }
 }
 
 public class InteractiveObject : CustomMonoBehaviour
@@ -39,19 +35,15 @@ public class TriggerEventList : Il2CppSystem.Object
     public Il2CppSystem.Collections.Generic.List<TriggerEvent> List;
 }
 
-public class PushTrigger : InteractiveObject
+public partial class PushTrigger : InteractiveObject
 {
     public TriggerEventList EventList;
-    public int InteractiveID;
     public bool IsLoop;
     public Transform MoveTarget;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnTriggerExit(Collider p0) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnTriggerStay(Collider p0) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PushEvent() { }
-    public bool Triggered;
     public bool _Triggered;
 }
 
@@ -109,7 +101,7 @@ public class Transfer : PortalBase
     public int TransferID;
 }
 
-public class DropItemKick : InteractiveObject
+public partial class DropItemKick : InteractiveObject
 {
 }
 
@@ -132,9 +124,8 @@ public class RendererGroup : MonoBehaviour
     public Transform Root;
 }
 
-public class LightDoorTrigger : InteractiveObject
+public partial class LightDoorTrigger : InteractiveObject
 {
-    public void TriggerEvent() { }
 }
 
 /// <summary>The scene-streaming start loader: a component whose Update and OnGUI the player loop calls by name.</summary>
@@ -152,10 +143,8 @@ public class SECTR_LoadingDoor : MonoBehaviour
 
 namespace LevelEdit
 {
-    public class Chest : InteractiveObject
+    public partial class Chest : InteractiveObject
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnOpenChest() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnTriggerEnter(Collider p0) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -178,17 +167,14 @@ namespace LevelEdit
         public SenseGame.Tasks.Task _OpenTask;
     }
 
-    public class Door : InteractiveObject
+    public partial class Door : InteractiveObject
     {
         public string CloseAnim;
         public string CloseHoldAnim;
-        public int InteractiveID;
-        public bool IsOpen;
         public Transform MoveTarget;
         public Animator MyAnimator;
         public Il2CppSystem.Collections.Generic.List<Behaviour> NavObstacles;
         public Il2CppSystem.Collections.Generic.List<UnityEngine.OcclusionPortal> Occlusions;
-        public void OnOpenChest() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnTriggerEnter(Collider p0) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -201,19 +187,10 @@ namespace LevelEdit
         public bool _IsOpen;
     }
 
-    public class Elevator : MonoBehaviour
+    public partial class Elevator : InteractiveObject
     {
-        public void CarStopAnimControl() { }
-        public bool CheckElevatorActive() { return default; }
         public Transform Elevator_Car;
         public MonoBehaviour Elevator_CarScript;
-        public int InteractiveID;
-        public bool IsWorking;
-        public void OnElevaror_BarPush(int value) { }
-        public void SetElevatorState(int state) { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StartMove() { }
-        public void StopMove() { }
         public Il2CppSystem.Collections.Generic.List<LevelEdit.Elevator_Bar> TargetBarList;
         public Transform TargetPoint;
         public Il2CppSystem.Collections.Generic.List<Transform> TargetPositionList;
@@ -228,7 +205,7 @@ namespace LevelEdit
         public float _Timer;
     }
 
-    public class Elevator_Bar : InteractiveObject
+    public partial class Elevator_Bar : InteractiveObject
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnTriggerEnter(Collider p0) { }
@@ -237,7 +214,6 @@ namespace LevelEdit
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnTriggerStay(Collider p0) { }
         public Transform MoveTarget;
-        public void Push() { }
         public int TargetFloor;
     }
 
@@ -268,16 +244,12 @@ namespace SenseGame
         public void OnMonsterTrigger(bool p0, int p1) { }
     }
 
-    public class MonsterRoot_Rogue : CustomMonoBehaviour
+    public partial class MonsterRoot_Rogue : CustomMonoBehaviour
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public Il2CppSystem.Collections.Generic.Dictionary<SenseGame.MonsterPresetGroup_Rogue, SenseGame.PresetConfig> GetAreaMonsterConfig_Random(Il2CppSystem.Collections.Generic.List<SenseGame.AreaMonsterInfo> p0) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Stage1SpecialMechanic(Il2CppSystem.Collections.Generic.List<SenseGame.AreaMonsterInfo> p0) { }
         public int StageIndex;
     }
 
-    public class MonsterPresetGroup_Rogue : CustomMonoBehaviour
+    public partial class MonsterPresetGroup_Rogue : CustomMonoBehaviour
     {
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<MonsterNode> AllMonsterNodes;
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GameObject> AreaDoors;
@@ -286,12 +258,6 @@ namespace SenseGame
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<SenseGame.HPBarGroup> HPBarGroups;
         public SenseGame.MonsterPreset_Rogue TutorialPreset;
         public int MonsterCount;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnMonsterDead(int p0) { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OpenDoors() { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RoguelikeChallengeSuccess() { }
         public bool RogueliekStageUnlockRoom;
     }
 
@@ -306,7 +272,7 @@ namespace SenseGame
         public int LocalizationID;
     }
 
-    public class PresetConfig : Il2CppSystem.Object
+    public partial class PresetConfig : Il2CppSystem.Object
     {
     }
 
@@ -387,11 +353,9 @@ namespace Logic.BossRush
 
 namespace Logic.RoguelikeAbility
 {
-    public class RoguelikeManager : MonoBehaviour
+    public partial class RoguelikeManager : MonoBehaviour
     {
         public bool GameStage1RandomPortal;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InitRoguelikeData() { }
         public static Logic.RoguelikeAbility.RoguelikeManager Instance;
         public Il2CppSystem.Collections.Generic.List<int> Stage2RandomBossList;
         public Il2CppSystem.Collections.Generic.List<int> Stage3RandomBossList;
@@ -406,8 +370,9 @@ namespace Logic.RoguelikeAbility
 
     public class LightDoorTrigger_Rogue : LightDoorTrigger
     {
+        /// <summary>A roguelike trial door: enters the trial as any light door does.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void TriggerEvent() { }
+        public override void TriggerEvent() => base.TriggerEvent();
     }
 
     public class RoguelikeAbilityCMDManage : Il2CppSystem.Object

@@ -61,7 +61,7 @@ public class PlayerSys : MonoBehaviour
     public ArchiveDef.ArchiveData Archive;
 }
 
-public class ActorManager : MonoBehaviour
+public partial class ActorManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IActor GetActorByGameObject(GameObject p0) { return default; }
@@ -69,7 +69,6 @@ public class ActorManager : MonoBehaviour
     public static ActorManager Instance;
     public Il2CppSystem.Collections.Generic.List<IActor> AllActors;
     public IActor GetActorByUniqueId(int uniqueId) { return default; }
-    public void RemoveActor(int p0) { }
 }
 
 public class ActorNodeManager : MonoBehaviour
@@ -99,18 +98,13 @@ public class AddressGameObjectPool : MonoBehaviour
     public void ReleaseGameObject(GameObject go) { if (go) go.SetActive(false); }
 }
 
-public class InteractiveManager : MonoBehaviour
+public partial class InteractiveManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddMonsterState(ArchiveDef.MonsterStateModel p0) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeInteractiveState(int p0, int p1) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeInteractiveStateAndDontSaveArchive(int p0, int p1) { }
     public static InteractiveManager Instance;
     public bool IsSummonActorSummoned(int group) { return default; }
     public ArchiveDef.MonsterStateModel GetActorStateModelByID(int level, int actor) { return default; }
-    public ArchiveDef.InteractiveStateModel GetInteractiveStateModelByID(int id) { return default; }
     public Il2CppSystem.Collections.Generic.Dictionary<int, InteractiveObject> InteractiveList;
     public Il2CppSystem.Collections.Generic.Dictionary<int, ArchiveDef.InteractiveStateModel> StateDic;
 }
@@ -233,10 +227,8 @@ public class AreaDoorManager : MonoBehaviour
     public void ShowBossDoor(bool p0, int p1) { }
 }
 
-public class TriggerEventManager : MonoBehaviour
+public partial class TriggerEventManager : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PushEvent(TriggerEvent p0, Il2CppSystem.Object p1, InteractiveObject p2) { }
 }
 
 public class TimelineDirectorMananger : MonoBehaviour

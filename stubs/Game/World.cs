@@ -183,7 +183,7 @@ public class LevelModel : Il2CppSystem.Object
     public int ID { get; set; }
 }
 
-public class LevelRoot : CustomMonoBehaviour
+public partial class LevelRoot : CustomMonoBehaviour
 {
     public LevelModel LevelModel { get; set; }
     public string SceneName { get; set; }
@@ -193,20 +193,16 @@ public class LevelRoot : CustomMonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetMonster() { }
     public void SpawMonsterAsync(SceneSettingDef.ActorSetting setting, Il2CppSystem.Action<Monster, SceneSettingDef.ActorSetting> ready, Il2CppSystem.Action<Monster> spawned) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SpawnSummoned(int summonDefine, Vector3 p1, Vector3 p2, int p3, bool p4, Il2CppSystem.Collections.Generic.List<int> companions, Il2CppSystem.Action<Monster> onSpawned, Il2CppSystem.Action<Monster> onLoaded, bool p8) { }
     public void SummonMonsterGroup(int group) { }
     public static int SummondActorIDUsed;
     public bool TryGetMonsterByDefineId(int defineId, out Monster monster) { monster = default; return default; }
 }
 
-public class LevelLoadManager : MonoBehaviour
+public partial class LevelLoadManager : MonoBehaviour
 {
     public static LevelLoadManager Instance { get; set; }
     public LevelRoot CurLevelRoot { get; set; }
     public bool? LoadingLevel { get; set; }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Load(int p0) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetScene(bool p0, bool p1) { }
     [MethodImpl(MethodImplOptions.NoInlining)]

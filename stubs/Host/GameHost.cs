@@ -88,6 +88,8 @@ public sealed class GameHost
             case "screen": return Screen();
             case "level": Level(int.Parse(arg)); return "";
             case "title": Title(); return "";
+            case "use": return Use(int.Parse(arg));
+            case "spawn": return Spawn(int.Parse(arg));
             case "move":
                 if (_player) _player.transform.position = new Vector3(F(0), F(1), F(2));
                 return "";
@@ -160,17 +162,8 @@ public sealed class GameHost
     {
         var playing = _level;
         Title(false);
-        _level = new GameObject("LevelRoot_" + id);
-        var root = _level.AddComponent<LevelRoot>();
-        root.LevelModel = new LevelModel { ID = id };
-        // The level's ground under the origin, which the view ray meets.
-        var ground = new GameObject("Ground").AddComponent<BoxCollider>();
-        ground.transform.SetParent(_level.transform, false);
-        ground.center = new Vector3(0, -0.5f, 0);
-        ground.size = new Vector3(500, 1, 500);
-        root.SceneName = "Level_" + id;
-        LevelLoadManager.Instance.CurLevelRoot = root;
-        LevelLoadManager.Instance.LoadingLevel = false;
+        LevelLoadManager.Instance.Load(id);
+        _level = LevelLoadManager.Instance.CurLevelRoot.gameObject;
         // The loaded save: the player's archive (level, new-game count).
         (PlayerSys.Instance ??= _managers.AddComponent<PlayerSys>()).Archive ??= new ArchiveDef.ArchiveData { _Level = 1 };
 
@@ -235,11 +228,42 @@ public sealed class GameHost
     /// <summary>The game goes back to its title screen: no level, no local player, no game camera.</summary>
     void Title(bool close = true)
     {
+        // The level the game is in, which may be one it transferred to itself.
+        if (LevelLoadManager.Instance.CurLevelRoot) _level = LevelLoadManager.Instance.CurLevelRoot.gameObject;
         if (close && _level) _procedure.CloseAllLogic();
         foreach (var go in new[] { _level, _player, _camera, _ui })
             if (go) UnityEngine.Object.Destroy(go);
         LevelLoadManager.Instance.CurLevelRoot = null;
         LocalPlayerController._Instance_k__BackingField.MainActor = null;
         ProcedureMonoSingleton<CameraManager>._Instance_k__BackingField = null;
+    }
+
+    /// <summary>The local player uses the level's interactive object ID, as its own interaction does.</summary>
+    string Use(int id)
+    {
+        var list = InteractiveManager.Instance?.InteractiveList;
+        if (list == null || !list.TryGetValue(id, out var o) || !o) return $"no interactive object {id}";
+        switch (o)
+        {
+            case LevelEdit.Door door: door.OnOpenChest(); break;
+            case LevelEdit.Chest chest: chest.OnOpenChest(); break;
+            case LevelEdit.Elevator lift: lift.OnElevaror_BarPush(lift._Floor < lift.TargetPositionList.Count ? lift._Floor + 1 : lift._Floor - 1); break;
+            case LevelEdit.Elevator_Bar bar: bar.Push(); break;
+            case PushTrigger lever: lever.PushEvent(); break;
+            case LightDoorTrigger trial: trial.TriggerEvent(); break;
+            case DropItemKick pickup: pickup.PickUp(); break;
+            default: return $"{o.name} is not used by the player";
+        }
+        return "";
+    }
+
+    /// <summary>The local player's roguelike ability calls summon DEFINE (a blader: 399901) beside the player.</summary>
+    string Spawn(int define)
+    {
+        var root = LevelLoadManager.Instance.CurLevelRoot;
+        if (!root || !_player) return "no level";
+        var at = _player.transform.position + _player.transform.forward * 2f;
+        root.SpawnSummoned(define, at, _player.transform.eulerAngles, 0, false, null, null, null, false);
+        return "";
     }
 }
