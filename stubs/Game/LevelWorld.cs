@@ -672,12 +672,15 @@ namespace SenseGame
             foreach (var door in AreaDoors) if (door) door.SetActive(false);
         }
 
-        /// <summary>The room's shared-bar fight is won: its bar is done.</summary>
+        /// <summary>The room's challenge is won: its reward appears in the room, to be picked up.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RoguelikeChallengeSuccess()
         {
-            if (HPBarGroups == null) return;
-            foreach (var bar in HPBarGroups) if (bar != null) bar._CanUse = false;
+            var reward = new GameObject("Reward").AddComponent<RoguelikeDropItemKick>();
+            reward.transform.SetParent(transform, false);
+            reward.MyRoot = gameObject;
+            reward.InteractiveID = LevelLoadManager.Instance.CurLevelRoot.LevelModel.ID * 100 + 30 + transform.GetSiblingIndex();
+            InteractiveManager.Instance.InteractiveList[reward.InteractiveID] = reward;
         }
 
         /// <summary>The game hears of each room monster's death.</summary>
