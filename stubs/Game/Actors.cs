@@ -679,11 +679,20 @@ public class CrystalShieldGetHit : BaseGetHit
 {
     public enum GethitState { Normal, Break }
     public bool CanBreak;
-    public void ChangeHp(float p0) { }
+    /// <summary>The crystal's health changes by p0; a breakable crystal breaks when it has none left.</summary>
+    public void ChangeHp(float p0)
+    {
+        if (GetHitQuality == null) return;
+        GetHitQuality.HP = Math.Max(0f, GetHitQuality.HP + p0);
+        if (GetHitQuality.HP <= 0f && CanBreak && _GethitState != GethitState.Break) _GethitState = GethitState.Break;
+    }
     public HitQuality GetHitQuality;
-    public Monster GetOwner() { return default; }
-    public void SetQuilityHp(float hp, float maxHp) { }
-    public CrystalShieldGetHit.GethitState _GethitState { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
+    public void SetQuilityHp(float hp, float maxHp)
+    {
+        (GetHitQuality ??= new HitQuality()).HP = hp;
+        _TotleHP = maxHp;
+    }
+    public CrystalShieldGetHit.GethitState _GethitState { get => m_GethitState; [MethodImpl(MethodImplOptions.NoInlining)] set => m_GethitState = value; }
     public float _TotleHP;
     public CrystalShieldGetHit.GethitState m_GethitState;
 }

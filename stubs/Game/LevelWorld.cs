@@ -33,6 +33,9 @@ public static class LevelWorld
     /// <summary>The id of an interactive object of a level: the level's id times 100 plus its number.</summary>
     public static int Id(int level, int n) => level * 100 + n;
 
+    /// <summary>The instance id of a level's monster n, below the summons' id bands.</summary>
+    public static int Instance(int level, int n) => level % 10000 * 100 + n;
+
     /// <summary>Builds a level's content under its root, as the level load does.</summary>
     public static void Build(LevelRoot root)
     {
@@ -236,7 +239,7 @@ public static class LevelWorld
         for (int i = 0; i < 6; i++)
         {
             int define = 120801 + i;
-            var m = guardians[i] = Monster(root, room.transform, "Guardian_" + define, new Vector3(i * 3f - 7.5f, 0, 0), define, level * 1000 + 800 + i, 1000f);
+            var m = guardians[i] = Monster(root, room.transform, "Guardian_" + define, new Vector3(i * 3f - 7.5f, 0, 0), define, Instance(level, 80 + i), 1000f);
             m._Define.MyActorType = GameDef.ActorType.Boss;
             MonsterActionGroupParent ag = (i % 4) switch
             {
@@ -256,7 +259,7 @@ public static class LevelWorld
     /// <summary>The crystal boss (1209) and the crystal weak point on it.</summary>
     static void WeakPointBoss(LevelRoot root, int level)
     {
-        var boss = Monster(root, root.transform, "Boss_120901", new Vector3(0, 0, 25), 120901, level * 1000 + 901, 5000f);
+        var boss = Monster(root, root.transform, "Boss_120901", new Vector3(0, 0, 25), 120901, Instance(level, 90), 5000f);
         boss._Define.MyActorType = GameDef.ActorType.Boss;
         boss.CurrentActionGroup = new Monster1209NormalActionGroup { _Owner = boss };
         var crystal = Part(boss.transform, "Crystal", new Vector3(0, 2, 1)).AddComponent<CrystalShieldGetHit>();
@@ -641,7 +644,7 @@ namespace SenseGame
             int level = root.LevelModel.ID;
             for (int i = 0; i < defines.Length; i++)
             {
-                int instance = level * 1000 + transform.GetSiblingIndex() * 10 + i + 1;
+                int instance = LevelWorld.Instance(level, transform.GetSiblingIndex() * 10 + i + 1);
                 monsters[i] = LevelWorld.Monster(root, transform, $"{preset.Name}_{i}", new Vector3(i * 2f - defines.Length, 0, 0), defines[i], instance, 200f);
                 nodes[i] = new MonsterNode { DefineID = defines[i], InstanceID = instance, transform = monsters[i].transform };
             }
@@ -716,6 +719,101 @@ namespace Logic.RoguelikeAbility
             var list = new Il2CppSystem.Collections.Generic.List<int>();
             for (int i = 0; i < 2; i++) { int k = Random.Range(0, left.Count); list.Add(left[k]); left.RemoveAt(k); }
             return list;
+        }
+    }
+}
+
+public partial class MonsterGroupManager
+{
+    public partial class Boss1208GroupManager
+    {
+        /// <summary>The fight's victory, which the manager runs as a closure of its update.</summary>
+        public sealed class __c__DisplayClass54_0 : Il2CppSystem.Object
+        {
+            public Boss1208GroupManager __4__this;
+
+            /// <summary>The guardians are beaten: the fight ends.</summary>
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void _OnUpdate_b__0() => __4__this.CombatOut();
+        }
+
+        const float ArenaReach = 20f, LeaveReach = 45f;
+        const int VictoryKills = 5;
+
+        void Update() => OnUpdate();
+
+        /// <summary>
+        /// The manager's frame: the fight starts when the player comes near a standing guardian; while it runs the
+        /// fallen are counted, the stage follows the count, the fight is won at five kills and ends when the
+        /// player leaves the arena. A won fight does not start again.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnUpdate()
+        {
+            var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
+            if (!player || GroupMonsters == null) return;
+            float nearest = float.MaxValue;
+            int dead = 0;
+            foreach (var m in GroupMonsters)
+            {
+                if (!m) continue;
+                if (m.Hp <= 0f) { dead++; continue; }
+                nearest = Math.Min(nearest, (m.transform.position - player.transform.position).magnitude);
+            }
+            if (!_Running)
+            {
+                if (nearest <= ArenaReach && DeadCount < VictoryKills) Combat();
+                return;
+            }
+            if (dead > DeadCount) DeadCount = dead;
+            AttackStageController();
+            if (DeadCount >= VictoryKills) new __c__DisplayClass54_0 { __4__this = this }._OnUpdate_b__0();
+            else if (nearest > LeaveReach || player.Hp <= 0f) CombatOut();
+        }
+
+        /// <summary>The fight starts: its first stage, the standing guardians woken.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Combat()
+        {
+            _Running = true;
+            _AttackStage = 1;
+            if (GroupMonsters != null)
+                foreach (var m in GroupMonsters) if (m && m.Hp > 0f) ActiveMonster(m);
+        }
+
+        /// <summary>A guardian wakes and takes up its weapon.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ActiveMonster(Monster p0)
+        {
+            if (!p0) return;
+            p0.gameObject.SetActive(true);
+            var ag = p0.CurrentActionGroup;
+            var weapon = (ag as Monster120801NormalActionGroup)?._Weapon ?? (ag as Monster120802NormalActionGroup)?._WeaponRight
+                ?? (ag as Monster120803NormalActionGroup)?._Weapon ?? (ag as Monster120804NormalActionGroup)?._Weapon;
+            if (weapon) weapon.SetActive(true);
+        }
+
+        /// <summary>The fight's stage follows its kills: one more stage every two guardians down.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AttackStageController() => _AttackStage = 1 + DeadCount / 2;
+
+        /// <summary>The fight ends.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CombatOut()
+        {
+            _Running = false;
+            _AttackStage = 0;
+        }
+
+        /// <summary>The fight goes back to its start: no kills, every guardian up at full health.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ResetManager()
+        {
+            _Running = false;
+            _AttackStage = 0;
+            DeadCount = 0;
+            if (GroupMonsters != null)
+                foreach (var m in GroupMonsters) if (m) m.Hp = m.HpMax;
         }
     }
 }

@@ -371,31 +371,14 @@ public class Utility
     public static float UpdateLerpFix(float rate) { return default; }
 }
 
-public class MonsterGroupManager : MonoBehaviour
+public partial class MonsterGroupManager : MonoBehaviour
 {
-    public class Boss1208GroupManager : MonsterGroupManager
+    public partial class Boss1208GroupManager : MonsterGroupManager
     {
-        public sealed class __c__DisplayClass54_0 : Il2CppSystem.Object
-        {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            public void _OnUpdate_b__0() { }
-        }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ActiveMonster(Monster p0) { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AttackStageController() { }
         public float BaseHPValue;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Combat() { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CombatOut() { }
         public int DeadCount;
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Monster> GroupMonsters;
         public static MonsterGroupManager.Boss1208GroupManager Instance;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnUpdate() { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ResetManager() { }
         public int _AttackStage;
         public bool _Running;
     }
