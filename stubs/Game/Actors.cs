@@ -53,7 +53,7 @@ namespace Logic
         public float GetCharactorHeight() { return default; }
         public float GetConfidence() { return default; }
         public float GetConfidenceMax() { return default; }
-        public Il2CppSystem.Collections.Generic.List<Monster> GetCurrentActionGroup() { return default; }
+        public MonsterActionGroupParent GetCurrentActionGroup() => CurrentActionGroup;
         public string GetCurrentStateName() { return default; }
         public int GetDefineId() => _Define?.ID ?? 0;
         public GameDef.FactionType GetFaction() { return default; }
@@ -460,8 +460,9 @@ public class PlayerActionGroupParent : Il2CppSystem.Object
     public string GetCurrentActionTypeInst() { return default; }
     public void OnDodgeSuccess() { }
     public Il2CppSystem.Object R1Action;
-    public void RegisterInputSpecialAction(GameDef.InputSettingType p0, Il2CppSystem.Action press) { }
-    public void UnRegisterInputSpecialAction(GameDef.InputSettingType p0) { }
+    /// <summary>The action the R1 button runs instead of its own, while one is registered.</summary>
+    public void RegisterInputSpecialAction(GameDef.InputSettingType p0, Il2CppSystem.Action press) { if (p0 == GameDef.InputSettingType.R1) R1Action = press; }
+    public void UnRegisterInputSpecialAction(GameDef.InputSettingType p0) { if (p0 == GameDef.InputSettingType.R1) R1Action = null; }
 }
 
 public class MonsterActionGroupParent : Il2CppSystem.Object
@@ -565,16 +566,13 @@ public class Monster120701NormalActionGroup : MonsterActionGroupParent
     public void _ChangeToStateSecond_b__75_1() { }
 }
 
-public class Monster1209NormalActionGroup : MonsterActionGroupParent
+public partial class Monster1209NormalActionGroup : MonsterActionGroupParent
 {
     public enum WeakFlag { None }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Attack_Attack() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GethitBreakCallback() { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnLateUpdate() { }
-    public void PlayerExcuteAction() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _Attack_Attack_b__54_2() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -684,7 +682,9 @@ public class CrystalShieldGetHit : BaseGetHit
     {
         if (GetHitQuality == null) return;
         GetHitQuality.HP = Math.Max(0f, GetHitQuality.HP + p0);
-        if (GetHitQuality.HP <= 0f && CanBreak && _GethitState != GethitState.Break) _GethitState = GethitState.Break;
+        if (GetHitQuality.HP > 0f || !CanBreak || _GethitState == GethitState.Break) return;
+        _GethitState = GethitState.Break;
+        (GetOwner()?.CurrentActionGroup as Monster1209NormalActionGroup)?.GethitBreakCallback();
     }
     public HitQuality GetHitQuality;
     public void SetQuilityHp(float hp, float maxHp)

@@ -817,3 +817,18 @@ public partial class MonsterGroupManager
         }
     }
 }
+
+public partial class Monster1209NormalActionGroup
+{
+    /// <summary>The crystal broke: the boss is open to an execution.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GethitBreakCallback() => m_CanExcute = true;
+
+    /// <summary>The player executes the open boss: it takes a fifth of its health and the window closes.</summary>
+    public void PlayerExcuteAction()
+    {
+        if (!m_CanExcute || !_Owner) return;
+        m_CanExcute = false;
+        _Owner.Hp = Math.Max(0f, _Owner.Hp - _Owner.HpMax / 5f);
+    }
+}

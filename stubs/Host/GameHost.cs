@@ -111,6 +111,8 @@ public sealed class GameHost
             EngineLoop.Frame();
             // R3 is the game's lock-on button: the local player's machine takes the press.
             if (Gamepad.current?.rightStickButton.wasPressedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.TargetCallBack();
+            // R1 runs the action the local player's action group has registered for it (an execution offered).
+            if (Gamepad.current?.rightShoulder.wasPressedThisFrame == true && _player) (_player.GetComponent<Player>().CurrentActionGroup?.R1Action as Il2CppSystem.Action)?.Invoke();
         }
     }
 
@@ -181,6 +183,7 @@ public sealed class GameHost
         player.ReserveWeapon = MakeWeapon("Tachi");
         player.WeaponHeld = true;
         player._Define = new GameDef.PlayerDefine { Resource = PlayerPrefab };
+        player.CurrentActionGroup = new PlayerActionGroupParent { _Owner = player };
         LocalPlayerController._Instance_k__BackingField.MainActor = player;
         // The game's addressable copy of the character body, which other players' bodies are made from.
         if (!UnityEngine.StandIn.Assets.Prefabs.TryGetValue(PlayerPrefab, out var prefab) || !prefab)
