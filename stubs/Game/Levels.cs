@@ -1,5 +1,5 @@
 // Stand-in for the game's level objects: level-edit pieces (chests, doors, lifts), triggers and their events,
-// portals, the roguelike and boss-rush rooms. Plain state; the methods the co-op patches do nothing here.
+// portals, the roguelike and boss-rush rooms. Plain state; what the levels hold and the work their pieces do is in LevelWorld.cs.
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

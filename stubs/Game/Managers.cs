@@ -1,5 +1,5 @@
 // Stand-in for the game's managers, utilities and views: singletons as plain statics the host can set, state as
-// plain fields, and the methods the co-op patches, which here do nothing.
+// plain fields, and the methods the co-op patches, which here do nothing unless LevelWorld.cs gives them the game's work.
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
