@@ -104,7 +104,9 @@ public class LevelWorldTests
         World.Run("spawn " + LevelWorld.Bladers[0]);
         Assert.True(link.Until(() => summons.Any(s => s.Helper && !s.Gone)));
         int id = summons.First(s => s.Helper).InstanceId;
+        Assert.Contains(GameState.CollectMonsters(GameState.CurrentLevelRoot), m => m.InstanceId == id);
         World.Host.Frames(22 * 60);
+        Assert.DoesNotContain(GameState.CollectMonsters(GameState.CurrentLevelRoot), m => m.InstanceId == id);
         Assert.True(link.Until(() => summons.Any(s => s.Gone && s.InstanceId == id)));
     }
 
