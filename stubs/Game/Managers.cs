@@ -1,5 +1,6 @@
 // Stand-in for the game's managers, utilities and views: singletons as plain statics the host can set, state as
-// plain fields, and the methods the co-op patches, which here do nothing but saving (Archive.cs).
+// plain fields, and the methods the co-op patches, which here do nothing unless Archive.cs or LevelWorld.cs gives
+// them the game's work.
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -61,7 +62,7 @@ public class PlayerSys : MonoBehaviour
     public ArchiveDef.ArchiveData Archive;
 }
 
-public class ActorManager : MonoBehaviour
+public partial class ActorManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IActor GetActorByGameObject(GameObject p0) { return default; }
@@ -69,7 +70,6 @@ public class ActorManager : MonoBehaviour
     public static ActorManager Instance;
     public Il2CppSystem.Collections.Generic.List<IActor> AllActors;
     public IActor GetActorByUniqueId(int uniqueId) { return default; }
-    public void RemoveActor(int p0) { }
 }
 
 public class ActorNodeManager : MonoBehaviour
@@ -99,18 +99,13 @@ public class AddressGameObjectPool : MonoBehaviour
     public void ReleaseGameObject(GameObject go) { if (go) go.SetActive(false); }
 }
 
-public class InteractiveManager : MonoBehaviour
+public partial class InteractiveManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddMonsterState(ArchiveDef.MonsterStateModel p0) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeInteractiveState(int p0, int p1) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeInteractiveStateAndDontSaveArchive(int p0, int p1) { }
     public static InteractiveManager Instance;
     public bool IsSummonActorSummoned(int group) { return default; }
     public ArchiveDef.MonsterStateModel GetActorStateModelByID(int level, int actor) { return default; }
-    public ArchiveDef.InteractiveStateModel GetInteractiveStateModelByID(int id) { return default; }
     public Il2CppSystem.Collections.Generic.Dictionary<int, InteractiveObject> InteractiveList;
     public Il2CppSystem.Collections.Generic.Dictionary<int, ArchiveDef.InteractiveStateModel> StateDic;
 }
@@ -233,10 +228,8 @@ public class AreaDoorManager : MonoBehaviour
     public void ShowBossDoor(bool p0, int p1) { }
 }
 
-public class TriggerEventManager : MonoBehaviour
+public partial class TriggerEventManager : MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PushEvent(TriggerEvent p0, Il2CppSystem.Object p1, InteractiveObject p2) { }
 }
 
 public class TimelineDirectorMananger : MonoBehaviour
@@ -379,31 +372,14 @@ public class Utility
     public static float UpdateLerpFix(float rate) { return default; }
 }
 
-public class MonsterGroupManager : MonoBehaviour
+public partial class MonsterGroupManager : MonoBehaviour
 {
-    public class Boss1208GroupManager : MonsterGroupManager
+    public partial class Boss1208GroupManager : MonsterGroupManager
     {
-        public sealed class __c__DisplayClass54_0 : Il2CppSystem.Object
-        {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            public void _OnUpdate_b__0() { }
-        }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ActiveMonster(Monster p0) { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AttackStageController() { }
         public float BaseHPValue;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Combat() { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CombatOut() { }
         public int DeadCount;
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Monster> GroupMonsters;
         public static MonsterGroupManager.Boss1208GroupManager Instance;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnUpdate() { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ResetManager() { }
         public int _AttackStage;
         public bool _Running;
     }
