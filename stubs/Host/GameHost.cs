@@ -176,7 +176,7 @@ public sealed class GameHost
     /// <summary>The game loads a level: its root and id, the local player at the origin, the main camera and the HUD.</summary>
     void Level(int id)
     {
-        var playing = _level;
+        bool playing = _level;
         Title(false);
         LevelLoadManager.Instance.Load(id);
         _level = LevelLoadManager.Instance.CurLevelRoot.gameObject;
