@@ -436,12 +436,12 @@ public class EquipmentAvatarInfo : Il2CppSystem.Object
     public Il2CppSystem.Collections.Generic.List<SkinnedMeshRenderer> SkinnedMeshRenderer;
 }
 
-public class BuffController : Il2CppSystem.Object
+public partial class BuffController : Il2CppSystem.Object
 {
-    public Buff AddBuff(int p0) { return default; }
-    public Il2CppSystem.Collections.Generic.Dictionary<int, Buff> BuffDic;
-    public void StopBuff(int p0) { }
-    public Buff GetBuff(int p0) { return default; }
+    public Buff AddBuff(int p0) => Add(p0);
+    public Il2CppSystem.Collections.Generic.Dictionary<int, Buff> BuffDic = new();
+    public void StopBuff(int p0) => Stop(p0);
+    public Buff GetBuff(int p0) => BuffDic.TryGetValue(p0, out var buff) ? buff : null;
 }
 
 public class PlayerActionGroupParent : Il2CppSystem.Object

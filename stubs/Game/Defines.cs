@@ -16,7 +16,7 @@ namespace GameDef
     public enum ItemType { None, Money, Armor, Headwear, Accessories, Magic, Skill, Seal }
     public enum DeadViewType { Normal, FlyMeteor, SemblanceQTE, Succumb }
     public enum FactionType { None }
-    public enum MagicType { None }
+    public enum MagicType { None, Attack, Heal, Buff }
     public enum GethitMaterialType { None }
     public enum ActionType { None }
     public enum AttackMaterial { None }
@@ -150,7 +150,7 @@ namespace GameDef
         public string Resource;
     }
 
-    public class HeadwearDefine : Il2CppSystem.Object
+    public partial class HeadwearDefine : Il2CppSystem.Object
     {
         public int DescriptionID;
         public int ID;
@@ -198,7 +198,7 @@ namespace GameDef
         public bool UIRight;
     }
 
-    public class Config : Il2CppSystem.Object
+    public partial class Config : Il2CppSystem.Object
     {
         public Il2CppSystem.Collections.Generic.List<BuffDefine?> Buff;
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -209,9 +209,9 @@ namespace GameDef
         public Il2CppSystem.Collections.Generic.Dictionary<int, GameDef.ShopItemInfoDefine> _ShopItemInfoByID;
         public GameDef.DamageParamDefine GetDamageParamByType(GameDef.DamageSourceType type, Il2CppSystem.Object fallback) { return default; }
         public GameDef.PlayerDefine GetPlayerByID(int id) { return default; }
-        public GameDef.ShopItemInfoDefine GetShopItemInfoByID(int id, GameDef.ShopItemInfoDefine fallback) { return default; }
+        public GameDef.ShopItemInfoDefine GetShopItemInfoByID(int id, GameDef.ShopItemInfoDefine fallback) => Row(_ShopItemInfoByID, id, fallback);
         public GameDef.SummonedDefine GetSummonedByID(int id, GameDef.SummonedDefine fallback) { return default; }
-        public GameDef.TransferDefine GetTransferByID(int id, GameDef.TransferDefine fallback) { return default; }
+        public GameDef.TransferDefine GetTransferByID(int id, GameDef.TransferDefine fallback) => Row(_TransferByID, id, fallback);
         public GameDef.WeaponDefine GetWeaponByID(int id) { return default; }
         public Il2CppSystem.Collections.Generic.List<GameDef.HeadwearDefine> Headwear;
         public Il2CppSystem.Collections.Generic.List<GameDef.TransferDefine> Transfer;

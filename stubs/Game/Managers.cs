@@ -115,7 +115,7 @@ public class InteractiveManager : MonoBehaviour
     public Il2CppSystem.Collections.Generic.Dictionary<int, ArchiveDef.InteractiveStateModel> StateDic;
 }
 
-public class BackPackManager : MonoBehaviour
+public partial class BackPackManager : MonoBehaviour
 {
     public enum SlotPart { Item1 }
 
@@ -150,8 +150,8 @@ public class BackPackManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PickUp(BackPackManager.PickUpInfo p0, bool p1 = false) { }
     public Il2CppSystem.Collections.Generic.Dictionary<BackPackManager.SlotPart, int> SlotList;
-    public Il2CppSystem.Collections.Generic.List<ArchiveDef.HeadwearInfo> GetHeadwearList() { return default; }
-    public Il2CppSystem.Collections.Generic.List<ArchiveDef.MagicInfo> GetMagicList() { return default; }
+    public Il2CppSystem.Collections.Generic.List<ArchiveDef.HeadwearInfo> GetHeadwearList() => Headwear;
+    public Il2CppSystem.Collections.Generic.List<ArchiveDef.MagicInfo> GetMagicList() => Magic;
 }
 
 public class DropKickItemManager : MonoBehaviour
@@ -172,12 +172,12 @@ public class DropKickItemManager : MonoBehaviour
     public void SetItem(Il2CppSystem.Collections.Generic.List<DropKickItemManager.DropKickInfo> p0) { }
 }
 
-public class ShopManager : MonoBehaviour
+public partial class ShopManager : MonoBehaviour
 {
     public static ShopManager Instance;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool SetCurrentShop(int p0) { return default; }
-    public ArchiveDef.ShopSystemData ShopSystemData;
+    public bool SetCurrentShop(int p0) => Open(p0);
+    public ArchiveDef.ShopSystemData ShopSystemData = Stock();
     public ShopManager.CurrentShopData CurrentShop;
 
     /// <summary>The open shop's stock, by goods id.</summary>
@@ -262,14 +262,14 @@ public class TimeLineRecovery : MonoBehaviour
     public bool _AlreadyRecovery;
 }
 
-public class MagicSystem : MonoBehaviour
+public partial class MagicSystem : MonoBehaviour
 {
-    public static bool ContainsMagic(int id) { return default; }
+    public static bool ContainsMagic(int id) => Owned(id);
     public static GameDef.MagicDefine CurrentMagicDefine;
     public static int GetCurrentValidMagicSlot() { return default; }
     public static int GetMagicSlot(int slot) { return default; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunMagicAction(GameDef.MagicType p0) { }
+    public void RunMagicAction(GameDef.MagicType p0) => Run(p0);
 }
 
 public class EventDispatcher
@@ -285,7 +285,7 @@ public class EventDispatcher
 
 public class GlobalConfig
 {
-    public static GameDef.Config ConfigData;
+    public static GameDef.Config ConfigData = GameDef.Config.Tables();
 }
 
 public class Global : MonoBehaviour

@@ -6,7 +6,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Logic;
 using UnityEngine;
 
-public class Buff : Il2CppSystem.Object
+public partial class Buff : Il2CppSystem.Object
 {
     public string LastTime;
     public string MaxTime;
@@ -19,7 +19,7 @@ public class BuffAttackAndDefenceUp : Buff
     public GameObject _EffectGO;
 }
 
-public class PartReform : MagicBase
+public partial class PartReform : MagicBase
 {
 }
 
@@ -42,25 +42,25 @@ public class BuffPuncture : Buff
 public class BuffHPRecover : Buff
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnFixedRefresh() { }
+    public void OnFixedRefresh() => Heal(Model.Value);
     public GameObject _EffectGO;
 }
 
 public class BuffHPRecoverPercent : Buff
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnFixedRefresh() { }
+    public void OnFixedRefresh() => Heal(Model.Value * MaxHp);
     public GameObject _EffectGO;
 }
 
-public class MagicBase : Il2CppSystem.Object
+public partial class MagicBase : Il2CppSystem.Object
 {
 }
 
-public class PioneerOath : MagicBase
+public partial class PioneerOath : MagicBase
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UseSuccess() { }
+    public void UseSuccess() => _Owner?._MyBuffController?.AddBuff(OathBuff);
 }
 
 public class FlameSweep : MagicBase

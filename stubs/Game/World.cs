@@ -7,7 +7,7 @@ using Logic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public class Player : IActor
+public partial class Player : IActor
 {
     public float Hp = 100f;
     public float HpMax = 100f;
@@ -31,7 +31,7 @@ public class Player : IActor
     public float CalculateAttrByType(AttrType p0) { return default; }
     public void ChangeAccessories(int id) { }
     public void ChangeBody(int id, Il2CppSystem.Action equipmentReady) { }
-    public void ChangeHead(int id, Il2CppSystem.Action equipmentReady) { }
+    public void ChangeHead(int id, Il2CppSystem.Action equipmentReady) { WearHead(id); equipmentReady?.Invoke(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckCanAttackAbility(IActor p0) { return default; }
     public PlayerActionGroupParent CurrentActionGroup;
@@ -48,7 +48,7 @@ public class Player : IActor
     public float GetCharactorHeight() { return default; }
     public float GetConfidence() { return default; }
     public float GetConfidenceMax() { return default; }
-    public string GetCurrentStateName() { return default; }
+    public string GetCurrentStateName() => Machine?.CurrentStateName;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDefenseAttribute(AttrType p0, int p1, ArchiveDef.ArmorInfo p2, ArchiveDef.HeadwearInfo p3) { }
     public GameDef.FactionType GetFaction() { return default; }
@@ -119,7 +119,7 @@ public class Player : IActor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCannotMove() { }
     public void SetImmortal(bool p0) { }
-    public void SetInformation(int p0, GameDef.PlayerDefine define, WeaponInfo mainWeapon, WeaponInfo reserveWeapon, int head, int body, int acc, Il2CppSystem.Action equipmentReady) { }
+    public void SetInformation(int p0, GameDef.PlayerDefine define, WeaponInfo mainWeapon, WeaponInfo reserveWeapon, int head, int body, int acc, Il2CppSystem.Action equipmentReady) { WearHead(head); }
     public void SetIsInvincibleFalse(Il2CppSystem.Object source) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMoveByInputOrNav() { }

@@ -18,7 +18,7 @@ using UnityEngine.StandIn;
 
 namespace Host;
 
-public sealed class GameHost
+public sealed partial class GameHost
 {
     public static readonly string[] AllPlugins = { "AILimitCoop", "AILimitPhotoMode" };
 
@@ -40,6 +40,7 @@ public sealed class GameHost
         LevelLoadManager.Instance = _managers.AddComponent<LevelLoadManager>();
         LocalPlayerController._Instance_k__BackingField = _managers.AddComponent<LocalPlayerController>();
         InputManager.Instance = _managers.AddComponent<InputManager>();
+        ShopManager.Instance = _managers.AddComponent<ShopManager>();
         _procedure = _managers.AddComponent<ProcedureManager>();
         var asset = ScriptableObject.CreateInstance<InputActionAsset>();
         var map = asset.AddActionMap("Player");
@@ -97,6 +98,10 @@ public sealed class GameHost
             case "save":
                 (ArchiveManager.Instance ??= _managers.AddComponent<ArchiveManager>()).SaveAllArchiveData();
                 return "";
+            case "shop": return Shop(int.Parse(arg));
+            case "buy": return Buy(int.Parse(arg));
+            case "wear": return Wear(int.Parse(arg));
+            case "cast": return Cast(int.Parse(arg));
             case "quit": Quit = true; return "";
             default: return $"unknown line: {line}";
         }

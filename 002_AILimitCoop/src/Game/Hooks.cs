@@ -419,6 +419,17 @@ public static class Hooks
         /// </summary>
         public static float PendingSince = -1f;
         public static string State = "";
+
+        /// <summary>
+        /// The first recovery-buff tick within Window of a heal cast is that cast taking effect.
+        /// </summary>
+        public static void Tick()
+        {
+            if (InBuffTick++ > 0 || PendingSince < 0f || Time.realtimeSinceStartup - PendingSince > Window) return;
+            PendingSince = -1f;
+            Log.Info($"[Ally spells] heal cast in state '{State}' took effect");
+            AllySpells.TookEffect(AllySpellCatalog.Heal, false);
+        }
     }
 
     [Hooks.PatchGroupAttribute("Lifecycle")]
@@ -455,7 +466,7 @@ public static class Hooks
         /// value even when the refresh throws. A nonzero count marks code running inside a
         /// recovery-buff tick.
         /// </summary>
-        private static void Prefix() => AllyHealCast.InBuffTick++;
+        private static void Prefix() => AllyHealCast.Tick();
         private static void Finalizer() => AllyHealCast.InBuffTick--;
     }
 
@@ -466,7 +477,7 @@ public static class Hooks
         /// <summary>
         /// Shares the counter with the percent recovery buff.
         /// </summary>
-        private static void Prefix() => AllyHealCast.InBuffTick++;
+        private static void Prefix() => AllyHealCast.Tick();
         private static void Finalizer() => AllyHealCast.InBuffTick--;
     }
 
