@@ -302,6 +302,37 @@ public class GameATests
         finally { ManualLogSource.Logged -= listen; }
     }
 
+    [Fact]
+    public void AllySpellsSoldInTheShopAndEachCastReachesTheTeammateInRange()
+    {
+        var rt = Runtime();
+        var player = World.Level(6501);
+        if (!rt.GameActive) rt.OnGameStart();
+        using var link = new Link(rt.Session, new Session());
+        var got = new List<AllySpellMsg>();
+        link.Client.OnAllySpell += got.Add;
+        Assert.True(World.Until(() => GlobalConfig.ConfigData._MagicByID.ContainsKey(AllySpellCatalog.Heal.Id)));
+        var stock = World.Run("shop " + AllySpellCatalog.Shop);
+        Assert.Contains("Kindred Mending", stock);
+        Assert.Contains("Kindred Oath", stock);
+        World.Run("buy " + AllySpellCatalog.Heal.ShopItemId, "buy " + AllySpellCatalog.Buff.ShopItemId);
+
+        // The oath goes to the party as it succeeds, the heal on its first recovery tick.
+        World.Run("cast " + AllySpellCatalog.Buff.Id, "cast " + AllySpellCatalog.Heal.Id);
+        Assert.True(World.Until(() => got.Count == 2, link.Pump));
+        Assert.Equal(new[] { (byte)AllySpellCatalog.Kind.Buff, (byte)AllySpellCatalog.Kind.Heal }, got.ConvertAll(m => m.Kind));
+
+        // A teammate's heal reaches this player only from within range.
+        var buffs = player._MyBuffController;
+        buffs.StopBuff(AllySpellCatalog.Heal.BuffId);
+        link.Client.SendAllySpell(new AllySpellMsg { LevelId = 6501, Kind = (byte)AllySpellCatalog.Kind.Heal, X = 30f });
+        link.Pump();
+        Assert.Null(buffs.GetBuff(AllySpellCatalog.Heal.BuffId));
+        link.Client.SendAllySpell(new AllySpellMsg { LevelId = 6501, Kind = (byte)AllySpellCatalog.Kind.Heal, X = 3f });
+        link.Pump();
+        Assert.NotNull(buffs.GetBuff(AllySpellCatalog.Heal.BuffId));
+    }
+
     private static CoopRuntime Runtime() => World.Runtime;
 
     /// <summary>A monster of the current level with full health.</summary>
