@@ -656,7 +656,7 @@ public class Monster1210NormalActionGroup : MonsterActionGroupParent
     public Il2CppSystem.Collections.Generic.List<Monster> _Puppets;
 }
 
-public class BaseGetHit : CustomMonoBehaviour
+public partial class BaseGetHit : CustomMonoBehaviour
 {
     public bool CheckBounceOff(int p0) { return default; }
     public bool CheckParry(IActor attacker, GameDef.DamageParamDefine param, Il2CppSystem.Nullable<UnityEngine.Vector3> dir) { return default; }
@@ -669,6 +669,7 @@ public class BaseGetHit : CustomMonoBehaviour
     {
         var owner = GetOwner();
         if (owner != null && fin != null && fin.hasValue) owner.Hp = Math.Max(0f, owner.Hp - fin.value.TotalHurt);
+        else if (fin != null && fin.hasValue) HurtPlayer(attacker, fin.value);
     }
     /// <summary>The monster the hurtbox sits on.</summary>
     public Monster GetOwner() => GetComponentInParent<Monster>();

@@ -99,12 +99,12 @@ public class PortalBase : MonoBehaviour
     public bool CheckTarget(GameObject p0) { return default; }
 }
 
-public class Transfer : PortalBase
+public partial class Transfer : PortalBase
 {
     public static Il2CppSystem.Collections.Generic.List<Transfer> ActiveTransfers;
     public int InteractiveID;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TransferPlayer(GameDef.TransferDefine p0) { }
+    public void TransferPlayer(GameDef.TransferDefine p0) => Arrive(p0);
     public void SetInteractiveID(int p0) { }
     public int TransferID;
 }

@@ -321,16 +321,17 @@ public class ActorUtility
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ExcuteCheck(Il2CppReferenceArray<Collider> p0, bool p1, Monster p2, GameDef.ActionType p3, Vector3 p4, Quaternion p5, float p6, string p7, string p8, Transform p9, Il2CppSystem.Action<Monster, Player> p10, Il2CppSystem.Action<Monster, Player> p11, Il2CppReferenceArray<Il2CppSystem.Action> p12) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetHostileDamageRatio(IActor p0, IActor p1) { return default; }
+    public float GetHostileDamageRatio(IActor p0, IActor p1) => 1f;
 }
 
-public class HurtUtility
+public partial class HurtUtility
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static int GetDeductHpValueByExecutedWeapon(IActor att, IActor v, GameDef.DamageSourceType p2) { return default; }
-    public static FinalAttackInfo GetFinalAttackInfo(IActor p0, AttackInfo info, GameDef.DamageParamDefine param, bool p3, float p4) { return default; }
+    public static FinalAttackInfo GetFinalAttackInfo(IActor p0, AttackInfo info, GameDef.DamageParamDefine param, bool p3, float p4) => Final(info, param);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void HurtActorPostProcessor(IActor attacker, BaseGetHit hurtbox, AttackInfo dmg, GameDef.DamageParamDefine param, ActorDefine.FightType p4, Vector3 pos, Vector3 acd, Vector3 gbd, float p8, bool p9 = default, bool p10 = default, bool p11 = default) { }
+    public static void HurtActorPostProcessor(IActor attacker, BaseGetHit hurtbox, AttackInfo dmg, GameDef.DamageParamDefine param, ActorDefine.FightType p4, Vector3 pos, Vector3 acd, Vector3 gbd, float p8, bool p9 = default, bool p10 = default, bool p11 = default)
+        => hurtbox.CommomGethit(attacker.GetRootTransform(), p4, acd, gbd, pos, GetFinalAttackInfo(attacker, dmg, param, p4 == ActorDefine.FightType.Block, p8));
 }
 
 public class PlayerUtility
@@ -342,7 +343,7 @@ public class PlayerUtility
     public Monster IsExecute(Player p0, Il2CppSystem.Object p1, bool p2) { return default; }
 }
 
-public class AttackCheckUtility
+public partial class AttackCheckUtility
 {
     public class HitBoxRunTime : Il2CppSystem.Object
     {
@@ -359,7 +360,7 @@ public class AttackCheckUtility
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddSectorAttackCheckInfo() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnLateFixedUpdate() { }
+    public void OnLateFixedUpdate() => Check();
     public IActor _Owner;
 }
 
@@ -454,7 +455,7 @@ public class DeadView : MonoBehaviour
 public class BranchView : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void TransferByModel(GameDef.TransferDefine model, Il2CppSystem.Action onDone = null, bool p2 = false, Il2CppSystem.Action onFail = null) { }
+    public static void TransferByModel(GameDef.TransferDefine model, Il2CppSystem.Action onDone = null, bool p2 = false, Il2CppSystem.Action onFail = null) => Transfers.Go(model, onDone, onFail);
 }
 
 public class TransferView : MonoBehaviour

@@ -102,6 +102,8 @@ public sealed partial class GameHost
             case "buy": return Buy(int.Parse(arg));
             case "wear": return Wear(int.Parse(arg));
             case "cast": return Cast(int.Parse(arg));
+            case "pvphit": return PvpHit(arg);
+            case "transfer": return Transfer(int.Parse(arg));
             case "quit": Quit = true; return "";
             default: return $"unknown line: {line}";
         }
@@ -174,6 +176,7 @@ public sealed partial class GameHost
         ground.center = new Vector3(0, -0.5f, 0);
         ground.size = new Vector3(500, 1, 500);
         root.SceneName = "Level_" + id;
+        Transfers.Place(root);
         LevelLoadManager.Instance.CurLevelRoot = root;
         LevelLoadManager.Instance.LoadingLevel = false;
         // The loaded save: the player's archive (level, new-game count).
@@ -184,6 +187,7 @@ public sealed partial class GameHost
         Part(_player, "Body").AddComponent<SkinnedMeshRenderer>();
         Part(Part(_player, "Bip001"), "Bip001 Head");
         Part(_player, "Hair").AddComponent<MagicaCloth>();
+        Part(_player, "HurtBox").AddComponent<BaseGetHit>();
         var controller = new RuntimeAnimatorController { name = "PlayerController" };
         foreach (var c in Clips) controller.Clips.Add(new AnimationClip { name = c, length = 1.5f });
         var anim = _player.AddComponent<Animator>();
