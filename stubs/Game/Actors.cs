@@ -189,7 +189,7 @@ public class PlayerMachine : StateMachine<Player, PlayerMachine>
     public ActorDefine.TargetRotateType _TargetRotate;
     public float _TurnBackCannotMoveTimer;
     public State<Player, PlayerMachine> CurrentState;
-    public string CurrentStateName;
+    public string CurrentStateName = "PlayerMoveState";
     public bool Fall;
     public bool IsAutoChangeToMoveState() { return default; }
     public bool IsRotateDelay() { return default; }

@@ -338,7 +338,7 @@ public class PlayerUtility
 {
     public static int ActiveBossCount;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Vector3 GetDefaultShootDir(Player p0, Vector3 p1, float p2, float p3) { return default; }
+    public Vector3 GetDefaultShootDir(Player p0, Vector3 p1, float p2, float p3) => Quaternion.AngleAxis(p2, p0.transform.right) * p0.transform.forward;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Monster IsExecute(Player p0, Il2CppSystem.Object p1, bool p2) { return default; }
 }

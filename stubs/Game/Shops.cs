@@ -25,6 +25,7 @@ namespace GameDef
             };
             foreach (var m in new[]
             {
+                new MagicDefine { ID = 1, SortID = 1, Type = nameof(MagicType.Attack), NameID = 2011, DescriptionID = 2012, Icon = "icon_magic_bolt", Consumption = "20", nPower = "1", nPowerRogue = "1", NeedMental = "6", Rarity = "1" },
                 new MagicDefine { ID = 2, SortID = 2, Type = nameof(MagicType.Heal), NameID = 2001, DescriptionID = 2002, Icon = "icon_magic_heal", Consumption = "30", nPower = "1", nPowerRogue = "1", NeedMental = "8", Rarity = "1" },
                 new MagicDefine { ID = 14, SortID = 14, Type = nameof(MagicType.Buff), NameID = 2141, DescriptionID = 2142, Icon = "icon_magic_oath", Consumption = "40", nPower = "1", nPowerRogue = "1", NeedMental = "12", Rarity = "2" },
             })
@@ -116,9 +117,10 @@ public partial class ShopManager
 
 public partial class BackPackManager
 {
-    /// <summary>The save's spells (the heal and the oath from the start) and headwear.</summary>
+    /// <summary>The save's spells (the bolt, the heal and the oath from the start) and headwear.</summary>
     public Il2CppSystem.Collections.Generic.List<ArchiveDef.MagicInfo> Magic = new(new[]
     {
+        new ArchiveDef.MagicInfo { DefineId = 1, UniqueId = 3, ItemID = 1, ItemCount = 1 },
         new ArchiveDef.MagicInfo { DefineId = 2, UniqueId = 1, ItemID = 2, ItemCount = 1 },
         new ArchiveDef.MagicInfo { DefineId = 14, UniqueId = 2, ItemID = 14, ItemCount = 1 },
     });
@@ -143,6 +145,19 @@ public partial class MagicSystem
         var caster = LocalPlayerController._Instance_k__BackingField?.MainActor;
         if (type == GameDef.MagicType.Heal) new PartReform { _Owner = caster }.UseSuccess();
         else if (type == GameDef.MagicType.Buff) new PioneerOath { _Owner = caster }.UseSuccess();
+        else if (type == GameDef.MagicType.Attack && caster) Shoot(caster);
+    }
+
+    /// <summary>The last shot fired.</summary>
+    public static Transform LastShot;
+
+    /// <summary>A bolt leaves the caster's chest in the game's shot direction.</summary>
+    static void Shoot(Player caster)
+    {
+        var muzzle = caster.transform.position + Vector3.up * 1.4f;
+        var dir = new PlayerUtility().GetDefaultShootDir(caster, muzzle, 0f, 30f);
+        LastShot = new GameObject("Bolt").AddComponent<Bullet>().transform;
+        LastShot.SetPositionAndRotation(muzzle, Quaternion.LookRotation(dir));
     }
 }
 

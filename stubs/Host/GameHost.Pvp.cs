@@ -39,6 +39,6 @@ public sealed partial class GameHost
         if (LevelLoadManager.Instance.CurLevelRoot?.LevelModel?.ID != define.LevelID) Level(define.LevelID);
         var done = false;
         BranchView.TransferByModel(define, (System.Action)(() => done = true));
-        return done ? $"at rest point {id} of level {define.LevelID}" : $"rest point {id} not reached";
+        return done ? $"at rest point {id} of level {define.LevelID}, {Me().transform.position}" : $"rest point {id} not reached";
     }
 }

@@ -74,6 +74,7 @@ public sealed partial class GameHost
         var player = Me();
         if (!player) return "no player";
         if (!GlobalConfig.ConfigData._MagicByID.TryGetValue(id, out var define)) return $"no spell {id}";
+        Bag();
         if (!MagicSystem.ContainsMagic(id)) return $"spell {id} not owned";
         var magic = _managers.GetComponent<MagicSystem>() ?? _managers.AddComponent<MagicSystem>();
         MagicSystem.CurrentMagicDefine = define;
@@ -82,6 +83,6 @@ public sealed partial class GameHost
         (machine.CurrentState, machine.CurrentStateName) = (new PlayerUseMagicState(), nameof(PlayerUseMagicState));
         try { magic.RunMagicAction(Enum.Parse<GameDef.MagicType>(define.Type)); }
         finally { (machine.CurrentState, machine.CurrentStateName) = (state, name); }
-        return $"cast {id}";
+        return define.Type == nameof(GameDef.MagicType.Attack) ? $"cast {id}: a bolt flies toward {MagicSystem.LastShot.forward}" : $"cast {id}";
     }
 }
