@@ -460,8 +460,8 @@ public class PlayerActionGroupParent : Il2CppSystem.Object
     public string GetCurrentActionTypeInst() { return default; }
     public void OnDodgeSuccess() { }
     public Il2CppSystem.Object R1Action;
-    public void RegisterInputSpecialAction(GameDef.InputSettingType p0, Il2CppSystem.Action press) { }
-    public void UnRegisterInputSpecialAction(GameDef.InputSettingType p0) { }
+    public void RegisterInputSpecialAction(GameDef.InputSettingType p0, Il2CppSystem.Action press) { if (p0 == GameDef.InputSettingType.RightButton) R1Action = press; }
+    public void UnRegisterInputSpecialAction(GameDef.InputSettingType p0) { if (p0 == GameDef.InputSettingType.RightButton) R1Action = null; }
 }
 
 public class MonsterActionGroupParent : Il2CppSystem.Object

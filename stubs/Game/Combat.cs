@@ -10,7 +10,9 @@ public partial class BaseGetHit
     void HurtPlayer(IActor attacker, FinalAttackInfo fin)
     {
         var player = GetComponentInParent<Player>();
-        if (player) player.DecreaseHp(fin.TotalHurt * new ActorUtility().GetHostileDamageRatio(attacker, player));
+        if (!player) return;
+        player.DecreaseHp(fin.TotalHurt * new ActorUtility().GetHostileDamageRatio(attacker, player));
+        player.DrainSync(fin.EnemyConfidenceValue);
     }
 }
 
@@ -28,8 +30,18 @@ public partial class HurtUtility
         PoisonChangeValue = info.PoisonChangeValue,
         PunctureChangeValue = info.PunctureChangeValue,
         InfectChangeValue = info.InfectChangeValue,
+        EnemyConfidenceValue = info.ConfidenceDamage,
         TotalHurt = (int)MathF.Round(info.PhysicsDamage + info.FireDamage + info.ElectricDamage + info.PsychoDamage),
     };
+}
+
+public partial class HurtUtility
+{
+    /// <summary>An execution takes this share of the victim's life.</summary>
+    const float ExecutionShare = 0.6f;
+
+    static int ExecutionDamage(IActor victim, GameDef.DamageSourceType type)
+        => (int)MathF.Round((victim is Player p ? p.HpMax : victim is Logic.Monster m ? m.HpMax : victim.GetHPMax()) * ExecutionShare);
 }
 
 public partial class AttackCheckUtility

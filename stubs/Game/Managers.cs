@@ -327,7 +327,7 @@ public class ActorUtility
 public partial class HurtUtility
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static int GetDeductHpValueByExecutedWeapon(IActor att, IActor v, GameDef.DamageSourceType p2) { return default; }
+    public static int GetDeductHpValueByExecutedWeapon(IActor att, IActor v, GameDef.DamageSourceType p2) => ExecutionDamage(v, p2);
     public static FinalAttackInfo GetFinalAttackInfo(IActor p0, AttackInfo info, GameDef.DamageParamDefine param, bool p3, float p4) => Final(info, param);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void HurtActorPostProcessor(IActor attacker, BaseGetHit hurtbox, AttackInfo dmg, GameDef.DamageParamDefine param, ActorDefine.FightType p4, Vector3 pos, Vector3 acd, Vector3 gbd, float p8, bool p9 = default, bool p10 = default, bool p11 = default)

@@ -46,8 +46,8 @@ public partial class Player : IActor
     public bool GetCanMoveType() { return default; }
     public CharacterController GetCharacterController() { return default; }
     public float GetCharactorHeight() { return default; }
-    public float GetConfidence() { return default; }
-    public float GetConfidenceMax() { return default; }
+    public float GetConfidence() => _ActorModel.Confidence.Value;
+    public float GetConfidenceMax() => SyncMax;
     public string GetCurrentStateName() => Machine?.CurrentStateName;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDefenseAttribute(AttrType p0, int p1, ArchiveDef.ArmorInfo p2, ArchiveDef.HeadwearInfo p3) { }

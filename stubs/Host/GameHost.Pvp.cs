@@ -7,8 +7,8 @@ namespace Host;
 
 public sealed partial class GameHost
 {
-    /// <summary>A light attack's damage.</summary>
-    const float StrikeDamage = 100f;
+    /// <summary>A light attack's damage and the sync it drains.</summary>
+    const float StrikeDamage = 100f, StrikeSync = 50f;
 
     /// <summary>The local player's strike reaches the body of the other player named <paramref name="name"/>: the attack
     /// check hurts that body's first hurtbox.</summary>
@@ -20,7 +20,7 @@ public sealed partial class GameHost
         var hurtbox = body ? body.GetComponentInChildren<BaseGetHit>() : null;
         if (!hurtbox) return $"no body named {name} with a hurtbox";
         var check = new AttackCheckUtility { _Owner = me };
-        check.Reached.Add((hurtbox, new AttackInfo { PhysicsDamage = StrikeDamage }));
+        check.Reached.Add((hurtbox, new AttackInfo { PhysicsDamage = StrikeDamage, ConfidenceDamage = StrikeSync }));
         check.OnLateFixedUpdate();
         return $"struck {body.name}";
     }

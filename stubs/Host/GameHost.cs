@@ -116,6 +116,8 @@ public sealed partial class GameHost
             EngineLoop.Frame();
             // R3 is the game's lock-on button: the local player's machine takes the press.
             if (Gamepad.current?.rightStickButton.wasPressedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.TargetCallBack();
+            // R1 runs the special action the player's action group has on it, when there is one.
+            if (Gamepad.current?.rightShoulder.wasPressedThisFrame == true && _player) (_player.GetComponent<Player>().CurrentActionGroup?.R1Action as Il2CppSystem.Action)?.Invoke();
         }
     }
 
