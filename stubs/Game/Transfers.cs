@@ -30,11 +30,15 @@ public static class Transfers
             ("020_Environment", "Fog_Spire_02", new Vector3(114f, -249f, -158f), new Vector3(3f, 30f, 3f)),
             ("025_Props", "Fog_Lantern_01", new Vector3(100f, -263f, -140f), new Vector3(1f, 2f, 1f)),
             ("060_AirWall", "Fog_AirWall_01", new Vector3(92f, -250f, -192f), new Vector3(70f, 40f, 1f)),
+            // The garden by the level's entrance.
+            ("025_Props", "Scene_Garden_StreetLight_02", new Vector3(12f, -240f, -20f), new Vector3(0.4f, 5f, 0.4f)),
+            ("025_Props", "Scene_Garden_Fence_01B", new Vector3(16f, -242f, -20f), new Vector3(3f, 1.2f, 0.2f)),
+            ("025_Props", "Scene_General_DebrisRock_01", new Vector3(20f, -242f, -24f), new Vector3(1.5f, 1f, 1.2f)),
+            ("025_Props", "Level_General_RubbleDebris_01", new Vector3(24f, -242f, -24f), new Vector3(2f, 0.5f, 2f)),
         },
     };
 
     static readonly List<GameObject> Placed = new();
-    static Mesh _cube;
 
     /// <summary>A level's rest points (under its root) and scenery (scene roots) as it loads; the last level's go.</summary>
     public static void Place(LevelRoot root)
@@ -52,7 +56,7 @@ public static class Transfers
                 piece.transform.SetParent(parent.transform, false);
                 piece.transform.position = at;
                 piece.transform.localScale = size;
-                piece.AddComponent<MeshFilter>().sharedMesh = Cube();
+                piece.AddComponent<MeshFilter>().sharedMesh = Cube(name);
                 piece.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "Level_8_Garden_Floor_01" };
                 piece.AddComponent<BoxCollider>().size = Vector3.one;
             }
@@ -74,17 +78,16 @@ public static class Transfers
         }
     }
 
-    /// <summary>A unit cube around its centre.</summary>
-    static Mesh Cube()
+    /// <summary>A piece's model: a unit cube around its centre.</summary>
+    static Mesh Cube(string name)
     {
-        if (_cube) return _cube;
         var v = new Vector3[8];
         for (var i = 0; i < 8; i++) v[i] = new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f);
-        _cube = new Mesh { name = "Cube" };
-        _cube.vertices = v;
-        _cube.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
-        _cube.RecalculateBounds();
-        return _cube;
+        var cube = new Mesh { name = name };
+        cube.vertices = v;
+        cube.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+        cube.RecalculateBounds();
+        return cube;
     }
 
     /// <summary>The game's transfer to a rest point: on its level (loading it when another is loaded), its rest point
