@@ -190,7 +190,7 @@ public partial class PlayerMachine : StateMachine<Player, PlayerMachine>
     public ActorDefine.TargetRotateType _TargetRotate;
     public float _TurnBackCannotMoveTimer;
     public State<Player, PlayerMachine> CurrentState;
-    public string CurrentStateName;
+    public string CurrentStateName = "PlayerMoveState";
     public bool Fall;
     public bool IsAutoChangeToMoveState() { return default; }
     public bool IsRotateDelay() { return default; }
@@ -438,12 +438,12 @@ public class EquipmentAvatarInfo : Il2CppSystem.Object
     public Il2CppSystem.Collections.Generic.List<SkinnedMeshRenderer> SkinnedMeshRenderer;
 }
 
-public class BuffController : Il2CppSystem.Object
+public partial class BuffController : Il2CppSystem.Object
 {
-    public Buff AddBuff(int p0) { return default; }
-    public Il2CppSystem.Collections.Generic.Dictionary<int, Buff> BuffDic;
-    public void StopBuff(int p0) { }
-    public Buff GetBuff(int p0) { return default; }
+    public Buff AddBuff(int p0) => Add(p0);
+    public Il2CppSystem.Collections.Generic.Dictionary<int, Buff> BuffDic = new();
+    public void StopBuff(int p0) => Stop(p0);
+    public Buff GetBuff(int p0) => BuffDic.TryGetValue(p0, out var buff) ? buff : null;
 }
 
 public class PlayerActionGroupParent : Il2CppSystem.Object
@@ -462,9 +462,9 @@ public class PlayerActionGroupParent : Il2CppSystem.Object
     public string GetCurrentActionTypeInst() { return default; }
     public void OnDodgeSuccess() { }
     public Il2CppSystem.Object R1Action;
-    /// <summary>The action the R1 button runs instead of its own, while one is registered.</summary>
-    public void RegisterInputSpecialAction(GameDef.InputSettingType p0, Il2CppSystem.Action press) { if (p0 == GameDef.InputSettingType.R1) R1Action = press; }
-    public void UnRegisterInputSpecialAction(GameDef.InputSettingType p0) { if (p0 == GameDef.InputSettingType.R1) R1Action = null; }
+    /// <summary>The action the R1 button runs instead of its own, while one is registered (the co-op names it R1 and RightButton).</summary>
+    public void RegisterInputSpecialAction(GameDef.InputSettingType p0, Il2CppSystem.Action press) { if (p0 != GameDef.InputSettingType.None) R1Action = press; }
+    public void UnRegisterInputSpecialAction(GameDef.InputSettingType p0) { if (p0 != GameDef.InputSettingType.None) R1Action = null; }
 }
 
 public class MonsterActionGroupParent : Il2CppSystem.Object
@@ -656,7 +656,7 @@ public class Monster1210NormalActionGroup : MonsterActionGroupParent
     public Il2CppSystem.Collections.Generic.List<Monster> _Puppets;
 }
 
-public class BaseGetHit : CustomMonoBehaviour
+public partial class BaseGetHit : CustomMonoBehaviour
 {
     public bool CheckBounceOff(int p0) { return default; }
     public bool CheckParry(IActor attacker, GameDef.DamageParamDefine param, Il2CppSystem.Nullable<UnityEngine.Vector3> dir) { return default; }
@@ -669,6 +669,7 @@ public class BaseGetHit : CustomMonoBehaviour
     {
         var owner = GetOwner();
         if (owner != null && fin != null && fin.hasValue) owner.Hp = Math.Max(0f, owner.Hp - fin.value.TotalHurt);
+        else if (fin != null && fin.hasValue) HurtPlayer(attacker, fin.value);
     }
     /// <summary>The monster the hurtbox sits on.</summary>
     public Monster GetOwner() => GetComponentInParent<Monster>();

@@ -110,7 +110,7 @@ public partial class InteractiveManager : MonoBehaviour
     public Il2CppSystem.Collections.Generic.Dictionary<int, ArchiveDef.InteractiveStateModel> StateDic;
 }
 
-public class BackPackManager : MonoBehaviour
+public partial class BackPackManager : MonoBehaviour
 {
     public enum SlotPart { Item1 }
 
@@ -145,8 +145,8 @@ public class BackPackManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PickUp(BackPackManager.PickUpInfo p0, bool p1 = false) { }
     public Il2CppSystem.Collections.Generic.Dictionary<BackPackManager.SlotPart, int> SlotList;
-    public Il2CppSystem.Collections.Generic.List<ArchiveDef.HeadwearInfo> GetHeadwearList() { return default; }
-    public Il2CppSystem.Collections.Generic.List<ArchiveDef.MagicInfo> GetMagicList() { return default; }
+    public Il2CppSystem.Collections.Generic.List<ArchiveDef.HeadwearInfo> GetHeadwearList() => Headwear;
+    public Il2CppSystem.Collections.Generic.List<ArchiveDef.MagicInfo> GetMagicList() => Magic;
 }
 
 public class DropKickItemManager : MonoBehaviour
@@ -167,12 +167,12 @@ public class DropKickItemManager : MonoBehaviour
     public void SetItem(Il2CppSystem.Collections.Generic.List<DropKickItemManager.DropKickInfo> p0) { }
 }
 
-public class ShopManager : MonoBehaviour
+public partial class ShopManager : MonoBehaviour
 {
     public static ShopManager Instance;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool SetCurrentShop(int p0) { return default; }
-    public ArchiveDef.ShopSystemData ShopSystemData;
+    public bool SetCurrentShop(int p0) => Open(p0);
+    public ArchiveDef.ShopSystemData ShopSystemData = Stock();
     public ShopManager.CurrentShopData CurrentShop;
 
     /// <summary>The open shop's stock, by goods id.</summary>
@@ -255,14 +255,14 @@ public class TimeLineRecovery : MonoBehaviour
     public bool _AlreadyRecovery;
 }
 
-public class MagicSystem : MonoBehaviour
+public partial class MagicSystem : MonoBehaviour
 {
-    public static bool ContainsMagic(int id) { return default; }
+    public static bool ContainsMagic(int id) => Owned(id);
     public static GameDef.MagicDefine CurrentMagicDefine;
     public static int GetCurrentValidMagicSlot() { return default; }
     public static int GetMagicSlot(int slot) { return default; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RunMagicAction(GameDef.MagicType p0) { }
+    public void RunMagicAction(GameDef.MagicType p0) => Run(p0);
 }
 
 public class EventDispatcher
@@ -278,7 +278,7 @@ public class EventDispatcher
 
 public class GlobalConfig
 {
-    public static GameDef.Config ConfigData;
+    public static GameDef.Config ConfigData = GameDef.Config.Tables();
 }
 
 public class Global : MonoBehaviour
@@ -314,28 +314,29 @@ public class ActorUtility
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ExcuteCheck(Il2CppReferenceArray<Collider> p0, bool p1, Monster p2, GameDef.ActionType p3, Vector3 p4, Quaternion p5, float p6, string p7, string p8, Transform p9, Il2CppSystem.Action<Monster, Player> p10, Il2CppSystem.Action<Monster, Player> p11, Il2CppReferenceArray<Il2CppSystem.Action> p12) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetHostileDamageRatio(IActor p0, IActor p1) { return default; }
+    public float GetHostileDamageRatio(IActor p0, IActor p1) => 1f;
 }
 
-public class HurtUtility
+public partial class HurtUtility
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static int GetDeductHpValueByExecutedWeapon(IActor att, IActor v, GameDef.DamageSourceType p2) { return default; }
-    public static FinalAttackInfo GetFinalAttackInfo(IActor p0, AttackInfo info, GameDef.DamageParamDefine param, bool p3, float p4) { return default; }
+    public static int GetDeductHpValueByExecutedWeapon(IActor att, IActor v, GameDef.DamageSourceType p2) => ExecutionDamage(v, p2);
+    public static FinalAttackInfo GetFinalAttackInfo(IActor p0, AttackInfo info, GameDef.DamageParamDefine param, bool p3, float p4) => Final(info, param);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void HurtActorPostProcessor(IActor attacker, BaseGetHit hurtbox, AttackInfo dmg, GameDef.DamageParamDefine param, ActorDefine.FightType p4, Vector3 pos, Vector3 acd, Vector3 gbd, float p8, bool p9 = default, bool p10 = default, bool p11 = default) { }
+    public static void HurtActorPostProcessor(IActor attacker, BaseGetHit hurtbox, AttackInfo dmg, GameDef.DamageParamDefine param, ActorDefine.FightType p4, Vector3 pos, Vector3 acd, Vector3 gbd, float p8, bool p9 = default, bool p10 = default, bool p11 = default)
+        => hurtbox.CommomGethit(attacker.GetRootTransform(), p4, acd, gbd, pos, GetFinalAttackInfo(attacker, dmg, param, p4 == ActorDefine.FightType.Block, p8));
 }
 
 public class PlayerUtility
 {
     public static int ActiveBossCount;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Vector3 GetDefaultShootDir(Player p0, Vector3 p1, float p2, float p3) { return default; }
+    public Vector3 GetDefaultShootDir(Player p0, Vector3 p1, float p2, float p3) => Quaternion.AngleAxis(p2, p0.transform.right) * p0.transform.forward;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Monster IsExecute(Player p0, Il2CppSystem.Object p1, bool p2) { return default; }
 }
 
-public class AttackCheckUtility
+public partial class AttackCheckUtility
 {
     public class HitBoxRunTime : Il2CppSystem.Object
     {
@@ -352,7 +353,7 @@ public class AttackCheckUtility
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddSectorAttackCheckInfo() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnLateFixedUpdate() { }
+    public void OnLateFixedUpdate() => Check();
     public IActor _Owner;
 }
 
@@ -430,7 +431,7 @@ public class DeadView : MonoBehaviour
 public class BranchView : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void TransferByModel(GameDef.TransferDefine model, Il2CppSystem.Action onDone = null, bool p2 = false, Il2CppSystem.Action onFail = null) { }
+    public static void TransferByModel(GameDef.TransferDefine model, Il2CppSystem.Action onDone = null, bool p2 = false, Il2CppSystem.Action onFail = null) => Transfers.Go(model, onDone, onFail);
 }
 
 public class TransferView : MonoBehaviour

@@ -44,7 +44,7 @@ public partial class Player
         _Define = define;
         CurrentWeapon = OwnWeapon(CurrentWeapon, main);
         ReserveWeapon = OwnWeapon(ReserveWeapon, reserve);
-        EquipmentHeadInfo = new EquipmentAvatarInfo { EquipmentDefineId = head };
+        WearHead(head);
         EquipmentBodyInfo = new EquipmentAvatarInfo { EquipmentDefineId = body };
         EquipmentAccessoriesInfo = new EquipmentAvatarInfo { EquipmentDefineId = acc };
         ready?.Invoke();
@@ -65,14 +65,6 @@ public partial class Player
 
     /// <summary>The part is set; its ready callback runs.</summary>
     static void Equip(object part, Il2CppSystem.Action ready) => ready?.Invoke();
-
-    /// <summary>A copied body has its own health, as an instantiated copy in the engine has.</summary>
-    protected override void OnCloned()
-    {
-        var hp = Hp;
-        _ActorModel = SenseGame.Logic.CommonModel.Full(HpMax);
-        Hp = hp;
-    }
 }
 
 public partial class PlayerDeadState

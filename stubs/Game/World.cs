@@ -33,7 +33,7 @@ public partial class Player : IActor
     public float CalculateAttrByType(AttrType p0) { return default; }
     public void ChangeAccessories(int id) { }
     public void ChangeBody(int id, Il2CppSystem.Action equipmentReady) => Equip(EquipmentBodyInfo = new EquipmentAvatarInfo { EquipmentDefineId = id }, equipmentReady);
-    public void ChangeHead(int id, Il2CppSystem.Action equipmentReady) { }
+    public void ChangeHead(int id, Il2CppSystem.Action equipmentReady) { WearHead(id); equipmentReady?.Invoke(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckCanAttackAbility(IActor p0) { return default; }
     public PlayerActionGroupParent CurrentActionGroup;
@@ -48,8 +48,8 @@ public partial class Player : IActor
     public bool GetCanMoveType() { return default; }
     public CharacterController GetCharacterController() { return default; }
     public float GetCharactorHeight() { return default; }
-    public float GetConfidence() { return default; }
-    public float GetConfidenceMax() { return default; }
+    public float GetConfidence() => _ActorModel.Confidence.Value;
+    public float GetConfidenceMax() => SyncMax;
     public string GetCurrentStateName() => GetComponent<PlayerMachine>()?.CurrentStateName;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetDefenseAttribute(AttrType p0, int p1, ArchiveDef.ArmorInfo p2, ArchiveDef.HeadwearInfo p3) { }

@@ -18,7 +18,7 @@ using UnityEngine.StandIn;
 
 namespace Host;
 
-public sealed class GameHost
+public sealed partial class GameHost
 {
     public static readonly string[] AllPlugins = { "AILimitCoop", "AILimitPhotoMode" };
 
@@ -42,6 +42,7 @@ public sealed class GameHost
         LevelLoadManager.Instance = _managers.AddComponent<LevelLoadManager>();
         LocalPlayerController._Instance_k__BackingField = _managers.AddComponent<LocalPlayerController>();
         InputManager.Instance = _managers.AddComponent<InputManager>();
+        ShopManager.Instance = _managers.AddComponent<ShopManager>();
         _procedure = _managers.AddComponent<ProcedureManager>();
         var asset = ScriptableObject.CreateInstance<InputActionAsset>();
         var map = asset.AddActionMap("Player");
@@ -113,6 +114,12 @@ public sealed class GameHost
             case "save":
                 (ArchiveManager.Instance ??= _managers.AddComponent<ArchiveManager>()).SaveAllArchiveData();
                 return "";
+            case "shop": return Shop(int.Parse(arg));
+            case "buy": return Buy(int.Parse(arg));
+            case "wear": return Wear(int.Parse(arg));
+            case "cast": return Cast(int.Parse(arg));
+            case "pvphit": return PvpHit(arg);
+            case "transfer": return Transfer(int.Parse(arg));
             case "quit": Quit = true; return "";
             default: return $"unknown line: {line}";
         }
@@ -188,6 +195,7 @@ public sealed class GameHost
         Part(_player, "Body").AddComponent<SkinnedMeshRenderer>();
         Part(Part(_player, "Bip001"), "Bip001 Head");
         Part(_player, "Hair").AddComponent<MagicaCloth>();
+        Part(_player, "HurtBox").AddComponent<BaseGetHit>();
         var controller = new RuntimeAnimatorController { name = "PlayerController" };
         foreach (var c in Clips) controller.Clips.Add(new AnimationClip { name = c, length = 1.5f });
         var anim = _player.AddComponent<Animator>();
