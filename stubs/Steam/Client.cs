@@ -1,7 +1,10 @@
 // Stand-in for the Steam client and Valve's servers on this machine. Each process is one Steam user: its id and
-// persona name come from STEAM_STANDIN_ID and STEAM_STANDIN_NAME, and without both Steam is not running.
-// The processes see each other (as friends), their rich presence, invites and lobbies through a shared folder
-// (STEAM_STANDIN_DIR, by default <temp>/steam-standin), and P2P packets travel between them over loopback UDP.
+// persona name come from STEAM_STANDIN_ID and STEAM_STANDIN_NAME, and without both Steam is not running; its
+// friends are the Steam ids listed in STEAM_STANDIN_FRIENDS (commas between), everyone else is not a friend.
+// The processes see each other, their friends' rich presence, invites and lobbies through a shared folder
+// (STEAM_STANDIN_DIR, by default <temp>/steam-standin), and P2P packets travel between them over loopback UDP;
+// as in Steam, packets from a user wait unread until this user accepts a session with them (or sends to them).
+// Signing out (the process ending) removes only the files this process wrote.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -14,7 +17,7 @@ using System.Threading;
 
 namespace Steamworks
 {
-    /// <summary>users/&lt;id&gt;.json, written by that user's process only.</summary>
+    /// <summary>users/&lt;id&gt;.&lt;process id&gt;.json, written by that process only.</summary>
     internal sealed class UserRecord
     {
         public string Name { get; set; } = "";
@@ -46,7 +49,9 @@ namespace Steamworks
         static readonly UserRecord Self;
         static readonly Socket P2P;
         static readonly byte[] Datagram = new byte[65536];
-        static readonly Dictionary<int, Queue<(ulong From, byte[] Data)>> Inbox = new();
+        static readonly List<ulong> FriendIds = new();
+        static readonly Dictionary<int, List<(ulong From, byte[] Data)>> Inbox = new();
+        static readonly HashSet<ulong> Accepted = new();
         static readonly HashSet<ulong> Heard = new();
         static readonly Dictionary<ulong, (int Port, long At)> Ports = new();
         static readonly Dictionary<ulong, (int Callback, byte[] Data)> Results = new();
@@ -59,42 +64,40 @@ namespace Steamworks
             Root = Environment.GetEnvironmentVariable("STEAM_STANDIN_DIR") is { Length: > 0 } dir
                 ? dir : Path.Combine(Path.GetTempPath(), "steam-standin");
             if (!Running) return;
+            foreach (var text in (Environment.GetEnvironmentVariable("STEAM_STANDIN_FRIENDS") ?? "").Split(','))
+                if (ulong.TryParse(text.Trim(), out var friend) && friend != 0 && friend != Id && !FriendIds.Contains(friend))
+                    FriendIds.Add(friend);
             Directory.CreateDirectory(Path.Combine(Root, "users"));
             Directory.CreateDirectory(Path.Combine(Root, "lobbies"));
             P2P = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { Blocking = false };
             P2P.Bind(new IPEndPoint(IPAddress.Loopback, 0));
             Self = new UserRecord { Name = Name, Pid = Environment.ProcessId, Port = ((IPEndPoint)P2P.LocalEndPoint).Port };
-            Save(UserPath(Id), Self);
+            Save(SelfPath, Self);
             AppDomain.CurrentDomain.ProcessExit += (_, _) => SignOut();
         }
 
-        // ---- users (friends are the other live users) ----
+        // ---- users (friends are the ids STEAM_STANDIN_FRIENDS lists) ----
 
-        static string UserPath(ulong id) => Path.Combine(Root, "users", id + ".json");
+        static string SelfPath => Path.Combine(Root, "users", Id + "." + Environment.ProcessId + ".json");
 
+        /// <summary>A user signed in from more than one process is the process whose record changed last.</summary>
         public static UserRecord User(ulong id)
         {
             if (!Running || id == 0) return null;
             if (id == Id) return Self;
-            return Load<UserRecord>(UserPath(id)) is { } u && Alive(u.Pid) ? u : null;
+            return Directory.GetFiles(Path.Combine(Root, "users"), id + ".*.json").OrderByDescending(File.GetLastWriteTimeUtc)
+                .Select(Load<UserRecord>).FirstOrDefault(u => u != null && Alive(u.Pid));
         }
 
-        public static List<ulong> Friends()
-        {
-            var ids = new List<ulong>();
-            if (!Running) return ids;
-            foreach (var file in Directory.GetFiles(Path.Combine(Root, "users"), "*.json"))
-                if (ulong.TryParse(Path.GetFileNameWithoutExtension(file), out var id) && id != Id && User(id) != null)
-                    ids.Add(id);
-            ids.Sort();
-            return ids;
-        }
+        public static List<ulong> Friends() => Running ? new List<ulong>(FriendIds) : new List<ulong>();
+
+        public static bool IsFriend(ulong id) => Running && FriendIds.Contains(id);
 
         public static void SetPresence(string key, string value)
         {
             if (string.IsNullOrEmpty(value)) Self.Presence.Remove(key);
             else Self.Presence[key] = value;
-            Save(UserPath(Id), Self);
+            Save(SelfPath, Self);
         }
 
         public static bool Invite(ulong to, string connect)
@@ -214,11 +217,13 @@ namespace Steamworks
 
         // ---- P2P packets over loopback UDP ----
 
+        /// <summary>Sending to a user opens the session with them, so their answers are read.</summary>
         public static bool Send(ulong to, byte[] data, int length, int channel)
         {
             if (!Running || length < 0 || length > MaxPayload || length > data.Length) return false;
             int port = PortOf(to);
             if (port == 0) return false;
+            Accepted.Add(to);
             var packet = new byte[12 + length];
             BitConverter.TryWriteBytes(packet.AsSpan(0, 8), Id);
             BitConverter.TryWriteBytes(packet.AsSpan(8, 4), channel);
@@ -237,21 +242,47 @@ namespace Steamworks
             return port;
         }
 
-        public static bool Waiting(int channel, out int size)
+        public static bool Accept(ulong id)
+        {
+            if (!Running || id == 0) return false;
+            Accepted.Add(id);
+            return true;
+        }
+
+        /// <summary>Ends the session: what the user sent and wasn't read is dropped, and their next packets wait again.</summary>
+        public static bool Close(ulong id)
+        {
+            if (!Running) return false;
+            foreach (var queue in Inbox.Values) queue.RemoveAll(p => p.From == id);
+            Heard.Remove(id);
+            return Accepted.Remove(id);
+        }
+
+        public static bool InSession(ulong id) => Accepted.Contains(id);
+
+        /// <summary>The first packet on the channel from a user with a session; the others' packets wait.</summary>
+        static int Next(int channel)
         {
             Pump();
-            size = 0;
-            if (!Inbox.TryGetValue(channel, out var queue) || queue.Count == 0) return false;
-            size = queue.Peek().Data.Length;
-            return true;
+            return Inbox.TryGetValue(channel, out var queue) ? queue.FindIndex(p => Accepted.Contains(p.From)) : -1;
+        }
+
+        public static bool Waiting(int channel, out int size)
+        {
+            int next = Next(channel);
+            size = next < 0 ? 0 : Inbox[channel][next].Data.Length;
+            return next >= 0;
         }
 
         public static bool Take(int channel, out ulong from, out byte[] data)
         {
+            int next = Next(channel);
             from = 0;
             data = null;
-            if (!Waiting(channel, out _)) return false;
-            (from, data) = Inbox[channel].Dequeue();
+            if (next < 0) return false;
+            (from, data) = Inbox[channel][next];
+            Inbox[channel].RemoveAt(next);
+            Heard.Add(from);
             return true;
         }
 
@@ -270,8 +301,7 @@ namespace Steamworks
                 ulong from = BitConverter.ToUInt64(Datagram, 0);
                 int channel = BitConverter.ToInt32(Datagram, 8);
                 if (!Inbox.TryGetValue(channel, out var queue)) Inbox[channel] = queue = new();
-                queue.Enqueue((from, Datagram.AsSpan(12, n - 12).ToArray()));
-                Heard.Add(from);
+                queue.Add((from, Datagram.AsSpan(12, n - 12).ToArray()));
             }
         }
 
@@ -303,12 +333,14 @@ namespace Steamworks
             File.Move(temp, path, true);
         }
 
+        /// <summary>Another live process signed in with the same id keeps its own user file and its lobbies.</summary>
         static void SignOut()
         {
             try
             {
-                foreach (var lobby in Lobbies().Where(l => Lobby(l)?.Owner == Id)) Directory.Delete(LobbyDir(lobby), true);
-                File.Delete(UserPath(Id));
+                foreach (var lobby in Lobbies().Where(l => Lobby(l) is { } r && r.Owner == Id && r.Pid == Environment.ProcessId))
+                    Directory.Delete(LobbyDir(lobby), true);
+                File.Delete(SelfPath);
             }
             catch (IOException) { }
         }

@@ -56,14 +56,15 @@ namespace Steamworks
 
         public static string GetFriendPersonaName(CSteamID id) => Client.User(id.m_SteamID)?.Name ?? "";
 
+        /// <summary>Only a friend's rich presence is seen.</summary>
         public static string GetFriendRichPresence(CSteamID id, string key) =>
-            Client.User(id.m_SteamID) is { } u && u.Presence.TryGetValue(key, out var value) ? value : "";
+            Client.IsFriend(id.m_SteamID) && Client.User(id.m_SteamID) is { } u && u.Presence.TryGetValue(key, out var value) ? value : "";
 
-        /// <summary>A user on this machine is in the game; its lobby is the one it is a member of.</summary>
+        /// <summary>A friend signed in on this machine is in the game; its lobby is the one it is a member of.</summary>
         public static bool GetFriendGamePlayed(CSteamID id, out FriendGameInfo_t game)
         {
             game = default;
-            if (Client.User(id.m_SteamID) == null) return false;
+            if (!Client.IsFriend(id.m_SteamID) || Client.User(id.m_SteamID) == null) return false;
             game.m_steamIDLobby.m_SteamID = Client.Lobbies().FirstOrDefault(l => Client.Members(l).Contains(id.m_SteamID));
             return true;
         }
@@ -156,8 +157,8 @@ namespace Steamworks
 
     public static class SteamNetworking
     {
-        public static bool AcceptP2PSessionWithUser(CSteamID user) => Client.Running;
-        public static bool CloseP2PSessionWithUser(CSteamID user) => Client.Running;
+        public static bool AcceptP2PSessionWithUser(CSteamID user) => Client.Accept(user.m_SteamID);
+        public static bool CloseP2PSessionWithUser(CSteamID user) => Client.Close(user.m_SteamID);
 
         public static bool IsP2PPacketAvailable(out uint size, int channel)
         {
@@ -183,7 +184,7 @@ namespace Steamworks
         public static bool GetP2PSessionState(CSteamID remote, out P2PSessionState_t state)
         {
             state = default;
-            if (Client.User(remote.m_SteamID) == null) return false;
+            if (!Client.InSession(remote.m_SteamID) || Client.User(remote.m_SteamID) == null) return false;
             state.m_bConnectionActive = Client.HeardFrom(remote.m_SteamID) ? (byte)1 : (byte)0;
             return true;
         }

@@ -91,27 +91,3 @@ internal sealed class Pipe : INetTransport
     public event Action<int, string> Disconnected;
     public event Action<int, byte[], int, bool?> Received;
 }
-
-/// <summary>UDP with every connection carrying one Steam id, as the Steam transport would verify it.</summary>
-internal sealed class SteamIdentified : INetTransport, ISteamIdentityTransport
-{
-    public const ulong Id = 76561190000000042;
-    readonly UdpTransport _udp = new();
-    public Func<ulong, bool> IsSteamIdBlocked { get; set; }
-    public ulong GetSteamId(int connectionId) => Id;
-    public string Name => _udp.Name;
-    public string LocalEndpointDescription => _udp.LocalEndpointDescription;
-    public bool IsRunning => _udp.IsRunning;
-    public bool StartHost(int port, int maxConnections) => _udp.StartHost(port, maxConnections);
-    public bool Connect(string address, int defaultPort) => _udp.Connect(address, defaultPort);
-    public void Stop() => _udp.Stop();
-    public void Poll() => _udp.Poll();
-    public SendResult Send(int connectionId, byte[] data, int length, bool reliable) => _udp.Send(connectionId, data, length, reliable);
-    public void Disconnect(int connectionId) => _udp.Disconnect(connectionId);
-    public int GetRttMs(int connectionId) => _udp.GetRttMs(connectionId);
-    public string DescribeConnection(int connectionId) => _udp.DescribeConnection(connectionId);
-    public event Action<int> Connected { add => _udp.Connected += value; remove => _udp.Connected -= value; }
-    public event Action<int, string> Disconnected { add => _udp.Disconnected += value; remove => _udp.Disconnected -= value; }
-    public event Action<int, byte[], int, bool?> Received { add => _udp.Received += value; remove => _udp.Received -= value; }
-    public void Dispose() => _udp.Dispose();
-}

@@ -246,28 +246,5 @@ namespace AILimitCoop.Tests
                 full.Leave();
             }
         }
-
-        [Fact]
-        public void BanKicksAndRefusesTheSteamIdAgain()
-        {
-            var host = Hosting(out int port, new SteamIdentified());
-            var ann = Joining(host, port, "Ann");
-            Session again = null;
-            try
-            {
-                Assert.True(ann.IsConnected, ann.StatusText);
-                Assert.True(host.CanBan(host.Peers[0]));
-                Assert.True(host.Kick(host.Peers[0], ban: true));
-                Assert.True(Pump(() => ann.State == SessionState.Failed, host.Poll, ann.Poll));
-                Assert.Equal(SessionText.Refusal(SessionText.Banned), ann.StatusText);
-                Assert.True(host.SteamBans.Contains(SteamIdentified.Id));
-                Assert.Empty(host.Peers);
-
-                again = Joining(host, port, "Ann again");
-                Assert.Equal(SessionText.Refusal(SessionText.Banned), again.StatusText);
-                Assert.Empty(host.Peers);
-            }
-            finally { again?.Leave(); ann.Leave(); host.Leave(); }
-        }
     }
 }

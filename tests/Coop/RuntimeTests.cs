@@ -161,7 +161,7 @@ public class RuntimeTests
     }
 
     [Fact]
-    public void RefusalsForAFullLockedBannedOrOtherProtocolParty()
+    public void RefusalsForAFullLockedOrOtherProtocolParty()
     {
         // Full: [General] MaxPlayers 2 leaves room for one guest; the next is told.
         _ = World.Host;
@@ -207,19 +207,6 @@ public class RuntimeTests
             Assert.StartsWith("Couldn't join: you and the host have different mod versions", SessionText.Refusal(reason));
         }
         finally { Rt.MenuVisible = false; End(ann, late, locked); }
-
-        // Banned: the runtime joins a host that bans its Steam account, and shows why.
-        var host = Hosting(out var port, new SteamIdentified());
-        var was = CoopConfig.JoinAddress.Value;
-        try
-        {
-            host.SteamBans.Ban(SteamIdentified.Id, "Player");
-            CoopConfig.JoinAddress.Value = "127.0.0.1:" + port;
-            Key("F7");
-            Pump(() => !S.IsActive, host);
-            Pump(() => Screen().Contains("The host has banned you from their sessions."), host);
-        }
-        finally { CoopConfig.JoinAddress.Value = was; End(host); }
     }
 
     [Fact]
@@ -338,10 +325,10 @@ public class RuntimeTests
         World.Run("pad down", "frames 2", "pad down", "frames 2");
         Assert.NotEqual(before, Screen());
         Rt.MenuVisible = false;
-        // A on the address box (just under the menu's first button) opens the on-screen keyboard; A types the focused
-        // key into [General] JoinAddress and B deletes it.
+        // A on the address box (under the menu's Steam buttons: the test process is signed in to Steam) opens the
+        // on-screen keyboard; A types the focused key into [General] JoinAddress and B deletes it.
         var address = CoopConfig.JoinAddress.Value;
-        World.Run("frames 2", "key F5", "frames 2", "pad down", "frames 2", "pad a", "frames 2");
+        World.Run("frames 2", "key F5", "frames 2", "pad down", "frames 2", "pad down", "frames 2", "pad down", "frames 2", "pad a", "frames 2");
         Assert.Matches(@"(?m)\) q$[\s\S]*\) DONE$", Screen());
         World.Run("pad a", "frames 2");
         Assert.Equal(address.Length + 1, CoopConfig.JoinAddress.Value.Length);

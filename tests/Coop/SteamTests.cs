@@ -1,258 +1,355 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Runtime.Loader;
-using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
+using AILimitCoop;
+using AILimitCoop.Game;
 using AILimitCoop.Net;
+using BepInEx;
 using Xunit;
 
-namespace AILimitCoop.Tests
+namespace Coop.Tests;
+
+/// <summary>
+/// The test process is the Steam user Ann on the Steam stand-in (its managed part and its native library), with Bo and
+/// Dee as friends; set before anything in the process asks Steam about itself.
+/// </summary>
+internal static class SteamUsers
 {
-    /// <summary>The co-op's Steam jobs between players on the Steam stand-in, as CoopRuntime drives them each frame.</summary>
-    public class SteamTests
+    public const ulong Ann = 76561190000000101, Bo = 76561190000000202, Cy = 76561190000000303, Dee = 76561190000000404;
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "coop-tests-" + Environment.ProcessId, "steam");
+
+    [ModuleInitializer]
+    internal static void SignIn()
     {
-        /// <summary>
-        /// One player's game: the co-op and the Steam stand-in loaded once more, signed in as its own Steam user
-        /// (the stand-in reads the user once per load, so each load is another process to it).
-        /// </summary>
-        sealed class Player : AssemblyLoadContext
+        Set("STEAM_STANDIN_DIR", Dir);
+        Set("STEAM_STANDIN_ID", Ann.ToString());
+        Set("STEAM_STANDIN_NAME", "Ann");
+        Set("STEAM_STANDIN_FRIENDS", Bo + "," + Dee);
+        Set("STEAM_STANDIN_PING", "fra=20,ams=25");
+    }
+
+    /// <summary>.NET keeps its own copy of the environment; the native library reads the process's.</summary>
+    static void Set(string key, string value)
+    {
+        Environment.SetEnvironmentVariable(key, value);
+        setenv(key, value, 1);
+    }
+
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+}
+
+/// <summary>
+/// Another player's game: a host process signed in to the Steam stand-in as its own user, from its own folder, with
+/// the co-op set to Steam and its game public (hosting once its level has loaded, with <c>host</c>); driven by its input
+/// lines and read from its output.
+/// </summary>
+internal sealed class SteamPlayer : IDisposable
+{
+    readonly Process _process;
+    readonly List<string> _output = new();
+
+    public SteamPlayer(string name, ulong id, string friends, string ping, bool host = false, params string[] args)
+    {
+        var dir = Path.Combine(World.Root, name + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.ailimit.coop.cfg"),
+            "[General]\nTransport = Steam\nPublicGame = true\nJoinAddress = " + SteamUsers.Ann + "\n");
+        var run = new ProcessStartInfo("dotnet")
         {
-            public readonly ulong Id;
-            public dynamic Session;
-            readonly Assembly _coop, _steam;
-            readonly object _details;
+            WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        run.ArgumentList.Add(typeof(Host.GameHost).Assembly.Location);
+        foreach (var arg in args) run.ArgumentList.Add(arg);
+        run.Environment["STEAM_STANDIN_ID"] = id == 0 ? null : id.ToString();
+        run.Environment["STEAM_STANDIN_NAME"] = id == 0 ? null : name;
+        run.Environment["STEAM_STANDIN_FRIENDS"] = friends;
+        run.Environment["STEAM_STANDIN_PING"] = ping;
+        run.Environment["AILIMITCOOP_PORT"] = null;
+        run.Environment["AILIMITCOOP_AUTOHOST"] = host ? "1" : null;
+        _process = Process.Start(run);
+        _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        Do("level 10101", "frames 5");
+    }
 
-            public Player(string dir, ulong id, string name, string banFile = null)
-            {
-                Id = id;
-                var saved = new[] { "STEAM_STANDIN_DIR", "STEAM_STANDIN_ID", "STEAM_STANDIN_NAME" }
-                    .ToDictionary(k => k, k => Environment.GetEnvironmentVariable(k));
-                Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", dir);
-                Environment.SetEnvironmentVariable("STEAM_STANDIN_ID", id == 0 ? null : id.ToString());
-                Environment.SetEnvironmentVariable("STEAM_STANDIN_NAME", name);
-                _coop = LoadFromAssemblyName(new AssemblyName("AILimitCoop"));
-                _steam = LoadFromAssemblyName(new AssemblyName("com.rlabrecque.steamworks.net"));
-                Get("SteamManager", "s_instance");   // Steam starts with the game, as this user
-                foreach (var (key, value) in saved) Environment.SetEnvironmentVariable(key, value);
-                NewSession(name, banFile);
-                _details = New("LobbyDetails");
-                foreach (var (field, value) in new[] { ("Area", 10101), ("NewGame", 1), ("Level", 25) })
-                    T("LobbyDetails").GetField(field).SetValue(_details, value);
-            }
+    /// <summary>Its input lines; false, so a wait can send them while it isn't done.</summary>
+    public bool Do(params string[] lines)
+    {
+        foreach (var line in lines) _process.StandardInput.WriteLine(line);
+        _process.StandardInput.Flush();
+        return false;
+    }
 
-            /// <summary>The game's co-op session, with its ban file (CoopRuntime.Create).</summary>
-            public void NewSession(string name, string banFile)
-            {
-                Session = New("Session", New("SteamBanList", banFile));
-                Session.LocalName = name;
-                Session.LocalSteamId = Id;
-            }
+    public bool Saw(string text) => Count(text) > 0;
 
-            protected override Assembly Load(AssemblyName name)
-            {
-                // One Harmony in the process: its patch state is shared by every copy of it.
-                if (name.Name == "0Harmony") return null;
-                var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
-                return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
-            }
+    public int Count(string text)
+    {
+        lock (_output) return _output.Count(l => l.Contains(text));
+    }
 
-            Type T(string name) => _coop.GetType("AILimitCoop.Net." + name) ?? _steam.GetType(name) ?? _steam.GetType("Steamworks." + name);
-            public dynamic New(string type, params object[] args) => Activator.CreateInstance(T(type), args);
-            public dynamic Call(string type, string method, params object[] args) => T(type).GetMethod(method).Invoke(null, args);
-            public dynamic Get(string type, string member) =>
-                T(type).GetProperty(member)?.GetValue(null) ?? T(type).GetField(member)?.GetValue(null);
-            public void Set(string type, string member, object value) => T(type).GetField(member).SetValue(null, value);
+    public override string ToString()
+    {
+        lock (_output) return string.Join("\n", _output.Where(l => !SteamTests.Drawn.IsMatch(l)).TakeLast(30));
+    }
 
-            /// <summary>Hosts over Steam as CoopRuntime.HostSession does, and advertises the game to friends.</summary>
-            public bool Host()
-            {
-                Session.MaxPlayers = 4;
-                if (!Session.Host(New("SteamP2PTransport"), 7777)) return false;
-                Call("SteamPresence", "Advertise");
-                return true;
-            }
+    /// <summary>What its last frame drew, as the host's `screen` prints it (the line after it marks the end).</summary>
+    public string Screen()
+    {
+        int from;
+        lock (_output) from = _output.Count;
+        var end = "unknown line: screen-end-" + from;
+        Do("screen", end.Substring("unknown line: ".Length));
+        var clock = Stopwatch.StartNew();
+        while (!Saw(end) && clock.Elapsed.TotalSeconds < 20) Thread.Sleep(20);
+        lock (_output) return string.Join("\n", _output.Skip(from).Where(l => SteamTests.Drawn.IsMatch(l)));
+    }
 
-            /// <summary>Joins a host's Steam id as CoopRuntime.JoinSession does.</summary>
-            public void JoinSteamId(ulong host)
-            {
-                var transport = New("SteamP2PTransport");
-                ulong messagesHost = Get("SteamLobby", "MessagesHost");
-                transport.PreferMessages = messagesHost != 0 && messagesHost == host;
-                Assert.True(Session.Join(transport, host.ToString(), 7777));
-            }
-
-            /// <summary>One frame of CoopRuntime.Update, then Steam's callback pump (where the co-op's hook runs).</summary>
-            public void Frame(float now)
-            {
-                Call("SteamPresence", "Tick", now, true);
-                Set("SteamLobby", "IsBlocked", Delegate.CreateDelegate(typeof(Func<ulong, bool>), Session.SteamBans, "Contains"));
-                Call("SteamLobby", "Tick", now, Session, true, "Normal", _details, (Action<ulong>)JoinSteamId);
-                Session.Poll();
-                Call("SteamLobby", "BeforeDispatch");
-            }
+    public void Dispose()
+    {
+        try
+        {
+            Do("quit");
+            if (!_process.WaitForExit(15000)) _process.Kill();
         }
+        catch (InvalidOperationException) { }
+        catch (IOException) { }
+        _process.Dispose();
+    }
+}
 
-        const ulong AnnId = 76561190000000101, BoId = 76561190000000202, CyId = 76561190000000303;
-        static readonly Stopwatch Clock = Stopwatch.StartNew();
-        static float Now => (float)Clock.Elapsed.TotalSeconds + 1f;
-        static string NewSteam() => Path.Combine(Path.GetTempPath(), "steam-tests-" + Guid.NewGuid().ToString("N"));
+/// <summary>The co-op's Steam jobs, the runtime Plugin.Load created signed in as Ann, the other players host processes.</summary>
+public class SteamTests
+{
+    internal static readonly Regex Drawn = new(@"^\w+ \((-?\d+),(-?\d+) (\d+)x(\d+)\) (.*)$", RegexOptions.Multiline);
+    static CoopRuntime Rt => World.Runtime;
+    static Session S => Rt.Session;
+    static string Screen() => World.Run("screen");
 
-        static bool Pump(int milliseconds, Func<bool> done, params Player[] players)
+    /// <summary>Runs the runtime's frames until <paramref name="done"/>, for up to <paramref name="seconds"/> of real time.</summary>
+    internal static bool Pump(Func<bool> done, int seconds = 20)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
         {
+            if (clock.Elapsed.TotalSeconds > seconds) return false;
+            World.Host.Frames(1);
+            Thread.Sleep(5);
+        }
+        return true;
+    }
+
+    /// <summary>The click on <paramref name="label"/> drawn in the line of <paramref name="row"/>'s text, or null while there is none.</summary>
+    static string ClickFor(string screen, string row, string label)
+    {
+        var items = Drawn.Matches(screen).Select(m => (Y: float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture),
+            X: float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), W: float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture),
+            H: float.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture), Text: m.Groups[5].Value.TrimEnd())).ToList();
+        var named = items.LastOrDefault(i => i.Text == row);
+        var item = items.LastOrDefault(i => i.Text == label && Math.Abs(i.Y - named.Y) < 6);
+        return named.Text == null || item.Text == null ? null : FormattableString.Invariant($"click {item.X + item.W / 2} {item.Y + item.H / 2}");
+    }
+
+    /// <summary>Clicks <paramref name="label"/> beside <paramref name="row"/> once the runtime, or <paramref name="player"/>, draws it.</summary>
+    internal static void Click(string row, string label = null, SteamPlayer player = null)
+    {
+        string click = null, screen = null;
+        Assert.True(Pump(() => (click = ClickFor(screen = player?.Screen() ?? Screen(), row, label ?? row)) != null, 10),
+            "no " + (label ?? row) + " beside " + row + ":\n" + screen + "\n" + player);
+        if (player != null) player.Do(click, "frames 5");
+        else World.Run(click, "frames 2");
+    }
+
+    /// <summary>A level loaded, no session, the menu closed, and the co-op's transport set to Steam.</summary>
+    static void Fresh()
+    {
+        if (S.IsActive) { Rt.LeaveSession(); World.Host.Frames(2); }
+        if (GameState.CurrentLevelId != 10101) World.Level(10101);
+        Rt.MenuVisible = false;
+        CoopConfig.Transport.Value = TransportKind.Steam;
+        World.Host.Frames(2);
+    }
+
+    static void End()
+    {
+        Rt.MenuVisible = false;
+        if (S.IsActive) Rt.LeaveSession();
+        CoopConfig.Transport.Value = TransportKind.UDP;
+        CoopConfig.PublicGame.Value = false;
+        World.Host.Frames(3);
+    }
+
+    /// <summary>The runtime hosts over Steam with F6 until its lobby is up.</summary>
+    static void HostOverSteam()
+    {
+        World.Run("key F6", "frames 2");
+        Assert.True(S.IsHost && S.Transport is SteamP2PTransport, S.StatusText);
+        Assert.True(Pump(() => SteamLobby.Code != null), "no lobby");
+    }
+
+    [Fact]
+    public void NonFriendsJoinFromTheGameListWaitsOnTheRequestPageUntilAccepted()
+    {
+        Fresh();
+        CoopConfig.PublicGame.Value = true;
+        using var cy = new SteamPlayer("Cy", SteamUsers.Cy, "", "ams=50");
+        try
+        {
+            HostOverSteam();
+            // Cy finds Ann's game under FIND GAMES and joins it: its lobby lets Cy reach Ann, who asks before letting in.
+            Assert.True(Pump(() => cy.Screen().Contains(") FIND GAMES") || cy.Do("key F5", "frames 5")), "Cy's menu didn't open");
+            Click("FIND GAMES", player: cy);
+            Click("Ann", "JOIN", cy);
+            Assert.True(Pump(() => S.JoinRequests.Count == 1), "no join request");
+            Assert.Empty(S.Peers);
+            Assert.Contains("Someone wants to join.", Screen());
+            World.Run("key F5", "frames 2");
+            Assert.Contains("wants to join your game. They aren't on your Steam friends list.", Screen());
+            Click("ACCEPT");
+            Assert.True(Pump(() => S.Peers.Count == 1 && S.Peers[0].SteamId == SteamUsers.Cy), "Cy wasn't let in");
+        }
+        finally { End(); }
+    }
+
+    [Fact]
+    public void FriendJoinsStraightInThenTheBanIsKeptAndRefusedAtTheTransport()
+    {
+        Fresh();
+        var bans = Path.Combine(Paths.ConfigPath, "com.ailimit.coop.bans.json");
+        try
+        {
+            HostOverSteam();
+            // Bo was invited before his game started (the game's connect argument): he joins through Ann's lobby.
+            using var bo = new SteamPlayer("Bo", SteamUsers.Bo, SteamUsers.Ann.ToString(), "fra=30", false, "+coop", SteamUsers.Ann.ToString());
+            Assert.True(Pump(() => S.Peers.Count == 1), "Bo didn't join");
+            Assert.Equal(SteamUsers.Bo, S.Peers[0].SteamId);
+            Assert.Empty(S.JoinRequests);
+
+            World.Run("key F5", "frames 2");
+            Click("PLAYERS");
+            Click("LOCK GAME", "PLAYERS");
+            Click("BAN");
+            Assert.True(Pump(() => S.Peers.Count == 0 && bo.Saw("rejected: Banned by host")), "Bo wasn't sent away\n" + bo);
+            Assert.True(new SteamBanList(bans).Contains(SteamUsers.Bo));
+
+            // Bo joins Ann's Steam id again (F7): nothing of his reaches the session.
+            bo.Do("key F7", "frames 2");
+            Assert.True(Pump(() => bo.Count("[Steam] Connecting to Steam id") == 2), "Bo didn't try again\n" + bo);
+            Assert.False(Pump(() => S.Peers.Count > 0 || S.JoinRequests.Count > 0, 2));
+        }
+        finally
+        {
+            End();
+            S.SteamBans.Unban(SteamUsers.Bo);
+        }
+    }
+
+    [Fact]
+    public void WithoutSteamTheCoopHostsOverUdp()
+    {
+        using var nobody = new SteamPlayer("Nobody", 0, "", "", host: true);
+        Assert.True(Pump(() => nobody.Saw("[Session] Hosting"), 30), "it didn't host");
+        Assert.True(nobody.Saw("[Coop] Steam is not initialised; falling back to UDP."));
+        Assert.True(nobody.Saw("[Session] Hosting (UDP)"));
+    }
+}
+
+/// <summary>Bo, Cy and Dee each host a public game over Steam: Bo and Cy with their ping locations, Dee with none.</summary>
+public sealed class SteamHosts : IDisposable
+{
+    internal readonly SteamPlayer Bo, Cy, Dee;
+
+    public SteamHosts()
+    {
+        Bo = new SteamPlayer("Bo", SteamUsers.Bo, SteamUsers.Ann.ToString(), "fra=60,lhr=5", host: true);
+        Cy = new SteamPlayer("Cy", SteamUsers.Cy, "", "ams=5,waw=20", host: true);
+        Dee = new SteamPlayer("Dee", SteamUsers.Dee, SteamUsers.Ann.ToString(), "", host: true);
+        var clock = Stopwatch.StartNew();
+        while (!new[] { Bo, Cy, Dee }.All(p => p.Saw("[Lobby] the session has a Steam lobby")) && clock.Elapsed.TotalSeconds < 30)
+            Thread.Sleep(50);
+    }
+
+    public void Dispose()
+    {
+        Bo.Dispose();
+        Cy.Dispose();
+        Dee.Dispose();
+    }
+}
+
+/// <summary>Games hosted by other players, as the runtime finds and joins them.</summary>
+public class SteamGameListTests : IClassFixture<SteamHosts>
+{
+    readonly SteamHosts _hosts;
+    static CoopRuntime Rt => World.Runtime;
+    static Session S => Rt.Session;
+    static string Screen() => World.Run("screen");
+
+    public SteamGameListTests(SteamHosts hosts) => _hosts = hosts;
+
+    /// <summary>The runtime's FIND GAMES page once it lists all three games.</summary>
+    static string Games()
+    {
+        if (Rt.Session.IsActive) { Rt.LeaveSession(); World.Host.Frames(2); }
+        if (GameState.CurrentLevelId != 10101) World.Level(10101);
+        if (!Rt.MenuVisible) World.Run("key F5", "frames 2");
+        if (!Screen().Contains(") GAMES")) SteamTests.Click("FIND GAMES");
+        Assert.True(SteamTests.Pump(() => new[] { "Bo", "Cy", "Dee" }.All(n => Screen().Contains(") " + n + "\n"))), "not listed:\n" + Screen());
+        return Screen();
+    }
+
+    [Fact]
+    public void GameListShowsEachGamesPingLowestFirstAndUnknownLast()
+    {
+        try
+        {
+            var rows = SteamTests.Drawn.Matches(Games()).Select(m => m.Groups[5].Value.TrimEnd())
+                .Where(t => t is "Bo" or "Cy" or "Dee" || t.EndsWith(" ms")).ToList();
+            // Ann is at fra 20 ms, ams 25 ms: Cy through ams (30 ms), Bo through fra (80 ms), Dee has no location.
+            Assert.Equal(new[] { "Cy", "30 ms", "Bo", "80 ms", "Dee" }, rows);
+        }
+        finally { Rt.MenuVisible = false; }
+    }
+
+    [Fact]
+    public void JoinsOverTheNewerNetworkingOrOldP2PWhenItsMessagesDontArrive()
+    {
+        CoopConfig.Transport.Value = TransportKind.Steam;
+        try
+        {
+            Games();
+            SteamTests.Click("Bo", "JOIN");
+            Assert.True(SteamTests.Pump(() => S.IsConnected && _hosts.Bo.Saw("(conn 1, newer networking)")), S.StatusText);
+            Assert.True(SteamTests.Pump(() => World.Saw("runs through Steam's relays (newer networking, ping 80 ms)")));
+            Rt.LeaveSession();
+
+            // Dee has no ping location, so nothing reaches him over the newer networking. The code's wait for an
+            // answer passes (the transport's clock moved on) and the join goes over old P2P.
+            Games();
+            SteamTests.Click("Dee", "JOIN");
+            Assert.True(SteamTests.Pump(() => S.Transport is SteamP2PTransport && S.IsActive));
+            var transport = (SteamP2PTransport)S.Transport;
             var clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < milliseconds)
-            {
-                foreach (var player in players) player.Frame(Now);
-                if (done()) return true;
-                Thread.Sleep(5);
-            }
-            return false;
+            World.Host.Frames(30);
+            Assert.False(_hosts.Dee.Saw("new peer Steam id " + SteamUsers.Ann));
+            transport.TestClock = () => 16f + (float)clock.Elapsed.TotalSeconds;
+            Assert.True(SteamTests.Pump(() => S.IsConnected && _hosts.Dee.Saw("(conn 1, older networking)")), S.StatusText);
+            Assert.True(World.Saw("no answer over Steam's newer networking; trying the older one"));
         }
-
-        /// <summary>Bo hosts over Steam until the lobby has its join code and data.</summary>
-        static Player Hosting(string steam, string banFile = null)
+        finally
         {
-            var bo = new Player(steam, BoId, "Bo", banFile);
-            Assert.True(bo.Host(), (string)bo.Session.StatusText);
-            Assert.True(Pump(2000, () => bo.Get("SteamLobby", "Code") != null, bo));
-            bo.Frame(Now);   // publishes the lobby data
-            return bo;
-        }
-
-        /// <summary>A lobby as another build of the co-op publishes it, through the player's own Steam.</summary>
-        static void OtherBuild(Player player, params (string Key, string Value)[] data)
-        {
-            object call = player.Call("SteamMatchmaking", "CreateLobby", player.Get("ELobbyType", "k_ELobbyTypePublic"), 4);
-            var buffer = Marshal.AllocHGlobal(16);
-            player.Call("SteamUtils", "GetAPICallResult", call, buffer, 16, 513, false);
-            object lobby = player.New("CSteamID");
-            lobby.GetType().GetField("m_SteamID").SetValue(lobby, (ulong)Marshal.ReadInt64(buffer, 8));
-            Marshal.FreeHGlobal(buffer);
-            foreach (var (key, value) in data) player.Call("SteamMatchmaking", "SetLobbyData", lobby, key, value);
-        }
-
-        [Fact]
-        public void HostedGameIsListedWithItsDataRankedByVersionAndShownAsAFriendHosting()
-        {
-            var steam = NewSteam();
-            var bo = Hosting(steam);
-            var cy = new Player(steam, CyId, "Cy");
-            var ann = new Player(steam, AnnId, "Ann");
-            try
-            {
-                OtherBuild(cy, ("ailt", "1"), ("proto", "47"), ("name", "Cy"), ("vis", "1"), ("players", "3"), ("max", "4"));
-                OtherBuild(cy, ("ailt", "1"), ("proto", "48"), ("name", "Cy"), ("vis", "0"), ("players", "2"), ("max", "4"));
-                OtherBuild(cy, ("proto", "48"), ("name", "not the mod"));
-
-                ann.Call("SteamLobby", "Refresh", Now, false);
-                Assert.True(Pump(2000, () => ann.Get("SteamLobby", "HasListed"), ann));
-                var games = new List<dynamic>();
-                foreach (var game in ann.Get("SteamLobby", "Listings")) games.Add(game);
-
-                // Joinable first, then a private game of this version, then another version; the non-mod lobby isn't listed.
-                Assert.Equal(new string[] { null, "PRIVATE", "OLDER VERSION" }, games.Select(g => (string)g.Blocker));
-                var b = games[0];
-                Assert.Equal(("Bo", BoId, 48, 1, 4, "Normal"), ((string)b.Name, (ulong)b.HostSteamId, (int)b.Protocol, (int)b.Players, (int)b.MaxPlayers, (string)b.Difficulty));
-                Assert.Equal((10101, 1, 25, "0.4.6"), ((int)b.Area, (int)b.NewGame, (int)b.Level, (string)b.VersionText));
-                // No native Steam here: the ping estimate is unknown, as the code falls back to.
-                Assert.Equal(-1, (int)b.PingMs);
-                Assert.Equal(("", 2), ((string)games[1].Name, (int)games[1].Players));
-                Assert.Equal("an older version", (string)games[2].VersionText);
-                Assert.Equal(1, (int)ann.Get("SteamLobby", "Joinable"));
-
-                // Bo's rich presence shows him to his friends as hosting (the scan takes a few frames); Cy advertises nothing.
-                IEnumerable<object> Friends() => ann.Call("SteamPresence", "JoinableFriends", Now);
-                Assert.True(Pump(2000, () => Friends().Any(), ann));
-                var friend = Assert.Single(Friends());
-                Assert.Equal("Bo [" + BoId + "]", friend.ToString());
-            }
-            finally { bo.Session.Leave(); }
-        }
-
-        [Fact]
-        public void JoinCodeFindsTheGameAndConnectsOverOldP2PWhenNewerNetworkingIsUnavailable()
-        {
-            Assert.Equal("ABCDE", JoinCode.Normalize(" ab-cd e"));
-            Assert.Null(JoinCode.Normalize("ABCD0"));
-            Assert.Null(JoinCode.Normalize("ABCDEF"));
-
-            var steam = NewSteam();
-            var ann = new Player(steam, AnnId, "Ann");
-            var bo = new Player(steam, BoId, "Bo");
-            var cy = new Player(steam, CyId, "Cy");
-            // [Network] SteamNewNetworking on: the newer networking is tried first (Plugin.Load).
-            foreach (var p in new[] { ann, bo }) p.Set("SteamP2PTransport", "Messages", p.New("SteamMessages"));
-            Assert.True(bo.Host());
-            Assert.True(Pump(2000, () => bo.Get("SteamLobby", "Code") != null, bo));
-            Assert.False((bool)bo.Session.Transport.ServesMessages);
-            string code = bo.Get("SteamLobby", "Code");
-            OtherBuild(cy, ("ailt", "1"), ("proto", "47"), ("code", "QQQQQ"), ("players", "1"), ("max", "4"));
-            try
-            {
-                string Lookup(string text)
-                {
-                    ann.Call("SteamLobby", "JoinByCode", text, Now);
-                    Pump(200, () => !ann.Get("SteamLobby", "LookingUpCode"), ann, bo);
-                    return ann.Get("SteamLobby", "ListStatus");
-                }
-                Assert.Equal("A join code is 5 letters and numbers, like K7QM2.", Lookup("K7Q"));
-                Assert.Equal("No game has that code. Check it with the host.", Lookup(code == "WWWWW" ? "XXXXX" : "WWWWW"));
-                Assert.Equal("That game is on a different version of the mod. Both need the same one.", Lookup("qqq-qq"));
-
-                Lookup(code.ToLowerInvariant().Insert(2, "-"));
-                Assert.True(Pump(5000, () => ann.Session.IsConnected && bo.Session.Peers.Count == 1, ann, bo), (string)ann.Session.StatusText);
-                Assert.Equal("Bo", (string)ann.Session.GetPeer((byte)0).Name);
-                Assert.Equal(("Ann", AnnId), ((string)bo.Session.Peers[0].Name, (ulong)bo.Session.Peers[0].SteamId));
-                Assert.Equal("Steam", (string)ann.Session.Transport.Name);
-            }
-            finally { ann.Session.Leave(); bo.Session.Leave(); }
-        }
-
-        [Fact]
-        public void FriendJoinThenBanByTheSteamIdIsKeptAndRefusedAtTheTransport()
-        {
-            var steam = NewSteam();
-            var bans = Path.Combine(steam, "bans.json");
-            var bo = Hosting(steam, bans);
-            var ann = new Player(steam, AnnId, "Ann");
-            try
-            {
-                // Join-friend goes through the friend's lobby (CoopRuntime.JoinFriend).
-                Assert.True(ann.Call("SteamLobby", "JoinFriend", BoId, Now));
-                Assert.True(Pump(5000, () => ann.Session.IsConnected && bo.Session.Peers.Count == 1, ann, bo), (string)ann.Session.StatusText);
-
-                var peer = bo.Session.Peers[0];
-                Assert.True(bo.Session.CanBan(peer));
-                Assert.True(bo.Session.Kick(peer, true));
-                Assert.True(Pump(3000, () => ann.Session.State.ToString() == "Failed", ann, bo));
-                Assert.Equal(SessionText.Refusal(SessionText.Banned), (string)ann.Session.StatusText);
-                Assert.Contains(AnnId, JsonSerializer.Deserialize<Dictionary<ulong, string>>(File.ReadAllText(bans)).Keys);
-
-                // Hosting again reads the ban from the file, and the transport drops the banned id: no answer at all.
-                bo.Session.Leave();
-                bo.NewSession("Bo", bans);
-                Assert.True(bo.Host());
-                ann.Session.Leave();
-                ann.JoinSteamId(BoId);
-                Assert.False(Pump(1500, () => ann.Session.State.ToString() != "Connecting" || bo.Session.Peers.Count > 0, ann, bo));
-                Assert.Equal(0, (int)bo.Session.JoinRequests.Count);
-            }
-            finally { ann.Session.Leave(); bo.Session.Leave(); }
-        }
-
-        [Fact]
-        public void WithoutSteamTheSteamTransportDoesNotStart()
-        {
-            // CreateTransport asks SteamP2PTransport.IsAvailable and takes UDP when it says no.
-            var nobody = new Player(NewSteam(), 0, "");
-            Assert.False((bool)nobody.Get("SteamP2PTransport", "IsAvailable"));
-            Assert.False(nobody.Host());
-            Assert.Equal("Couldn't host over Steam. Check that Steam is running and you're signed in.", (string)nobody.Session.StatusText);
+            Rt.MenuVisible = false;
+            if (S.IsActive) Rt.LeaveSession();
+            CoopConfig.Transport.Value = TransportKind.UDP;
+            World.Host.Frames(3);
         }
     }
 }
