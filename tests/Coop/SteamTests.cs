@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -72,7 +74,9 @@ internal sealed class SteamPlayer : IDisposable
         run.Environment["STEAM_STANDIN_NAME"] = id == 0 ? null : name;
         run.Environment["STEAM_STANDIN_FRIENDS"] = friends;
         run.Environment["STEAM_STANDIN_PING"] = ping;
-        run.Environment["AILIMITCOOP_PORT"] = null;
+        var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        run.Environment["AILIMITCOOP_PORT"] = ((IPEndPoint)probe.Client.LocalEndPoint).Port.ToString();
+        probe.Dispose();
         run.Environment["AILIMITCOOP_AUTOHOST"] = host ? "1" : null;
         _process = Process.Start(run);
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
@@ -168,6 +172,14 @@ public class SteamTests
         else World.Run(click, "frames 2");
     }
 
+    /// <summary>The runtime's menu open on its first page, from whichever page it was left on.</summary>
+    internal static void MainPage()
+    {
+        if (!Rt.MenuVisible) World.Run("key F5", "frames 2");
+        for (var i = 0; i < 4 && Screen().Contains(") BACK\n"); i++) Click("BACK");
+        Assert.DoesNotContain(") BACK\n", Screen());
+    }
+
     /// <summary>A level loaded, no session, the menu closed, and the co-op's transport set to Steam.</summary>
     static void Fresh()
     {
@@ -233,17 +245,17 @@ public class SteamTests
             Assert.Equal(SteamUsers.Bo, S.Peers[0].SteamId);
             Assert.Empty(S.JoinRequests);
 
-            World.Run("key F5", "frames 2");
+            MainPage();
             Click("PLAYERS");
             Click("LOCK GAME", "PLAYERS");
             Click("BAN");
             Assert.True(Pump(() => S.Peers.Count == 0 && bo.Saw("rejected: Banned by host")), "Bo wasn't sent away\n" + bo);
             Assert.True(new SteamBanList(bans).Contains(SteamUsers.Bo));
 
-            // Bo joins Ann's Steam id again (F7): nothing of his reaches the session.
+            // Bo joins Ann's Steam id again (F7): the transport drops him, so the session doesn't even answer.
             bo.Do("key F7", "frames 2");
             Assert.True(Pump(() => bo.Count("[Steam] Connecting to Steam id") == 2), "Bo didn't try again\n" + bo);
-            Assert.False(Pump(() => S.Peers.Count > 0 || S.JoinRequests.Count > 0, 2));
+            Assert.False(Pump(() => S.Peers.Count > 0 || S.JoinRequests.Count > 0 || bo.Count("Join rejected") > 1, 2));
         }
         finally
         {
@@ -300,8 +312,8 @@ public class SteamGameListTests : IClassFixture<SteamHosts>
     {
         if (Rt.Session.IsActive) { Rt.LeaveSession(); World.Host.Frames(2); }
         if (GameState.CurrentLevelId != 10101) World.Level(10101);
-        if (!Rt.MenuVisible) World.Run("key F5", "frames 2");
-        if (!Screen().Contains(") GAMES")) SteamTests.Click("FIND GAMES");
+        SteamTests.MainPage();
+        SteamTests.Click("FIND GAMES");
         Assert.True(SteamTests.Pump(() => new[] { "Bo", "Cy", "Dee" }.All(n => Screen().Contains(") " + n + "\n"))), "not listed:\n" + Screen());
         return Screen();
     }
@@ -315,6 +327,21 @@ public class SteamGameListTests : IClassFixture<SteamHosts>
                 .Where(t => t is "Bo" or "Cy" or "Dee" || t.EndsWith(" ms")).ToList();
             // Ann is at fra 20 ms, ams 25 ms: Cy through ams (30 ms), Bo through fra (80 ms), Dee has no location.
             Assert.Equal(new[] { "Cy", "30 ms", "Bo", "80 ms", "Dee" }, rows);
+        }
+        finally { Rt.MenuVisible = false; }
+    }
+
+    [Fact]
+    public void FriendsHostingShowsTheFriendsWhoHostAndNoOneElse()
+    {
+        try
+        {
+            if (GameState.CurrentLevelId != 10101) World.Level(10101);
+            SteamTests.MainPage();
+            // Bo and Dee are Ann's friends and advertise their games; Cy hosts too but isn't a friend.
+            Assert.True(SteamTests.Pump(() => Screen().Contains(") Bo\n") && Screen().Contains(") Dee\n")), Screen());
+            Assert.Contains(") FRIENDS HOSTING", Screen());
+            Assert.DoesNotContain(") Cy\n", Screen());
         }
         finally { Rt.MenuVisible = false; }
     }
