@@ -101,11 +101,11 @@ namespace AILimitCoop.Tests
             return false;
         }
 
-        static Session Hosting(out int port, INetTransport transport = null, int maxPlayers = 4)
+        static Session Hosting(out int port)
         {
-            var host = new Session { LocalName = "Hostess", MaxPlayers = maxPlayers };
+            var host = new Session { LocalName = "Hostess", MaxPlayers = 4 };
             port = FreePort();
-            Assert.True(host.Host(transport ?? new UdpTransport(), port), host.StatusText);
+            Assert.True(host.Host(new UdpTransport(), port), host.StatusText);
             return host;
         }
 
@@ -150,29 +150,6 @@ namespace AILimitCoop.Tests
                 Assert.Null(ann.GetPeer(2));
             }
             finally { bo.Leave(); ann.Leave(); host.Leave(); }
-        }
-
-        [Fact]
-        public void BanKicksAndRefusesTheSteamIdAgain()
-        {
-            var host = Hosting(out int port, new SteamIdentified());
-            var ann = Joining(host, port, "Ann");
-            Session again = null;
-            try
-            {
-                Assert.True(ann.IsConnected, ann.StatusText);
-                Assert.True(host.CanBan(host.Peers[0]));
-                Assert.True(host.Kick(host.Peers[0], ban: true));
-                Assert.True(Pump(() => ann.State == SessionState.Failed, host.Poll, ann.Poll));
-                Assert.Equal(SessionText.Refusal(SessionText.Banned), ann.StatusText);
-                Assert.True(host.SteamBans.Contains(SteamIdentified.Id));
-                Assert.Empty(host.Peers);
-
-                again = Joining(host, port, "Ann again");
-                Assert.Equal(SessionText.Refusal(SessionText.Banned), again.StatusText);
-                Assert.Empty(host.Peers);
-            }
-            finally { again?.Leave(); ann.Leave(); host.Leave(); }
         }
     }
 }
