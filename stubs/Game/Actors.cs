@@ -19,7 +19,7 @@ public class IActor : CustomMonoBehaviour
 
 namespace Logic
 {
-    public class Monster : IActor
+    public partial class Monster : IActor
     {
         public float BattleRange;
         /// <summary>The scene's instance id, plain state the host or a test sets.</summary>
@@ -28,34 +28,34 @@ namespace Logic
         public float Hp { get => _ActorModel.HP.Value; set => _ActorModel.HP.Value = value; }
         public float HpMax { get => _ActorModel.HPMax.Value; set => _ActorModel.HPMax.Value = value; }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ChangeConfidence(float p0, ActorDefine.ConfidenceChangeType p1) { }
+        public void ChangeConfidence(float p0, ActorDefine.ConfidenceChangeType p1) => _ActorModel.Confidence.Value = Math.Clamp(_ActorModel.Confidence.Value + p0, 0f, ConfidenceMax);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CheckCanAttackAbility(IActor p0) { return default; }
         public bool CheckCanLock() { return default; }
         public void CheckHearEvent(Vector3 p0) { }
-        public void CloseBehaviorTree() { }
+        public void CloseBehaviorTree() => GetBehaviourTree()?.DisableBehavior();
         public void CombatState() { }
         public MonsterActionGroupParent CurrentActionGroup;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DecreaseHp(float p0, ActorDefine.DeadType p1, bool p2, bool p3 = default, bool p4 = default) { }
+        public void DecreaseHp(float p0, ActorDefine.DeadType p1, bool p2, bool p3 = default, bool p4 = default) => TakeHp(p0);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Do(Il2CppSystem.Action<Param> p0, float p1, Param p2) { }
-        public void EnableBehaviorTree() { }
-        public float GetAIActiveDistance() { return default; }
-        public float GetAIActiveDownHeight() { return default; }
-        public float GetAIActiveUpHeight() { return default; }
+        public void EnableBehaviorTree() => GetBehaviourTree()?.EnableBehavior();
+        public float GetAIActiveDistance() => AIActiveDistance;
+        public float GetAIActiveDownHeight() => AIActiveHeight;
+        public float GetAIActiveUpHeight() => AIActiveHeight;
         public ActorInitInfo GetActorInitInfo() => new ActorInitInfo { ActorInstanceID = InstanceId };
-        public Animator GetAnimator() { return default; }
+        public Animator GetAnimator() => GetComponent<Animator>();
         public Il2CppReferenceArray<Behaviour> GetAudioSources() { return default; }
         public float GetAuditoryDistance() { return default; }
         public BehaviorDesigner.Runtime.BehaviorTree GetBehaviourTree() => GetComponent<BehaviorDesigner.Runtime.BehaviorTree>();
         public Vector3 GetCenterPosition() { return default; }
         public float GetCharactorHeight() { return default; }
-        public float GetConfidence() { return default; }
-        public float GetConfidenceMax() { return default; }
+        public float GetConfidence() => _ActorModel.Confidence.Value;
+        public float GetConfidenceMax() => ConfidenceMax;
         public Il2CppSystem.Collections.Generic.List<Monster> GetCurrentActionGroup() { return default; }
-        public string GetCurrentStateName() { return default; }
-        public int GetDefineId() { return default; }
+        public string GetCurrentStateName() => Machine?.CurrentState?.GetType().Name;
+        public int GetDefineId() => _Define?.ID ?? 0;
         public GameDef.FactionType GetFaction() { return default; }
         public float GetHPMax() => HpMax;
         public float GetHp() => Hp;
@@ -63,19 +63,19 @@ namespace Logic
         public string GetName() => name;
         public UnityEngine.AI.NavMeshAgent? GetNavMeshAgent() { return default; }
         public Vector3 GetPosition() => transform.position;
-        public float GetSightDistance() { return default; }
+        public float GetSightDistance() => SightDistance;
         public Transform GetSkeleton(ActorDefine.SkeletonType p0) { return default; }
-        public IActor GetTargetActor() { return default; }
+        public IActor GetTargetActor() => _Target;
         public int GetUniqueId() => InstanceId;
-        public void Hide(bool p0) { }
+        public void Hide(bool p0) => _Hidden = true;
         public void IncreaseHp(float delta) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool IncreaseTenacityBreak(float p0) { return default; }
+        public bool IncreaseTenacityBreak(float p0) => TenacityBreak(p0);
         public string IsCanControl() { return default; }
-        public bool IsHide() { return default; }
-        public bool IsInCombat() { return default; }
+        public bool IsHide() => _Hidden;
+        public bool IsInCombat() => _InCombat;
         public bool IsNPCMonster() { return default; }
-        public bool IsSleep() { return default; }
+        public bool IsSleep() => _Sleeping;
         public bool IsTarget() { return default; }
         public bool IsWeak() { return default; }
         public MonsterMachine Machine;
@@ -90,17 +90,17 @@ namespace Logic
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnRelieveLateUpdate() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnUpdate() { }
+        public void OnUpdate() => Sense();
         public void PlayEffect(float p0, string p1, Transform parent, Vector3 p3, Vector3 p4, Vector3 p5, bool p6, bool p7, float p8) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayEffectByTransform(Param p0) { }
         public void Return() { }
         public void SendEventToBehaviorTree(string aiEvent) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetTarget(IActor actor, int p1 = default) { }
-        public void Show() { }
+        public void SetTarget(IActor actor, int p1 = default) { _Target = actor; _InCombat = actor != null; }
+        public void Show() => _Hidden = false;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Sleep(bool want) { }
+        public void Sleep(bool want) { _Sleeping = want; if (want) SetTarget(null); }
         public bool TargetInSight(Transform target, float viewAngle) { return default; }
         public float ViewAngle;
         public SenseGame.Logic.CommonModel _ActorModel = SenseGame.Logic.CommonModel.Full(100f);
@@ -146,9 +146,9 @@ public class PlayerMachine : StateMachine<Player, PlayerMachine>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InteractiveEvent() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void L1DownCallBack() { }
+    public void L1DownCallBack() => Owner.GuardSince = Time.time;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void L1UpCallBack() { }
+    public void L1UpCallBack() => Owner.GuardSince = -1f;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateStateLateFixedUpdate() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -265,12 +265,12 @@ public class PlayerRollState : State<Player, PlayerMachine>
     public void DoRolling() { }
 }
 
-public class MonsterDeadState : State<Monster, MonsterMachine>
+public partial class MonsterDeadState : State<Monster, MonsterMachine>
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DropItem() { }
+    public void DropItem() => Drop();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateModlState() { }
+    public void UpdateModlState() => WriteDeath();
     public Il2CppSystem.Collections.Generic.List<DropKickItemManager.DropKickInfo>? _DropKickInfoList;
     public GameDef.MonsterDropDefine? _MonsterDropDefine;
     public BackPackManager.PickUpInfo? _MyPickUpInfo;
@@ -444,12 +444,12 @@ public class BuffController : Il2CppSystem.Object
     public Buff GetBuff(int p0) { return default; }
 }
 
-public class PlayerActionGroupParent : Il2CppSystem.Object
+public partial class PlayerActionGroupParent : Il2CppSystem.Object
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool BackStab(Monster p0) { return default; }
+    public bool BackStab(Monster p0) => Finish(p0, true);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Execute(Il2CppSystem.Object p0, Monster p1) { return default; }
+    public bool Execute(Il2CppSystem.Object p0, Monster p1) => Finish(p1, false);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnLateUpdate() { }
     public Player? _Owner;
@@ -464,7 +464,7 @@ public class PlayerActionGroupParent : Il2CppSystem.Object
     public void UnRegisterInputSpecialAction(GameDef.InputSettingType p0) { }
 }
 
-public class MonsterActionGroupParent : Il2CppSystem.Object
+public partial class MonsterActionGroupParent : Il2CppSystem.Object
 {
     public sealed class __c__DisplayClass174_0 : Il2CppSystem.Object
     {
@@ -475,9 +475,9 @@ public class MonsterActionGroupParent : Il2CppSystem.Object
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttackDo(GameDef.ActionGroupDefine p0) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BeBackStabbed(GameDef.GethitMaterialType p0, float p1) { }
+    public void BeBackStabbed(GameDef.GethitMaterialType p0, float p1) => TakeFinisher(Stabber, "BeBackStabbed");
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BeExecuted(Transform executing, float p1) { }
+    public void BeExecuted(Transform executing, float p1) => TakeFinisher(executing ? executing.GetComponentInParent<Player>() : null, "BeExecuted");
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateManaBallProcess() { }
     public void DoSound(GameDef.AudioType p0, float p1, int p2) { }
@@ -529,8 +529,7 @@ public class Monster120202NormalActionGroup : MonsterActionGroupParent
 public class Monster1202NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeToStateSecond() { }
-    public int NextStageDefineId;
+    public void ChangeToStateSecond() => NextStage();
 }
 
 public class Monster1203NormalActionGroup : MonsterActionGroupParent
@@ -544,7 +543,6 @@ public class Monster1205NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Dead() { }
-    public int NextStageDefineId;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _Dead_b__67_1() { }
 }
@@ -656,19 +654,18 @@ public class Monster1210NormalActionGroup : MonsterActionGroupParent
     public Il2CppSystem.Collections.Generic.List<Monster> _Puppets;
 }
 
-public class BaseGetHit : CustomMonoBehaviour
+public partial class BaseGetHit : CustomMonoBehaviour
 {
     public bool CheckBounceOff(int p0) { return default; }
-    public bool CheckParry(IActor attacker, GameDef.DamageParamDefine param, Il2CppSystem.Nullable<UnityEngine.Vector3> dir) { return default; }
-    public bool CheckShield(IActor attacker) { return default; }
+    public bool CheckParry(IActor attacker, GameDef.DamageParamDefine param, Il2CppSystem.Nullable<UnityEngine.Vector3> dir) => param?.CanParry != false && Guard() == 2;
+    public bool CheckShield(IActor attacker) => Guard() is 1 or 3;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CommomGethit(Transform p0, ActorDefine.FightType p1, Vector3 p2, Vector3 p3, Vector3 p4, FinalAttackInfo p5) { }
+    public void CommomGethit(Transform p0, ActorDefine.FightType p1, Vector3 p2, Vector3 p3, Vector3 p4, FinalAttackInfo p5) => TakeHit(p0, p1, p5);
     public void GeneralHitReact(Transform attacker, Vector3 direction) { }
-    /// <summary>A hit with its final attack info takes its total hurt off the owning monster's health.</summary>
+    /// <summary>A hit with its final attack info runs as the game's common hit from its attacker.</summary>
     public void GetHit(IActor attacker, ActorDefine.FightType p1, Vector3 acd, Vector3 bd, Vector3 pos, Il2CppSystem.Nullable<FinalAttackInfo> fin)
     {
-        var owner = GetOwner();
-        if (owner != null && fin != null && fin.hasValue) owner.Hp = Math.Max(0f, owner.Hp - fin.value.TotalHurt);
+        if (fin != null && fin.hasValue) CommomGethit(attacker ? attacker.transform : null, p1, acd, bd, pos, fin.value);
     }
     /// <summary>The monster the hurtbox sits on.</summary>
     public Monster GetOwner() => GetComponentInParent<Monster>();

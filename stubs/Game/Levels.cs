@@ -252,7 +252,7 @@ namespace LevelEdit
 
 namespace SenseGame
 {
-    public class BossShowInfoManager : MonoBehaviour
+    public partial class BossShowInfoManager : MonoBehaviour
     {
         public class BossShowInfo : Il2CppSystem.Object
         {
@@ -265,7 +265,7 @@ namespace SenseGame
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnEnable() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnMonsterTrigger(bool p0, int p1) { }
+        public void OnMonsterTrigger(bool p0, int p1) => Trigger(p0, p1);
     }
 
     public class MonsterRoot_Rogue : CustomMonoBehaviour

@@ -61,14 +61,14 @@ public class PlayerSys : MonoBehaviour
     public ArchiveDef.ArchiveData Archive;
 }
 
-public class ActorManager : MonoBehaviour
+public partial class ActorManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IActor GetActorByGameObject(GameObject p0) { return default; }
     public Monster GetActorBySettingID(int id) { return default; }
     public static ActorManager Instance;
     public Il2CppSystem.Collections.Generic.List<IActor> AllActors;
-    public IActor GetActorByUniqueId(int uniqueId) { return default; }
+    public IActor GetActorByUniqueId(int uniqueId) => System.Linq.Enumerable.FirstOrDefault(Monsters(), m => m.GetUniqueId() == uniqueId);
     public void RemoveActor(int p0) { }
 }
 
@@ -99,33 +99,33 @@ public class AddressGameObjectPool : MonoBehaviour
     public void ReleaseGameObject(GameObject go) { if (go) go.SetActive(false); }
 }
 
-public class InteractiveManager : MonoBehaviour
+public partial class InteractiveManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddMonsterState(ArchiveDef.MonsterStateModel p0) { }
+    public void AddMonsterState(ArchiveDef.MonsterStateModel p0) => MonsterStates.Add(p0);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeInteractiveState(int p0, int p1) { }
+    public void ChangeInteractiveState(int p0, int p1) => SetState(p0, p1);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeInteractiveStateAndDontSaveArchive(int p0, int p1) { }
+    public void ChangeInteractiveStateAndDontSaveArchive(int p0, int p1) => SetState(p0, p1);
     public static InteractiveManager Instance;
     public bool IsSummonActorSummoned(int group) { return default; }
-    public ArchiveDef.MonsterStateModel GetActorStateModelByID(int level, int actor) { return default; }
-    public ArchiveDef.InteractiveStateModel GetInteractiveStateModelByID(int id) { return default; }
+    public ArchiveDef.MonsterStateModel GetActorStateModelByID(int level, int actor) => MonsterStates.Find(m => m.LevelID == level && m.ID == actor);
+    public ArchiveDef.InteractiveStateModel GetInteractiveStateModelByID(int id) => StateDic != null && StateDic.TryGetValue(id, out var m) ? m : null;
     public Il2CppSystem.Collections.Generic.Dictionary<int, InteractiveObject> InteractiveList;
     public Il2CppSystem.Collections.Generic.Dictionary<int, ArchiveDef.InteractiveStateModel> StateDic;
 }
 
-public class BackPackManager : MonoBehaviour
+public partial class BackPackManager : MonoBehaviour
 {
     public enum SlotPart { Item1 }
 
-    public class PickUpInfo : Il2CppSystem.Object
+    public partial class PickUpInfo : Il2CppSystem.Object
     {
         public Il2CppSystem.Collections.Generic.List<int>? AccessoriesInfoList;
-        public void AddPickInfoByDropType(GameDef.ItemType dropType, int id, int count) { }
+        public void AddPickInfoByDropType(GameDef.ItemType dropType, int id, int count) => Add(dropType, id, count);
         public Il2CppSystem.Collections.Generic.List<int>? ArmorInfoList;
         public Il2CppSystem.Collections.Generic.List<int>? HeadwearInfoList;
-        public bool IsEmpty() { return default; }
+        public bool IsEmpty() => Entries() == 0;
         public Il2CppSystem.Collections.Generic.List<PickUpItemInfo> ItemInfoList;
         public Il2CppSystem.Collections.Generic.List<int>? MagicInfoList;
         public Il2CppSystem.Collections.Generic.List<int>? SealInfoList;
@@ -148,7 +148,7 @@ public class BackPackManager : MonoBehaviour
     public Il2CppSystem.Collections.Generic.List<ArchiveDef.ItemInfo> GetItemList() { return default; }
     public static BackPackManager Instance;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PickUp(BackPackManager.PickUpInfo p0, bool p1 = false) { }
+    public void PickUp(BackPackManager.PickUpInfo p0, bool p1 = false) => Take(p0);
     public Il2CppSystem.Collections.Generic.Dictionary<BackPackManager.SlotPart, int> SlotList;
     public Il2CppSystem.Collections.Generic.List<ArchiveDef.HeadwearInfo> GetHeadwearList() { return default; }
     public Il2CppSystem.Collections.Generic.List<ArchiveDef.MagicInfo> GetMagicList() { return default; }
@@ -243,17 +243,20 @@ public class TimelineDirectorMananger : MonoBehaviour
 {
     public static TimelineDirectorMananger Instance;
     public static bool TimelineRunning;
-    public void PlayTimeline(int p0, Il2CppSystem.Object p1) { }
+    public void PlayTimeline(int p0, Il2CppSystem.Object p1)
+    {
+        if (_TimelineDic != null && _TimelineDic.TryGetValue(p0, out var director) && director) director.PlayTimeline();
+    }
     public Il2CppSystem.Collections.Generic.Dictionary<int, TimelineDirector> _TimelineDic;
 }
 
-public class TimelineDirector : MonoBehaviour
+public partial class TimelineDirector : MonoBehaviour
 {
     public int ID;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayTimeline() { }
+    public void PlayTimeline() => Play();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StopTimeline() { }
+    public void StopTimeline() => Stop();
     public UnityEngine.Playables.PlayableDirector _PlayableDirector;
 }
 
@@ -280,7 +283,12 @@ public class EventDispatcher
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Il2CppSystem.Collections.Generic.List<EventDispatcher.FEventRouter> DealList(GameEvent p0) { return default; }
     public static void TriggerEvent<T>(GameEvent gameEvent, T arg) { }
-    public static void TriggerEvent<T1, T2>(GameEvent gameEvent, T1 arg1, T2 arg2) { }
+    public static void TriggerEvent<T1, T2>(GameEvent gameEvent, T1 arg1, T2 arg2)
+    {
+        // The boss bar listens for its events.
+        if (gameEvent is GameEvent.Bosshp or GameEvent.SHOW_BOSS_BAR && arg1 is IActor actor && arg2 is bool show)
+            UnityEngine.Object.FindObjectOfType<UI_BossHPList>()?.ShowBossHP(actor, show);
+    }
 }
 
 public class GlobalConfig
@@ -303,7 +311,9 @@ public class Global : MonoBehaviour
 /// <summary>Which music each boss define plays in and out of combat, and the track that ends it.</summary>
 public class BackgroundMusicConfig : Il2CppSystem.Object
 {
-    public GameDef.AudioType GetBossBGMMusic(int monsterDefine, bool combat) { return default; }
+    public GameDef.AudioType GetBossBGMMusic(int monsterDefine, bool combat) =>
+        combat && GlobalConfig.ConfigData?._MonsterByID != null && GlobalConfig.ConfigData._MonsterByID.TryGetValue(monsterDefine, out var define)
+            ? (GameDef.AudioType)define.CombatBGM : GameDef.AudioType.None;
     public GameDef.AudioType GetEndAudio(int monsterDefine, GameDef.AudioType music) { return default; }
 }
 
@@ -324,13 +334,13 @@ public class ActorUtility
     public float GetHostileDamageRatio(IActor p0, IActor p1) { return default; }
 }
 
-public class HurtUtility
+public partial class HurtUtility
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static int GetDeductHpValueByExecutedWeapon(IActor att, IActor v, GameDef.DamageSourceType p2) { return default; }
-    public static FinalAttackInfo GetFinalAttackInfo(IActor p0, AttackInfo info, GameDef.DamageParamDefine param, bool p3, float p4) { return default; }
+    public static int GetDeductHpValueByExecutedWeapon(IActor att, IActor v, GameDef.DamageSourceType p2) => ExecutedWeaponDamage(att, p2);
+    public static FinalAttackInfo GetFinalAttackInfo(IActor p0, AttackInfo info, GameDef.DamageParamDefine param, bool p3, float p4) => Final(info, param);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void HurtActorPostProcessor(IActor attacker, BaseGetHit hurtbox, AttackInfo dmg, GameDef.DamageParamDefine param, ActorDefine.FightType p4, Vector3 pos, Vector3 acd, Vector3 gbd, float p8, bool p9 = default, bool p10 = default, bool p11 = default) { }
+    public static void HurtActorPostProcessor(IActor attacker, BaseGetHit hurtbox, AttackInfo dmg, GameDef.DamageParamDefine param, ActorDefine.FightType p4, Vector3 pos, Vector3 acd, Vector3 gbd, float p8, bool p9 = default, bool p10 = default, bool p11 = default) => Hurt(attacker, hurtbox, dmg, param, p4, pos, acd, gbd);
 }
 
 public class PlayerUtility
@@ -342,7 +352,7 @@ public class PlayerUtility
     public Monster IsExecute(Player p0, Il2CppSystem.Object p1, bool p2) { return default; }
 }
 
-public class AttackCheckUtility
+public partial class AttackCheckUtility
 {
     public class HitBoxRunTime : Il2CppSystem.Object
     {
@@ -359,7 +369,7 @@ public class AttackCheckUtility
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddSectorAttackCheckInfo() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnLateFixedUpdate() { }
+    public void OnLateFixedUpdate() => CheckSwings();
     public IActor _Owner;
 }
 
@@ -436,11 +446,11 @@ public class TitleView : MonoBehaviour
     public void InvokeButton() { }
 }
 
-public class TimeLineView : MonoBehaviour
+public partial class TimeLineView : MonoBehaviour
 {
     public CanvasGroup CanvasGroup;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SkipTimeLine() { }
+    public void SkipTimeLine() => Skip();
     public byte duration;
     public float timer;
 }
@@ -470,10 +480,10 @@ public class UI_TransferLevel : MonoBehaviour
     public int AreaId;
 }
 
-public class UI_BossHPList : MonoBehaviour
+public partial class UI_BossHPList : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ResetAllBossState() { }
+    public void ResetAllBossState() => Shown.Clear();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowBossHP(IActor p0, bool p1) { }
+    public void ShowBossHP(IActor p0, bool p1) { Shown.Remove(p0); if (p1) Shown.Add(p0); }
 }

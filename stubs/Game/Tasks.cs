@@ -10,7 +10,7 @@ namespace BehaviorDesigner.Runtime.Tasks
     {
         public SharedVariable<Monster> OwnerActor;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void BossActorActive() { }
+        public void BossActorActive() => OwnerActor?.Value?.BossActive();
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override TaskStatus OnUpdate() => TaskStatus.Running;
     }

@@ -7,7 +7,7 @@ using Logic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public class Player : IActor
+public partial class Player : IActor
 {
     public float Hp = 100f;
     public float HpMax = 100f;
@@ -36,13 +36,13 @@ public class Player : IActor
     public bool CheckCanAttackAbility(IActor p0) { return default; }
     public PlayerActionGroupParent CurrentActionGroup;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DecreaseHp(float p0, ActorDefine.DeadType p1 = default, bool p2 = default, bool p3 = default, bool p4 = default) { }
+    public void DecreaseHp(float p0, ActorDefine.DeadType p1 = default, bool p2 = default, bool p3 = default, bool p4 = default) => Hp = Math.Max(0f, Hp - Math.Max(0f, p0));
     public bool DodgeTip;
     public EquipmentAvatarInfo EquipmentAccessoriesInfo;
     public EquipmentAvatarInfo EquipmentBodyInfo;
     public EquipmentAvatarInfo EquipmentHeadInfo;
     public float GetAnimationTime(string p0) { return default; }
-    public Animator GetAnimator() { return default; }
+    public Animator GetAnimator() => _Animator;
     public bool GetCanMoveType() { return default; }
     public CharacterController GetCharacterController() { return default; }
     public float GetCharactorHeight() { return default; }
@@ -64,7 +64,7 @@ public class Player : IActor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetResistanceAttribute(AttrType p0, int p1, ArchiveDef.ArmorInfo p2, ArchiveDef.HeadwearInfo p3) { }
     public float GetRunSpeedRate() { return default; }
-    public int GetShieldStage() { return default; }
+    public int GetShieldStage() => GuardStage();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IActor GetTargetActor() { return default; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -197,7 +197,11 @@ public class LevelRoot : CustomMonoBehaviour
     public void SpawnSummoned(int summonDefine, Vector3 p1, Vector3 p2, int p3, bool p4, Il2CppSystem.Collections.Generic.List<int> companions, Il2CppSystem.Action<Monster> onSpawned, Il2CppSystem.Action<Monster> onLoaded, bool p8) { }
     public void SummonMonsterGroup(int group) { }
     public static int SummondActorIDUsed;
-    public bool TryGetMonsterByDefineId(int defineId, out Monster monster) { monster = default; return default; }
+    public bool TryGetMonsterByDefineId(int defineId, out Monster monster)
+    {
+        monster = System.Linq.Enumerable.FirstOrDefault(ActorList, m => m && m._Define?.ID == defineId);
+        return monster != null;
+    }
 }
 
 public class LevelLoadManager : MonoBehaviour

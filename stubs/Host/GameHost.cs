@@ -41,6 +41,7 @@ public sealed class GameHost
         LocalPlayerController._Instance_k__BackingField = _managers.AddComponent<LocalPlayerController>();
         InputManager.Instance = _managers.AddComponent<InputManager>();
         _procedure = _managers.AddComponent<ProcedureManager>();
+        LevelMonsters.Managers(_managers);
         var asset = ScriptableObject.CreateInstance<InputActionAsset>();
         var map = asset.AddActionMap("Player");
         foreach (var a in new[] { "Move", "Look", "Attack", "Dodge", "Map" }) map.AddAction(a);
@@ -91,6 +92,9 @@ public sealed class GameHost
             case "move":
                 if (_player) _player.transform.position = new Vector3(F(0), F(1), F(2));
                 return "";
+            case "strike": return LevelMonsters.Strike(int.Parse(args[0]), args.Length > 1 ? args[1] : "");
+            case "struck": return LevelMonsters.Struck(int.Parse(arg));
+            case "arena": return LevelMonsters.Arena(int.Parse(arg));
             case "hit":
                 if (_player) _player.GetComponent<Player>().Hp -= F(0);
                 return "";
@@ -109,6 +113,9 @@ public sealed class GameHost
             EngineLoop.Frame();
             // R3 is the game's lock-on button: the local player's machine takes the press.
             if (Gamepad.current?.rightStickButton.wasPressedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.TargetCallBack();
+            // L1 raises and lowers the local player's guard.
+            if (Gamepad.current?.leftShoulder.wasPressedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.L1DownCallBack();
+            if (Gamepad.current?.leftShoulder.wasReleasedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.L1UpCallBack();
         }
     }
 
@@ -189,6 +196,7 @@ public sealed class GameHost
         player.WeaponHeld = true;
         player._Define = new GameDef.PlayerDefine { Resource = PlayerPrefab };
         LocalPlayerController._Instance_k__BackingField.MainActor = player;
+        LevelMonsters.Build(root);
         // The game's addressable copy of the character body, which other players' bodies are made from.
         if (!UnityEngine.StandIn.Assets.Prefabs.TryGetValue(PlayerPrefab, out var prefab) || !prefab)
         {
