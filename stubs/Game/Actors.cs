@@ -662,11 +662,9 @@ public partial class BaseGetHit : CustomMonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CommomGethit(Transform p0, ActorDefine.FightType p1, Vector3 p2, Vector3 p3, Vector3 p4, FinalAttackInfo p5) => TakeHit(p0, p1, p5);
     public void GeneralHitReact(Transform attacker, Vector3 direction) { }
-    /// <summary>A hit with its final attack info runs as the game's common hit from its attacker.</summary>
+    /// <summary>A hit runs as the game's common hit from its attacker, with its final attack info if it has one.</summary>
     public void GetHit(IActor attacker, ActorDefine.FightType p1, Vector3 acd, Vector3 bd, Vector3 pos, Il2CppSystem.Nullable<FinalAttackInfo> fin)
-    {
-        if (fin != null && fin.hasValue) CommomGethit(attacker ? attacker.transform : null, p1, acd, bd, pos, fin.value);
-    }
+        => CommomGethit(attacker ? attacker.transform : null, p1, acd, bd, pos, fin != null && fin.hasValue ? fin.value : null);
     /// <summary>The monster the hurtbox sits on.</summary>
     public Monster GetOwner() => GetComponentInParent<Monster>();
     public void SetOwner(IActor actor) { }

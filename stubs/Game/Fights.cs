@@ -165,15 +165,14 @@ public partial class BaseGetHit
         return player ? player.GetShieldStage() : 0;
     }
 
-    /// <summary>The common hit: a monster takes it; a player takes it unless parried (the attacker reels) or blocked.
-    /// The fight types are the co-op's FightTypes: 1 a parry, 2 a block.</summary>
+    /// <summary>The common hit: a monster takes it; a player takes it unless parried (the attacker reels) or blocked
+    /// (a bounce throws the attacker back). The fight types are the co-op's: 1 a parry, 2 a shield, 4 a bounce, 5 a block.</summary>
     void TakeHit(Transform attackerTf, ActorDefine.FightType type, FinalAttackInfo info)
     {
-        if (info == null) return;
         var monster = GetComponentInParent<Monster>();
         if (monster)
         {
-            monster.TakeHit(attackerTf, info);
+            if (info != null) monster.TakeHit(attackerTf, info);
             return;
         }
         var player = GetComponentInParent<Player>();
@@ -184,10 +183,14 @@ public partial class BaseGetHit
             case 1:
                 attacker?.CurrentActionGroup?.BeParried(this, transform.position, attackerTf.forward);
                 break;
+            case 4:
+                attacker?.CurrentActionGroup?.BounceOffHurtHandle(transform.position, 0.9f);
+                break;
             case 2:
+            case 5:
                 break;
             default:
-                player.DecreaseHp(info.TotalHurt);
+                if (info != null) player.DecreaseHp(info.TotalHurt);
                 break;
         }
     }

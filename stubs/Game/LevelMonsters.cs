@@ -109,7 +109,7 @@ public static class LevelMonsters
             var director = Part(root.gameObject, "Timeline_" + timeline).AddComponent<TimelineDirector>();
             director.ID = timeline;
             director._PlayableDirector = director.gameObject.AddComponent<PlayableDirector>();
-            director._PlayableDirector.duration = 6;
+            director._PlayableDirector.duration = 15;
             directors._TimelineDic[timeline] = director;
             var nodes = new Il2CppSystem.Collections.Generic.List<MonsterNode>();
             foreach (var m in ActorManager.Monsters().Where(m => bosses.Contains(m.InstanceId)))

@@ -197,8 +197,7 @@ public class GameATests
         link.Pump();
         Assert.False(rt.Encounters.BossCutsceneRecent(8f));
 
-        var director = new GameObject("GameATests_Intro").AddComponent<TimelineDirector>();
-        director.ID = 91202;
+        var director = TimelineDirectorMananger.Instance._TimelineDic[91202];
         Assert.True(rt.Encounters.BeforeTimeline(director));
         link.Pump();
         var state = Assert.Single(got);
@@ -233,8 +232,7 @@ public class GameATests
         var boss = Foe(61, 1299, 1000f);
         boss._Define.MyActorType = GameDef.ActorType.Boss;
         boss._Define.CombatBGM = 7;
-        var audio = new GameObject("GameATests_Audio").AddComponent<AudioManager>();
-        ProcedureMonoSingleton<AudioManager>._Instance_k__BackingField = audio;
+        var audio = ProcedureMonoSingleton<AudioManager>.Instance;
         var host = new Session();
         using var link = new Link(host, rt.Session);
         host.SendPlayerState(new PlayerStateMsg { LevelId = 6301, Hp = 100f, HpMax = 100f });

@@ -1143,6 +1143,7 @@ public static class Hooks
             // Only a death reset (first argument true) can be deferred. BeforeMonsterReset runs
             // only when the native reset will actually run.
             if (__0 && runtime != null && runtime.Life.DeferringDeathReset) return false;
+            if (__0) runtime?.Progress.BeforeNativeRespawn();
             runtime?.BeforeMonsterReset();
             return true;
         }
