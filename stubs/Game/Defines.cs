@@ -8,7 +8,8 @@ using UnityEngine;
 
 namespace GameDef
 {
-    public enum ActorType { Normal, Elite, Boss, BOSS, BOSSTWO, BOSS_MULTI, Baby, MidBoss, MiniBoss, EliteBoss, NPC, Senate, BossSummon, MultiPhaseBoss }
+    /// <summary>The co-op spells a boss both Boss and BOSS, a multi-phase boss both MultiPhaseBoss and BOSS_MULTI: one type each.</summary>
+    public enum ActorType { Normal, Elite, Boss, BOSSTWO = 4, Baby = 6, MidBoss, MiniBoss, EliteBoss, NPC, Senate, BossSummon, MultiPhaseBoss, BOSS = Boss, BOSS_MULTI = MultiPhaseBoss }
     public enum DamageSourceType { Normal, ExecutedWeapon, SpecialWeaponExecuted }
     public enum InputSettingType { None, R1, RightButton }
     public enum InputControlType { None, KeyBindControl }

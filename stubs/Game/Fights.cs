@@ -59,7 +59,8 @@ namespace Logic
             if (attacker && !_Sleeping && _Target == null) SetTarget(attacker);
         }
 
-        /// <summary>The monster's update: asleep it runs its sleep task; awake and idle it notices the player in sight.</summary>
+        /// <summary>The monster's update: asleep it runs its sleep task; awake and idle it notices the player in sight;
+        /// fighting, it gives up a target that is gone, down or far away.</summary>
         void Sense()
         {
             if (Hp <= 0f || _Hidden) return;
@@ -68,16 +69,44 @@ namespace Logic
                 SleepTask?.OnUpdate();
                 return;
             }
-            if (_InCombat) return;
-            var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
-            if (player && player.Hp > 0f && Vector3.Distance(player.transform.position, transform.position) <= SightDistance)
+            if (_InCombat)
             {
-                SetTarget(player);
-                if (Machine) Machine.CurrentState = new MonsterMoveState { _Owner = this };
+                // A target gone, down or out of reach (four times the sight) is given up, and the monster goes back
+                // to its waiting sleep.
+                if (!_Target || _Target is Player { Hp: <= 0f }
+                    || Vector3.Distance(_Target.transform.position, transform.position) > 4f * SightDistance)
+                {
+                    Sleep(true);
+                    if (_Sleeping && Machine) Machine.CurrentState = new MonsterUnactiveState();
+                }
+                return;
             }
+            Notice();
         }
 
-        /// <summary>A boss's activation: awake, its tree running, its bar and its fight music on, the player its target.</summary>
+        /// <summary>The local player in sight becomes the target.</summary>
+        bool Notice()
+        {
+            var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
+            if (!player || player.Hp <= 0f || Vector3.Distance(player.transform.position, transform.position) > SightDistance) return false;
+            SetTarget(player);
+            if (Machine) Machine.CurrentState = new MonsterMoveState { _Owner = this };
+            return true;
+        }
+
+        /// <summary>The sleep task: a waiting monster wakes on seeing the player; a boss waits for its activation.</summary>
+        internal TaskStatus SleepUpdate()
+        {
+            if (!_Sleeping) return TaskStatus.Success;
+            if (_Define?.MyActorType == GameDef.ActorType.Boss) return TaskStatus.Running;
+            var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
+            if (!player || player.Hp <= 0f || Vector3.Distance(player.transform.position, transform.position) > SightDistance) return TaskStatus.Running;
+            Sleep(false);
+            Notice();
+            return TaskStatus.Success;
+        }
+
+        /// <summary>A boss's activation: awake, its tree running, its fight music and its bar on, the player its target.</summary>
         internal void BossActive()
         {
             if (Hp <= 0f || _BossActive) return;
@@ -87,9 +116,9 @@ namespace Logic
             Sleep(false);
             if (Machine) Machine.CurrentState = new MonsterActiveState { _Inited = true };
             EnableBehaviorTree();
-            UnityEngine.Object.FindObjectOfType<UI_BossHPList>()?.ShowBossHP(this, true);
             var music = ProcedureMonoSingleton<Global>.Instance?.BackgroundMusicConfig?.GetBossBGMMusic(GetDefineId(), true) ?? GameDef.AudioType.None;
             if (music != GameDef.AudioType.None) ProcedureMonoSingleton<AudioManager>.Instance?.PlayMusic(music);
+            UnityEngine.Object.FindObjectOfType<UI_BossHPList>()?.ShowBossHP(this, true);
             var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
             if (player && player.Hp > 0f) SetTarget(player);
         }
@@ -106,6 +135,9 @@ namespace Logic
                 _BossActive = false;
                 PlayerUtility.ActiveBossCount = Math.Max(0, PlayerUtility.ActiveBossCount - 1);
                 UnityEngine.Object.FindObjectOfType<UI_BossHPList>()?.ShowBossHP(this, false);
+                // The fight's music gives way to the area's (a next phase plays its own).
+                var audio = ProcedureMonoSingleton<AudioManager>.Instance;
+                if (audio && !audio.IsPlayingAreaBgm() && (int)audio.GetNowMusicType() == (_Define?.CombatBGM ?? 0)) audio.SwitchToAreaBgm();
             }
             int drop = _Define?.DropID ?? 0;
             var dead = new MonsterDeadState

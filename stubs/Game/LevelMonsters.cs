@@ -14,10 +14,10 @@ using UnityEngine.Playables;
 
 public static class LevelMonsters
 {
-    /// <summary>One monster as its level places it: instance id, define, name, type, health, place; a boss's fight
-    /// music, drop, tenacity, next stage and progress flags; whether it starts asleep or hidden.</summary>
+    /// <summary>One monster as its level places it (asleep, waiting for a player): instance id, define, name, type,
+    /// health, place; a boss's fight music, drop, tenacity, next stage and progress flags; whether it starts hidden.</summary>
     sealed record Placed(int Instance, int Define, string Name, GameDef.ActorType Type, float Hp, float X, float Z,
-        int Music = 0, int Drop = 0, int Tenacity = 100, int NextStage = 0, int[] Progress = null, bool Asleep = false, bool Hidden = false);
+        int Music = 0, int Drop = 0, int Tenacity = 100, int NextStage = 0, int[] Progress = null, bool Hidden = false);
 
     static readonly Dictionary<int, Placed[]> Levels = new()
     {
@@ -25,8 +25,8 @@ public static class LevelMonsters
         // 360050) and the level's ordinary monsters.
         [10101] = new Placed[]
         {
-            new(1, 1202, "Lore", GameDef.ActorType.Boss, 3000f, 0f, 60f, Music: 12, Tenacity: 300, NextStage: 120202, Progress: new[] { 360000 }, Asleep: true),
-            new(173, 120202, "Lore", GameDef.ActorType.Boss, 4000f, 0f, 60f, Music: 13, Drop: 1202, Tenacity: 400, Progress: new[] { 360050 }, Asleep: true, Hidden: true),
+            new(1, 1202, "Lore", GameDef.ActorType.Boss, 3000f, 0f, 60f, Music: 12, Tenacity: 300, NextStage: 120202, Progress: new[] { 360000 }),
+            new(173, 120202, "Lore", GameDef.ActorType.Boss, 4000f, 0f, 60f, Music: 13, Drop: 1202, Tenacity: 400, Progress: new[] { 360050 }, Hidden: true),
             new(5, 1001, "Husk", GameDef.ActorType.Normal, 300f, 15f, 25f),
             new(6, 1001, "Husk", GameDef.ActorType.Normal, 300f, -18f, 30f),
             new(7, 1002, "Stalker", GameDef.ActorType.Elite, 600f, 25f, -20f, Tenacity: 150),
@@ -34,7 +34,7 @@ public static class LevelMonsters
         // The Scavenger Patriarch (actor 3, define 1203, progress flags 360002 and 360052) and one ordinary monster.
         [10201] = new Placed[]
         {
-            new(3, 1203, "Scavenger Patriarch", GameDef.ActorType.Boss, 3500f, 0f, 50f, Music: 14, Drop: 1203, Tenacity: 300, Progress: new[] { 360002, 360052 }, Asleep: true),
+            new(3, 1203, "Scavenger Patriarch", GameDef.ActorType.Boss, 3500f, 0f, 50f, Music: 14, Drop: 1203, Tenacity: 300, Progress: new[] { 360002, 360052 }),
             new(8, 1001, "Husk", GameDef.ActorType.Normal, 300f, 20f, 15f),
         },
     };
@@ -147,11 +147,11 @@ public static class LevelMonsters
         foreach (var c in Clips) controller.Clips.Add(new AnimationClip { name = c, length = 1.2f, isLooping = c is "Idle" or "Sleep" or "Run" });
         var anim = go.AddComponent<Animator>();
         anim.runtimeAnimatorController = controller;
-        anim.Play(p.Asleep ? "Sleep" : "Idle");
+        anim.Play("Idle");
 
         m.Machine = go.AddComponent<MonsterMachine>();
         m.Machine.Owner = m;
-        m.Machine.CurrentState = p.Asleep ? new MonsterUnactiveState() : new MonsterMoveState { _Owner = m };
+        m.Machine.CurrentState = new MonsterUnactiveState();
         m.CurrentActionGroup = p.Define switch
         {
             1202 => new Monster1202NormalActionGroup(),
@@ -165,12 +165,10 @@ public static class LevelMonsters
         var tree = go.AddComponent<BehaviorTree>();
         tree.Variables.Add(new SharedGameObject { Name = "Target" });
         tree.Variables.Add(new SharedBool { Name = "ResetBossState" });
-        if (p.Asleep)
-        {
-            m.SleepTask = new AISleep { Owner = tree, OwnerActor = new SharedVariable<Monster> { Value = m } };
-            m.Sleep(true);
-        }
-        else tree.EnableBehavior();
+        m.SleepTask = new AISleep { Owner = tree, OwnerActor = new SharedVariable<Monster> { Value = m } };
+        m.Sleep(true);
+        // A boss's tree starts with its activation.
+        if (p.Type != GameDef.ActorType.Boss) tree.EnableBehavior();
         if (p.Hidden) m.Hide(true);
         Part(go, "Hurtbox").AddComponent<BaseGetHit>();
         root.ActorList.Add(m);

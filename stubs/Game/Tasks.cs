@@ -12,7 +12,7 @@ namespace BehaviorDesigner.Runtime.Tasks
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BossActorActive() => OwnerActor?.Value?.BossActive();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override TaskStatus OnUpdate() => TaskStatus.Running;
+        public override TaskStatus OnUpdate() => OwnerActor?.Value?.SleepUpdate() ?? TaskStatus.Running;
     }
 
     public class CalculateReward : Action

@@ -126,7 +126,7 @@ public class GameBTests
 
         // The local player's hit on the teammate's monster goes to the teammate; the copy here still shows it.
         var hurtbox = theirs.GetComponentsInChildren<BaseGetHit>()[1];
-        float theirHp = theirs.Hp, ourHp = ours.Hp;
+        float theirHp = theirs.Hp;
         Assert.True(HitRelay.OnCommonGetHit(hurtbox, player.transform, (ActorDefine.FightType)1, Vector3.forward,
             Vector3.back, new Vector3(1f, 1f, 0f), new FinalAttackInfo { TotalHurt = 40 }));
         link.Pump();
@@ -141,7 +141,8 @@ public class GameBTests
         link.Client.SendMonsterHit(hit);
         link.Client.SendMonsterHit(hit);
         link.Pump();
-        Assert.Equal(ourHp - 40f, ours.Hp);
+        // The simulator's hit runs through Monster.DecreaseHp, which scales its full health to the party first.
+        Assert.Equal(ours.HpMax - 40f, ours.Hp);
     }
 
     [Fact]
