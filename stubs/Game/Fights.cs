@@ -123,6 +123,29 @@ namespace Logic
             if (player && player.Hp > 0f) SetTarget(player);
         }
 
+        /// <summary>Back where the level placed it, asleep at full health; a boss's fight closes.</summary>
+        internal void Respawn(Vector3 at, bool hidden)
+        {
+            if (_BossActive)
+            {
+                _BossActive = false;
+                PlayerUtility.ActiveBossCount = Math.Max(0, PlayerUtility.ActiveBossCount - 1);
+                UnityEngine.Object.FindObjectOfType<UI_BossHPList>()?.ShowBossHP(this, false);
+            }
+            if (_Define?.MyActorType == GameDef.ActorType.Boss) CloseBehaviorTree();
+            else EnableBehaviorTree();
+            transform.position = at;
+            Hp = HpMax;
+            _ActorModel.Confidence.Value = ConfidenceMax;
+            if (NowTenacityBreak != null) NowTenacityBreak.Value = 0f;
+            if (NowTenacity != null) NowTenacity.Value = _Define?.MaxTenacity ?? 0;
+            SetTarget(null);
+            Sleep(true);
+            _Hidden = hidden;
+            if (Machine) Machine.CurrentState = new MonsterUnactiveState();
+            GetAnimator()?.Play("Idle");
+        }
+
         /// <summary>Death: the dead state writes its record and drops the reward; a boss's phase gives way to the
         /// next, a final phase ends the fight.</summary>
         void Die()

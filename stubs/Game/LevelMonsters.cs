@@ -125,6 +125,21 @@ public static class LevelMonsters
         manager.OnEnable();
     }
 
+    /// <summary>The level's monsters back as placed, asleep at full health (the game's respawn at a rest, a reset
+    /// or a resynchronisation): all but a boss whose death the save records.</summary>
+    public static void Reset(LevelRoot root)
+    {
+        var placed = root?.LevelModel == null ? null : Levels.GetValueOrDefault(root.LevelModel.ID);
+        if (placed == null) return;
+        foreach (var m in ActorManager.Monsters().ToList())
+        {
+            var p = placed.FirstOrDefault(x => x.Instance == m.InstanceId);
+            var record = InteractiveManager.Instance?.GetActorStateModelByID(root.LevelModel.ID, m.InstanceId);
+            if (p == null || record is { IsDead: true, CanRelive: false }) continue;
+            m.Respawn(new Vector3(p.X, 0f, p.Z), p.Hidden);
+        }
+    }
+
     static Monster Spawn(LevelRoot root, Placed p)
     {
         var go = Part(root.gameObject, p.Name + "_" + p.Instance);

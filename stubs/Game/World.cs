@@ -191,7 +191,7 @@ public class LevelRoot : CustomMonoBehaviour
     public Il2CppSystem.Collections.Generic.List<SceneSettingDef.ActorSetting> AllActorSettings;
     public void PreloadMonsterBehaviorTree(SceneSettingDef.ActorSetting setting) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ResetMonster() { }
+    public void ResetMonster() => LevelMonsters.Reset(this);
     public void SpawMonsterAsync(SceneSettingDef.ActorSetting setting, Il2CppSystem.Action<Monster, SceneSettingDef.ActorSetting> ready, Il2CppSystem.Action<Monster> spawned) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnSummoned(int summonDefine, Vector3 p1, Vector3 p2, int p3, bool p4, Il2CppSystem.Collections.Generic.List<int> companions, Il2CppSystem.Action<Monster> onSpawned, Il2CppSystem.Action<Monster> onLoaded, bool p8) { }
