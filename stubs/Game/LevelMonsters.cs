@@ -15,9 +15,11 @@ using UnityEngine.Playables;
 public static class LevelMonsters
 {
     /// <summary>One monster as its level places it (asleep, waiting for a player): instance id, define, name, type,
-    /// health, place; a boss's fight music, drop, tenacity, next stage and progress flags; whether it starts hidden.</summary>
+    /// health, place; a boss's fight music, drop, tenacity, next stage and progress flags; whether it starts hidden;
+    /// the define it has instead once the save holds flag <c>After</c>.</summary>
     sealed record Placed(int Instance, int Define, string Name, GameDef.ActorType Type, float Hp, float X, float Z,
-        int Music = 0, int Drop = 0, int Tenacity = 100, int NextStage = 0, int[] Progress = null, bool Hidden = false);
+        int Music = 0, int Drop = 0, int Tenacity = 100, int NextStage = 0, int[] Progress = null, bool Hidden = false,
+        int After = 0, int AfterDefine = 0);
 
     static readonly Dictionary<int, Placed[]> Levels = new()
     {
@@ -30,6 +32,8 @@ public static class LevelMonsters
             new(5, 1001, "Husk", GameDef.ActorType.Normal, 300f, 15f, 25f),
             new(6, 1001, "Husk", GameDef.ActorType.Normal, 300f, -18f, 30f),
             new(7, 1002, "Stalker", GameDef.ActorType.Elite, 600f, 25f, -20f, Tenacity: 150),
+            // Once Lore is beaten (flag 360050) the warden at the level's gate is its awakened kind.
+            new(9, 1003, "Warden", GameDef.ActorType.Elite, 800f, -30f, -10f, Tenacity: 200, After: 360050, AfterDefine: 1004),
         },
         // The Scavenger Patriarch (actor 3, define 1203, progress flags 360002 and 360052) and one ordinary monster.
         [10201] = new Placed[]
@@ -95,7 +99,7 @@ public static class LevelMonsters
             var record = InteractiveManager.Instance?.GetActorStateModelByID(level, p.Instance);
             if (record is { IsDead: true, CanRelive: false }) continue;
             var m = Spawn(root, p);
-            config._MonsterByID[p.Define] = m._Define;
+            config._MonsterByID[m._Define.ID] = m._Define;
         }
         var shows = Shows.GetValueOrDefault(level);
         if (shows == null) return;
@@ -147,9 +151,10 @@ public static class LevelMonsters
         go.transform.rotation = Quaternion.LookRotation(-go.transform.position.normalized);
         var m = go.AddComponent<Monster>();
         m.InstanceId = p.Instance;
+        bool after = p.After > 0 && (InteractiveManager.Instance?.GetInteractiveStateModelByID(p.After)?.State ?? 0) >= 1;
         m._Define = new MonsterDefine
         {
-            ID = p.Define, Name = p.Name, MyActorType = p.Type, CombatBGM = p.Music, DropID = p.Drop, MaxTenacity = p.Tenacity,
+            ID = after ? p.AfterDefine : p.Define, Name = p.Name, MyActorType = p.Type, CombatBGM = p.Music, DropID = p.Drop, MaxTenacity = p.Tenacity,
         };
         m.HpMax = m.Hp = p.Hp;
         m._ActorModel.Confidence.Value = m.ConfidenceMax;
