@@ -224,6 +224,30 @@ public class GameATests
     }
 
     [Fact]
+    public void BossRewardReachesTheTeammateAndTheLedgerEndsDefeated()
+    {
+        var rt = Runtime();
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        using var link = new Link(rt.Session, new Session());
+        var rewards = new List<BossRewardMsg>();
+        link.Client.OnBossReward += rewards.Add;
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 1f, Z = 50f });
+        link.Pump();
+
+        // The level's Lore falls in both phases on the host: its drop goes to the host's backpack and to the teammate.
+        var backpack = BackPackManager.Instance.Items.Count;
+        var first = rt.MonsterIndex.Find(1);
+        first.DecreaseHp(1e7f, ActorDefine.DeadType.Normal, true);
+        var last = rt.MonsterIndex.Find(173);
+        last.DecreaseHp(1e7f, ActorDefine.DeadType.Normal, true);
+        Assert.True(World.Until(() => rewards.Count > 0 && rt.Encounters.Describe().Contains("Defeated"), link.Pump));
+        var reward = Assert.Single(rewards);
+        Assert.Equal((10101, 173, 120202, 1202), (reward.LevelId, reward.InstanceId, reward.BossDefineId, reward.DropDefineId));
+        Assert.Equal(backpack + reward.Items.Count, BackPackManager.Instance.Items.Count);
+    }
+
+    [Fact]
     public void BossMusicLeftPlayingGoesBackToTheAreaAfterTheQuietRunOrTheBossDeath()
     {
         var rt = Runtime();

@@ -146,6 +146,36 @@ public class GameBTests
     }
 
     [Fact]
+    public void RelayedExecutionAndBackstabRunOnceOnTheSimulator()
+    {
+        var rt = World.Runtime;
+        Level(10101);
+        var husk = rt.MonsterIndex.Find(6);
+        using var link = new Link(rt.Session);
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        Assert.True(World.Until(() =>
+        {
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = -16f, Z = 28f });
+            link.Pump();
+            return rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp != null;
+        }));
+
+        // The teammate's execution, sent twice, runs once here with the damage it sent; then its backstab.
+        var (epoch, attempt) = rt.Encounters.Stamp(6);
+        var execution = new MonsterHitMsg { HitId = 31, LevelId = 10101, InstanceId = 6, FightType = 254, AttackerInstanceId = -1,
+            EncounterEpoch = epoch, EncounterAttempt = attempt, Final = new FinalAttackInfoData { TotalHurt = 120 } };
+        link.Client.SendMonsterHit(execution);
+        link.Client.SendMonsterHit(execution);
+        link.Pump();
+        Assert.Equal(husk.HpMax - 120f, husk.Hp);
+        float hp = husk.Hp;
+        link.Client.SendMonsterHit(execution with { HitId = 32, FightType = MonsterHitMsg.BackStabFightType,
+            Final = new FinalAttackInfoData { TotalHurt = 90 } });
+        link.Pump();
+        Assert.Equal(hp - 90f, husk.Hp);
+    }
+
+    [Fact]
     public void ForwardedHitsAreJudgedTimedAndCancelledByTheirRules()
     {
         // The victim's reaction against the forwarded hit: accepted once, each stale field refused.
