@@ -237,14 +237,25 @@ public class GameATests
 
         // The level's Lore falls in both phases on the host: its drop goes to the host's backpack and to the teammate.
         var backpack = BackPackManager.Instance.Items.Count;
-        var first = rt.MonsterIndex.Find(1);
-        first.DecreaseHp(1e7f, ActorDefine.DeadType.Normal, true);
-        var last = rt.MonsterIndex.Find(173);
-        last.DecreaseHp(1e7f, ActorDefine.DeadType.Normal, true);
-        Assert.True(World.Until(() => rewards.Count > 0 && rt.Encounters.Describe().Contains("Defeated"), link.Pump));
-        var reward = Assert.Single(rewards);
-        Assert.Equal((10101, 173, 120202, 1202), (reward.LevelId, reward.InstanceId, reward.BossDefineId, reward.DropDefineId));
-        Assert.Equal(backpack + reward.Items.Count, BackPackManager.Instance.Items.Count);
+        var save = InteractiveManager.Instance;
+        try
+        {
+            var first = rt.MonsterIndex.Find(1);
+            first.DecreaseHp(1e7f, ActorDefine.DeadType.Normal, true);
+            var last = rt.MonsterIndex.Find(173);
+            last.DecreaseHp(1e7f, ActorDefine.DeadType.Normal, true);
+            Assert.True(World.Until(() => rewards.Count > 0 && rt.Encounters.Describe().Contains("Defeated"), link.Pump));
+            var reward = Assert.Single(rewards);
+            Assert.Equal((10101, 173, 120202, 1202), (reward.LevelId, reward.InstanceId, reward.BossDefineId, reward.DropDefineId));
+            Assert.Equal(backpack + reward.Items.Count, BackPackManager.Instance.Items.Count);
+        }
+        finally
+        {
+            // Lore stands again for the other tests of this level.
+            save.MonsterStates.RemoveAll(m => m.LevelID == 10101);
+            save.StateDic.Remove(360000);
+            save.StateDic.Remove(360050);
+        }
     }
 
     [Fact]

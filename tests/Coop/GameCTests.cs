@@ -168,6 +168,29 @@ public class GameCTests
         Assert.Equal(MonsterFlags.Dead | MonsterFlags.DeathStream, got[1].Flags & (MonsterFlags.Dead | MonsterFlags.DeathStream));
     }
 
+    [Fact]
+    public void AMonsterBuiltDifferentlyOnTheTwoGamesKeepsItsOwnDefineOnEach()
+    {
+        var rt = Runtime();
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        var warden = rt.MonsterIndex.Find(9);
+        using var link = new Link(rt.Session);
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = -30f, Z = -12f });
+        link.Pump();
+        rt.Authority.Assign(9, link.Client.LocalPeerId);
+
+        // The teammate's save has Lore beaten, so its warden is the awakened kind: this game keeps its own.
+        var state = new MonsterState { InstanceId = 9, DefineId = 1004, X = -30f, Z = -10f, Hp = 800f, HpMax = 800f };
+        Assert.True(World.Until(() => rt.MonsterClient.IsDiverged(9), () =>
+        {
+            link.Client.SendMonsterStates(10101, Time.realtimeSinceStartup, rt.Authority.Revision, new[] { state });
+            link.Pump();
+        }));
+        Assert.Equal(1003, warden._Define.ID);
+        Assert.False(RemoteMonsterRegistry.IsRemote(warden.Pointer));
+    }
+
     /// <summary>The co-op runtime, as Plugin.Load made it.</summary>
     private static CoopRuntime Runtime() => World.Runtime;
 
