@@ -491,9 +491,9 @@ public partial class MonsterActionGroupParent : Il2CppSystem.Object
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TenacityBrokenGetHit() { }
     public Monster _Owner;
-    public void BeParried(BaseGetHit hurtbox, Vector3 hitPos, Vector3 hitDir) { }
+    public void BeParried(BaseGetHit hurtbox, Vector3 hitPos, Vector3 hitDir) => Reel();
     public void BeParryWeak(BaseGetHit p0) { }
-    public void BounceOffHurtHandle(Vector3 hitPos, float p1) { }
+    public void BounceOffHurtHandle(Vector3 hitPos, float p1) => Reel();
     public Il2CppSystem.Collections.Generic.List<WeaponTrailGroup> _WeaponTrailGroups;
 }
 

@@ -307,6 +307,12 @@ public partial class MonsterActionGroupParent
         m.DecreaseHp(damage, ActorDefine.DeadType.Normal, true);
     }
 
+    /// <summary>A parried or bounced swing throws the monster back into its hit reaction.</summary>
+    void Reel()
+    {
+        if (_Owner && _Owner.Hp > 0f) _Owner.GetAnimator()?.Play("GetHit");
+    }
+
     /// <summary>Lore's first phase gives way to the second: the next stage's body takes its place and its fight.</summary>
     protected void NextStage()
     {
