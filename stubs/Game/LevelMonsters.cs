@@ -58,7 +58,7 @@ public static class LevelMonsters
     };
 
     /// <summary>The clips a monster's animator has.</summary>
-    static readonly string[] Clips = { "Idle", "Sleep", "Run", "Attack01", "GetHit", "Death", "BeExecuted", "BeBackStabbed" };
+    static readonly string[] Clips = { "Idle", "Attack01", "GetHit", "Death", "BeExecuted", "BeBackStabbed" };
 
     /// <summary>The pickup a drop define gives, empty for none.</summary>
     public static BackPackManager.PickUpInfo Drop(int drop)
@@ -164,7 +164,7 @@ public static class LevelMonsters
         if (p.Type == GameDef.ActorType.Boss) m.AIActiveDistance = 25f;
 
         var controller = new RuntimeAnimatorController { name = "Monster" + p.Define };
-        foreach (var c in Clips) controller.Clips.Add(new AnimationClip { name = c, length = 1.2f, isLooping = c is "Idle" or "Sleep" or "Run" });
+        foreach (var c in Clips) controller.Clips.Add(new AnimationClip { name = c, length = 1.2f, isLooping = c == "Idle" });
         var anim = go.AddComponent<Animator>();
         anim.runtimeAnimatorController = controller;
         anim.Play("Idle");
