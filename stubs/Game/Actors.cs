@@ -20,7 +20,7 @@ public class IActor : CustomMonoBehaviour
 
 namespace Logic
 {
-    public class Monster : IActor
+    public partial class Monster : IActor
     {
         public float BattleRange;
         /// <summary>The scene's instance id, plain state the host or a test sets.</summary>
@@ -29,33 +29,33 @@ namespace Logic
         public float Hp { get => _ActorModel.HP.Value; set => _ActorModel.HP.Value = value; }
         public float HpMax { get => _ActorModel.HPMax.Value; set => _ActorModel.HPMax.Value = value; }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ChangeConfidence(float p0, ActorDefine.ConfidenceChangeType p1) { }
+        public void ChangeConfidence(float p0, ActorDefine.ConfidenceChangeType p1) => _ActorModel.Confidence.Value = Math.Clamp(_ActorModel.Confidence.Value + p0, 0f, ConfidenceMax);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CheckCanAttackAbility(IActor p0) { return default; }
         public bool CheckCanLock() { return default; }
         public void CheckHearEvent(Vector3 p0) { }
-        public void CloseBehaviorTree() { }
+        public void CloseBehaviorTree() => GetBehaviourTree()?.DisableBehavior();
         public void CombatState() { }
         public MonsterActionGroupParent CurrentActionGroup;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DecreaseHp(float p0, ActorDefine.DeadType p1, bool p2, bool p3 = default, bool p4 = default) { }
+        public void DecreaseHp(float p0, ActorDefine.DeadType p1, bool p2, bool p3 = default, bool p4 = default) => TakeHp(p0);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Do(Il2CppSystem.Action<Param> p0, float p1, Param p2) { }
-        public void EnableBehaviorTree() { }
-        public float GetAIActiveDistance() { return default; }
-        public float GetAIActiveDownHeight() { return default; }
-        public float GetAIActiveUpHeight() { return default; }
+        public void EnableBehaviorTree() => GetBehaviourTree()?.EnableBehavior();
+        public float GetAIActiveDistance() => AIActiveDistance;
+        public float GetAIActiveDownHeight() => AIActiveHeight;
+        public float GetAIActiveUpHeight() => AIActiveHeight;
         public ActorInitInfo GetActorInitInfo() => new ActorInitInfo { ActorInstanceID = InstanceId };
-        public Animator GetAnimator() { return default; }
+        public Animator GetAnimator() => GetComponent<Animator>();
         public Il2CppReferenceArray<Behaviour> GetAudioSources() { return default; }
         public float GetAuditoryDistance() { return default; }
         public BehaviorDesigner.Runtime.BehaviorTree GetBehaviourTree() => GetComponent<BehaviorDesigner.Runtime.BehaviorTree>();
         public Vector3 GetCenterPosition() { return default; }
         public float GetCharactorHeight() { return default; }
-        public float GetConfidence() { return default; }
-        public float GetConfidenceMax() { return default; }
+        public float GetConfidence() => _ActorModel.Confidence.Value;
+        public float GetConfidenceMax() => ConfidenceMax;
         public MonsterActionGroupParent GetCurrentActionGroup() => CurrentActionGroup;
-        public string GetCurrentStateName() { return default; }
+        public string GetCurrentStateName() => Machine?.CurrentState?.GetType().Name;
         public int GetDefineId() => _Define?.ID ?? 0;
         public GameDef.FactionType GetFaction() { return default; }
         public float GetHPMax() => HpMax;
@@ -64,19 +64,19 @@ namespace Logic
         public string GetName() => name;
         public UnityEngine.AI.NavMeshAgent? GetNavMeshAgent() { return default; }
         public Vector3 GetPosition() => transform.position;
-        public float GetSightDistance() { return default; }
+        public float GetSightDistance() => SightDistance;
         public Transform GetSkeleton(ActorDefine.SkeletonType p0) { return default; }
-        public IActor GetTargetActor() { return default; }
+        public IActor GetTargetActor() => _Target;
         public int GetUniqueId() => InstanceId;
-        public void Hide(bool p0) { }
+        public void Hide(bool p0) => _Hidden = true;
         public void IncreaseHp(float delta) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool IncreaseTenacityBreak(float p0) { return default; }
+        public bool IncreaseTenacityBreak(float p0) => TenacityBreak(p0);
         public string IsCanControl() { return default; }
-        public bool IsHide() { return default; }
-        public bool IsInCombat() { return default; }
+        public bool IsHide() => _Hidden;
+        public bool IsInCombat() => _InCombat;
         public bool IsNPCMonster() { return default; }
-        public bool IsSleep() { return default; }
+        public bool IsSleep() => _Sleeping;
         public bool IsTarget() { return default; }
         public bool IsWeak() { return default; }
         public MonsterMachine Machine;
@@ -91,17 +91,17 @@ namespace Logic
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnRelieveLateUpdate() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnUpdate() { }
+        public void OnUpdate() => Sense();
         public void PlayEffect(float p0, string p1, Transform parent, Vector3 p3, Vector3 p4, Vector3 p5, bool p6, bool p7, float p8) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayEffectByTransform(Param p0) { }
         public void Return() { }
         public void SendEventToBehaviorTree(string aiEvent) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetTarget(IActor actor, int p1 = default) { }
-        public void Show() { }
+        public void SetTarget(IActor actor, int p1 = default) { _Target = actor; _InCombat = actor != null; }
+        public void Show() => _Hidden = false;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Sleep(bool want) { }
+        public void Sleep(bool want) { _Sleeping = want; if (want) SetTarget(null); }
         public bool TargetInSight(Transform target, float viewAngle) { return default; }
         public float ViewAngle;
         public SenseGame.Logic.CommonModel _ActorModel = SenseGame.Logic.CommonModel.Full(100f);
@@ -147,9 +147,9 @@ public partial class PlayerMachine : StateMachine<Player, PlayerMachine>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InteractiveEvent() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void L1DownCallBack() { }
+    public void L1DownCallBack() => Owner.GuardSince = Time.time;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void L1UpCallBack() { }
+    public void L1UpCallBack() => Owner.GuardSince = -1f;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateStateLateFixedUpdate() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -267,12 +267,12 @@ public class PlayerRollState : State<Player, PlayerMachine>
     public void DoRolling() { }
 }
 
-public class MonsterDeadState : State<Monster, MonsterMachine>
+public partial class MonsterDeadState : State<Monster, MonsterMachine>
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DropItem() { }
+    public void DropItem() => Drop();
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateModlState() { }
+    public void UpdateModlState() => WriteDeath();
     public Il2CppSystem.Collections.Generic.List<DropKickItemManager.DropKickInfo>? _DropKickInfoList;
     public GameDef.MonsterDropDefine? _MonsterDropDefine;
     public BackPackManager.PickUpInfo? _MyPickUpInfo;
@@ -446,12 +446,12 @@ public partial class BuffController : Il2CppSystem.Object
     public Buff GetBuff(int p0) => BuffDic.TryGetValue(p0, out var buff) ? buff : null;
 }
 
-public class PlayerActionGroupParent : Il2CppSystem.Object
+public partial class PlayerActionGroupParent : Il2CppSystem.Object
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool BackStab(Monster p0) { return default; }
+    public bool BackStab(Monster p0) => Finish(p0, true);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Execute(Il2CppSystem.Object p0, Monster p1) { return default; }
+    public bool Execute(Il2CppSystem.Object p0, Monster p1) => Finish(p1, false);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnLateUpdate() { }
     public Player? _Owner;
@@ -467,7 +467,7 @@ public class PlayerActionGroupParent : Il2CppSystem.Object
     public void UnRegisterInputSpecialAction(GameDef.InputSettingType p0) { if (p0 != GameDef.InputSettingType.None) R1Action = null; }
 }
 
-public class MonsterActionGroupParent : Il2CppSystem.Object
+public partial class MonsterActionGroupParent : Il2CppSystem.Object
 {
     public sealed class __c__DisplayClass174_0 : Il2CppSystem.Object
     {
@@ -478,9 +478,9 @@ public class MonsterActionGroupParent : Il2CppSystem.Object
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttackDo(GameDef.ActionGroupDefine p0) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BeBackStabbed(GameDef.GethitMaterialType p0, float p1) { }
+    public void BeBackStabbed(GameDef.GethitMaterialType p0, float p1) => TakeFinisher(Stabber, "BeBackStabbed");
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BeExecuted(Transform executing, float p1) { }
+    public void BeExecuted(Transform executing, float p1) => TakeFinisher(executing ? executing.GetComponentInParent<Player>() : null, "BeExecuted");
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateManaBallProcess() { }
     public void DoSound(GameDef.AudioType p0, float p1, int p2) { }
@@ -494,9 +494,9 @@ public class MonsterActionGroupParent : Il2CppSystem.Object
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TenacityBrokenGetHit() { }
     public Monster _Owner;
-    public void BeParried(BaseGetHit hurtbox, Vector3 hitPos, Vector3 hitDir) { }
+    public void BeParried(BaseGetHit hurtbox, Vector3 hitPos, Vector3 hitDir) => Reel();
     public void BeParryWeak(BaseGetHit p0) { }
-    public void BounceOffHurtHandle(Vector3 hitPos, float p1) { }
+    public void BounceOffHurtHandle(Vector3 hitPos, float p1) => Reel();
     public Il2CppSystem.Collections.Generic.List<WeaponTrailGroup> _WeaponTrailGroups;
 }
 
@@ -532,8 +532,7 @@ public class Monster120202NormalActionGroup : MonsterActionGroupParent
 public class Monster1202NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeToStateSecond() { }
-    public int NextStageDefineId;
+    public void ChangeToStateSecond() => NextStage();
 }
 
 public class Monster1203NormalActionGroup : MonsterActionGroupParent
@@ -547,7 +546,6 @@ public class Monster1205NormalActionGroup : MonsterActionGroupParent
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Dead() { }
-    public int NextStageDefineId;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void _Dead_b__67_1() { }
 }
@@ -659,18 +657,14 @@ public class Monster1210NormalActionGroup : MonsterActionGroupParent
 public partial class BaseGetHit : CustomMonoBehaviour
 {
     public bool CheckBounceOff(int p0) { return default; }
-    public bool CheckParry(IActor attacker, GameDef.DamageParamDefine param, Il2CppSystem.Nullable<UnityEngine.Vector3> dir) { return default; }
-    public bool CheckShield(IActor attacker) { return default; }
+    public bool CheckParry(IActor attacker, GameDef.DamageParamDefine param, Il2CppSystem.Nullable<UnityEngine.Vector3> dir) => param?.CanParry != false && Guard() == 2;
+    public bool CheckShield(IActor attacker) => Guard() is 1 or 3;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CommomGethit(Transform p0, ActorDefine.FightType p1, Vector3 p2, Vector3 p3, Vector3 p4, FinalAttackInfo p5) { }
+    public void CommomGethit(Transform p0, ActorDefine.FightType p1, Vector3 p2, Vector3 p3, Vector3 p4, FinalAttackInfo p5) => TakeHit(p0, p1, p5);
     public void GeneralHitReact(Transform attacker, Vector3 direction) { }
-    /// <summary>A hit with its final attack info takes its total hurt off the owning monster's health.</summary>
+    /// <summary>A hit runs as the game's common hit from its attacker, with its final attack info if it has one.</summary>
     public void GetHit(IActor attacker, ActorDefine.FightType p1, Vector3 acd, Vector3 bd, Vector3 pos, Il2CppSystem.Nullable<FinalAttackInfo> fin)
-    {
-        var owner = GetOwner();
-        if (owner != null && fin != null && fin.hasValue) owner.Hp = Math.Max(0f, owner.Hp - fin.value.TotalHurt);
-        else if (fin != null && fin.hasValue) HurtPlayer(attacker, fin.value);
-    }
+        => CommomGethit(attacker ? attacker.transform : null, p1, acd, bd, pos, fin != null && fin.hasValue ? fin.value : null);
     /// <summary>The monster the hurtbox sits on.</summary>
     public Monster GetOwner() => GetComponentInParent<Monster>();
     public void SetOwner(IActor actor) { }

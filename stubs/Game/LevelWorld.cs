@@ -294,6 +294,7 @@ public partial class LevelLoadManager
         ground.center = new Vector3(0, -0.5f, 0);
         ground.size = new Vector3(500, 1, 500);
         LevelWorld.Build(root);
+        LevelMonsters.Build(root);
         Transfers.Place(root);
         CurLevelRoot = root;
         LoadingLevel = false;

@@ -228,7 +228,7 @@ namespace LevelEdit
 
 namespace SenseGame
 {
-    public class BossShowInfoManager : MonoBehaviour
+    public partial class BossShowInfoManager : MonoBehaviour
     {
         public class BossShowInfo : Il2CppSystem.Object
         {
@@ -241,7 +241,7 @@ namespace SenseGame
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnEnable() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnMonsterTrigger(bool p0, int p1) { }
+        public void OnMonsterTrigger(bool p0, int p1) => Trigger(p0, p1);
     }
 
     public partial class MonsterRoot_Rogue : CustomMonoBehaviour

@@ -10,9 +10,9 @@ namespace BehaviorDesigner.Runtime.Tasks
     {
         public SharedVariable<Monster> OwnerActor;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void BossActorActive() { }
+        public void BossActorActive() => OwnerActor?.Value?.BossActive();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override TaskStatus OnUpdate() => TaskStatus.Running;
+        public override TaskStatus OnUpdate() => OwnerActor?.Value?.SleepUpdate() ?? TaskStatus.Running;
     }
 
     public class CalculateReward : Action

@@ -44,7 +44,7 @@ public partial class Player : IActor
     public EquipmentAvatarInfo EquipmentBodyInfo;
     public EquipmentAvatarInfo EquipmentHeadInfo;
     public float GetAnimationTime(string p0) { return default; }
-    public Animator GetAnimator() { return default; }
+    public Animator GetAnimator() => _Animator;
     public bool GetCanMoveType() { return default; }
     public CharacterController GetCharacterController() { return default; }
     public float GetCharactorHeight() { return default; }
@@ -66,7 +66,7 @@ public partial class Player : IActor
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetResistanceAttribute(AttrType p0, int p1, ArchiveDef.ArmorInfo p2, ArchiveDef.HeadwearInfo p3) { }
     public float GetRunSpeedRate() { return default; }
-    public int GetShieldStage() { return default; }
+    public int GetShieldStage() => GuardStage();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IActor GetTargetActor() { return default; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -193,11 +193,15 @@ public partial class LevelRoot : CustomMonoBehaviour
     public Il2CppSystem.Collections.Generic.List<SceneSettingDef.ActorSetting> AllActorSettings;
     public void PreloadMonsterBehaviorTree(SceneSettingDef.ActorSetting setting) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ResetMonster() { }
+    public void ResetMonster() => LevelMonsters.Reset(this);
     public void SpawMonsterAsync(SceneSettingDef.ActorSetting setting, Il2CppSystem.Action<Monster, SceneSettingDef.ActorSetting> ready, Il2CppSystem.Action<Monster> spawned) { }
     public void SummonMonsterGroup(int group) { }
     public static int SummondActorIDUsed;
-    public bool TryGetMonsterByDefineId(int defineId, out Monster monster) { monster = default; return default; }
+    public bool TryGetMonsterByDefineId(int defineId, out Monster monster)
+    {
+        monster = System.Linq.Enumerable.FirstOrDefault(ActorList, m => m && m._Define?.ID == defineId);
+        return monster != null;
+    }
 }
 
 public partial class LevelLoadManager : MonoBehaviour

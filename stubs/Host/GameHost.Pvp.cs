@@ -19,8 +19,8 @@ public sealed partial class GameHost
         var body = Object.FindObjectsOfType<Player>().FirstOrDefault(p => p != me && p.gameObject.activeInHierarchy && p.name.EndsWith(name));
         var hurtbox = body ? body.GetComponentInChildren<BaseGetHit>() : null;
         if (!hurtbox) return $"no body named {name} with a hurtbox";
-        var check = new AttackCheckUtility { _Owner = me };
-        check.Reached.Add((hurtbox, new AttackInfo { PhysicsDamage = StrikeDamage, ConfidenceDamage = StrikeSync }));
+        var check = new AttackCheckUtility { _Owner = me, Attack = new AttackInfo { PhysicsDamage = StrikeDamage, ConfidenceDamage = StrikeSync } };
+        check.Reached.Add(hurtbox);
         check.OnLateFixedUpdate();
         return $"struck {body.name}";
     }

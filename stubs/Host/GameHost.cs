@@ -44,6 +44,7 @@ public sealed partial class GameHost
         InputManager.Instance = _managers.AddComponent<InputManager>();
         ShopManager.Instance = _managers.AddComponent<ShopManager>();
         _procedure = _managers.AddComponent<ProcedureManager>();
+        LevelMonsters.Managers(_managers);
         var asset = ScriptableObject.CreateInstance<InputActionAsset>();
         var map = asset.AddActionMap("Player");
         foreach (var a in new[] { "Move", "Look", "Attack", "Dodge", "Map" }) map.AddAction(a);
@@ -96,6 +97,9 @@ public sealed partial class GameHost
             case "move":
                 if (_player) _player.transform.position = new Vector3(F(0), F(1), F(2));
                 return "";
+            case "strike": return LevelMonsters.Strike(int.Parse(args[0]), args.Length > 1 ? args[1] : "");
+            case "struck": return LevelMonsters.Struck(int.Parse(arg));
+            case "arena": return LevelMonsters.Arena(int.Parse(arg));
             case "hit":
                 if (_player) _player.GetComponent<Player>().DecreaseHp(F(0), ActorDefine.DeadType.Common);
                 return "";
@@ -134,6 +138,9 @@ public sealed partial class GameHost
             if (Gamepad.current?.rightStickButton.wasPressedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.TargetCallBack();
             // R1 runs the action the local player's action group has registered for it (an execution offered).
             if (Gamepad.current?.rightShoulder.wasPressedThisFrame == true && _player) (_player.GetComponent<Player>().CurrentActionGroup?.R1Action as Il2CppSystem.Action)?.Invoke();
+            // L1 raises and lowers the local player's guard.
+            if (Gamepad.current?.leftShoulder.wasPressedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.L1DownCallBack();
+            if (Gamepad.current?.leftShoulder.wasReleasedThisFrame == true && _player) _player.GetComponent<PlayerMachine>()?.L1UpCallBack();
         }
     }
 

@@ -189,8 +189,7 @@ public class GameATests
         link.Pump();
         Assert.False(rt.Encounters.BossCutsceneRecent(8f));
 
-        var director = new GameObject("GameATests_Intro").AddComponent<TimelineDirector>();
-        director.ID = 91202;
+        var director = TimelineDirectorMananger.Instance._TimelineDic[91202];
         Assert.True(rt.Encounters.BeforeTimeline(director));
         link.Pump();
         var state = Assert.Single(got);
@@ -217,6 +216,41 @@ public class GameATests
     }
 
     [Fact]
+    public void BossRewardReachesTheTeammateAndTheLedgerEndsDefeated()
+    {
+        var rt = Runtime();
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        using var link = new Link(rt.Session, new Session());
+        var rewards = new List<BossRewardMsg>();
+        link.Client.OnBossReward += rewards.Add;
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 1f, Z = 50f });
+        link.Pump();
+
+        // The level's Lore falls in both phases on the host: its drop goes to the host's backpack and to the teammate.
+        var backpack = BackPackManager.Instance.Items.Count;
+        var save = InteractiveManager.Instance;
+        try
+        {
+            var first = rt.MonsterIndex.Find(1);
+            first.DecreaseHp(1e7f, ActorDefine.DeadType.Normal, true);
+            var last = rt.MonsterIndex.Find(173);
+            last.DecreaseHp(1e7f, ActorDefine.DeadType.Normal, true);
+            Assert.True(World.Until(() => rewards.Count > 0 && rt.Encounters.Describe().Contains("Defeated"), link.Pump));
+            var reward = Assert.Single(rewards);
+            Assert.Equal((10101, 173, 120202, 1202), (reward.LevelId, reward.InstanceId, reward.BossDefineId, reward.DropDefineId));
+            Assert.Equal(backpack + reward.Items.Count, BackPackManager.Instance.Items.Count);
+        }
+        finally
+        {
+            // Lore stands again for the other tests of this level.
+            save.MonsterStates.RemoveAll(m => m.LevelID == 10101);
+            save.StateDic.Remove(360000);
+            save.StateDic.Remove(360050);
+        }
+    }
+
+    [Fact]
     public void BossMusicLeftPlayingGoesBackToTheAreaAfterTheQuietRunOrTheBossDeath()
     {
         var rt = Runtime();
@@ -225,8 +259,7 @@ public class GameATests
         var boss = Foe(61, 1299, 1000f);
         boss._Define.MyActorType = GameDef.ActorType.Boss;
         boss._Define.CombatBGM = 7;
-        var audio = new GameObject("GameATests_Audio").AddComponent<AudioManager>();
-        ProcedureMonoSingleton<AudioManager>._Instance_k__BackingField = audio;
+        var audio = ProcedureMonoSingleton<AudioManager>.Instance;
         var host = new Session();
         using var link = new Link(host, rt.Session);
         host.SendPlayerState(new PlayerStateMsg { LevelId = 6301, Hp = 100f, HpMax = 100f });

@@ -123,7 +123,7 @@ public class GameBTests
 
         // The local player's hit on the teammate's monster goes to the teammate; the copy here still shows it.
         var hurtbox = theirs.GetComponentsInChildren<BaseGetHit>()[1];
-        float theirHp = theirs.Hp, ourHp = ours.Hp;
+        float theirHp = theirs.Hp;
         Assert.True(HitRelay.OnCommonGetHit(hurtbox, player.transform, (ActorDefine.FightType)1, Vector3.forward,
             Vector3.back, new Vector3(1f, 1f, 0f), new FinalAttackInfo { TotalHurt = 40 }));
         link.Pump();
@@ -138,7 +138,38 @@ public class GameBTests
         link.Client.SendMonsterHit(hit);
         link.Client.SendMonsterHit(hit);
         link.Pump();
-        Assert.Equal(ourHp - 40f, ours.Hp);
+        // The simulator's hit runs through Monster.DecreaseHp, which scales its full health to the party first.
+        Assert.Equal(ours.HpMax - 40f, ours.Hp);
+    }
+
+    [Fact]
+    public void RelayedExecutionAndBackstabRunOnceOnTheSimulator()
+    {
+        var rt = World.Runtime;
+        Level(10101);
+        var husk = rt.MonsterIndex.Find(6);
+        using var link = new Link(rt.Session);
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        Assert.True(World.Until(() =>
+        {
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = -16f, Z = 28f });
+            link.Pump();
+            return rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp != null;
+        }));
+
+        // The teammate's execution, sent twice, runs once here with the damage it sent; then its backstab.
+        var (epoch, attempt) = rt.Encounters.Stamp(6);
+        var execution = new MonsterHitMsg { HitId = 31, LevelId = 10101, InstanceId = 6, FightType = 254, AttackerInstanceId = -1,
+            EncounterEpoch = epoch, EncounterAttempt = attempt, Final = new FinalAttackInfoData { TotalHurt = 120 } };
+        link.Client.SendMonsterHit(execution);
+        link.Client.SendMonsterHit(execution);
+        link.Pump();
+        Assert.Equal(husk.HpMax - 120f, husk.Hp);
+        float hp = husk.Hp;
+        link.Client.SendMonsterHit(execution with { HitId = 32, FightType = MonsterHitMsg.BackStabFightType,
+            Final = new FinalAttackInfoData { TotalHurt = 90 } });
+        link.Pump();
+        Assert.Equal(hp - 90f, husk.Hp);
     }
 
     [Fact]
