@@ -335,7 +335,8 @@ namespace SceneSettingDef
 
 public static class ActorDefine
 {
-    public enum FightType { Normal, Block, BlockBreak, BlockDeflect, Bounce, BossNormal }
+    /// <summary>Numbered as the co-op's hit types carry them (FightTypes): 1 a parry, 2 a shield, 4 a bounce, 5 a block.</summary>
+    public enum FightType { Normal = 0, BlockDeflect = 1, BlockBreak = 2, Bounce = 4, Block = 5, BossNormal = 7 }
     public enum DeadType { Normal, Common }
     public enum AttackInfoType { Normal }
     public enum ConfidenceChangeType { Normal, Hit }

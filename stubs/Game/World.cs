@@ -231,15 +231,14 @@ public class ProcedureMonoSingleton<T> : MonoBehaviour where T : class
     public static T Instance => _Instance_k__BackingField;
 }
 
-public class CameraManager : ProcedureMonoSingleton<CameraManager>
+public partial class CameraManager : ProcedureMonoSingleton<CameraManager>
 {
     public Camera _RealCameraScript { get; set; }
-    public static CameraManager Instance;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnLateFixedUpdate() { }
+    public void OnLateFixedUpdate() => Follow();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetFirstTarget(bool p0) { }
-    public void SetOwner(Player p0) { }
+    public void SetOwner(Player p0) => _Owner = p0;
     public Transform _CameraLookAtInfoTrans;
     public bool _DeadLook;
     public Player _Owner;

@@ -226,11 +226,17 @@ public sealed partial class GameHost
         player.Machine = _player.AddComponent<PlayerMachine>();
         player.Machine.Owner = player;
 
-        _camera = new GameObject("Main Camera") { tag = "MainCamera" };
-        _camera.AddComponent<Camera>();
-        _camera.transform.SetPositionAndRotation(new Vector3(0, 2, -4), Quaternion.Euler(15, 0, 0));
-        ProcedureMonoSingleton<CameraManager>._Instance_k__BackingField = _camera.AddComponent<CameraManager>();
-        ProcedureMonoSingleton<CameraManager>._Instance_k__BackingField._RealCameraScript = _camera.GetComponent<Camera>();
+        // The main camera hangs from the camera's look-at point, which follows the player.
+        _camera = new GameObject("CameraLookAt");
+        _camera.transform.position = Vector3.up * CameraManager.LookHeight;
+        var view = Part(_camera, "Main Camera");
+        view.tag = "MainCamera";
+        view.transform.SetPositionAndRotation(new Vector3(0, 2, -4), Quaternion.Euler(15, 0, 0));
+        var cm = ProcedureMonoSingleton<CameraManager>._Instance_k__BackingField = _camera.AddComponent<CameraManager>();
+        cm._RealCameraScript = view.AddComponent<Camera>();
+        cm._CameraLookAtInfoTrans = _camera.transform;
+        cm._Running = true;
+        cm.SetOwner(player);
 
         _ui = new GameObject("HUD");
         _ui.AddComponent<Canvas>();
