@@ -19,7 +19,11 @@ public sealed partial class GameHost
         var body = Object.FindObjectsOfType<Player>().FirstOrDefault(p => p != me && p.gameObject.activeInHierarchy && p.name.EndsWith(name));
         var hurtbox = body ? body.GetComponentInChildren<BaseGetHit>() : null;
         if (!hurtbox) return $"no body named {name} with a hurtbox";
-        var check = new AttackCheckUtility { _Owner = me, Attack = new AttackInfo { PhysicsDamage = StrikeDamage, ConfidenceDamage = StrikeSync } };
+        var check = new AttackCheckUtility
+        {
+            _Owner = me, Attack = new AttackInfo { PhysicsDamage = StrikeDamage, ConfidenceDamage = StrikeSync },
+            Param = new GameDef.DamageParamDefine { ID = 3, CanParry = true, AttackLevel = 1, ParryCheckLevel = 1 },
+        };
         check.Reached.Add(hurtbox);
         check.OnLateFixedUpdate();
         return $"struck {body.name}";
