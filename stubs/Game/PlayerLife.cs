@@ -32,7 +32,7 @@ public partial class Player
         if (machine && machine.CurrentState is PlayerDeadState)
         {
             machine.CurrentState = null;
-            machine.CurrentStateName = null;
+            machine.CurrentStateName = "PlayerMoveState";
         }
         if (_Animator) _Animator.Play("Reborn");
     }
