@@ -110,7 +110,7 @@ public static class LevelMonsters
             director._PlayableDirector.duration = 15;
             directors._TimelineDic[timeline] = director;
             var nodes = new Il2CppSystem.Collections.Generic.List<MonsterNode>();
-            foreach (var m in ActorManager.Monsters().Where(m => bosses.Contains(m.InstanceId)))
+            foreach (var m in root.ActorList.Where(m => m && bosses.Contains(m.InstanceId)))
                 nodes.Add(new MonsterNode { DefineID = m._Define.ID, InstanceID = m.InstanceId, transform = m.transform });
             manager.BossShowInfos.Add(new SenseGame.BossShowInfoManager.BossShowInfo { TimelineID = timeline, BossNodes = nodes, LoadList = new() });
         }
