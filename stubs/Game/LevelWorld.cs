@@ -216,13 +216,16 @@ public static class LevelWorld
         return ids;
     }
 
-    /// <summary>A monster of the level, listed among the level's actors.</summary>
+    /// <summary>A monster of the level with its hurtbox and action group, listed among the level's actors.</summary>
     public static Monster Monster(LevelRoot root, Transform parent, string name, Vector3 at, int define, int instance, float hp)
     {
         var m = Part(parent, name, at).AddComponent<Monster>();
         m._Define = new MonsterDefine { ID = define, Name = name };
         m.InstanceId = instance;
         m.HpMax = m.Hp = hp;
+        // Its body's hurtbox, which attacks reach, and the action group its hits run through.
+        Part(m.transform, "Hurtbox", Vector3.zero).AddComponent<BaseGetHit>();
+        m.CurrentActionGroup = new MonsterActionGroupParent { _Owner = m };
         root.ActorList.Add(m);
         return m;
     }
