@@ -96,7 +96,7 @@ namespace Logic
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayEffectByTransform(Param p0) { }
         public void Return() { }
-        public void SendEventToBehaviorTree(string aiEvent) { }
+        public void SendEventToBehaviorTree(string aiEvent) => HearEvent(aiEvent);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTarget(IActor actor, int p1 = default) { _Target = actor; _InCombat = actor != null; }
         public void Show() => _Hidden = false;
@@ -482,10 +482,10 @@ public partial class MonsterActionGroupParent : Il2CppSystem.Object
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BeExecuted(Transform executing, float p1) => TakeFinisher(executing ? executing.GetComponentInParent<Player>() : null, "BeExecuted");
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CreateManaBallProcess() { }
+    public void CreateManaBallProcess() => RaiseDefeated();
     public void DoSound(GameDef.AudioType p0, float p1, int p2) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GetHitPostControl() { }
+    public void GetHitPostControl() => RaiseKnocked();
     public int NextStageDefineId;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayBeBackStabbedEffet(Transform p0) { }

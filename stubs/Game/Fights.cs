@@ -1,5 +1,6 @@
 // Stand-in for the game's fighting: what a monster does with a hit, a finisher and its death (health, sync rate,
-// stagger, its target and sleep, the dead state's drop and save record), a player's guard against a monster's
+// stagger, its target and sleep, an AI event its tree hears, the roguelike events its hits and death raise, the dead
+// state's drop and save record), a player's guard against a monster's
 // swing, the player's executions and backstabs, the attack checks that hurt a body, and the actor manager that
 // updates the level's monsters each frame. Each member works from its inputs; the numbers are plain data.
 using System;
@@ -54,6 +55,7 @@ namespace Logic
             if (info.IncreaseTenacityBreakValue > 0f && IncreaseTenacityBreak(info.IncreaseTenacityBreakValue))
                 CurrentActionGroup?.TenacityBrokenGetHit();
             if (Hp <= 0f) return;
+            CurrentActionGroup?.GetHitPostControl();
             GetAnimator()?.Play("GetHit");
             var attacker = attackerTf ? attackerTf.GetComponentInParent<IActor>() : null;
             if (attacker && !_Sleeping && _Target == null) SetTarget(attacker);
@@ -82,6 +84,14 @@ namespace Logic
                 return;
             }
             Notice();
+        }
+
+        /// <summary>Its behaviour tree hears an AI event (a trigger's call): asleep, it wakes and looks out for a player.</summary>
+        void HearEvent(string aiEvent)
+        {
+            if (Hp <= 0f || !_Sleeping || _ForceDisableBT || string.IsNullOrEmpty(aiEvent)) return;
+            Sleep(false);
+            if (Machine) Machine.CurrentState = new MonsterMoveState { _Owner = this };
         }
 
         /// <summary>The local player in sight becomes the target.</summary>
@@ -171,6 +181,7 @@ namespace Logic
                 _DropKickInfoList = new(),
             };
             if (Machine) Machine.CurrentState = dead;
+            CurrentActionGroup?.CreateManaBallProcess();
             dead.UpdateModlState();
             if (CurrentActionGroup is Monster1202NormalActionGroup lore)
             {
@@ -185,6 +196,22 @@ namespace Logic
                 case Monster121204NormalActionGroup g: g.OnRealDead(); break;
             }
         }
+    }
+}
+
+public partial class MonsterActionGroupParent
+{
+    /// <summary>The roguelike events a monster raises for the players' roguelike abilities: knocked by a hit, defeated.</summary>
+    const GameEvent Knocked = (GameEvent)2047, Defeated = (GameEvent)2009;
+
+    void RaiseKnocked()
+    {
+        if (_Owner) EventDispatcher.TriggerEvent(Knocked, _Owner.GetUniqueId());
+    }
+
+    void RaiseDefeated()
+    {
+        if (_Owner) EventDispatcher.TriggerEvent(Defeated, _Owner.transform.position);
     }
 }
 

@@ -153,7 +153,9 @@ public static class LevelWorld
         var box = volume.gameObject.AddComponent<BoxCollider>();
         box.isTrigger = true;
         box.size = new Vector3(4, 3, 4);
-        volume.EventList = Events();
+        // A player of any layer who walks in sends its AI event to the monster waiting beyond it (monster 6, where it stands).
+        volume.LayerMask = ~0;
+        volume.EventList = Events(new TriggerEvent { EventType = (TriggerEventType)18, ID = 6, AIEventString = "Alert" });
 
         Interactive<DropItemKick>(root, "Pickup", new Vector3(-28, 0, -26), Id(level, 7));
     }

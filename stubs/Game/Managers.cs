@@ -66,7 +66,7 @@ public partial class ActorManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IActor GetActorByGameObject(GameObject p0) { return default; }
-    public Monster GetActorBySettingID(int id) { return default; }
+    public Monster GetActorBySettingID(int id) => System.Linq.Enumerable.FirstOrDefault(Monsters(), m => m.InstanceId == id);
     public static ActorManager Instance;
     public Il2CppSystem.Collections.Generic.List<IActor> AllActors;
     public IActor GetActorByUniqueId(int uniqueId) => System.Linq.Enumerable.FirstOrDefault(Monsters(), m => m.GetUniqueId() == uniqueId);
@@ -274,8 +274,11 @@ public class EventDispatcher
     {
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Il2CppSystem.Collections.Generic.List<EventDispatcher.FEventRouter> DealList(GameEvent p0) { return default; }
-    public static void TriggerEvent<T>(GameEvent gameEvent, T arg) { }
+    public Il2CppSystem.Collections.Generic.List<EventDispatcher.FEventRouter> DealList(GameEvent p0) => new();
+    static readonly EventDispatcher Dispatcher = new();
+    /// <summary>An event goes to the routers listening for it (the stand-in's player has no roguelike abilities, so none
+    /// listen to the monsters' events).</summary>
+    public static void TriggerEvent<T>(GameEvent gameEvent, T arg) => Dispatcher.DealList(gameEvent);
     public static void TriggerEvent<T1, T2>(GameEvent gameEvent, T1 arg1, T2 arg2)
     {
         // The boss bar listens for its events.
