@@ -183,14 +183,16 @@ public class GameATests
         using var link = new Link(rt.Session, new Session());
         var got = new List<EncounterState>();
         link.Client.OnEncounterState += got.Add;
-        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 3f });
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 3f, Z = 50f });
         link.Pump();
         link.Client.SendEncounterReport(new EncounterReport { Kind = EncounterReportKind.Subscribe, Level = 10101, Subscription = 1 });
         link.Pump();
         Assert.False(rt.Encounters.BossCutsceneRecent(8f));
 
+        // The host walks into Lore's arena: the game's boss show plays the intro.
         var director = TimelineDirectorMananger.Instance._TimelineDic[91202];
-        Assert.True(rt.Encounters.BeforeTimeline(director));
+        World.Run("arena 1");
+        Assert.Equal(UnityEngine.Playables.PlayState.Playing, director._PlayableDirector.state);
         link.Pump();
         var state = Assert.Single(got);
         Assert.Equal((EncounterStage.Intro, 91202, (ushort)0b11), (state.Stage, state.Timeline, state.Participants));
@@ -208,7 +210,7 @@ public class GameATests
 
         // The intro ends; the cutscene stays recent for the spacing window only.
         Assert.Contains("local(started=True ended=False", rt.Encounters.Describe());
-        rt.Encounters.TimelineEnded(director);
+        director.StopTimeline();
         Assert.Contains("local(started=True ended=True", rt.Encounters.Describe());
         Assert.True(rt.Encounters.BossCutsceneRecent(8f));
         Frames(8.5f);
@@ -216,7 +218,7 @@ public class GameATests
     }
 
     [Fact]
-    public void BossRewardReachesTheTeammateAndTheLedgerEndsDefeated()
+    public void BossRewardReachesTheTeammateRevivesItAndTheLedgerEndsDefeated()
     {
         var rt = Runtime();
         World.Level(10101);
@@ -224,7 +226,12 @@ public class GameATests
         using var link = new Link(rt.Session, new Session());
         var rewards = new List<BossRewardMsg>();
         link.Client.OnBossReward += rewards.Add;
+        var answers = new List<PartyLifeMsg>();
+        link.Client.OnPartyLife += answers.Add;
         link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 1f, Z = 50f });
+        link.Pump();
+        // The teammate is down before the victory.
+        link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 7, LevelId = 10101 });
         link.Pump();
 
         // The level's Lore falls in both phases on the host: its drop goes to the host's backpack and to the teammate.
@@ -240,6 +247,7 @@ public class GameATests
             var reward = Assert.Single(rewards);
             Assert.Equal((10101, 173, 120202, 1202), (reward.LevelId, reward.InstanceId, reward.BossDefineId, reward.DropDefineId));
             Assert.Equal(backpack + reward.Items.Count, BackPackManager.Instance.Items.Count);
+            Assert.Contains(answers, a => (a.Kind, a.DeathId) == (PartyLifeKind.ReviveAfterBoss, 7u));
         }
         finally
         {
