@@ -259,6 +259,28 @@ public class GameATests
     }
 
     [Fact]
+    public void WhileTheHostIsDownItsSleepingBossWakesForTheTeammateInFrontOfIt()
+    {
+        var rt = Runtime();
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        using var link = new Link(rt.Session, new Session());
+        var teammate = new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, Z = 52f };
+        void Step() { link.Client.SendPlayerState(teammate); link.Pump(); }
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        Step();
+        var lore = rt.MonsterIndex.Find(1);
+        World.Host.Frames(30);
+        Assert.True(lore.IsSleep());
+
+        World.Run("hit 100");
+        Assert.True(World.Until(() => !lore.IsSleep(), Step));
+        // The teammate rests; the host stands up again.
+        link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Rest, LevelId = 10101, Z = 52f });
+        Assert.True(World.Until(() => !rt.Life.IsSpectating, Step));
+    }
+
+    [Fact]
     public void BossMusicLeftPlayingGoesBackToTheAreaAfterTheQuietRunOrTheBossDeath()
     {
         var rt = Runtime();
