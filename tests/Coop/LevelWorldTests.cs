@@ -7,7 +7,8 @@ using Xunit;
 
 namespace Coop.Tests;
 
-/// <summary>The jobs that run on what the stand-in's levels hold: the roguelike run and its rooms, the shared world,
+/// <summary>The jobs that run on what the stand-in's levels hold: the roguelike run and its rooms (a shared-bar room's
+/// revive, the events of a teammate's hit), the shared world and its trigger volume,
 /// a blader's summon, the guardians' fight, a weak point and a remote execution; the runtime hosts, a session joins.</summary>
 public class LevelWorldTests
 {
@@ -73,6 +74,49 @@ public class LevelWorldTests
         foreach (var m in room.GetComponentsInChildren<Logic.Monster>()) m.Hp = 0f;
         Assert.True(link.Until(() => clears.Any(c => c.Kind == RoomClearKind.RogueRoom && c.Path.EndsWith(room.name))));
         Assert.False(room.AreaDoors[0].activeSelf);
+    }
+
+    [Fact]
+    public void TheSharedBarRoomWonHereRevivesTheDownedTeammate()
+    {
+        using var link = new Joined(LevelWorld.RunFirst);
+        var answers = new List<PartyLifeMsg>();
+        link.Client.OnPartyLife += answers.Add;
+        link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 3, LevelId = LevelWorld.RunFirst });
+        int frames = 0;
+        link.Until(() => ++frames > 30);
+        var room = UnityEngine.Object.FindObjectsOfType<SenseGame.MonsterPresetGroup_Rogue>().Single(r => r.name == "Room_3");
+        foreach (var m in room.GetComponentsInChildren<Logic.Monster>()) m.Hp = 0f;
+        Assert.True(link.Until(() => answers.Any(a => (a.Kind, a.DeathId) == (PartyLifeKind.ReviveAfterVictory, 3u))));
+    }
+
+    [Fact]
+    public void TeammatesHitOnARoomMonsterRaisesItsEventsInTheTeammatesGame()
+    {
+        using var link = new Joined(LevelWorld.RunFirst);
+        var procs = new List<AbilityProcMsg>();
+        link.Client.OnAbilityProc += procs.Add;
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        Assert.True(link.Until(() => World.Runtime.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp != null));
+        int id = LevelWorld.Instance(LevelWorld.RunFirst, 1);
+        var (epoch, attempt) = World.Runtime.Encounters.Stamp(id);
+        var hit = new MonsterHitMsg { HitId = 41, LevelId = LevelWorld.RunFirst, InstanceId = id, FightType = 1, AttackerInstanceId = -1,
+            EncounterEpoch = epoch, EncounterAttempt = attempt, Final = new FinalAttackInfoData { TotalHurt = 40 } };
+        link.Client.SendMonsterHit(hit);
+        Assert.True(link.Until(() => procs.Any(p => (p.Event, p.InstanceId) == (2047, id))));
+        // Its killing hit raises its defeat there too.
+        link.Client.SendMonsterHit(hit with { HitId = 42, Final = new FinalAttackInfoData { TotalHurt = 100000 } });
+        Assert.True(link.Until(() => procs.Any(p => (p.Event, p.InstanceId) == (2009, id))));
+    }
+
+    [Fact]
+    public void TeammateWalkingIntoTheTriggerVolumeWakesTheMonsterItCalls()
+    {
+        using var link = new Joined(10101, -30f, -20f);
+        var husk = World.Runtime.MonsterIndex.Find(6);
+        Assert.True(husk.IsSleep());
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        Assert.True(link.Until(() => !husk.IsSleep()));
     }
 
     [Fact]
