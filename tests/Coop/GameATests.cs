@@ -19,42 +19,43 @@ public class GameATests
     public void EnemyHealthAndBreakScaleWithThePlayersInTheLevelAndComeBackAtSessionEnd()
     {
         var rt = Runtime();
-        World.Level(6101);
-        var monster = Foe(41, 9001, 1000f);
+        World.Level(10101);
+        var monster = rt.MonsterIndex.Find(5);
         float resist = rt.Session.ConfiguredBreakResistPerExtraPlayer;
         rt.Session.ConfiguredEnemyHpPerExtraPlayer = 0.5f;
         rt.Session.ConfiguredBreakResistPerExtraPlayer = 1f;
         using (var link = new Link(rt.Session, new Session()))
         {
-            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 6101, Hp = 100f, HpMax = 100f });
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f });
             link.Pump();
             Assert.Equal(2, EnemyHealthScaling.PlayersHere(rt.Session));
 
             // Two players: half again as much health, full health kept full; the break limit halves.
             rt.HealthScaling.UpdateSimulator(monster, true);
-            Assert.Equal((1500f, 1500f), Health(monster));
+            Assert.Equal((450f, 450f), Health(monster));
             Assert.Equal(0.5f, BreakScaling.Scale(monster), 3);
 
             // The teammate leaves for another level: the break limit follows, the locked health doesn't.
-            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 6102, Hp = 100f, HpMax = 100f });
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10201, Hp = 100f, HpMax = 100f });
             link.Pump();
             Assert.Equal(1, EnemyHealthScaling.PlayersHere(rt.Session));
             Assert.Equal(1f, BreakScaling.Scale(monster));
             rt.HealthScaling.UpdateSimulator(monster, true);
-            Assert.Equal(1500f, Health(monster).Max);
-            monster._ActorModel.HP.Value = 750f;
+            Assert.Equal(450f, Health(monster).Max);
+            monster._ActorModel.HP.Value = 225f;
         }
-        // The session ends: the authored maximum comes back with the same share of health.
-        Assert.Equal((1000f, 500f), Health(monster));
+        // The session ends: the husk's authored maximum comes back with the same share of health.
+        Assert.Equal((300f, 150f), Health(monster));
         rt.Session.ConfiguredBreakResistPerExtraPlayer = resist;
     }
 
     [Fact]
     public void DefenceCaptureBelongsToOneHurtboxOnOneFrameAndItsScopesNest()
     {
-        var victim = new GameObject("GameATests_Hurtbox").AddComponent<BaseGetHit>();
-        var other = new GameObject("GameATests_Other").AddComponent<BaseGetHit>();
-        var attacker = new GameObject("GameATests_Attacker").AddComponent<Monster>();
+        // The level's husk swings at the local player; the stalker's hurtbox is not hit.
+        var victim = World.Level(10101).GetComponentInChildren<BaseGetHit>();
+        var attacker = Runtime().MonsterIndex.Find(5);
+        var other = Runtime().MonsterIndex.Find(7).GetComponentInChildren<BaseGetHit>();
         var param = new GameDef.DamageParamDefine { SkipShield = true, CanParry = true, ParryCheckLevel = 2, AttackLevel = 3, ID = 77 };
         AttackDefenseCapture.Begin(attacker, victim, new AttackInfo { PhysicsDamage = 12f }, param,
             ActorDefine.FightType.Normal, Vector3.one, Vector3.forward, Vector3.back, 0.1f);
@@ -254,20 +255,18 @@ public class GameATests
     public void BossMusicLeftPlayingGoesBackToTheAreaAfterTheQuietRunOrTheBossDeath()
     {
         var rt = Runtime();
-        World.Level(6301);
+        World.Level(10101);
         if (!rt.GameActive) rt.OnGameStart();
-        var boss = Foe(61, 1299, 1000f);
-        boss._Define.MyActorType = GameDef.ActorType.Boss;
-        boss._Define.CombatBGM = 7;
+        // The level's boss, Lore: its first phase (instance 1) fights to track 12, its last (instance 173) to 13.
         var audio = ProcedureMonoSingleton<AudioManager>.Instance;
         var host = new Session();
         using var link = new Link(host, rt.Session);
-        host.SendPlayerState(new PlayerStateMsg { LevelId = 6301, Hp = 100f, HpMax = 100f });
+        host.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f });
         link.Pump();
         Frames(15f); // past the loaded level's reset rechecks
 
         // A client hears the boss track with no fight anywhere: kept under 10 s, put back after.
-        audio.PlayMusic((GameDef.AudioType)7);
+        audio.PlayMusic((GameDef.AudioType)12);
         float t = Time.realtimeSinceStartup + 1f;
         int watchdog = rt.Music.WatchdogCleared, fallback = rt.Music.FallbackCleared;
         rt.Music.Tick(t);
@@ -277,10 +276,10 @@ public class GameATests
         Assert.True(audio.IsPlayingAreaBgm());
         Assert.Equal(watchdog + 1, rt.Music.WatchdogCleared);
 
-        // The host's boss died and the game left its track on: 6 s later the area's music is back.
+        // The host's boss died in its last phase and the game left the first phase's track on: 6 s later the area's music is back.
         Frames(11f);
-        audio.PlayMusic((GameDef.AudioType)7);
-        rt.Music.NoteDeath(61);
+        audio.PlayMusic((GameDef.AudioType)12);
+        rt.Music.NoteDeath(173);
         t = Time.realtimeSinceStartup;
         rt.Music.Tick(t + 3f);
         Assert.False(audio.IsPlayingAreaBgm());
@@ -300,7 +299,6 @@ public class GameATests
         ManualLogSource.Logged += listen;
         try
         {
-            player.Machine ??= new GameObject("GameATests_Machine").AddComponent<PlayerMachine>();
             PlayerShowState Show(PlayerShowState.ShowType type)
             {
                 var s = new PlayerShowState { ShowTypeInst = type, _Owner = player, EndTimer = Time.time + 1f };
@@ -359,17 +357,6 @@ public class GameATests
     }
 
     private static CoopRuntime Runtime() => World.Runtime;
-
-    /// <summary>A monster of the current level with full health.</summary>
-    private static Monster Foe(int instance, int define, float hp)
-    {
-        var m = new GameObject("GameATests_Monster" + instance).AddComponent<Monster>();
-        m.InstanceId = instance;
-        m._Define = new MonsterDefine { ID = define };
-        m.HpMax = m.Hp = hp;
-        LevelLoadManager.Instance.CurLevelRoot.ActorList.Add(m);
-        return m;
-    }
 
     private static (float Max, float Hp) Health(Monster m) => (m._ActorModel.HPMax.Value, m._ActorModel.HP.Value);
 

@@ -106,16 +106,17 @@ public class GameBTests
     public void HitOnAMonsterSimulatedElsewhereIsForwardedAndItsSimulatorAppliesItOnce()
     {
         var rt = World.Runtime;
-        var player = Level(7301);
+        var player = Level(10101);
+        // No monster of the stand-in levels has more than one hurtbox: the teammate's is the test's own, with two.
         var theirs = Foe(731, 500f, 2);
-        var ours = Foe(732, 500f, 1);
+        var ours = World.Runtime.MonsterIndex.Find(5);
         using var link = new Link(rt.Session);
         var got = new List<MonsterHitMsg>();
         link.Client.OnMonsterHit += (_, m) => got.Add(m);
         link.Client.SendPlayerEquip(new PlayerEquipMsg());
         Assert.True(World.Until(() =>
         {
-            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 7301, Hp = 100f, HpMax = 100f, X = 3f });
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 3f });
             link.Pump();
             return rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp != null;
         }));
@@ -128,12 +129,12 @@ public class GameBTests
             Vector3.back, new Vector3(1f, 1f, 0f), new FinalAttackInfo { TotalHurt = 40 }));
         link.Pump();
         var sent = Assert.Single(got);
-        Assert.Equal((7301, 731, (byte)0, (byte)1, 40, 1f), (sent.LevelId, sent.InstanceId, sent.AttackerPeerId, sent.HurtboxIndex, sent.Final.TotalHurt, sent.PX));
+        Assert.Equal((10101, 731, (byte)0, (byte)1, 40, 1f), (sent.LevelId, sent.InstanceId, sent.AttackerPeerId, sent.HurtboxIndex, sent.Final.TotalHurt, sent.PX));
         Assert.Equal(theirHp, theirs.Hp);
 
         // The teammate's hit on this side's monster, sent twice, lands once.
-        var (epoch, attempt) = rt.Encounters.Stamp(732);
-        var hit = new MonsterHitMsg { HitId = 9, LevelId = 7301, InstanceId = 732, FightType = 1, AttackerInstanceId = -1,
+        var (epoch, attempt) = rt.Encounters.Stamp(5);
+        var hit = new MonsterHitMsg { HitId = 9, LevelId = 10101, InstanceId = 5, FightType = 1, AttackerInstanceId = -1,
             EncounterEpoch = epoch, EncounterAttempt = attempt, Final = new FinalAttackInfoData { TotalHurt = 40 } };
         link.Client.SendMonsterHit(hit);
         link.Client.SendMonsterHit(hit);
@@ -214,10 +215,9 @@ public class GameBTests
 
         // The relay's own check cancels a waiting hit once the level goes or the victim dies.
         var rt = World.Runtime;
-        var player = Level(7302);
-        Foe(733, 300f, 1);
+        var player = Level(10101);
         using var link = new Link(rt.Session);
-        var ghostHit = new GhostHitMsg { SimulatorPeerId = 1, VictimPeerId = 0, HitId = 21, LevelId = 7302, InstanceId = 733,
+        var ghostHit = new GhostHitMsg { SimulatorPeerId = 1, VictimPeerId = 0, HitId = 21, LevelId = 10101, InstanceId = 5,
             ImpactTime = -1f, HasFinal = true };
         int levelChanged = HitRelay.TimelineCancels(CancelReason.LevelChanged), died = HitRelay.TimelineCancels(CancelReason.VictimDied);
         HitRelay.ReceiveGhostHit(ghostHit);
@@ -235,7 +235,6 @@ public class GameBTests
     private static Player Level(int id)
     {
         var player = World.Level(id);
-        LevelLoadManager.Instance.CurLevelRoot.ActorList ??= new Il2CppSystem.Collections.Generic.List<Monster>();
         if (!World.Runtime.GameActive) World.Runtime.OnGameStart();
         return player;
     }

@@ -112,14 +112,16 @@ public class GameCTests
     {
         var rt = Runtime();
         var focus = rt.MenuFocus;
-        var asset = ScriptableObject.CreateInstance<InputActionAsset>();
-        var map = asset.AddActionMap("Player");
-        var attack = map.AddAction("Attack");
-        var dodge = map.AddAction("Dodge");
+        // The game's own input asset: its player map with attack on and dodge off.
+        var asset = InputManager.Instance._inputCodeGen.asset;
+        var map = asset.FindActionMap("Player");
+        var attack = map.FindAction("Attack");
+        var dodge = map.FindAction("Dodge");
+        var before = new List<(InputAction Action, bool On)>();
+        foreach (var m in asset.actionMaps)
+            foreach (var a in m.actions) before.Add((a, a.enabled));
         attack.Enable();
-        InputManager.Instance ??= new GameObject("GameCTests_Input").AddComponent<InputManager>();
-        var before = InputManager.Instance._inputCodeGen;
-        InputManager.Instance._inputCodeGen = new GameInputActions { asset = asset };
+        dodge.Disable();
         try
         {
             // Nothing captured: the game's own requests run.
@@ -149,7 +151,8 @@ public class GameCTests
         {
             rt.MenuVisible = false;
             focus.Release();
-            InputManager.Instance._inputCodeGen = before;
+            foreach (var (a, on) in before)
+                if (on) a.Enable(); else a.Disable();
         }
     }
 
@@ -157,34 +160,31 @@ public class GameCTests
     public void MonsterHostSampleReachesTheTeammateAsAMonsterBatch()
     {
         var rt = Runtime();
-        World.Level(5252);
-        var level = LevelLoadManager.Instance.CurLevelRoot;
-        var monster = new GameObject("GameCTests_Monster").AddComponent<Monster>();
-        monster.transform.SetParent(level.transform, false);
-        monster.transform.position = new Vector3(3f, 0f, 4f);
-        monster.InstanceId = 31;
-        level.ActorList.Add(monster);
+        World.Level(10201);
+        // The level's husk, placed at (20, 15).
+        var monster = rt.MonsterIndex.Find(8);
         using var link = new Link(rt.Session);
         var got = new List<MonsterState>();
         link.Client.OnMonsterBatch += (_, _, count, reader) =>
         {
             for (int i = 0; i < count; i++) { var s = new MonsterState(); s.ReadInto(reader); got.Add(s); }
         };
-        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 5252, Hp = 100f, HpMax = 100f });
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10201, Hp = 100f, HpMax = 100f });
         link.Pump();
 
         float t = Time.realtimeSinceStartup + 1000f;
-        rt.MonsterHost.Tick(t, 5252, false);
+        rt.MonsterHost.Tick(t, 10201, false);
         link.Pump();
-        var alive = Assert.Single(got, s => s.InstanceId == 31);
-        Assert.Equal((3f, 4f, 0), (alive.X, alive.Z, (int)(alive.Flags & MonsterFlags.Dead)));
+        var alive = Assert.Single(got, s => s.InstanceId == 8);
+        Assert.Equal((20f, 15f, 0), (alive.X, alive.Z, (int)(alive.Flags & MonsterFlags.Dead)));
 
         // A monster that dies streams its death: the first dying sample plain, the next ones marked.
         monster.Hp = 0f;
         got.Clear();
-        rt.MonsterHost.Tick(t + 1f, 5252, false);
-        rt.MonsterHost.Tick(t + 1.2f, 5252, false);
+        rt.MonsterHost.Tick(t + 1f, 10201, false);
+        rt.MonsterHost.Tick(t + 1.2f, 10201, false);
         link.Pump();
+        got.RemoveAll(s => s.InstanceId != 8);
         Assert.Equal(2, got.Count);
         Assert.Equal(MonsterFlags.Dead, got[0].Flags & (MonsterFlags.Dead | MonsterFlags.DeathStream));
         Assert.Equal(MonsterFlags.Dead | MonsterFlags.DeathStream, got[1].Flags & (MonsterFlags.Dead | MonsterFlags.DeathStream));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using AILimitCoop;
 using AILimitCoop.Game;
 using AILimitCoop.UI;
@@ -16,46 +17,35 @@ public class RootTests
     [Fact]
     public void MonsterIndexFindsRebuildsAndCountsMisses()
     {
-        var level = new GameObject("RootTests_Level").AddComponent<LevelRoot>();
-        level.LevelModel = new LevelModel { ID = 4242 };
-        var before = LevelLoadManager.Instance?.CurLevelRoot;
-        LevelLoadManager.Instance ??= new GameObject("RootTests_Managers").AddComponent<LevelLoadManager>();
-        LevelLoadManager.Instance.CurLevelRoot = level;
-        try
-        {
-            var first = Spawn(level, 7);
-            var index = new MonsterIndex();
-            Assert.Same(first, index.Find(7));
-            Assert.Equal(1, index.RebuildCount);
+        // The level's husk (instance 8) as the level load places it.
+        World.Level(10201);
+        var first = Placed(8);
+        var index = new MonsterIndex();
+        Assert.Same(first, index.Find(8));
+        Assert.Equal(1, index.RebuildCount);
 
-            // A monster spawned after the build is found by the early rebuild once the retry time has passed.
-            var second = Spawn(level, 8);
-            Assert.Null(index.Find(8));
-            Assert.Equal(1, index.MissCount);
-            Frames(0.6f);
-            Assert.Same(second, index.Find(8));
-            Assert.Equal(2, index.RebuildCount);
+        // A monster spawned after the build (a summon) is found by the early rebuild once the retry time has passed.
+        World.Run("spawn 1001");
+        var second = LevelLoadManager.Instance.CurLevelRoot.ActorList.Last();
+        Assert.Null(index.Find(second.InstanceId));
+        Assert.Equal(1, index.MissCount);
+        Frames(0.6f);
+        Assert.Same(second, index.Find(second.InstanceId));
+        Assert.Equal(2, index.RebuildCount);
 
-            // Misses within the retry time don't walk the level again.
-            Assert.Null(index.Find(99));
-            Assert.Null(index.Find(99));
-            Assert.Equal(2, index.RebuildCount);
-            Assert.Equal(3, index.MissCount);
+        // Misses within the retry time don't walk the level again.
+        Assert.Null(index.Find(99));
+        Assert.Null(index.Find(99));
+        Assert.Equal(2, index.RebuildCount);
+        Assert.Equal(3, index.MissCount);
 
-            // The index is read again every RefreshSeconds, and at once for another level.
-            Frames(2.1f);
-            Assert.Same(first, index.Find(7));
-            Assert.Equal(3, index.RebuildCount);
-            level.LevelModel = new LevelModel { ID = 4243 };
-            EngineLoop.Frame();
-            Assert.Same(first, index.Find(7));
-            Assert.Equal(4, index.RebuildCount);
-        }
-        finally
-        {
-            LevelLoadManager.Instance.CurLevelRoot = before;
-            UnityEngine.Object.Destroy(level.gameObject);
-        }
+        // The index is read again every RefreshSeconds, and at once for another level.
+        Frames(2.1f);
+        Assert.Same(first, index.Find(8));
+        Assert.Equal(3, index.RebuildCount);
+        World.Level(10101);
+        Assert.Same(Placed(5), index.Find(5));
+        Assert.Equal(4, index.RebuildCount);
     }
 
     [Fact]
@@ -96,14 +86,8 @@ public class RootTests
         Assert.Equal("SETTINGS", Loc.T("SETTINGS"));
     }
 
-    static Monster Spawn(LevelRoot level, int instanceId)
-    {
-        var monster = new GameObject("RootTests_Monster" + instanceId).AddComponent<Monster>();
-        monster.transform.SetParent(level.transform, false);
-        monster.InstanceId = instanceId;
-        level.ActorList.Add(monster);
-        return monster;
-    }
+    /// <summary>The current level's monster with this instance id, as its level placed it.</summary>
+    static Monster Placed(int instanceId) => LevelLoadManager.Instance.CurLevelRoot.ActorList.First(m => m.InstanceId == instanceId);
 
     static void Frames(float seconds)
     {
