@@ -109,7 +109,21 @@ public class GameBTests
         var player = Level(10101);
         // No monster of the stand-in levels has more than one hurtbox: the teammate's is the test's own, with two.
         var theirs = Foe(731, 500f, 2);
-        var ours = World.Runtime.MonsterIndex.Find(5);
+        try
+        {
+            HitGoesToTheSimulatorAndLandsOnce(rt, player, theirs);
+        }
+        finally
+        {
+            // It leaves the level with the test, so no later test meets it there.
+            LevelLoadManager.Instance.CurLevelRoot.ActorList.Remove(theirs);
+            UnityEngine.Object.Destroy(theirs.gameObject);
+        }
+    }
+
+    private static void HitGoesToTheSimulatorAndLandsOnce(CoopRuntime rt, Player player, Monster theirs)
+    {
+        var ours = rt.MonsterIndex.Find(5);
         using var link = new Link(rt.Session);
         var got = new List<MonsterHitMsg>();
         link.Client.OnMonsterHit += (_, m) => got.Add(m);

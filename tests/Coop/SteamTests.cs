@@ -326,9 +326,9 @@ public class SteamGameListTests : IClassFixture<SteamHosts>
             static string[] Rows(string screen) => SteamTests.Drawn.Matches(screen).Select(m => m.Groups[5].Value.TrimEnd())
                 .Where(t => t is "Bo" or "Cy" or "Dee" || t.EndsWith(" ms")).ToArray();
             // Ann is at fra 20 ms, ams 25 ms: Cy through ams (30 ms), Bo through fra (80 ms), Dee has no location.
-            // More players sort first, and a game Ann has just left counts her until its lobby is next published
-            // (and her leaving may take the menu back to its main page), so the list is asked for again until then.
-            Assert.True(SteamTests.Pump(() => Rows(Games()).SequenceEqual(new[] { "Cy", "30 ms", "Bo", "80 ms", "Dee" })), Screen());
+            // More players sort first, and a game Ann has just left counts her until its lobby is next published (over
+            // old P2P the host only hears of it through its 20 s timeout), so the list is asked for again until then.
+            Assert.True(SteamTests.Pump(() => Rows(Games()).SequenceEqual(new[] { "Cy", "30 ms", "Bo", "80 ms", "Dee" }), 45), Screen());
         }
         finally { Rt.MenuVisible = false; }
     }
