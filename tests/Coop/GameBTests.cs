@@ -127,13 +127,7 @@ public class GameBTests
         using var link = new Link(rt.Session);
         var got = new List<MonsterHitMsg>();
         link.Client.OnMonsterHit += (_, m) => got.Add(m);
-        link.Client.SendPlayerEquip(new PlayerEquipMsg());
-        Assert.True(World.Until(() =>
-        {
-            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = 3f });
-            link.Pump();
-            return rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp != null;
-        }));
+        Teammate(rt, link, 3f, 0f);
         rt.Authority.Assign(731, link.Client.LocalPeerId);
 
         // The local player's hit on the teammate's monster goes to the teammate; the copy here still shows it.
@@ -164,13 +158,7 @@ public class GameBTests
         Level(10101);
         var husk = rt.MonsterIndex.Find(6);
         using var link = new Link(rt.Session);
-        link.Client.SendPlayerEquip(new PlayerEquipMsg());
-        Assert.True(World.Until(() =>
-        {
-            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = -16f, Z = 28f });
-            link.Pump();
-            return rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp != null;
-        }));
+        Teammate(rt, link, -16f, 28f);
 
         // The teammate's execution, sent twice, runs once here with the damage it sent; then its backstab.
         var (epoch, attempt) = rt.Encounters.Stamp(6);
@@ -251,6 +239,18 @@ public class GameBTests
         var player = World.Level(id);
         if (!World.Runtime.GameActive) World.Runtime.OnGameStart();
         return player;
+    }
+
+    /// <summary>The linked teammate's ghost stands at (x, z) of level 10101, its body built.</summary>
+    private static void Teammate(CoopRuntime rt, Link link, float x, float z)
+    {
+        link.Client.SendPlayerEquip(new PlayerEquipMsg());
+        Assert.True(World.Until(() =>
+        {
+            link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = x, Z = z });
+            link.Pump();
+            return rt.Ghosts.Get(link.Client.LocalPeerId)?.PlayerComp != null;
+        }));
     }
 
     /// <summary>A monster of the current level with its hurtboxes.</summary>
