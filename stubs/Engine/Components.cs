@@ -154,11 +154,14 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
         public bool hasBoundPlayables => false;
-        public readonly List<AnimatorControllerParameter> Parameters = new();
+        public List<AnimatorControllerParameter> Parameters = new();
         public Il2CppReferenceArray<AnimatorControllerParameter> parameters => Parameters.ToArray();
-        readonly Dictionary<int, float> _values = new();
-        readonly Dictionary<int, float> _weights = new();
-        readonly Dictionary<int, AnimatorStateInfo> _states = new();
+        Dictionary<int, float> _values = new();
+        Dictionary<int, float> _weights = new();
+        Dictionary<int, AnimatorStateInfo> _states = new();
+
+        /// <summary>A copy has parameters, weights and states of its own, starting as the original's.</summary>
+        protected internal override void OnCloned() => (Parameters, _values, _weights, _states) = (new(Parameters), new(_values), new(_weights), new(_states));
 
         /// <summary>Unity's name hash (CRC-32 of the UTF-8 text).</summary>
         public static int StringToHash(string name)

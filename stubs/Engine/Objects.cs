@@ -179,10 +179,24 @@ namespace UnityEngine
             return go;
         }
 
-        /// <summary>A copy of this object and its children, each component copied field by field; not parented.</summary>
+        /// <summary>
+        /// A copy of this object and its children, each component copied field by field; not parented. As Unity's copy,
+        /// a component's reference to an object of this tree, in a field or a list, points at that object's copy.
+        /// </summary>
         internal GameObject CloneTree()
         {
+            var copies = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var copy = CloneTree(copies);
+            foreach (var (original, cc) in copies)
+                if (original is Component and not Transform) ((Component)cc).Repoint(copies);
+            return copy;
+        }
+
+        GameObject CloneTree(Dictionary<Object, Object> copies)
+        {
             var copy = new GameObject(name) { layer = layer, tag = tag, hideFlags = hideFlags };
+            copies[this] = copy;
+            copies[transform] = copy.transform;
             copy._active = _active;
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
@@ -193,9 +207,10 @@ namespace UnityEngine
                 var cc = (Component)c.CloneObject();
                 cc.Attach(copy);
                 copy.Components.Add(cc);
+                copies[c] = cc;
             }
             foreach (var child in transform.Children.ToList())
-                child.gameObject.CloneTree().transform.SetParent(copy.transform, false);
+                child.gameObject.CloneTree(copies).transform.SetParent(copy.transform, false);
             return copy;
         }
         public Component GetComponent(Il2CppSystem.Type type) => Components.FirstOrDefault(c => type.Managed.IsInstanceOfType(c) && c);
@@ -244,6 +259,27 @@ namespace UnityEngine
         public Il2CppArrayBase<T> GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public Il2CppArrayBase<T> GetComponents<T>() => _gameObject.GetComponents<T>();
+
+        /// <summary>
+        /// A copy's fields that hold an original of <paramref name="copies"/> hold its copy instead; a list of objects
+        /// becomes the copy's own, its items pointed the same way.
+        /// </summary>
+        internal void Repoint(Dictionary<Object, Object> copies)
+        {
+            Object To(Object o) => o is not null && copies.TryGetValue(o, out var c) ? c : o;
+            for (var t = GetType(); t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    var v = f.GetValue(this);
+                    if (v is Object o) f.SetValue(this, To(o));
+                    else if (v is IEnumerable<Object> items && v.GetType().GetMethod("Add") is { } add)
+                    {
+                        var list = Activator.CreateInstance(v.GetType());
+                        foreach (var x in items) add.Invoke(list, new object[] { To(x) });
+                        f.SetValue(this, list);
+                    }
+                }
+        }
 
         internal override void OnDestroyed()
         {

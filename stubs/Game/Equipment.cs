@@ -72,11 +72,11 @@ public partial class Player
         if (Weak.Count == 0) EngineLoop.BeforeUpdate.Remove(Recover);
     }
 
-    /// <summary>Wears headwear <paramref name="id"/>, its model drawn under the body; an id with no headwear leaves the head bare.</summary>
+    /// <summary>Wears headwear <paramref name="id"/>, its model drawn under the body; an id with no headwear leaves the head bare (define id 0).</summary>
     void WearHead(int id)
     {
         if (EquipmentHeadInfo?.Root) Object.Destroy(EquipmentHeadInfo.Root);
-        EquipmentHeadInfo = null;
+        EquipmentHeadInfo = new EquipmentAvatarInfo();
         var table = GlobalConfig.ConfigData?._HeadwearByID;
         if (table == null || !table.TryGetValue(id, out var define)) return;
         var root = new GameObject("Head_" + id);
