@@ -232,12 +232,22 @@ public static class LevelWorld
         return m;
     }
 
-    /// <summary>The Boss Rush room of the six guardians (1208xx) and the group manager that runs their fight.</summary>
+    /// <summary>
+    /// The Boss Rush room of the six guardians (1208xx), the group manager that runs their fight, the arena's
+    /// trigger that starts it and the exit the room's pass opens. The guardians are no bosses of their own: their
+    /// fight is won as one, through the group manager.
+    /// </summary>
     static void Guardians(LevelRoot root, int level)
     {
         var room = Part(root.transform, "BossRushRoom_8", new Vector3(0, 0, 80)).AddComponent<Logic.BossRush.BossRushRoom>();
         room.RushBossType = Logic.BossRush.BossRushManager.RushBossTypeID.Monster100060x;
         room.BossList = new();
+        var arena = Part(room.transform, "Arena", Vector3.zero).AddComponent<BoxCollider>();
+        arena.isTrigger = true;
+        arena.size = new Vector3(40, 10, 40);
+        room.Arena = arena;
+        room.Exit = Part(room.transform, "ExitRift", new Vector3(0, 0, 15));
+        room.Exit.SetActive(false);
         var group = room.gameObject.AddComponent<MonsterGroupManager.Boss1208GroupManager>();
         MonsterGroupManager.Boss1208GroupManager.Instance = group;
         var guardians = new Monster[6];
@@ -245,7 +255,7 @@ public static class LevelWorld
         {
             int define = 120801 + i;
             var m = guardians[i] = Monster(root, room.transform, "Guardian_" + define, new Vector3(i * 3f - 7.5f, 0, 0), define, Instance(level, 80 + i), 1000f);
-            m._Define.MyActorType = GameDef.ActorType.Boss;
+            m._Define.MyActorType = GameDef.ActorType.EliteBoss;
             MonsterActionGroupParent ag = (i % 4) switch
             {
                 0 => new Monster120801NormalActionGroup { _Weapon = Part(m.transform, "Weapon", Vector3.zero) },
@@ -739,26 +749,29 @@ public partial class MonsterGroupManager
         {
             public Boss1208GroupManager __4__this;
 
-            /// <summary>The guardians are beaten: the fight ends.</summary>
+            /// <summary>The guardians are beaten: the fight ends and passes their Boss Rush room.</summary>
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void _OnUpdate_b__0() => __4__this.CombatOut();
+            public void _OnUpdate_b__0()
+            {
+                __4__this.CombatOut();
+                __4__this.GetComponent<Logic.BossRush.BossRushRoom>()?.PassThisBoss();
+            }
         }
 
-        const float ArenaReach = 20f, LeaveReach = 45f;
+        const float LeaveReach = 45f;
         const int VictoryKills = 5;
 
         void Update() => OnUpdate();
 
         /// <summary>
-        /// The manager's frame: the fight starts when the player comes near a standing guardian; while it runs the
-        /// fallen are counted, the stage follows the count, the fight is won at five kills and ends when the
-        /// player leaves the arena. A won fight does not start again.
+        /// The manager's frame while its fight runs (the arena's trigger starts it): the fallen are counted, the
+        /// stage follows the count, the fight is won at five kills and ends when the player leaves the arena.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnUpdate()
         {
             var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
-            if (!player || GroupMonsters == null) return;
+            if (!_Running || !player || GroupMonsters == null) return;
             float nearest = float.MaxValue;
             int dead = 0;
             foreach (var m in GroupMonsters)
@@ -766,11 +779,6 @@ public partial class MonsterGroupManager
                 if (!m) continue;
                 if (m.Hp <= 0f) { dead++; continue; }
                 nearest = Math.Min(nearest, (m.transform.position - player.transform.position).magnitude);
-            }
-            if (!_Running)
-            {
-                if (nearest <= ArenaReach && DeadCount < VictoryKills) Combat();
-                return;
             }
             if (dead > DeadCount) DeadCount = dead;
             AttackStageController();
@@ -821,6 +829,56 @@ public partial class MonsterGroupManager
             DeadCount = 0;
             if (GroupMonsters != null)
                 foreach (var m in GroupMonsters) if (m) m.Hp = m.HpMax;
+        }
+    }
+}
+
+namespace Logic.BossRush
+{
+    public partial class BossRushRoom
+    {
+        /// <summary>The arena's trigger volume, where a player walking in starts the room's fight.</summary>
+        public Collider Arena;
+        /// <summary>The room's exit, open once its boss is passed.</summary>
+        public GameObject Exit;
+        /// <summary>Whether the room's boss is passed.</summary>
+        public bool BossPassed;
+        bool _inArena;
+
+        /// <summary>
+        /// The arena's trigger: the local player walking in starts the fight of the room's group manager, unless
+        /// it runs already or the room is passed.
+        /// </summary>
+        void Update()
+        {
+            var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
+            bool inside = player && Arena && Arena.bounds.Contains(player.transform.position);
+            var group = GetComponent<MonsterGroupManager.Boss1208GroupManager>();
+            if (inside && !_inArena && group && !group._Running && !BossPassed) group.Combat();
+            _inArena = inside;
+        }
+
+        /// <summary>
+        /// The room's boss is beaten (a monster of the room's list, or the room's fight as a whole when none is
+        /// named): the boss is marked passed and the room's exit opens.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PassThisBoss(Monster boss = null)
+        {
+            bool listed = !boss;
+            if (boss && BossList != null)
+                foreach (var node in BossList) listed |= node != null && node.InstanceID == boss.InstanceId;
+            if (!listed) return;
+            BossPassed = true;
+            if (Exit) Exit.SetActive(true);
+        }
+
+        /// <summary>The room is armed again: its boss not passed, its exit closed.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ResetBossState()
+        {
+            BossPassed = false;
+            if (Exit) Exit.SetActive(false);
         }
     }
 }

@@ -332,19 +332,15 @@ namespace SenseGame.Tasks
 
 namespace Logic.BossRush
 {
-    public class BossRushRoom : MonoBehaviour
+    public partial class BossRushRoom : MonoBehaviour
     {
         public Il2CppSystem.Collections.Generic.List<MonsterNode>? BossList;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void PassThisBoss(Monster boss = null) { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ResetBossState() { }
         public BossRushManager.RushBossTypeID RushBossType;
     }
 
     public class BossRushManager : MonoBehaviour
     {
-        public enum RushBossTypeID { None, Monster100060x }
+        public enum RushBossTypeID { None, Monster100060x = 8 }
 
         public static Logic.BossRush.BossRushManager Instance;
         public bool BossRushOrChallageRunning;
