@@ -5,10 +5,10 @@
  * The process is the Steam user of Client.cs (STEAM_STANDIN_ID and STEAM_STANDIN_NAME; without both the interfaces
  * are missing). Its ping location is STEAM_STANDIN_PING: the relays it reaches and its round trip to each, as
  * "pop=ms,pop=ms" (for example "fra=20,ams=25"). Messages travel over loopback UDP, each process's port kept in
- * <STEAM_STANDIN_DIR>/net/<Steam id>.<process id>, and go through the relays as Steam's do: where either side has no ping
- * location they don't arrive. Sessions behave as Steam's: sending to a user opens a session (and accepts theirs);
- * a user's messages wait unread until this side accepts their session; closing a session ends it and tells the peer;
- * a session not connected within the initial timeout, or silent for the connected timeout, fails. */
+ * <STEAM_STANDIN_DIR>/net/<Steam id>.<process id>, and go through the relays as Steam's do: where the two sides' ping
+ * locations share no relay they don't arrive. Sessions behave as Steam's: sending to a user opens a session (and
+ * accepts theirs); a user's messages wait unread until this side accepts their session; closing a session ends it and
+ * tells the peer; a session not connected within the initial timeout, or silent for the connected timeout, fails. */
 #include <arpa/inet.h>
 #include <dirent.h>
 #include <errno.h>
@@ -180,11 +180,11 @@ static Peer *peer_of(uint64_t id)
     return slot;
 }
 
-/* A datagram goes out only through the relays: both sides need a ping location. */
+/* A datagram goes out only through a relay both sides reach. */
 static void transmit(uint64_t to, char kind, int channel, int flags, const uint8_t *data, uint32_t size)
 {
     Peer *peer = peer_of(to);
-    if (!peer->port || !location[0] || !peer->location[0]) return;
+    if (!peer->port || estimate(location, peer->location, NULL) < 0) return;
     struct sockaddr_in address = { .sin_family = AF_INET, .sin_port = htons(peer->port) };
     address.sin_addr.s_addr = htonl(INADDR_LOOPBACK);
     uint16_t count = size == 0 ? 1 : (uint16_t)((size + Fragment - 1) / Fragment);
