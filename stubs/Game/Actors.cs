@@ -247,9 +247,9 @@ public partial class PlayerDeadState : State<Player, PlayerMachine>
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnter() { }
-    /// <summary>The game's death screen, after which the player is back at the last rest point.</summary>
+    /// <summary>The game's death screen, after which the player is back at its rest point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowDeadView(Il2CppSystem.Object p0 = null) => LevelLoadManager.Instance?.ResetScene(true, false);
+    public void ShowDeadView(Il2CppSystem.Object p0 = null) => DeadView.Show();
     public bool _FakeDead;
     public Player _Owner;
 }

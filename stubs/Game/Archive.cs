@@ -1,5 +1,5 @@
 // Stand-in for the game's saving: the archive (each save slot, the shops' stock) serialised to bytes and written
-// to the save file in the game folder, the player's place kept as the game keeps it.
+// to the save file in the game folder, the player's place kept as the game keeps it; the save's crystals.
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -33,7 +33,7 @@ public partial class ArchiveManager
         foreach (var a in archives.Where(a => a != null).Distinct())
         {
             var pos = a._PlayerLastPos;
-            sb.Append("archive level=").Append(a._Level).Append(" newgame=").Append(a._NewGameCount)
+            sb.Append("archive level=").Append(a._Level).Append(" newgame=").Append(a._NewGameCount).Append(" crystals=").Append(a.Crystals)
               .Append(" transfer=").Append(a._CurrentTransferID).Append(" savepos=").Append(a._IsSavePos);
             if (pos != null) sb.Append(System.FormattableString.Invariant($" pos={pos._x},{pos._y},{pos._z}"));
             if (a._TransferList != null) sb.Append(" transfers=").Append(string.Join(",", a._TransferList.ToArray()));
@@ -48,5 +48,22 @@ public partial class ArchiveManager
             sb.Append('\n');
         }
         return Encoding.UTF8.GetBytes(sb.ToString());
+    }
+}
+
+namespace ArchiveDef
+{
+    public partial class ArchiveData
+    {
+        /// <summary>The save's crystals.</summary>
+        public int Crystals;
+
+        /// <summary>The crystals change by <paramref name="by"/>; false, and no change, where too few are left to pay.</summary>
+        internal bool ChangeCrystals(int by)
+        {
+            if (Crystals + by < 0) return false;
+            Crystals += by;
+            return true;
+        }
     }
 }

@@ -237,7 +237,7 @@ namespace GameDef
 
 namespace ArchiveDef
 {
-    public class ArchiveData : Il2CppSystem.Object
+    public partial class ArchiveData : Il2CppSystem.Object
     {
         public int _CurrentTransferID;
         public ArchiveDef.InteractiveStateData _InteractiveStateData;

@@ -1,6 +1,6 @@
 // Stand-in for the game's managers, utilities and views: singletons as plain statics the host can set, state as
-// plain fields, and the methods the co-op patches, which here do nothing unless Archive.cs or LevelWorld.cs gives
-// them the game's work.
+// plain fields, and the methods the co-op patches, which here do nothing unless Archive.cs, LevelWorld.cs or
+// PlayerLife.cs gives them the game's work.
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -53,7 +53,7 @@ public partial class ArchiveManager : MonoBehaviour
 public class PlayerSys : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool ChangeCash(int p0) { return default; }
+    public bool ChangeCash(int p0) => Archive != null && Archive.ChangeCrystals(p0);
     public static PlayerSys Instance;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveArchive() { }
@@ -434,10 +434,10 @@ public partial class TimeLineView : MonoBehaviour
     public float timer;
 }
 
-public class DeadView : MonoBehaviour
+public partial class DeadView : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void BackToHUD() { }
+    public void BackToHUD() => Back();
 }
 
 public class BranchView : MonoBehaviour

@@ -1,6 +1,7 @@
 // Stand-in for what the game's player does on its own: taking damage and dying into its death state, being
 // brought back, the equipment it is given (the ready callbacks run once each part is set), and its weapons'
-// enchantment. The level manager's rest and death reset, which bring the player back, are here too.
+// enchantment. The level manager's rest and death reset, which bring the player back, are here too, and the game's
+// death screen, whose return to the HUD takes the death's crystals.
 using System;
 using UnityEngine;
 
@@ -99,9 +100,30 @@ public partial class Weapon
     }
 }
 
+public partial class DeadView
+{
+    /// <summary>The game's death screen, once the death state has run its course: the level resets after the death
+    /// (the player comes back at its rest point), then the screen goes back to the HUD.</summary>
+    internal static void Show()
+    {
+        var loads = LevelLoadManager.Instance;
+        if (!loads) return;
+        loads.ResetScene(true, false);
+        (loads.GetComponent<DeadView>() ?? loads.gameObject.AddComponent<DeadView>()).BackToHUD();
+    }
+
+    /// <summary>Back to the HUD: the death takes the save's crystals.</summary>
+    void Back()
+    {
+        var sys = PlayerSys.Instance;
+        var crystals = sys?.Archive?.Crystals ?? 0;
+        if (crystals > 0) sys.ChangeCash(-crystals);
+    }
+}
+
 public partial class LevelLoadManager
 {
-    int _restLevel;
+    int _restLevel, _restTransfer;
     Vector3 _restPoint;
 
     /// <summary>The living local player rests where it stands: full health, the level's monsters back, the rest point kept.</summary>
@@ -111,18 +133,26 @@ public partial class LevelLoadManager
         if (!player || player.Hp <= 0f || !CurLevelRoot) return;
         _restLevel = CurLevelRoot.LevelModel.ID;
         _restPoint = player.transform.position;
+        _restTransfer = PlayerSys.Instance?.Archive?._CurrentTransferID ?? 0;
         if (player._Animator) player._Animator.Play("RestOn");
         player.BigHeal(true);
         CurLevelRoot.ResetMonster();
     }
 
-    /// <summary>The level's monsters come back; after a death the local player stands up again at the last rest point.</summary>
+    /// <summary>The level's monsters come back. After a death the local player, still down, goes back and stands up
+    /// there: to the spot it rested at in this level since the save's rest point was last set, or else to the save's
+    /// rest point (the game's transfer takes it there), or else to the level's origin.</summary>
     void Reset(bool dead)
     {
         if (CurLevelRoot) CurLevelRoot.ResetMonster();
         var player = LocalPlayerController._Instance_k__BackingField?.MainActor;
         if (!dead || !player) return;
+        var current = PlayerSys.Instance?.Archive?._CurrentTransferID ?? 0;
+        var rested = CurLevelRoot && CurLevelRoot.LevelModel.ID == _restLevel && _restTransfer == current;
+        var rest = rested ? null : GlobalConfig.ConfigData?.GetTransferByID(current, null);
+        var there = false;
+        if (rest != null) BranchView.TransferByModel(rest, (Action)(() => there = true));
+        if (!there) player.SetPosition(rested ? _restPoint : Vector3.zero, true, new Il2CppSystem.Nullable<Vector3>(), true);
         player.Relive();
-        player.SetPosition(CurLevelRoot && CurLevelRoot.LevelModel.ID == _restLevel ? _restPoint : Vector3.zero, true, new Il2CppSystem.Nullable<Vector3>(), true);
     }
 }

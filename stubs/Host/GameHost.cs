@@ -194,8 +194,8 @@ public sealed partial class GameHost
         Title(false);
         LevelLoadManager.Instance.Load(id);
         _level = LevelLoadManager.Instance.CurLevelRoot.gameObject;
-        // The loaded save: the player's archive (level, new-game count).
-        (PlayerSys.Instance ??= _managers.AddComponent<PlayerSys>()).Archive ??= new ArchiveDef.ArchiveData { _Level = 1 };
+        // The loaded save: the player's archive (level, new-game count, crystals).
+        (PlayerSys.Instance ??= _managers.AddComponent<PlayerSys>()).Archive ??= new ArchiveDef.ArchiveData { _Level = 1, Crystals = 1000 };
 
         _player = new GameObject("Player");
         var player = _player.AddComponent<Player>();
