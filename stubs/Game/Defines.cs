@@ -245,7 +245,7 @@ namespace ArchiveDef
         public Il2CppSystem.Collections.Generic.List<int> _MagicSlots;
         public ArchiveDef.ArchiveVector3 _PlayerLastPos;
         public Il2CppSystem.Collections.Generic.List<int> _TransferList;
-        public int CurrentTransferID;
+        public int CurrentTransferID { get => _CurrentTransferID; set => _CurrentTransferID = value; }
         public int _Level;
         public int _NewGameCount;
     }
@@ -286,7 +286,6 @@ namespace ArchiveDef
     public class MagicInfo : ItemInfo
     {
         public int DefineId;
-        public int UniqueId;
     }
 
     public class ShopItemInfo : Il2CppSystem.Object
