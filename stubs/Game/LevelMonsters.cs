@@ -15,9 +15,10 @@ using UnityEngine.Playables;
 public static class LevelMonsters
 {
     /// <summary>One monster as its level places it (asleep, waiting for a player): instance id, define, name, type,
-    /// health, place; a boss's fight music, drop, tenacity, next stage and progress flags; whether it starts hidden;
-    /// the define it has instead once the save holds flag <c>After</c>.</summary>
-    sealed record Placed(int Instance, int Define, string Name, GameDef.ActorType Type, float Hp, float X, float Z,
+    /// health, place, battle range (how far it pursues a player it fights); a boss's fight music, drop, tenacity, next
+    /// stage and progress flags; whether it starts hidden; the define it has instead once the save holds flag
+    /// <c>After</c>.</summary>
+    sealed record Placed(int Instance, int Define, string Name, GameDef.ActorType Type, float Hp, float X, float Z, float Range,
         int Music = 0, int Drop = 0, int Tenacity = 100, int NextStage = 0, int[] Progress = null, bool Hidden = false,
         int After = 0, int AfterDefine = 0);
 
@@ -27,19 +28,19 @@ public static class LevelMonsters
         // 360050) and the level's ordinary monsters.
         [10101] = new Placed[]
         {
-            new(1, 1202, "Lore", GameDef.ActorType.Boss, 3000f, 0f, 60f, Music: 12, Tenacity: 300, NextStage: 120202, Progress: new[] { 360000 }),
-            new(173, 120202, "Lore", GameDef.ActorType.Boss, 4000f, 0f, 60f, Music: 13, Drop: 1202, Tenacity: 400, Progress: new[] { 360050 }, Hidden: true),
-            new(5, 1001, "Husk", GameDef.ActorType.Normal, 300f, 15f, 25f),
-            new(6, 1001, "Husk", GameDef.ActorType.Normal, 300f, -18f, 30f),
-            new(7, 1002, "Stalker", GameDef.ActorType.Elite, 600f, 25f, -20f, Tenacity: 150),
+            new(1, 1202, "Lore", GameDef.ActorType.Boss, 3000f, 0f, 60f, 30f, Music: 12, Tenacity: 300, NextStage: 120202, Progress: new[] { 360000 }),
+            new(173, 120202, "Lore", GameDef.ActorType.Boss, 4000f, 0f, 60f, 30f, Music: 13, Drop: 1202, Tenacity: 400, Progress: new[] { 360050 }, Hidden: true),
+            new(5, 1001, "Husk", GameDef.ActorType.Normal, 300f, 15f, 25f, 5f),
+            new(6, 1001, "Husk", GameDef.ActorType.Normal, 300f, -18f, 30f, 5f),
+            new(7, 1002, "Stalker", GameDef.ActorType.Elite, 600f, 25f, -20f, 10f, Tenacity: 150),
             // Once Lore is beaten (flag 360050) the warden at the level's gate is its awakened kind.
-            new(9, 1003, "Warden", GameDef.ActorType.Elite, 800f, -30f, -10f, Tenacity: 200, After: 360050, AfterDefine: 1004),
+            new(9, 1003, "Warden", GameDef.ActorType.Elite, 800f, -30f, -10f, 12f, Tenacity: 200, After: 360050, AfterDefine: 1004),
         },
         // The Scavenger Patriarch (actor 3, define 1203, progress flags 360002 and 360052) and one ordinary monster.
         [10201] = new Placed[]
         {
-            new(3, 1203, "Scavenger Patriarch", GameDef.ActorType.Boss, 3500f, 0f, 50f, Music: 14, Drop: 1203, Tenacity: 300, Progress: new[] { 360002, 360052 }),
-            new(8, 1001, "Husk", GameDef.ActorType.Normal, 300f, 20f, 15f),
+            new(3, 1203, "Scavenger Patriarch", GameDef.ActorType.Boss, 3500f, 0f, 50f, 25f, Music: 14, Drop: 1203, Tenacity: 300, Progress: new[] { 360002, 360052 }),
+            new(8, 1001, "Husk", GameDef.ActorType.Normal, 300f, 20f, 15f, 5f),
         },
     };
 
@@ -151,6 +152,7 @@ public static class LevelMonsters
             ID = after ? p.AfterDefine : p.Define, Name = p.Name, MyActorType = p.Type, CombatBGM = p.Music, DropID = p.Drop, MaxTenacity = p.Tenacity,
         };
         m.HpMax = m.Hp = p.Hp;
+        m.BattleRange = p.Range;
         m._ActorModel.Confidence.Value = m.ConfidenceMax;
         m.NowTenacity = new SyncValue<float> { Value = p.Tenacity };
         m.NowTenacityBreak = new SyncValue<float>();

@@ -225,6 +225,8 @@ public static class LevelWorld
         m._Define = new MonsterDefine { ID = define, Name = name };
         m.InstanceId = instance;
         m.HpMax = m.Hp = hp;
+        // How far it pursues a player it fights.
+        m.BattleRange = 8f;
         // Its body's hurtbox, which attacks reach, and the action group its hits run through.
         Part(m.transform, "Hurtbox", Vector3.zero).AddComponent<BaseGetHit>();
         m.CurrentActionGroup = new MonsterActionGroupParent { _Owner = m };

@@ -196,7 +196,8 @@ public partial class LevelRoot : CustomMonoBehaviour
     public void ResetMonster() => LevelMonsters.Reset(this);
     public void SpawMonsterAsync(SceneSettingDef.ActorSetting setting, Il2CppSystem.Action<Monster, SceneSettingDef.ActorSetting> ready, Il2CppSystem.Action<Monster> spawned) { }
     public void SummonMonsterGroup(int group) { }
-    public static int SummondActorIDUsed;
+    /// <summary>The last summon id handed out; summon ids start above every level monster's id (below 1,000,000, LevelWorld.Instance).</summary>
+    public static int SummondActorIDUsed = 1_000_000;
     public bool TryGetMonsterByDefineId(int defineId, out Monster monster)
     {
         monster = System.Linq.Enumerable.FirstOrDefault(ActorList, m => m && m._Define?.ID == defineId);
