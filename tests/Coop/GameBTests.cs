@@ -152,6 +152,33 @@ public class GameBTests
     }
 
     [Fact]
+    public void HitOnAMonsterBuiltDifferentlyOnTheTwoGamesStaysOnItsOwnGame()
+    {
+        var rt = World.Runtime;
+        var player = Level(10101);
+        var warden = rt.MonsterIndex.Find(9);
+        var host = new Session();
+        using var link = new Link(host, rt.Session);
+        var got = new List<MonsterHitMsg>();
+        host.OnMonsterHit += (_, m) => got.Add(m);
+
+        // The host's save has Lore beaten, so its warden is the awakened kind: the monster sync here marks it diverged.
+        var state = new MonsterState { InstanceId = 9, DefineId = 1004, X = -30f, Z = -10f, Hp = 800f, HpMax = 800f };
+        Assert.True(World.Until(() => rt.MonsterClient.IsDiverged(9), () =>
+        {
+            host.SendMonsterOwners(10101, new List<KeyValuePair<int, byte>>(), 1);
+            host.SendMonsterStates(10101, Time.realtimeSinceStartup, 1, new[] { state });
+            link.Pump();
+        }));
+
+        // The local player's hit on this game's own warden lands here and is not sent to the host's.
+        Assert.True(HitRelay.OnCommonGetHit(warden.GetComponentInChildren<BaseGetHit>(), player.transform, (ActorDefine.FightType)1,
+            Vector3.forward, Vector3.back, Vector3.zero, new FinalAttackInfo { TotalHurt = 40 }));
+        link.Pump();
+        Assert.Empty(got);
+    }
+
+    [Fact]
     public void RelayedExecutionAndBackstabRunOnceOnTheSimulator()
     {
         var rt = World.Runtime;

@@ -246,12 +246,13 @@ namespace AILimitCoop.Game {
             return monster;
         }
 
-        /// <summary>A monster this client simulates itself: an NPC, a private helper, or one whose
-        /// authority is ours.</summary>
+        /// <summary>A monster this client simulates itself: an NPC, a private helper, one whose
+        /// authority is ours, or one the monster sync marked diverged (each game keeps its own).</summary>
         private static bool SimulatedHere(Monster m) {
             return GameState.IsNpc(m)
                    || GameState.IsPrivateHelper(m)
-                   || Runtime.Authority.IsMine(GameState.MonsterInstanceId(m));
+                   || Runtime.Authority.IsMine(GameState.MonsterInstanceId(m))
+                   || (Runtime.MonsterClient?.IsDiverged(GameState.MonsterInstanceId(m)) ?? false);
         }
 
         /// <summary>Is this transform under the local player's actor root (its own hitbox)?</summary>
