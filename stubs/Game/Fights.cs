@@ -376,12 +376,18 @@ public partial class HurtUtility
         };
     }
 
-    /// <summary>An attack reaching a body: the body's guard judges it (a parry for a parryable attack, else a
-    /// block unless it skips shields), then the common hit runs with the final attack info.</summary>
+    /// <summary>An attack reaching a body: a standing crystal weak point takes it on its own health; else the body's
+    /// guard judges it (a parry for a parryable attack, else a block unless it skips shields), then the common hit
+    /// runs with the final attack info.</summary>
     static void Hurt(IActor attacker, BaseGetHit hurtbox, AttackInfo dmg, GameDef.DamageParamDefine param, ActorDefine.FightType type,
         Vector3 pos, Vector3 acd, Vector3 gbd)
     {
         if (!hurtbox) return;
+        if (hurtbox is CrystalShieldGetHit { m_GethitState: CrystalShieldGetHit.GethitState.Normal } crystal)
+        {
+            crystal.ChangeHp(-GetFinalAttackInfo(attacker, dmg, param, false, 0f).TotalHurt);
+            return;
+        }
         if (param?.CanParry == true && hurtbox.CheckParry(attacker, param, new Il2CppSystem.Nullable<Vector3>(acd))) type = (ActorDefine.FightType)1;
         else if (param?.SkipShield != true && hurtbox.CheckShield(attacker)) type = (ActorDefine.FightType)2;
         hurtbox.CommomGethit(attacker ? attacker.transform : null, type, acd, gbd, pos, GetFinalAttackInfo(attacker, dmg, param, false, 0f));

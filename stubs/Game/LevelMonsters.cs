@@ -210,8 +210,8 @@ public static class LevelMonsters
         check.OnLateFixedUpdate();
     }
 
-    /// <summary>The local player's attack on monster <paramref name="id"/>: a plain hit of the held weapon, an
-    /// execution or a backstab.</summary>
+    /// <summary>The local player's attack on monster <paramref name="id"/>: a plain hit of the held weapon (on its
+    /// crystal while the crystal stands), an execution or a backstab.</summary>
     public static string Strike(int id, string kind)
     {
         var player = LocalPlayer;
@@ -223,7 +223,9 @@ public static class LevelMonsters
             bool started = kind == "execute" ? group.Execute(null, m) : group.BackStab(m);
             return started ? "" : $"monster {id} can't be finished now";
         }
-        var hurtbox = m.GetComponentInChildren<BaseGetHit>();
+        // A standing crystal weak point takes the strike; else the body's hurtbox does.
+        var crystal = m.GetComponentInChildren<CrystalShieldGetHit>();
+        var hurtbox = crystal && crystal.m_GethitState == CrystalShieldGetHit.GethitState.Normal ? crystal : m.GetComponentInChildren<BaseGetHit>();
         float power = 40f + 10f * (player.CurrentWeapon?.WeaponDefine?.WeaponType ?? 0);
         Swing(player, new[] { hurtbox }, new AttackInfo { PhysicsDamage = power, ConfidenceDamage = 10f },
             new GameDef.DamageParamDefine { ID = 1, AttackLevel = 1 });
