@@ -217,10 +217,11 @@ namespace AILimitCoop.Dev
         }
 
         /// <summary>
-        /// Each fix appends here, and Undo reads the entries in order and then clears both lists.
+        /// Each fix appends here, and Undo reads the entries in reverse order and then clears the lists.
         /// </summary>
         private static readonly List<Saved> _saved = new List<Saved>();
         private static readonly List<GameObject> _proxies = new List<GameObject>();
+        private static readonly List<LODGroup> _forcedLods = new List<LODGroup>();
 
         private static void FixOwn(CoopRuntime rt, bool local, StringBuilder sb)
         {
@@ -339,7 +340,7 @@ namespace AILimitCoop.Dev
             {
                 // Pins every LODGroup to level 0.
                 foreach (var lod in Il2CppUtil.Each(root.GetComponentsInChildren<LODGroup>(true)))
-                    if (lod != null) { lod.ForceLOD(0); lods++; }
+                    if (lod != null) { lod.ForceLOD(0); _forcedLods.Add(lod); lods++; }
 
                 foreach (var r in Il2CppUtil.Each(root.GetComponentsInChildren<SkinnedMeshRenderer>(true)))
                 {
@@ -470,6 +471,7 @@ namespace AILimitCoop.Dev
         private static void Undo(StringBuilder sb)
         {
             int restored = 0, removed = 0;
+            _saved.Reverse();
             foreach (var s in _saved)
             {
                 try
@@ -493,6 +495,9 @@ namespace AILimitCoop.Dev
             foreach (var go in _proxies)
                 try { if (go != null) { UnityEngine.Object.Destroy(go); removed++; } } catch { }
             _proxies.Clear();
+            foreach (var lod in _forcedLods)
+                try { if (lod != null) lod.ForceLOD(-1); } catch { }
+            _forcedLods.Clear();
             sb.Append($"undone: {restored} renderers restored, {removed} proxies removed");
         }
     }
