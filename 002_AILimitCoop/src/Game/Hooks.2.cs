@@ -131,6 +131,9 @@ namespace AILimitCoop.Game
 
             // Overloads: take the field whose suffix names the parameter types in order.
             var parameters = target.GetParameters();
+            // Several suffixes can match, e.g. any suffix matches an empty parameter list. The
+            // shortest matching suffix names the fewest extra types, so it is preferred.
+            FieldInfo best = null;
             foreach (var field in candidates)
             {
                 var suffix = field.Name.Substring(prefix.Length);
@@ -155,8 +158,10 @@ namespace AILimitCoop.Game
                     }
                     pos = at + typeName.Length;
                 }
-                if (match) return field;
+                if (match && (best == null || field.Name.Length < best.Name.Length))
+                    best = field;
             }
+            if (best != null) return best;
             // If no overload suffix matches, the first candidate is used, so the native inspection
             // may look at a sibling overload.
             return candidates[0];

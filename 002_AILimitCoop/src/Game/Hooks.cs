@@ -107,6 +107,7 @@ public static class Hooks
         // Il2CppInterop sanitizes some parameter types when naming the pointer, so the overload is
         // identified by the method's parameter type names appearing in order.
         var parameters = target.GetParameters();
+        FieldInfo best = null;
         foreach (var f in matches)
         {
             var suffix = f.Name.Substring(prefix.Length);
@@ -120,13 +121,15 @@ public static class Hooks
                     .Replace("`", "_");
                 // Each parameter type name must occur after the end of the previous match. (Int32,
                 // Single) matches a suffix holding Int32 and then Single, but not the reverse
-                // order. A parameterless method matches the first candidate.
+                // order. A parameterless method matches every candidate, so the shortest matching
+                // suffix, naming the fewest extra types, is taken.
                 int next = suffix.IndexOf(name, at, StringComparison.Ordinal);
                 if (next < 0) { everyParameterFound = false; break; }
                 at = next + name.Length;
             }
-            if (everyParameterFound) return f;
+            if (everyParameterFound && (best == null || f.Name.Length < best.Name.Length)) best = f;
         }
+        if (best != null) return best;
         // When no candidate holds every parameter name in order, the first candidate is used
         // rather than skipping the inspection.
         return matches[0];
