@@ -249,6 +249,10 @@ public class GameATests
             Assert.Equal((10101, 173, 120202, 1202), (reward.LevelId, reward.InstanceId, reward.BossDefineId, reward.DropDefineId));
             Assert.Equal(backpack + reward.Items.Count, BackPackManager.Instance.Items.Count);
             Assert.Contains(answers, a => (a.Kind, a.DeathId) == (PartyLifeKind.ReviveAfterBoss, 7u));
+            // A death that reaches the host just after the win still gets the win's revive.
+            link.Client.SendPartyLife(new PartyLifeMsg { Kind = PartyLifeKind.Down, DeathId = 8, LevelId = 10101 });
+            link.Pump();
+            Assert.Contains(answers, a => (a.Kind, a.DeathId) == (PartyLifeKind.ReviveAfterBoss, 8u));
         }
         finally
         {

@@ -231,11 +231,12 @@ namespace AILimitCoop.Game
                 }
                 // confirm once, immediately; the reserved peer intentionally reports again
                 if (_book.Report(m) && m.Kind == PartyLifeKind.Down &&
-                    !_spentFights.ContainsKey(m.LevelId) &&
+                    (!_spentFights.TryGetValue(m.LevelId, out var spent) ||
+                     Time.realtimeSinceStartup - spent.DownedAt < 5f) &&
                     _victories.TryGetValue(m.LevelId, out var recent) &&
                     Time.realtimeSinceStartup - recent.Time < 5f)
                 {
-                    // A down report that arrives within 5 seconds of an unlatched win still gets
+                    // A down report that arrives within 5 seconds of a win (latched by that win alone) still gets
                     // that win's revive, covering a player who died just before the boss fell.
                     RecoverLevel(m.LevelId,
                         recent.Reward != null ? PartyLifeKind.ReviveAfterBoss : PartyLifeKind.ReviveAfterVictory,
