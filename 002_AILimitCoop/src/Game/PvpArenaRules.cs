@@ -189,14 +189,30 @@ namespace AILimitCoop.Game
 
             // The boundary at the top: one outgoing arc per rim vertex, chained into loops.
             var next = new Dictionary<int, int>();
+            var ring = new Dictionary<int, List<int>>();
             foreach (var kv in edge)
                 if (kv.Value == 1 && High(kv.Key.Item1) && High(kv.Key.Item2))
                 {
-                    // Each vertex takes at most one outgoing arc. When both ends already have one,
-                    // the edge joins no loop.
-                    if (!next.ContainsKey(kv.Key.Item1)) next[kv.Key.Item1] = kv.Key.Item2;
-                    else if (!next.ContainsKey(kv.Key.Item2)) next[kv.Key.Item2] = kv.Key.Item1;
+                    // Rim edges are gathered per vertex, then walked so each arc follows the last.
+                    if (!ring.ContainsKey(kv.Key.Item1)) ring[kv.Key.Item1] = new List<int>();
+                    if (!ring.ContainsKey(kv.Key.Item2)) ring[kv.Key.Item2] = new List<int>();
+                    ring[kv.Key.Item1].Add(kv.Key.Item2);
+                    ring[kv.Key.Item2].Add(kv.Key.Item1);
                 }
+            foreach (int s in ring.Keys)
+            {
+                // Each vertex takes at most one outgoing arc, never back along the edge it was
+                // entered by.
+                int prev = -1, v = s;
+                while (!next.ContainsKey(v))
+                {
+                    int w = ring[v].FindIndex(u => u != prev && (!next.ContainsKey(u) || next[u] != v));
+                    if (w < 0) break;
+                    next[v] = ring[v][w];
+                    prev = v;
+                    v = next[v];
+                }
+            }
 
             var cap = new List<float>();
             var walked = new HashSet<int>();
