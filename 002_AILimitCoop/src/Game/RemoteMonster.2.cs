@@ -458,7 +458,7 @@ public sealed partial class RemoteMonster
                 return;
             }
 
-            if (_activatedAt >= 0f && now - _activatedAt <= ActivationBounceWindow)
+            if (!_offSeen && _activatedAt >= 0f && now - _activatedAt <= ActivationBounceWindow)
             {
                 // The third switch-off within 3 s of being switched on abandons the body, so the
                 // two games do not keep toggling it on and off.
