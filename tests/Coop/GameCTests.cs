@@ -213,6 +213,32 @@ public class GameCTests
         Assert.False(RemoteMonsterRegistry.IsRemote(warden.Pointer));
     }
 
+    [Fact]
+    public void AReplicaThisGameSwitchesOffOnceIsSwitchedOnAgainWhenItsSimulatorFights()
+    {
+        var rt = Runtime();
+        World.Level(10101);
+        if (!rt.GameActive) rt.OnGameStart();
+        var husk = rt.MonsterIndex.Find(6).gameObject;
+        using var link = new Link(rt.Session);
+        link.Client.SendPlayerState(new PlayerStateMsg { LevelId = 10101, Hp = 100f, HpMax = 100f, X = -18f, Z = 28f });
+        link.Pump();
+        rt.Authority.Assign(6, link.Client.LocalPeerId);
+        var state = new MonsterState { InstanceId = 6, DefineId = 1001, X = -18f, Z = 30f, Hp = 300f, HpMax = 300f, Flags = MonsterFlags.Engaged };
+        void Send() { link.Client.SendMonsterStates(10101, Time.realtimeSinceStartup, rt.Authority.Revision, new[] { state }); link.Pump(); }
+
+        // Switched off in this game while its simulator fights it: the replica is switched on.
+        husk.SetActive(false);
+        Assert.True(World.Until(() => husk.activeSelf, Send));
+        // The game switches it off once, and the simulator stands idle for two seconds: it stays off, not given up.
+        husk.SetActive(false);
+        state.Flags = 0;
+        for (int i = 0; i < 120; i++) { World.Host.Frames(1); Send(); }
+        Assert.False(husk.activeSelf);
+        state.Flags = MonsterFlags.Engaged;
+        Assert.True(World.Until(() => husk.activeSelf, Send));
+    }
+
     /// <summary>The co-op runtime, as Plugin.Load made it.</summary>
     private static CoopRuntime Runtime() => World.Runtime;
 

@@ -513,7 +513,7 @@ public sealed partial class RemoteMonster
                 if (_activatedAt >= 0f && now - _activatedAt > ActivationBounceWindow)
                     { _activatedAt = -1f; _activationBounces = 0; } return; }
             // Switched off again shortly after our own switch-on: count it as a bounce.
-            if (_activatedAt >= 0f && now - _activatedAt <= ActivationBounceWindow && ++_activationBounces >= MaxActivationBounces)
+            if (!_offSeen && _activatedAt >= 0f && now - _activatedAt <= ActivationBounceWindow && ++_activationBounces >= MaxActivationBounces)
             {
                 _activationAbandoned = true;
                 ActivationsAbandoned++;
