@@ -1183,12 +1183,14 @@ namespace AILimitCoop.Game
         }
 
         /// <summary>
-        /// A seed older than KeepSeconds counts as absent. That makes the host draw a new one, and
-        /// makes a client roll on its own instead of building a run from a stale layout.
+        /// A seed older than KeepSeconds counts as absent, unless it is the seed of the build being
+        /// played on that level. That makes the host draw a new one, and makes a client roll on
+        /// its own instead of building a run from a stale layout.
         /// </summary>
         private bool HasSeedFor(int level) =>
             _shared != null && _shared.LevelId == level && _shared.Seed != 0 &&
-            UnityEngine.Time.realtimeSinceStartup - _sharedAt <= KeepSeconds;
+            ((level == _buildLevel && !_buildOwn && _build == _shared.Seed) ||
+             UnityEngine.Time.realtimeSinceStartup - _sharedAt <= KeepSeconds);
 
         // A fresh seed for THIS level that no build has used yet.
         private bool HasUnusedSeedFor(int level) => HasSeedFor(level) && !_sharedUsed;
