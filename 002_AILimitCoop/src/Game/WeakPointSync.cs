@@ -1408,7 +1408,7 @@ namespace AILimitCoop.Game
                     }
 
                     monster._ForceDisableBT = wasForceDisabled;
-                    boss.Offered = false;
+                    Unoffer(boss);
                 }
 
                 // Cleared locally so the offer is not made again until a later state reports the
