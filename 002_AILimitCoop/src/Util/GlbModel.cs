@@ -135,6 +135,9 @@ public sealed class GlbModel
         {
             var a = accessors[index];
             if (a.GetProperty("componentType").GetInt32() != 5126) throw new FormatException("vertex data is not float");
+            // Interleaved data (a stride wider than one element) is not read, so it is refused.
+            if (views[a.GetProperty("bufferView").GetInt32()].TryGetProperty("byteStride", out var stride) && stride.GetInt32() > width * 4)
+                throw new FormatException("interleaved vertex data is not supported");
             // count is in elements of width floats each. For example, 500 positions give 1500
             // floats, or 6000 bytes.
             int n = a.GetProperty("count").GetInt32() * width;
