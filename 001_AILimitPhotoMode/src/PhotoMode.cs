@@ -1795,16 +1795,16 @@ internal sealed partial class PhotoMode
         LoadClips(controller);
 
         var sb = new StringBuilder();
-        var brief = false;
+        var human = false;
         try
         {
-            brief = anim.isHuman;
+            human = anim.isHuman;
         }
         catch
         {
         }
         sb.AppendLine($"controller '{controller.name}' ({controller.GetIl2CppType().Name})"
-            + $" human={brief} layers={anim.layerCount} clips={_clips.Count}");
+            + $" human={human} layers={anim.layerCount} clips={_clips.Count}");
         for (var i = 0; i < _clips.Count; i++)
         {
             sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}\t{1}\t{2:0.00}s\tloop={3}",
@@ -1819,7 +1819,7 @@ internal sealed partial class PhotoMode
                 missing++;
             }
         }
-        return $"ANIMS {_clips.Count} clips, human={brief}, poses missing={missing},"
+        return $"ANIMS {_clips.Count} clips, human={human}, poses missing={missing},"
             + " written to photomode-anims.txt";
     }
 
