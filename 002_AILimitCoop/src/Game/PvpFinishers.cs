@@ -404,7 +404,7 @@ public static partial class PvpFinishers
         if (!PvpFinisherAnimation.PlayOwn(local, kind, at, yaw)) { Failures++; return; }
 
         Started++;
-        _busyUntil = now + (float)PvpFinisherAnimation.OwnDuration;
+        _busyUntil = now + PvpFinisherAnimation.OwnDuration;
         // Zero is skipped on wrap-around, so no finisher carries id 0.
         if (++_nextId == 0) _nextId++;
         var msg = new PvpFinisherMsg

@@ -226,7 +226,7 @@ public sealed class MonsterFxMsg
             w.Byte((byte)Phase);
             // Only Start carries the effect name. End carries no placement, and other phases send
             // only the first 6 Placement values.
-            if ((byte)Phase == (byte)ProjectilePhase.Start)
+            if (Phase == ProjectilePhase.Start)
             {
                 w.String(Clip(Effect));
             }
