@@ -234,7 +234,7 @@ public static partial class PvpFinishers
         if (!weak) _weakEndAt = now;
         try
         {
-            rt.Session.SendPvpBroken(GameState.CurrentLevelId, weak ? 4.6f : 0f);
+            rt.Session.SendPvpBroken(GameState.CurrentLevelId, weak ? WeakSeconds : 0f);
         }
         catch (Exception ex)
         {

@@ -343,7 +343,7 @@ public sealed partial class SummonSync
         if (current != null && Il2CppUtil.Alive(current) && GameState.SafeHp(current) > 0f && !current.IsHide()) return;
         Monster best = null;
         // This is AllyTargetRange squared (70 × 70 = 4900), compared against squared distances.
-        float bestDistance = 70f * 70f;
+        float bestDistance = AllyTargetRange * AllyTargetRange;
         var apos = GameState.SafePosition(actor);
         foreach (var m in GameState.CollectMonsters(GameState.CurrentLevelRoot))
         {

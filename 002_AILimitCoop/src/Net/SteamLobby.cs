@@ -149,7 +149,7 @@ public static class SteamLobby
             40 => "0.3.12-0.3.14",
             41 => "0.3.15",
             43 => "0.4.0",
-            _ => protocol > 48 ? "a newer version" : "an older version"
+            _ => protocol > Protocol ? "a newer version" : "an older version"
         };
     }
 
@@ -538,7 +538,7 @@ public static class SteamLobby
             if (listing == null) continue;
             // 48 must match the protocol Publish writes. Only an exact match is joined. The first
             // other-version game is kept only to choose the message.
-            if (listing.Protocol == 48) match = listing;
+            if (listing.Protocol == Protocol) match = listing;
             else if (otherVersion == null) otherVersion = listing;
         }
         if (match == null)
