@@ -433,8 +433,7 @@ public static partial class PvpFinishers
             var att = local.Cast<IActor>();
             var v = ghost.PlayerComp.Cast<IActor>();
             HurtUtility.GetDeductHpValueByExecutedWeapon(att, v, GameDef.DamageSourceType.ExecutedWeapon);
-            var d = HurtUtility.GetDeductHpValueByExecutedWeapon(att, v, GameDef.DamageSourceType.SpecialWeaponExecuted);
-            return d;
+            return HurtUtility.GetDeductHpValueByExecutedWeapon(att, v, GameDef.DamageSourceType.SpecialWeaponExecuted);
         }
         catch (Exception ex)
         {
