@@ -234,7 +234,7 @@ public static partial class PvpFinishers
         if (!weak) _weakEndAt = now;
         try
         {
-            rt.Session.SendPvpBroken(GameState.CurrentLevelId, weak ? 4.6f : 0f);
+            rt.Session.SendPvpBroken(GameState.CurrentLevelId, weak ? WeakSeconds : 0f);
         }
         catch (Exception ex)
         {
@@ -404,7 +404,7 @@ public static partial class PvpFinishers
         if (!PvpFinisherAnimation.PlayOwn(local, kind, at, yaw)) { Failures++; return; }
 
         Started++;
-        _busyUntil = now + (float)PvpFinisherAnimation.OwnDuration;
+        _busyUntil = now + PvpFinisherAnimation.OwnDuration;
         // Zero is skipped on wrap-around, so no finisher carries id 0.
         if (++_nextId == 0) _nextId++;
         var msg = new PvpFinisherMsg
@@ -433,8 +433,7 @@ public static partial class PvpFinishers
             var att = local.Cast<IActor>();
             var v = ghost.PlayerComp.Cast<IActor>();
             HurtUtility.GetDeductHpValueByExecutedWeapon(att, v, GameDef.DamageSourceType.ExecutedWeapon);
-            var d = HurtUtility.GetDeductHpValueByExecutedWeapon(att, v, GameDef.DamageSourceType.SpecialWeaponExecuted);
-            return d;
+            return HurtUtility.GetDeductHpValueByExecutedWeapon(att, v, GameDef.DamageSourceType.SpecialWeaponExecuted);
         }
         catch (Exception ex)
         {
