@@ -122,7 +122,7 @@ namespace AILimitCoop.Game
             rt.Session.OnRogueRun += ReceiveRun;
             rt.Session.OnSessionEnded += _ => Clear();
             rt.Session.OnPeerJoined += peer => { PublishSoon(); ResumeRunFor(peer); };
-            rt.Session.OnPeerLeft += peer => { if (peer != null) _peerLevels.Remove((int)peer.Id); };
+            rt.Session.OnPeerLeft += peer => { if (peer != null) _peerLevels.Remove(peer.Id); };
             rt.Session.OnPlayerState += PeerState;
         }
 
@@ -181,8 +181,8 @@ namespace AILimitCoop.Game
             if (peer == null || state == null || !_rt.Session.IsHost) return;
             // Repeated states on the same level are ignored, so a republish happens only when a
             // player changes level.
-            if (_peerLevels.TryGetValue((int)peer.Id, out var prev) && prev == state.LevelId) return;
-            _peerLevels[(int)peer.Id] = state.LevelId;
+            if (_peerLevels.TryGetValue(peer.Id, out var prev) && prev == state.LevelId) return;
+            _peerLevels[peer.Id] = state.LevelId;
             // A player arriving in the hub gets the seed and the progress again soon.
             if (state.LevelId == HubLevel) PublishSoon();
         }
